@@ -1,0 +1,216 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq.Expressions;
+using System.Collections.ObjectModel;
+using C1.LiveLinq.Utils.DataBinding;
+
+namespace C1.LiveLinq.LiveViews
+{
+	[EditorBrowsable(EditorBrowsableState.Never)]
+	public class RowCollectionView<T> : C1CollectionView<ViewRow>
+	{
+		private ViewRowCollection<T> _rows;
+		private bool _isAddingNew;
+
+		internal override Type ItemType
+		{
+			get { return typeof(T); }
+		}
+
+		/// <summary>
+		/// Source changes are ignored while a deferred refresh is open; the refresh at the end of
+		/// the deferral reloads everything anyway.
+		/// </summary>
+		protected override bool ShouldProcessSourceChanges
+		{
+			get { return !IsRefreshDeferred; }
+		}
+
+		public RowCollectionView(ViewRowCollection<T> rows)
+			: base(rows.FrontEnd.UntypedObservableRootOp, rows)
+		{
+			_rows = rows;
+			// When the wrapper asks for it, a new view starts with the first row current rather
+			// than none.
+			if (rows.Implementation.Wrapper.MoveToFirstOnReset)
+				MoveCurrentToFirst();
+		}
+
+		internal override SourceChangeEventArgs<ViewRow> CreateModificationEventArgs(ViewRow item, int ordinal, SourceChangeEventArgs<ViewRow> sourceArgs)
+		{
+			if (sourceArgs == null)
+				return base.CreateModificationEventArgs(item, ordinal, sourceArgs);
+			// A non-null source argument is assumed to be the row-change type, so its change info
+			// carries into the modify event.
+			var iSourceArgs = (RowChange<T>.RowChangeEventArgs<ViewRow>)(object)sourceArgs;
+			return new RowChange<T>.RowChangeEventArgs<ViewRow>(item, SourceChangeType.Modify, ordinal, iSourceArgs.ChangeInfo);
+		}
+
+		internal override void OnSourceChanged(object sender, SourceChangeEventArgs<ViewRow> e)
+		{
+			// The first Add raised while AddNewCore runs is the row it created; it becomes the
+			// pending add item and is appended directly, skipping the normal placement.
+			if (e.ChangeType == SourceChangeType.Add && _isAddingNew && CurrentAddItem == null)
+			{
+				CurrentAddItem = e.Item;
+				Items.Add(e.Item);
+			}
+			else
+			{
+				// Removing the pending add item from the source also ends the add, so CancelNew or
+				// CommitNew do not touch a removed row.
+				if (e.ChangeType == SourceChangeType.Remove)
+					if (CurrentAddItem == (object)e.Item)
+						CurrentAddItem = null;
+				base.OnSourceChanged(sender, e);
+			}
+		}
+
+		protected override object GetPropertyValue(object item, string propertyName)
+		{
+			// Rows are brought up to date before any value is read for sorting or grouping.
+			_rows.EnsureMaintained();
+			var row = item as ViewRow;
+			if (row != null)
+			{
+				var propertyDescriptor = row.EnhancedProperties[propertyName];
+				// An unknown property name gives null instead of an exception.
+				if (propertyDescriptor == null)
+					return null;
+				return row[(PropertyDescriptor)propertyDescriptor];
+			}
+			return base.GetPropertyValue(item, propertyName);
+		}
+
+		public Func<SortDescription, IComparer<ViewRow>> ComparerFactory { get; set; }
+
+		protected override IComparer<ViewRow> CreateComparer(SortDescription sortDescription)
+		{
+			// A null factory, or a factory returning null, falls back to the base comparer.
+			if (ComparerFactory != null)
+			{
+				var comparer = ComparerFactory(sortDescription);
+				if (comparer != null)
+					return comparer;
+			}
+
+			return base.CreateComparer(sortDescription);
+		}
+
+		public override bool CanAddNew
+		{
+			get { return _rows.AllowNew; }
+		}
+
+		public override object AddNew()
+		{
+			return (ViewRow)base.AddNew();
+		}
+
+		protected override void AddNewCore()
+		{
+			// The flag is cleared in finally so that a failing CreateRow does not leave later Add
+			// events treated as new rows.
+			_isAddingNew = true;
+			try
+			{
+				CurrentAddItem = null;
+				_rows.CreateRow();
+			}
+			finally
+			{
+				_isAddingNew = false;
+			}
+		}
+
+		public override void CancelNew()
+		{
+			var currentRow = (ViewRow)CurrentAddItem;
+			// A detached row is not deleted again; the pending add is cleared in either case.
+			if (currentRow != null && currentRow.State != ViewRowState.Detached)
+				currentRow.Delete();
+			CurrentAddItem = null;
+		}
+
+		public override void CommitNew()
+		{
+			var currentRow = (ViewRow)CurrentAddItem;
+			if (currentRow != null)
+				currentRow.EndEdit();
+			CurrentAddItem = null;
+		}
+
+		public override bool CanRemove
+		{
+			get
+			{
+				return _rows.AllowRemove;
+			}
+		}
+
+		public override void RemoveAt(int index)
+		{
+			VerifyRefreshNotDeferred();
+
+			// Removal goes through the row's Delete; the view is updated through the resulting
+			// source change, not here.
+			Items[index].Delete();
+		}
+
+		private class CurrencyManager : C1.LiveLinq.CurrencyManager<ViewRow>
+		{
+			public CurrencyManager(IList<ViewRow> list)
+				: base(list)
+			{
+			}
+
+			public override bool MoveCurrentTo(object item)
+			{
+				var row = item as ViewRow;
+				if (row == null)
+					return MoveCurrentToPosition(-1);
+
+				int index = _list.IndexOf(row);
+				// If the row instance is not found, a row wrapping an equal value is used, so
+				// currency survives rows being recreated for the same item.
+				if (index < 0)
+					index = _list.IndexOf(r => Equals(r.ValueInternal, row.ValueInternal));
+
+				return MoveCurrentToPosition(index);
+			}
+		}
+
+		protected override C1.LiveLinq.CurrencyManager<ViewRow> CreateCurrencyManager()
+		{
+			return new CurrencyManager(Items);
+		}
+
+		private bool _addedListener;
+
+		public override ReadOnlyObservableCollection<object> Groups
+		{
+			get
+			{
+				if (!_addedListener)
+				{
+					// Grouping support is registered with the implementation only on first access
+					// to Groups, and only once per view.
+					_rows.Implementation.Listeners.EnsureRegistered("ICollectionView.Groups");
+					_addedListener = true;
+				}
+				return base.Groups;
+			}
+		}
+
+		public override void Clear()
+		{
+			VerifyRefreshNotDeferred();
+			// Clearing is refused while an add or an edit is still pending.
+			if (IsAddingNew || IsEditingItem)
+				throw new InvalidOperationException();
+
+			_rows.Implementation.Clear();
+		}
+	}
+}

@@ -1,0 +1,7 @@
+internal interface IObjectFactory
+{
+	/// <summary>
+	/// Creates a new item for the consumer.
+	/// </summary>
+	object Create();
+}

@@ -1,0 +1,7 @@
+internal interface IRowFilter
+{
+	/// <summary>
+	/// Returns true when the item passes the filter.
+	/// </summary>
+	bool Accepts(object item);
+}

@@ -1,0 +1,7 @@
+internal interface IValidatable
+{
+	/// <summary>
+	/// Checks the implementer's state when called.
+	/// </summary>
+	void Validate();
+}

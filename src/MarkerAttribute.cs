@@ -1,0 +1,11 @@
+using System;
+
+/// <summary>
+/// Declares no AttributeUsage, so it can be applied to any target, once.
+/// </summary>
+class MarkerAttribute : Attribute
+{
+    public MarkerAttribute()
+    {
+    }
+}

@@ -8,7 +8,6 @@ using C1.LiveLinq.Listeners;
 using C1.LiveLinq.Listeners.Weak;
 using C1.LiveLinq.Indexing;
 using System.Collections;
-using C1.LiveLinq.Internal;
 using System.Collections.Generic;
 
 internal class BindingListAdapter<T> : CollectionAdapterBase<T>, ITypedList

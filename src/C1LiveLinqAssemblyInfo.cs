@@ -13,14 +13,6 @@ using System.Windows.Markup;
 [assembly: AssemblyTitle("VelteNor Entity Framework Data Source eis")]
 [assembly: AssemblyCopyright("Copyright (c) GrapeCity, Inc.  All rights reserved.")]
 [assembly: ComVisible(false)]
-[assembly: ThemeInfo(
-	ResourceDictionaryLocation.None, //where theme specific resource dictionaries are located
-					 //(used if a resource is not found in the page,
-					 // or application resource dictionaries) 
-	ResourceDictionaryLocation.SourceAssembly //where the generic resource dictionary is located
-					  //(used if a resource is not found in the page, 
-					  // app, or any theme specific resource dictionaries)
-	)]
 
 
 [assembly: CLSCompliant(false)]

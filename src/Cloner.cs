@@ -69,7 +69,7 @@ internal static class Cloner
         /// MemberwiseClone is shallow: referenced objects are shared between original and copy.
         /// </summary>
         readonly static Func<object, object> CloneReferenceData
-            = typeof(object).GetMethod("MemberwiseClone", BindingFlags.NonPublic | BindingFlags.Instance).CreateDelegate<Func<object, object>>();
+            = (Func<object, object>)typeof(object).GetMethod("MemberwiseClone", BindingFlags.NonPublic | BindingFlags.Instance).CreateDelegate(typeof(Func<object, object>));
         public override T Clone2(T data)
         {
             return (T)CloneReferenceData(data);

@@ -7,6 +7,15 @@ internal class CompiledPredicate
 {
 	internal Token Node;
 
+	/// <summary>
+	/// The token of an operator, call or identifier node; it is the node's own token.
+	/// </summary>
+	internal Token OperatorToken
+	{
+		get { return Node; }
+		set { Node = value; }
+	}
+
 	internal CompiledPredicate () { }
 	internal CompiledPredicate (Token rootExpr) { Node = rootExpr; }
 

@@ -287,7 +287,7 @@ sealed class DistinctUnionView<T0> : UnionViewBase<T0>
       ++_suppressLogging;
       try
       {
-        foreach (var row in FirstArgument.View.AddNewOpInternal(output))
+        foreach (ViewRow<T0> row in FirstArgument.View.AddNewOpInternal(output))
         {
           _removedRows.Add(row, row.Item);
           OnChanged(row, RowChangeType.Add);

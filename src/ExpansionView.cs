@@ -290,7 +290,7 @@ internal abstract class ExpansionView<T0, T1, T2> : UnaryView<T0, T2>, IKeyedOpe
         {
             // The outer item is read from the row's property at evaluation time, so the bound
             // expression follows later changes to the row's item.
-            return Lambda.Function<T1, T2>(Lambda.ExtractBody<T0, T1, T2>(function.Expression, Expression.Property(Expression.Constant(row), ViewRow<T0>.j), function.Parameter2), function.Parameter2);
+            return Lambda.Function<T1, T2>(Lambda.ExtractBody<T0, T1, T2>(function.Expression, System.Linq.Expressions.Expression.Property(System.Linq.Expressions.Expression.Constant(row), ViewRow<T0>.j), function.Parameter2), function.Parameter2);
         }
 
         public BoundFunction(Function<T0, T1, T2> function, ViewRow<T0> row)

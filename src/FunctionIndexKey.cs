@@ -38,6 +38,6 @@ internal class FunctionIndexKey<T0, TKey> : IIndexKeyProvider<T0>
 
   public Index<T0> CreateIndex(IndexCollection<T0> indexes)
   {
-    return indexes.CreateDefaultScanner(Function);
+    return (Index<T0>)indexes.CreateDefaultScanner(Function);
   }
 }

@@ -309,6 +309,8 @@ internal class GroupByOperator<TSource, TKey, TElement> : SourcedQuery<IGrouping
     Argument.NotNull(keySelector, "keySelector");
     Argument.NotNull(elementSelector, "elementSelector");
 
+    // Hints in the key are brought to their form with a constant action, as for Where and Join.
+    keySelector = ExpressionHelper.Normalize(keySelector);
     var keyComponents = new List<KeyComponent>();
     var keyParam = new List<ParameterExpression>();
     var lambdaGroupExpression = Expression.Lambda(CalcKey(keySelector.Parameter, keySelector.Body, keyComponents, keyParam), keyParam.ToArray());
@@ -497,7 +499,9 @@ internal class GroupByOperator<TSource, TKey, TElement> : SourcedQuery<IGrouping
         Type igType = typeof(IndexedGroup<,>).MakeGenericType(_keyComponents[0].KeyType, typeof(TSource));
         obj = Expression.Convert(obj, igType);
       }
-      keyBuilderExpression = Expression.Property(obj, IGroupingKeyProp);
+      // The index groups hold source items, so the key is that of IGrouping<key type, TSource>,
+      // not of the resulting IGrouping<TKey, TElement>.
+      keyBuilderExpression = Expression.Property(obj, typeof(IGrouping<,>).MakeGenericType(_keyComponents[0].KeyType, typeof(TSource)).GetProperty("Key"));
     }
     else
     {

@@ -69,6 +69,19 @@ internal abstract class GroupJoinView<TOuter, TInner, TKey, TResult> :
             return EqualityComparer<TKey>.Default.Equals(Key, key);
         }
 
+        public bool HasResult(TResult result)
+        {
+            return EqualityComparer<TResult>.Default.Equals(Item, result);
+        }
+
+        /// <summary>
+        /// A pinned row keeps its membership, so it keeps its group while it is edited.
+        /// </summary>
+        internal bool IgnoreSourceChange
+        {
+            get { return PinningState.KeepMembership; }
+        }
+
         internal GroupJoinRow(ViewRow<TOuter> outer,
             IdentityGroupView<TInner, TKey, TInner> inners, 
             TResult item, 
@@ -97,6 +110,14 @@ internal abstract class GroupJoinView<TOuter, TInner, TKey, TResult> :
         public new GroupJoinTransformation GetBindingValues()
         {
             return (GroupJoinTransformation) CloneDetached();
+        }
+
+        /// <summary>
+        /// Result info of the inner (group) argument.
+        /// </summary>
+        internal IViewResultInfo csv
+        {
+            get { return secondSource; }
         }
     }
 

@@ -502,9 +502,18 @@ internal abstract class GroupViewBase2<TSource, TKey, TElement> : UnaryView<TSou
 		get
 		{
 			// The group key is exposed as a single unordered key component.
-			IKeyComponent keyComponent = new GroupByOperator<TSource, TKey, TElement>.TypedKeyComponent<TKey>(KeySelector, Order.Unordered);
+			IKeyComponent keyComponent = new GroupByOperator<TSource, TKey, TElement>.TypedKeyComponent<TKey>(KeySelector, C1.LiveLinq.Order.Unordered);
 			return new IKeyComponent[] { keyComponent };
 		}
+	}
+
+	/// <summary>
+	/// The single key component is the key selector, so the grouping is rebuilt over the new
+	/// source with the key builder as its key selector.
+	/// </summary>
+	IKeyedOrderOperator IKeyedOrderOperator.Clone(IOperator source, IEnumerable<IKeyComponent> keys, LambdaExpression keyBuilder)
+	{
+		return Clone(Arguments.CopyForView((ViewImpl<TSource>)source), new Function<TSource, TKey>(keyBuilder));
 	}
 
 	#endregion

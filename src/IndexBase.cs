@@ -306,14 +306,14 @@ internal partial class SearchIndex<T>
 					// Each strategy's sequence is built once and kept; every call to GetEnumerator
 					// enumerates it again, so results follow the trees' current contents.
 					if (cachedPairs == null)
-						cachedPairs = ForwardPairs(joinSpec.Ordering != Order.Descending);
+						cachedPairs = ForwardPairs(joinSpec.Ordering != C1.LiveLinq.Order.Descending);
 
 					return cachedPairs.GetEnumerator();
 				}
 				else if (owner.Count <= rightIndex.Count)
 				{
 					if (cachedForwardJoin == null)
-						cachedForwardJoin = OrderedJoin(owner, rightIndex, SelectResult, joinSpec.Ordering != Order.Descending);
+						cachedForwardJoin = OrderedJoin(owner, rightIndex, SelectResult, joinSpec.Ordering != C1.LiveLinq.Order.Descending);
 
 					return cachedForwardJoin.GetEnumerator();
 				}
@@ -337,11 +337,25 @@ internal partial class SearchIndex<T>
 							}
 						};
 
-						cachedReverseJoin = SearchIndex<TElement1>.IndexBase<TKey>.IndexJoin<T, TResult>.OrderedJoin(rightIndex, owner, resultSelector, joinSpec.Ordering != Order.Descending);
+						cachedReverseJoin = SearchIndex<TElement1>.IndexBase<TKey>.IndexJoin<T, TResult>.OrderedJoin(rightIndex, owner, resultSelector, joinSpec.Ordering != C1.LiveLinq.Order.Descending);
 					}
 
 					return cachedReverseJoin.GetEnumerator();
 				}
+			}
+
+			private IEnumerator<TResult> EnumerateBothSingle()
+			{
+				var enumerator = new BothSingleEnumerator(0);
+				enumerator.owner = this;
+				return enumerator;
+			}
+
+			private IEnumerator<TResult> EnumerateRightSingle()
+			{
+				var enumerator = new KeyJoinEnumerator(0);
+				enumerator.owner = this;
+				return enumerator;
 			}
 
 			private IEnumerator<TResult> EnumerateLeftSingle()

@@ -13,6 +13,19 @@ internal abstract class IndexQueryBase<T0> : FilterSource<T0>
     public readonly IndexCandidate<T0> IndexSource;
     public readonly C1.LiveLinq.Order RequestedOrder;
 
+    /// <summary>
+    /// The order the plan asks of the index scanner.
+    /// </summary>
+    public C1.LiveLinq.Order SortOrder
+    {
+        get { return RequestedOrder; }
+    }
+
+    public IndexCandidate<T0> Candidate
+    {
+        get { return IndexSource; }
+    }
+
     public abstract Type KeyType { get; }
 
     public abstract IndexQuery<T0> GetIndexQuery();

@@ -114,7 +114,7 @@ class ItemSynchronizer<T>
     public void ApplyRowChange(RowChange<T> change)
         {
         // A change with no row yields default(T), so the null checks below skip it.
-        var item = change.Row == null ? default(T) : (T)change.Row.b();
+        var item = change.Row == null ? default(T) : (T)change.Row.ValueInternal;
 
         switch (change.Type)
             {

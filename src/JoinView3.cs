@@ -58,7 +58,7 @@ internal abstract class JoinView3<TOuter, TInner, TKey, TResult> : BinaryViewImp
 
 	Order IOrderableOperator.SortOrder
 	{
-		get { return Order.Unordered; }
+		get { return C1.LiveLinq.Order.Unordered; }
 	}
 
 	/// <summary>

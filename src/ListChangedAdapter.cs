@@ -45,6 +45,23 @@ internal static class ListChangedAdapter {
     }
 
     /// <summary>
+    /// Same as ToNotifyCollectionChangedEventArgs: null for a Modify.
+    /// </summary>
+    internal static System.Collections.Specialized.NotifyCollectionChangedEventArgs b<T>(C1.LiveLinq.SourceChangeEventArgs<T> e) {
+        return ToNotifyCollectionChangedEventArgs(e);
+    }
+
+    /// <summary>
+    /// Like ToNotifyCollectionChangedEventArgs, but never null: a Modify is reported as the item
+    /// replacing itself at e.Ordinal.
+    /// </summary>
+    internal static System.Collections.Specialized.NotifyCollectionChangedEventArgs ToCollectionChangedEventArgs<T>(C1.LiveLinq.SourceChangeEventArgs<T> e) {
+        if (e.ChangeType == C1.LiveLinq.SourceChangeType.Modify)
+            return new System.Collections.Specialized.NotifyCollectionChangedEventArgs(System.Collections.Specialized.NotifyCollectionChangedAction.Replace, e.Item, e.Item, e.Ordinal);
+        return ToNotifyCollectionChangedEventArgs(e);
+    }
+
+    /// <summary>
     /// Builds new arguments whose item lists are passed through itemSelector, keeping the original
     /// indexes. Reset and any other action return e unchanged.
     /// </summary>

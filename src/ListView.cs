@@ -27,9 +27,9 @@ internal class ListView<TSource, TResult> : ProjectionView<TSource, TResult>
 	public override ViewType Type { get { return ViewType.List; } }
 	
 	internal static UnaryViewArguments<TSource> ContributeOrder(UnaryViewArguments<TSource> arguments, ViewOrder order) {
-		// A preserved order relies on source ordinals, so the argument list is adjusted before the
-		// base constructor runs.
-		if(order == ViewOrder.Preserved) {
+		// Only a preserved order relies on the source's order and ordinals; otherwise the source's
+		// order is dropped before the base constructor runs.
+		if(order != ViewOrder.Preserved) {
 			arguments = arguments.WithDestroyOrder();
 		}
 		

@@ -22,6 +22,11 @@ internal class ListViewBase<T>
         private set { _source = value; }
     }
 
+    protected IListSource2<T> List
+    {
+        get { return Source; }
+    }
+
     public int Count
     {
         get { return Source.Count; }
@@ -39,6 +44,11 @@ internal class ListViewBase<T>
     {
         return PropertyDescriptorExtensions.CreateValueComparer(getValue, valueType, direction == ListSortDirection.Ascending, 
                  PropertyDescriptorExtensions.SortErrorMode.CompareTypeNames);
+    }
+
+    internal static IComparer<T> a(Func<T, object> getValue, Type valueType, ListSortDirection direction)
+    {
+        return CreateComparer(getValue, valueType, direction);
     }
 
     /// <summary>
@@ -101,6 +111,14 @@ internal class ListViewBase<T>
         }
     }
 
+    /// <summary>
+    /// Sorts the source with the comparer, which becomes the sort state; null only clears it.
+    /// </summary>
+    protected void ApplyComparer(IComparer<T> comparer)
+    {
+        Sort(comparer);
+    }
+
     public IComparer<T> Comparer
     {
         get { return _comparer; }
@@ -125,6 +143,20 @@ internal class ListViewBase<T>
     public virtual bool Accepts(T item)
     {
         return true;
+    }
+
+    public virtual bool IsFiltered
+    {
+        get { return false; }
+    }
+
+    public virtual bool MatchesFilter(T item)
+    {
+        return true;
+    }
+
+    public virtual void ClearFilter()
+    {
     }
 
     public virtual void Refresh()

@@ -6,9 +6,9 @@ using C1.LiveLinq.LiveViews;
 /// <summary>
 /// Exposes the view as typed rows, passing each change on as row event arguments.
 /// </summary>
-internal sealed class RowSource<T> : ObservableSourceOfTView<ViewRow<T>, T>
+internal sealed class ViewAdapter<T> : ObservableSourceOfTView<ViewRow<T>, T>
 {
-    public RowSource(ViewImpl<T> view, bool connect) : base(view, connect)
+    public ViewAdapter(ViewImpl<T> view, bool connect) : base(view, connect)
     {}
 
     protected override void RaiseChanged(EventHandler<SourceChangeEventArgs<ViewRow<T>>> changed, RowChange<T> change)
@@ -25,11 +25,11 @@ internal sealed class RowSource<T> : ObservableSourceOfTView<ViewRow<T>, T>
 }
 
 /// <summary>
-/// Same as RowSource, but with untyped ViewRow elements.
+/// Same as ViewAdapter, but with untyped ViewRow elements.
 /// </summary>
-internal sealed class UntypedRowSource<T> : ObservableSourceOfTView<ViewRow, T>
+internal sealed class UntypedViewAdapter<T> : ObservableSourceOfTView<ViewRow, T>
 {
-    public UntypedRowSource(ViewImpl<T> view, bool connect) : base(view, connect)
+    public UntypedViewAdapter(ViewImpl<T> view, bool connect) : base(view, connect)
     {}
 
     protected override void RaiseChanged(EventHandler<SourceChangeEventArgs<ViewRow>> changed, RowChange<T> change)
@@ -49,9 +49,9 @@ internal sealed class UntypedRowSource<T> : ObservableSourceOfTView<ViewRow, T>
 /// Exposes the items themselves instead of the rows. RowChange decides how an item change is
 /// raised.
 /// </summary>
-internal sealed class ObservableValuesProvider<T> : ObservableSourceOfTView<T, T>
+internal sealed class ViewItemSourceAdapter<T> : ObservableSourceOfTView<T, T>
 {
-    public ObservableValuesProvider(ViewImpl<T> view, bool connect) : base(view, connect)
+    public ViewItemSourceAdapter(ViewImpl<T> view, bool connect) : base(view, connect)
     {}
 
     protected override void RaiseChanged(EventHandler<SourceChangeEventArgs<T>> changed, RowChange<T> change)

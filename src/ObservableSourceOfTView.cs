@@ -76,6 +76,6 @@ internal abstract class ObservableSourceOfTView<T1, TView> : IObservableSource<T
 
     IEnumerator IEnumerable.GetEnumerator()
     {
-        return ((IEnumerable)View).GetEnumerator();
+        return GetEnumerator();
     }
 }

@@ -61,6 +61,14 @@ internal sealed class RedBlackIndexingAlgorithm : IndexingAlgorithm
 		}
 	}
 
+	internal override bool PrefixSearch
+	{
+		get
+		{
+			return true;
+		}
+	}
+
 	/// <summary>
 	/// Both arguments are checked here before any tree is built, so a null source or key selector
 	/// fails with the parameter's name.

@@ -72,6 +72,14 @@ internal class PrefixFilter<T> : KeyedQuery<T, string>
         this._left = left;
     }
 
+    /// <summary>
+    /// The order asked of the prefix search.
+    /// </summary>
+    private Order KeyOperator
+    {
+        get { return RequestedOrder; }
+    }
+
     protected override IEnumerator<T> EnumerateWith(KeyedQuery<T, string> caller)
     {
         return caller.EnumerateFrom(this);

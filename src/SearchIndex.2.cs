@@ -1,7 +1,60 @@
-internal partial class SearchIndex<T0> {
-    private abstract partial class IndexBase<T1> : IndexQueryBase2<T1, T0>, IJoinableScanner<T0, T1>, C1.LiveLinq.Indexing.Search.IIndexScanner<T0, T1>, C1.LiveLinq.Indexing.Search.IIndexScanner<T0>, SearchIndex<T0>.IIndexMarker, System.Collections.Generic.IEnumerable<T0>, System.Collections.IEnumerable, IValidatable {
-        private sealed partial class IndexJoin<h, T3> : JoinEnumerableBase<T0, h, T3> {
-            internal sealed partial class KeyJoinEnumerator : System.Collections.Generic.IEnumerator<T3>, System.IDisposable, System.Collections.IEnumerator {
+internal partial class SearchIndex<T> {
+    private abstract partial class IndexBase<TKey> : IndexQueryBase2<TKey, T>, IJoinableScanner<T, TKey>, C1.LiveLinq.Indexing.Search.IIndexScanner<T, TKey>, C1.LiveLinq.Indexing.Search.IIndexScanner<T>, SearchIndex<T>.IIndexMarker, System.Collections.Generic.IEnumerable<T>, System.Collections.IEnumerable, IValidatable {
+        private sealed partial class IndexJoin<TElement1, TResult> : JoinEnumerableBase<T, TElement1, TResult> {
+            internal sealed partial class KeyJoinEnumerator : System.Collections.Generic.IEnumerator<TResult>, System.IDisposable, System.Collections.IEnumerator {
+                private int state;
+                private TResult current;
+                public SearchIndex<T>.IndexBase<TKey>.IndexJoin<TElement1, TResult> owner;
+                private T leftKey;
+                private System.Collections.Generic.IEnumerator<TElement1> innerEnumerator;
+                private TElement1 innerValue;
+                private System.Collections.Generic.IEnumerator<T> leftEnumerator;
+                private System.Collections.Generic.IEnumerable<TElement1> innerCached;
+                private System.Collections.Generic.IEnumerable<T> leftCache;
+                [System.Diagnostics.DebuggerHidden]
+                public KeyJoinEnumerator(int initialState) {
+                    state = initialState;
+                }
+                /// <summary>
+                /// Releases only the enumerators open in the current state; in the nested phases the
+                /// driving enumerator is released even if disposing the inner pass throws.
+                /// </summary>
+                [System.Diagnostics.DebuggerHidden]
+                void System.IDisposable.Dispose() {
+                    int currentState = state;
+                    switch (currentState) {
+                    case -3:
+                    case 2:
+                        DisposeInner();
+                        break;
+                    case -4:
+                    case 3:
+                        DisposeOuter();
+                        break;
+                    case -6:
+                    case -5:
+                    case 4:
+                        try {
+                            if (currentState == -6 || currentState == 4) {
+                                DisposeInnerCached();
+                            }
+                        } finally {
+                            DisposeOuterFinal();
+                        }
+                        break;
+                    case -8:
+                    case -7:
+                    case 5:
+                        try {
+                            if (currentState == -8 || currentState == 5) {
+                                DisposeOuterCached();
+                            }
+                        } finally {
+                            DisposeInnerFinal();
+                        }
+                        break;
+                    }
+                }
                 /// <summary>
                 /// Guarantees cleanup when iteration fails: if MoveNextCore throws, Dispose runs so
                 /// any live inner or outer enumerator is released. On a normal return, including
@@ -27,7 +80,7 @@ internal partial class SearchIndex<T0> {
                 private bool MoveNextCore() {
                     // Copied to a local so the start-up branch reads the join's fields through one
                     // reference.
-                    SearchIndex<T0>.IndexBase<T1>.IndexJoin<h, T3> join = owner;
+                    SearchIndex<T>.IndexBase<TKey>.IndexJoin<TElement1, TResult> join = owner;
                     switch (state) {
                     case 0: {
                             // Set to -1 before any early return, so a second MoveNext call after a
@@ -35,7 +88,7 @@ internal partial class SearchIndex<T0> {
                             state = -1;
                             // Only the right index's root node is joined. Its key is looked up in
                             // the left index. A null root key yields nothing.
-                            SearchIndex<h>.IndexBase<T1>.IndexNode right = (object)join.rightIndex.Root2 as SearchIndex<h>.IndexBase<T1>.IndexNode;
+                            SearchIndex<TElement1>.IndexBase<TKey>.IndexNode right = (object)join.rightIndex.Root2 as SearchIndex<TElement1>.IndexBase<TKey>.IndexNode;
                             if ((object)right.Key == null) {
                                 return false;
                             }
@@ -74,14 +127,14 @@ internal partial class SearchIndex<T0> {
                             // re-read once per left item, so it is cached first. Otherwise every
                             // left item would evaluate the right group again.
                             if (left.ItemCount < right.ItemCount) {
-                                innerCached = C1.LiveLinq.Sequence.CacheIfQuery<h>(right);
+                                innerCached = C1.LiveLinq.Sequence.CacheIfQuery<TElement1>(right);
                                 leftEnumerator = left.GetEnumerator();
                                 state = -5;
                                 return ContinueLeftOverCachedRight();
                             }
                             // Right is the same size as left, or smaller. Right now drives the
                             // loop and the left group is cached and replayed for each right item.
-                            leftCache = C1.LiveLinq.Sequence.CacheIfQuery<T0>(left);
+                            leftCache = C1.LiveLinq.Sequence.CacheIfQuery<T>(left);
                             innerEnumerator = right.GetEnumerator();
                             state = -7;
                             return ContinueRightOverCachedLeft();
@@ -121,7 +174,7 @@ internal partial class SearchIndex<T0> {
                     }
                     DisposeInner();
                     innerEnumerator = null;
-                    leftKey = default(T0);
+                    leftKey = default(T);
                     return false;
                 }
                 /// <summary>
@@ -136,7 +189,7 @@ internal partial class SearchIndex<T0> {
                     }
                     DisposeOuter();
                     leftEnumerator = null;
-                    innerValue = default(h);
+                    innerValue = default(TElement1);
                     return false;
                 }
                 /// <summary>
@@ -154,7 +207,7 @@ internal partial class SearchIndex<T0> {
                             }
                             DisposeInnerCached();
                             innerEnumerator = null;
-                            leftKey = default(T0);
+                            leftKey = default(T);
                         }
                         if (!leftEnumerator.MoveNext()) {
                             DisposeOuterFinal();
@@ -183,7 +236,7 @@ internal partial class SearchIndex<T0> {
                             }
                             DisposeOuterCached();
                             leftEnumerator = null;
-                            innerValue = default(h);
+                            innerValue = default(TElement1);
                         }
                         if (!innerEnumerator.MoveNext()) {
                             DisposeInnerFinal();
@@ -249,7 +302,7 @@ internal partial class SearchIndex<T0> {
                     }
                     return;
                 }
-                T3 System.Collections.Generic.IEnumerator<T3>.Current {
+                TResult System.Collections.Generic.IEnumerator<TResult>.Current {
                     [System.Diagnostics.DebuggerHidden]
                     get {
                         return current;
@@ -274,16 +327,16 @@ internal partial class SearchIndex<T0> {
             /// comparer and are not null. The strategy choice then follows the same group-size
             /// rules as KeyJoinEnumerator.
             /// </summary>
-            internal sealed class BothSingleEnumerator : System.Collections.Generic.IEnumerator<T3>, System.IDisposable, System.Collections.IEnumerator {
+            internal sealed class BothSingleEnumerator : System.Collections.Generic.IEnumerator<TResult>, System.IDisposable, System.Collections.IEnumerator {
                 private int state;
-                private T3 current;
-                public SearchIndex<T0>.IndexBase<T1>.IndexJoin<h, T3> owner;
-                private T0 outerKey;
-                private System.Collections.Generic.IEnumerator<h> innerEnumerator;
-                private h innerValue;
-                private System.Collections.Generic.IEnumerator<T0> outerEnumerator;
-                private System.Collections.Generic.IEnumerable<h> innerCached;
-                private System.Collections.Generic.IEnumerable<T0> outerCached;
+                private TResult current;
+                public SearchIndex<T>.IndexBase<TKey>.IndexJoin<TElement1, TResult> owner;
+                private T outerKey;
+                private System.Collections.Generic.IEnumerator<TElement1> innerEnumerator;
+                private TElement1 innerValue;
+                private System.Collections.Generic.IEnumerator<T> outerEnumerator;
+                private System.Collections.Generic.IEnumerable<TElement1> innerCached;
+                private System.Collections.Generic.IEnumerable<T> outerCached;
                 [System.Diagnostics.DebuggerHidden]
                 public BothSingleEnumerator(int initialState) {
                     state = initialState;
@@ -343,17 +396,17 @@ internal partial class SearchIndex<T0> {
                     }
                 }
                 private bool MoveNextCore() {
-                    SearchIndex<T0>.IndexBase<T1>.IndexJoin<h, T3> join = owner;
+                    SearchIndex<T>.IndexBase<TKey>.IndexJoin<TElement1, TResult> join = owner;
                     switch (state) {
                     case 0: {
                             state = -1;
                             // Unequal root keys, or a null key, give an empty result without
                             // enumerating either side.
-                            if (!C1.LiveLinq.Comparers.ComparerExtensions.Equal<T1>(join.owner.Comparer, join.owner.Root2.Key, join.rightIndex.Root2.Key) || (object)join.owner.Root2.Key == null) {
+                            if (!C1.LiveLinq.Comparers.ComparerExtensions.Equal<TKey>(join.owner.Comparer, join.owner.Root2.Key, join.rightIndex.Root2.Key) || (object)join.owner.Root2.Key == null) {
                                 return false;
                             }
                             IndexNode left = (object)join.owner.Root2 as IndexNode;
-                            SearchIndex<h>.IndexBase<T1>.IndexNode right = (object)join.rightIndex.Root2 as SearchIndex<h>.IndexBase<T1>.IndexNode;
+                            SearchIndex<TElement1>.IndexBase<TKey>.IndexNode right = (object)join.rightIndex.Root2 as SearchIndex<TElement1>.IndexBase<TKey>.IndexNode;
                             if (left.ItemCount == 1) {
                                 if (right.ItemCount == 1) {
                                     current = join.SelectResult(left.GetSingleItem(), right.GetSingleItem());
@@ -374,12 +427,12 @@ internal partial class SearchIndex<T0> {
                             // The smaller left group drives the loop and the right group is
                             // cached, because it is replayed once per left item.
                             if (left.ItemCount < right.ItemCount) {
-                                innerCached = C1.LiveLinq.Sequence.CacheIfQuery<h>(right);
+                                innerCached = C1.LiveLinq.Sequence.CacheIfQuery<TElement1>(right);
                                 outerEnumerator = left.GetEnumerator();
                                 state = -5;
                                 return ContinueOuterOverCachedInner();
                             }
-                            outerCached = C1.LiveLinq.Sequence.CacheIfQuery<T0>(left);
+                            outerCached = C1.LiveLinq.Sequence.CacheIfQuery<T>(left);
                             innerEnumerator = right.GetEnumerator();
                             state = -7;
                             return ContinueInnerOverCachedOuter();
@@ -411,7 +464,7 @@ internal partial class SearchIndex<T0> {
                     }
                     DisposeInner();
                     innerEnumerator = null;
-                    outerKey = default(T0);
+                    outerKey = default(T);
                     return false;
                 }
                 private bool ContinueSingleInner() {
@@ -422,7 +475,7 @@ internal partial class SearchIndex<T0> {
                     }
                     DisposeOuter();
                     outerEnumerator = null;
-                    innerValue = default(h);
+                    innerValue = default(TElement1);
                     return false;
                 }
                 /// <summary>
@@ -439,7 +492,7 @@ internal partial class SearchIndex<T0> {
                             }
                             DisposeInnerCached();
                             innerEnumerator = null;
-                            outerKey = default(T0);
+                            outerKey = default(T);
                         }
                         if (!outerEnumerator.MoveNext()) {
                             DisposeOuterCached();
@@ -466,7 +519,7 @@ internal partial class SearchIndex<T0> {
                             }
                             DisposeOuterFinal();
                             outerEnumerator = null;
-                            innerValue = default(h);
+                            innerValue = default(TElement1);
                         }
                         if (!innerEnumerator.MoveNext()) {
                             DisposeInnerFinal();
@@ -528,7 +581,7 @@ internal partial class SearchIndex<T0> {
                     }
                     return;
                 }
-                T3 System.Collections.Generic.IEnumerator<T3>.Current {
+                TResult System.Collections.Generic.IEnumerator<TResult>.Current {
                     [System.Diagnostics.DebuggerHidden]
                     get {
                         return current;
@@ -546,15 +599,15 @@ internal partial class SearchIndex<T0> {
                 }
             }
         }
-        private sealed partial class GroupJoinQuery<h, T3> : JoinEnumerableBase<T0, System.Collections.Generic.IEnumerable<h>, T3> {
-            private readonly SearchIndex<h>.IndexBase<T1> rightSource;
+        private sealed partial class GroupJoinQuery<h, T3> : JoinEnumerableBase<T, System.Collections.Generic.IEnumerable<h>, T3> {
+            private readonly SearchIndex<h>.IndexBase<TKey> rightSource;
             /// <summary>
             /// Built lazily on the first multi-node enumeration and reused by later calls. The
             /// choice of sequence is therefore fixed by the counts seen on that first call.
             /// </summary>
             private System.Collections.Generic.IEnumerable<T3> ascendingCache;
             private System.Collections.Generic.IEnumerable<T3> descendingCache;
-            public GroupJoinQuery(SearchIndex<T0>.IndexBase<T1> left, SearchIndex<h>.IndexBase<T1> right, JoinSpecification<T0, System.Collections.Generic.IEnumerable<h>, T3> spec) : base(left, spec) {
+            public GroupJoinQuery(SearchIndex<T>.IndexBase<TKey> left, SearchIndex<h>.IndexBase<TKey> right, JoinSpecification<T, System.Collections.Generic.IEnumerable<h>, T3> spec) : base(left, spec) {
                 rightSource = right;
             }
             /// <summary>
@@ -573,7 +626,7 @@ internal partial class SearchIndex<T0> {
                     }
                     return this.EnumerateLeft();
                 }
-                JoinSpecification<T0, System.Collections.Generic.IEnumerable<h>, T3> spec;
+                JoinSpecification<T, System.Collections.Generic.IEnumerable<h>, T3> spec;
                 // A single right item can match at most one left node, so the left nodes are
                 // walked in the requested order and compared with the right root.
                 if (rightSource.Count == 1) {
@@ -596,12 +649,12 @@ internal partial class SearchIndex<T0> {
                 }
                 return descendingCache.GetEnumerator();
             }
-            public override C1.LiveLinq.Expressions.Function<T0, T1> OuterKeySelector {
+            public override C1.LiveLinq.Expressions.Function<T, TKey> OuterKeySelector {
                 get {
                     return owner.definition2.KeyFunctionObject;
                 }
             }
-            public override C1.LiveLinq.Expressions.Function<System.Collections.Generic.IEnumerable<h>, T1> InnerKeySelector {
+            public override C1.LiveLinq.Expressions.Function<System.Collections.Generic.IEnumerable<h>, TKey> InnerKeySelector {
                 get {
                     // Returns null because the inner side is matched through the right index's
                     // keys rather than through a selector.
@@ -609,7 +662,7 @@ internal partial class SearchIndex<T0> {
                 }
             }
             private System.Collections.Generic.IEnumerator<T3> EnumerateMatched() {
-                SearchIndex<T0>.IndexBase<T1>.GroupJoinQuery<h, T3>.FirstMatchEnumerator enumerator = new SearchIndex<T0>.IndexBase<T1>.GroupJoinQuery<h, T3>.FirstMatchEnumerator(0);
+                SearchIndex<T>.IndexBase<TKey>.GroupJoinQuery<h, T3>.FirstMatchEnumerator enumerator = new SearchIndex<T>.IndexBase<TKey>.GroupJoinQuery<h, T3>.FirstMatchEnumerator(0);
                 enumerator.owner = this;
                 return enumerator;
             }
@@ -618,7 +671,7 @@ internal partial class SearchIndex<T0> {
                 System.Collections.Generic.IEnumerable<h> matchedRight = null;
                 // A null left key never matches, so that left item gets an empty group.
                 if ((object)left.Key != null) {
-                    SearchIndex<h>.IndexBase<T1>.IndexNode right = (object)rightSource.FindNode(left.Key) as SearchIndex<h>.IndexBase<T1>.IndexNode;
+                    SearchIndex<h>.IndexBase<TKey>.IndexNode right = (object)rightSource.FindNode(left.Key) as SearchIndex<h>.IndexBase<TKey>.IndexNode;
                     if (right != null) {
                         matchedRight = right;
                         // Every left item in the node gets the same right group. It is cached when
@@ -632,14 +685,14 @@ internal partial class SearchIndex<T0> {
                 if (left.ItemCount == 1) {
                     yield return SelectResult(left.GetSingleItem(), matchedRight);
                 } else {
-                    foreach (T0 item in left) {
+                    foreach (T item in left) {
                         yield return SelectResult(item, matchedRight);
                     }
                 }
             }
             private System.Collections.Generic.IEnumerator<T3> EnumerateOrdered(C1.LiveLinq.Order order) {
-                SearchIndex<h>.IndexBase<T1>.IndexNode rightHead = (object)rightSource.Root2 as SearchIndex<h>.IndexBase<T1>.IndexNode;
-                foreach (C1.LiveLinq.DataStructures.RBNodeBase<T1> node in owner.NodesInOrder(order)) {
+                SearchIndex<h>.IndexBase<TKey>.IndexNode rightHead = (object)rightSource.Root2 as SearchIndex<h>.IndexBase<TKey>.IndexNode;
+                foreach (C1.LiveLinq.DataStructures.RBNodeBase<TKey> node in owner.NodesInOrder(order)) {
                     IndexNode left = (IndexNode)(object)node;
                     System.Collections.Generic.IEnumerable<h> matchedRight = null;
                     // The key must compare equal to the right root's key and must not be null.
@@ -654,7 +707,7 @@ internal partial class SearchIndex<T0> {
                     if (left.ItemCount == 1) {
                         yield return SelectResult(left.GetSingleItem(), matchedRight);
                     } else {
-                        foreach (T0 item in left) {
+                        foreach (T item in left) {
                             yield return SelectResult(item, matchedRight);
                         }
                     }
@@ -665,12 +718,12 @@ internal partial class SearchIndex<T0> {
             /// matches. Every left item yields one result. Unmatched items receive an empty group
             /// through SelectResult.
             /// </summary>
-            private static System.Collections.Generic.IEnumerable<T3> EnumerateNodePairs(System.Collections.Generic.IEnumerable<RedBlackTree2<T1>.NodePair> nodePairs, System.Func<T0, System.Collections.Generic.IEnumerable<h>, T3> resultSelector) {
-                foreach (RedBlackTree2<T1>.NodePair pair in nodePairs) {
+            private static System.Collections.Generic.IEnumerable<T3> EnumerateNodePairs(System.Collections.Generic.IEnumerable<RedBlackTree2<TKey>.NodePair> nodePairs, System.Func<T, System.Collections.Generic.IEnumerable<h>, T3> resultSelector) {
+                foreach (RedBlackTree2<TKey>.NodePair pair in nodePairs) {
                     IndexNode left = (object)pair.Left as IndexNode;
                     System.Collections.Generic.IEnumerable<h> rightValues = null;
                     if (pair.Right != null) {
-                        rightValues = (object)pair.Right as SearchIndex<h>.IndexBase<T1>.IndexNode;
+                        rightValues = (object)pair.Right as SearchIndex<h>.IndexBase<TKey>.IndexNode;
                         if (left.ItemCount > 1) {
                             rightValues = C1.LiveLinq.Sequence.CacheIfQuery<h>(rightValues);
                         }
@@ -678,31 +731,31 @@ internal partial class SearchIndex<T0> {
                     if (left.ItemCount == 1) {
                         yield return resultSelector.Invoke(left.GetSingleItem(), rightValues);
                     } else {
-                        foreach (T0 item in left) {
+                        foreach (T item in left) {
                             yield return resultSelector.Invoke(item, rightValues);
                         }
                     }
                 }
             }
             private System.Collections.Generic.IEnumerable<T3> NodePairsAscending(bool ascending) {
-                return SearchIndex<T0>.IndexBase<T1>.GroupJoinQuery<h, T3>.EnumerateNodePairs(owner.Union(rightSource, ascending), new System.Func<T0, System.Collections.Generic.IEnumerable<h>, T3>(this.SelectResult));
+                return SearchIndex<T>.IndexBase<TKey>.GroupJoinQuery<h, T3>.EnumerateNodePairs(owner.Union(rightSource, ascending), new System.Func<T, System.Collections.Generic.IEnumerable<h>, T3>(this.SelectResult));
             }
             private System.Collections.Generic.IEnumerable<T3> NodePairsDescending(bool ascending) {
-                return SearchIndex<T0>.IndexBase<T1>.GroupJoinQuery<h, T3>.EnumerateNodePairs(owner.LeftOuterJoin(rightSource, ascending), new System.Func<T0, System.Collections.Generic.IEnumerable<h>, T3>(this.SelectResult));
+                return SearchIndex<T>.IndexBase<TKey>.GroupJoinQuery<h, T3>.EnumerateNodePairs(owner.LeftOuterJoin(rightSource, ascending), new System.Func<T, System.Collections.Generic.IEnumerable<h>, T3>(this.SelectResult));
             }
             /// <summary>
             /// A missing group is replaced by an empty sequence, so the result selector never
             /// receives null.
             /// </summary>
-            protected override T3 SelectResult(T0 left, System.Collections.Generic.IEnumerable<h> right) {
+            protected override T3 SelectResult(T left, System.Collections.Generic.IEnumerable<h> right) {
                 return base.SelectResult(left, right ?? System.Linq.Enumerable.Empty<h>());
             }
             internal sealed partial class FirstMatchEnumerator : System.Collections.Generic.IEnumerator<T3>, System.IDisposable, System.Collections.IEnumerator {
                 private int state;
                 private T3 current;
-                public SearchIndex<T0>.IndexBase<T1>.GroupJoinQuery<h, T3> owner;
+                public SearchIndex<T>.IndexBase<TKey>.GroupJoinQuery<h, T3> owner;
                 private System.Collections.Generic.IEnumerable<h> innerSource;
-                private System.Collections.Generic.IEnumerator<T0> leftEnumerator;
+                private System.Collections.Generic.IEnumerator<T> leftEnumerator;
                 [System.Diagnostics.DebuggerHidden]
                 public FirstMatchEnumerator(int initialState) {
                     state = initialState;

@@ -1,6 +1,6 @@
-partial class SearchIndex<T0> {
-	abstract partial class IndexBase<T1> : IndexQueryBase2<T1, T0>, IJoinableScanner<T0, T1>, IIndexMarker {
-		sealed partial class GroupJoinQuery<h, T3> : JoinEnumerableBase<T0, System.Collections.Generic.IEnumerable<h>, T3> {
+partial class SearchIndex<T> {
+	abstract partial class IndexBase<TKey> : IndexQueryBase2<TKey, T>, IJoinableScanner<T, TKey>, IIndexMarker {
+		sealed partial class GroupJoinQuery<h, T3> : JoinEnumerableBase<T, System.Collections.Generic.IEnumerable<h>, T3> {
 			sealed partial class FirstMatchEnumerator : System.Collections.Generic.IEnumerator<T3> {
 				bool System.Collections.IEnumerator.MoveNext() {
 					bool result = false;
@@ -12,7 +12,7 @@ partial class SearchIndex<T0> {
 							state = -1;
 
 							var left = outer.owner.Root2 as IndexNode;
-							var right = outer.rightSource.Root2 as SearchIndex<h>.IndexBase<T1>.IndexNode;
+							var right = outer.rightSource.Root2 as SearchIndex<h>.IndexBase<TKey>.IndexNode;
 							innerSource = null;
 
 							// Only a root pair with equal, non-null keys is matched; a null key
@@ -97,12 +97,12 @@ partial class SearchIndex<T0> {
 		}
 		abstract class JoinEnumerableBase<T2, T3, f> : IOrderedSequence<f> {
 			protected readonly JoinSpecification<T2, T3, f> joinSpec;
-			protected readonly SearchIndex<T0>.IndexBase<T1> owner;
+			protected readonly SearchIndex<T>.IndexBase<TKey> owner;
 			System.Func<T2, T3, f> resultSelector2;
 			OrderSpec<f> orderCache;
 			bool orderBuilt; public abstract System.Collections.Generic.IEnumerator<f> GetEnumerator();
-			public abstract C1.LiveLinq.Expressions.Function<T3, T1> InnerKeySelector { get; }
-			public abstract C1.LiveLinq.Expressions.Function<T2, T1> OuterKeySelector { get; }
+			public abstract C1.LiveLinq.Expressions.Function<T3, TKey> InnerKeySelector { get; }
+			public abstract C1.LiveLinq.Expressions.Function<T2, TKey> OuterKeySelector { get; }
 
 
 			System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
@@ -116,7 +116,7 @@ partial class SearchIndex<T0> {
 					// check, marks it as built.
 					if (!orderBuilt) {
 						var inner = joinSpec;
-						orderCache = OrderSpec<f>.m<T3, T2, f, T1>(inner.Ordering, OuterKeySelector, InnerKeySelector, joinSpec.ResultSelector);
+						orderCache = OrderSpec<f>.m<T3, T2, f, TKey>(inner.Ordering, OuterKeySelector, InnerKeySelector, joinSpec.ResultSelector);
 						orderBuilt = true;
 					}
 
@@ -124,11 +124,11 @@ partial class SearchIndex<T0> {
 				}
 			}
 
-			protected int CompareKeys(T1 a, T1 b) {
+			protected int CompareKeys(TKey a, TKey b) {
 				return owner.Comparer.Compare(a, b);
 			}
 
-			protected JoinEnumerableBase(SearchIndex<T0>.IndexBase<T1> a, JoinSpecification<T2, T3, f> b) {
+			protected JoinEnumerableBase(SearchIndex<T>.IndexBase<TKey> a, JoinSpecification<T2, T3, f> b) {
 				owner = a;
 				joinSpec = b;
 				resultSelector2 = joinSpec.ResultSelector.AsDelegate();
@@ -144,20 +144,20 @@ partial class SearchIndex<T0> {
 				}
 			}
 		}
-		sealed class GroupJoinSequence<h, f> : JoinEnumerableBase<T0, System.Collections.Generic.IEnumerable<h>, f> {
+		sealed class GroupJoinSequence<h, f> : JoinEnumerableBase<T, System.Collections.Generic.IEnumerable<h>, f> {
 			readonly System.Collections.Generic.IEnumerable<h> source3;
-			readonly C1.LiveLinq.Expressions.Function<h, T1> keySelector;
+			readonly C1.LiveLinq.Expressions.Function<h, TKey> keySelector;
 			readonly System.Collections.Generic.IEnumerable<f> groups;
-			public override C1.LiveLinq.Expressions.Function<System.Collections.Generic.IEnumerable<h>, T1> InnerKeySelector { get { return null; } }
-			public override C1.LiveLinq.Expressions.Function<T0, T1> OuterKeySelector { get { return owner.definition2.KeyFunctionObject; } }
+			public override C1.LiveLinq.Expressions.Function<System.Collections.Generic.IEnumerable<h>, TKey> InnerKeySelector { get { return null; } }
+			public override C1.LiveLinq.Expressions.Function<T, TKey> OuterKeySelector { get { return owner.definition2.KeyFunctionObject; } }
 
-			public GroupJoinSequence(System.Collections.Generic.IEnumerable<h> a, C1.LiveLinq.Expressions.Function<h, T1> b, SearchIndex<T0>.IndexBase<T1> c, JoinSpecification<T0, System.Collections.Generic.IEnumerable<h>, f> d) : base(c, d) {
+			public GroupJoinSequence(System.Collections.Generic.IEnumerable<h> a, C1.LiveLinq.Expressions.Function<h, TKey> b, SearchIndex<T>.IndexBase<TKey> c, JoinSpecification<T, System.Collections.Generic.IEnumerable<h>, f> d) : base(c, d) {
 				source3 = a;
 				keySelector = b;
 
-				// Ascending order takes the lookup path over index nodes; any other order merges
+				// An unordered join takes the lookup path over index nodes; an ordered one merges
 				// through the grouped dictionary.
-				if (joinSpec.Ordering == C1.LiveLinq.Order.Ascending)
+				if (joinSpec.Ordering == C1.LiveLinq.Order.Unordered)
 					groups = BuildLookup();
 				else groups = BuildGrouped();
 			}
@@ -170,13 +170,13 @@ partial class SearchIndex<T0> {
 			}
 
 			System.Collections.Generic.IEnumerable<f> BuildGrouped() {
-				var keys = new GroupDictionary<T1, System.Collections.Generic.List<h>>();
+				var keys = new GroupDictionary<TKey, System.Collections.Generic.List<h>>();
 				var selector = keySelector.AsDelegate();
 
 				foreach (var item in source3) {
 					// The dictionary hands back one entry per key; its list is created on the
 					// first item with that key, so keys with no items get no list.
-					var val = (GroupEntry<T1, System.Collections.Generic.List<h>>)keys.e(selector(item));
+					var val = (GroupEntry<TKey, System.Collections.Generic.List<h>>)keys.e(selector(item));
 
 					if (val.a == null)
 						val.a = new System.Collections.Generic.List<h>();
@@ -187,11 +187,11 @@ partial class SearchIndex<T0> {
 				// comes back with a null Right and gets an empty group.
 				foreach (var item in owner.Union(keys, joinSpec.Ordering == C1.LiveLinq.Order.Ascending)) {
 
-					var key = (SearchIndex<T0>.IndexBase<T1>.IndexNode)item.Left;
+					var key = (SearchIndex<T>.IndexBase<TKey>.IndexNode)item.Left;
 					System.Collections.Generic.List<h> val = null;
 
 					if (item.Right != null) {
-						var v = (GroupEntry<T1, System.Collections.Generic.List<h>>)item.Right;
+						var v = (GroupEntry<TKey, System.Collections.Generic.List<h>>)item.Right;
 						val = v.a;
 					}
 
@@ -222,7 +222,7 @@ partial class SearchIndex<T0> {
 			}
 
 
-			protected override f SelectResult(T0 a, System.Collections.Generic.IEnumerable<h> b)
+			protected override f SelectResult(T a, System.Collections.Generic.IEnumerable<h> b)
 			{
 				// A missing group is replaced with an empty sequence, so the result selector never
 				// gets null.
@@ -232,12 +232,12 @@ partial class SearchIndex<T0> {
 
 		class RangeJoinSource<h, f> : IOrderedSequence<f> {
 			private readonly System.Collections.Generic.IEnumerable<h> outer;
-			private readonly SearchIndex<T0>.IndexBase<T1> owner;
-			private readonly System.Func<h, T1> keySelector;
-			private readonly JoinSpecification<T0, h, f> join;
+			private readonly SearchIndex<T>.IndexBase<TKey> owner;
+			private readonly System.Func<h, TKey> keySelector;
+			private readonly JoinSpecification<T, h, f> join;
 			public OrderSpec<f> Order { get { return null; } }
 
-			public RangeJoinSource(SearchIndex<T0>.IndexBase<T1> a, System.Collections.Generic.IEnumerable<h> b, System.Func<h, T1> c, JoinSpecification<T0, h, f> d) {
+			public RangeJoinSource(SearchIndex<T>.IndexBase<TKey> a, System.Collections.Generic.IEnumerable<h> b, System.Func<h, TKey> c, JoinSpecification<T, h, f> d) {
 				// Range joins support only ascending order; any other ordering is rejected when
 				// the object is built.
 				if (d.Ordering != C1.LiveLinq.Order.Ascending)
@@ -265,7 +265,7 @@ partial class SearchIndex<T0> {
 				return GetEnumerator();
 			}
 
-			System.Collections.Generic.IEnumerator<f> EnumerateAbove(SearchIndex<T0>.IndexBase<T1>.IndexNode[] a, bool b) {
+			System.Collections.Generic.IEnumerator<f> EnumerateAbove(SearchIndex<T>.IndexBase<TKey>.IndexNode[] a, bool b) {
 				// For GreaterOrEqual the threshold is -1, so the scan stops only when a bucket key
 				// is strictly below the outer key; for Greater it is 0, so an equal key also stops
 				// the scan.
@@ -287,7 +287,7 @@ partial class SearchIndex<T0> {
 				}
 			}
 
-			System.Collections.Generic.IEnumerator<f> EnumerateBelow(SearchIndex<T0>.IndexBase<T1>.IndexNode[] a, bool b) {
+			System.Collections.Generic.IEnumerator<f> EnumerateBelow(SearchIndex<T>.IndexBase<TKey>.IndexNode[] a, bool b) {
 				// For LessOrEqual the threshold is 1, so an equal bucket key is still joined and
 				// the scan stops at the first greater key; for Less an equal key already stops it.
 				var lesserEqual = b ? 1 : 0;
@@ -309,79 +309,31 @@ partial class SearchIndex<T0> {
 			}
 		}
 
-		sealed partial class GroupSelector<h, T3> : JoinEnumerableBase<T0, h, T3> {
-			readonly System.Collections.Generic.IEnumerable<h> source4;
-			readonly C1.LiveLinq.Expressions.Function<h, T1> keySelector;
-			readonly System.Collections.Generic.IEnumerable<T3> results;
-			public override C1.LiveLinq.Expressions.Function<T0, T1> OuterKeySelector { get { return owner.definition2.KeyFunctionObject; } }
-			public override C1.LiveLinq.Expressions.Function<h, T1> InnerKeySelector { get { return keySelector; } }
+		sealed partial class GroupSelector<TInner, TResult> : JoinEnumerableBase<T, TInner, TResult> {
+			readonly System.Collections.Generic.IEnumerable<TInner> source4;
+			readonly C1.LiveLinq.Expressions.Function<TInner, TKey> keySelector;
+			readonly System.Collections.Generic.IEnumerable<TResult> results;
+			public override C1.LiveLinq.Expressions.Function<T, TKey> OuterKeySelector { get { return owner.definition2.KeyFunctionObject; } }
+			public override C1.LiveLinq.Expressions.Function<TInner, TKey> InnerKeySelector { get { return keySelector; } }
 
-			public GroupSelector(System.Collections.Generic.IEnumerable<h> a, C1.LiveLinq.Expressions.Function<h, T1> b, SearchIndex<T0>.IndexBase<T1> c, JoinSpecification<T0, h, T3> d) : base(c, d) {
+			public GroupSelector(System.Collections.Generic.IEnumerable<TInner> a, C1.LiveLinq.Expressions.Function<TInner, TKey> b, SearchIndex<T>.IndexBase<TKey> c, JoinSpecification<T, TInner, TResult> d) : base(c, d) {
 				source4 = a;
 				keySelector = b;
 
-				if (joinSpec.Ordering == C1.LiveLinq.Order.Ascending)
+				if (joinSpec.Ordering == C1.LiveLinq.Order.Unordered)
 					results = EnumerateUnordered();
 				else results = this.BuildOrdered();
 			}
 
-			public override System.Collections.Generic.IEnumerator<T3> GetEnumerator() {
-				if (owner.Count == 0) return EmptyEnumerator<T3>.Instance;
+			public override System.Collections.Generic.IEnumerator<TResult> GetEnumerator() {
+				if (owner.Count == 0) return EmptyEnumerator<TResult>.Instance;
 				return results.GetEnumerator();
 			}
 
-			System.Collections.Generic.IEnumerable<T3> BuildOrdered() {
+			System.Collections.Generic.IEnumerable<TResult> BuildOrdered() {
 				return EnumerateOrdered(owner.InnerProjectedJoin(source4, keySelector, joinSpec.Ordering == C1.LiveLinq.Order.Ascending));
 			}
 
-			System.Collections.Generic.IEnumerable<T3> EnumerateOrdered(System.Collections.Generic.IEnumerable<RedBlackTree2<T1>.KeyedNode<h>> a) {
-				// State -2 marks an enumerable that has not handed out an enumerator yet; the
-				// thread id is recorded alongside it.
-				var enumerable = new GroupSelectEnumerator(-2);
-				enumerable.owner = this;
-				enumerable.Groups = a;
-				return enumerable;
-			}
-
-			public System.Collections.Generic.IEnumerable<T3> EnumerateUnordered() {
-				var enumerable = new KeySelectEnumerator(-2);
-				enumerable.owner = this;
-				return enumerable;
-			}
-
-			sealed partial class GroupSelectEnumerator : System.Collections.Generic.IEnumerable<T3>, System.Collections.Generic.IEnumerator<T3> {
-				private int state;
-				private T3 current;
-				private int threadId;
-				public GroupSelector<h, T3> owner;
-				private System.Collections.Generic.IEnumerable<RedBlackTree2<T1>.KeyedNode<h>> source;
-				public System.Collections.Generic.IEnumerable<RedBlackTree2<T1>.KeyedNode<h>> Groups;
-				private System.Func<T0, h, T3> resultSelector5;
-				private System.Collections.Generic.IEnumerator<RedBlackTree2<T1>.KeyedNode<h>> groupEnumerator;
-				private RedBlackTree2<T1>.KeyedNode<h> currentGroup;
-				private System.Collections.Generic.IEnumerator<T0> innerEnumerator;
-
-				[System.Diagnostics.DebuggerHidden]
-				public GroupSelectEnumerator(int state) {
-					this.state = state;
-					threadId = System.Environment.CurrentManagedThreadId;
-				}
-
-				[System.Diagnostics.DebuggerHidden]
-				void System.IDisposable.Dispose() {
-					int value = state;
-					// Only states with open resources release anything; -4 and 2 also hold an
-					// inner item enumerator, which is disposed before the group enumerator.
-					if (value == -4 || value == -3 || value == 1 || value == 2) {
-						try {
-							if (value == -4 || value == 2)
-								DisposeItems();
-						} finally {
-							DisposeGroups();
-						}
-					}
-				}
-			}
 		}
 	}
 

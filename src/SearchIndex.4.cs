@@ -11,19 +11,19 @@ using C1.LiveLinq.Expressions;
 using C1.LiveLinq.Indexing;
 using C1.LiveLinq.Indexing.Search;
 
-internal partial class SearchIndex<T0>
+internal partial class SearchIndex<T>
 {
-    private abstract partial class IndexBase<T1> : IndexQueryBase2<T1, T0>, IJoinableScanner<T0, T1>, IIndexScanner<T0, T1>, IIndexScanner<T0>, IIndexMarker, IEnumerable<T0>, IEnumerable, IValidatable
+    private abstract partial class IndexBase<TKey> : IndexQueryBase2<TKey, T>, IJoinableScanner<T, TKey>, IIndexScanner<T, TKey>, IIndexScanner<T>, IIndexMarker, IEnumerable<T>, IEnumerable, IValidatable
     {
         #region ** GroupSelector
 
-        private sealed partial class GroupSelector<TInner, TResult> : JoinEnumerableBase<T0, TInner, TResult>
+        private sealed partial class GroupSelector<TInner, TResult> : JoinEnumerableBase<T, TInner, TResult>
         {
             /// <summary>
             /// Yields one result per outer item of each matched node, in the order the source
             /// supplies keyed nodes.
             /// </summary>
-            private IEnumerable<TResult> EnumerateOrdered(IEnumerable<RedBlackTree2<T1>.KeyedNode<TInner>> source)
+            private IEnumerable<TResult> EnumerateOrdered(IEnumerable<RedBlackTree2<TKey>.KeyedNode<TInner>> source)
             {
                 var selector = joinSpec.ResultSelector.AsDelegate();
 
@@ -52,7 +52,7 @@ internal partial class SearchIndex<T0>
 
                 foreach (var inner in source4)
                 {
-                    T1 key = keyFunc(inner);
+                    TKey key = keyFunc(inner);
                     // A null key cannot match any node, so inner items with a null key produce no
                     // results here.
                     if (key == null)
@@ -76,13 +76,13 @@ internal partial class SearchIndex<T0>
 
         #region ** KeyQuery
 
-        private sealed class KeyQuery<TInner, TResult> : JoinEnumerableBase<IEnumerable<T0>, TInner, TResult>
+        private sealed class KeyQuery<TInner, TResult> : JoinEnumerableBase<IEnumerable<T>, TInner, TResult>
         {
             #region ** fields
 
             private readonly IEnumerable<TInner> keys2;
 
-            private readonly Function<TInner, T1> keyFunction;
+            private readonly Function<TInner, TKey> keyFunction;
 
             private readonly IEnumerable<TResult> results;
 
@@ -90,7 +90,7 @@ internal partial class SearchIndex<T0>
 
             #region ** ctor
 
-            public KeyQuery(IEnumerable<TInner> a, Function<TInner, T1> b, IndexBase<T1> c, JoinSpecification<IEnumerable<T0>, TInner, TResult> d)
+            public KeyQuery(IEnumerable<TInner> a, Function<TInner, TKey> b, IndexBase<TKey> c, JoinSpecification<IEnumerable<T>, TInner, TResult> d)
                 : base(c, d)
             {
                 keys2 = a;
@@ -109,12 +109,12 @@ internal partial class SearchIndex<T0>
 
             #region ** key selectors
 
-            public override Function<IEnumerable<T0>, T1> OuterKeySelector
+            public override Function<IEnumerable<T>, TKey> OuterKeySelector
             {
                 get { return null; }
             }
 
-            public override Function<TInner, T1> InnerKeySelector
+            public override Function<TInner, TKey> InnerKeySelector
             {
                 get { return keyFunction; }
             }
@@ -134,7 +134,7 @@ internal partial class SearchIndex<T0>
                 return IterateResults(owner.OuterProjectedJoin<TInner>(keys2, keyFunction, joinSpec.Ordering == C1.LiveLinq.Order.Ascending));
             }
 
-            private IEnumerable<TResult> IterateResults(IEnumerable<RedBlackTree2<T1>.KeyedNode<TInner>> a)
+            private IEnumerable<TResult> IterateResults(IEnumerable<RedBlackTree2<TKey>.KeyedNode<TInner>> a)
             {
                 foreach (var m in a)
                 {
@@ -161,9 +161,9 @@ internal partial class SearchIndex<T0>
                 }
             }
 
-            protected override TResult SelectResult(IEnumerable<T0> a, TInner b)
+            protected override TResult SelectResult(IEnumerable<T> a, TInner b)
             {
-                return base.SelectResult(a ?? Enumerable.Empty<T0>(), b);
+                return base.SelectResult(a ?? Enumerable.Empty<T>(), b);
             }
             #endregion
         }
@@ -172,14 +172,14 @@ internal partial class SearchIndex<T0>
 
         #region ** IndexNode
 
-        internal abstract class IndexNode : RBNodeBase<T1>, IEnumerable<T0>, IEnumerable, IIndexContext, IValidatable
+        internal abstract class IndexNode : RBNodeBase<TKey>, IEnumerable<T>, IEnumerable, IIndexContext, IValidatable
         {
             private readonly NodeGroup nodeGroup;
             public List<IIndexMarker> SubindexNodes;
 
             #region ** ctor
 
-            protected IndexNode(T1 key, IndexBase<T1> index)
+            protected IndexNode(TKey key, IndexBase<TKey> index)
                 : base(key)
             {
                 // The group is created before the subindex trees because CreateTree receives this
@@ -204,22 +204,22 @@ internal partial class SearchIndex<T0>
 
             public abstract int ItemCount { get; }
 
-            public IndexedGroup<T1, T0> AsGroup()
+            public IndexedGroup<TKey, T> AsGroup()
             {
                 return nodeGroup;
             }
 
-            IndexedGroup<T0> IIndexContext.GetIndexedGroup()
+            IndexedGroup<T> IIndexContext.GetIndexedGroup()
             {
                 return this.AsGroup();
             }
 
-            IIndexScanner<T0> IIndexContext.Scanner
+            IIndexScanner<T> IIndexContext.Scanner
             {
                 get { return nodeGroup.Scanner2; }
             }
 
-            public IndexDefinition<T0> Definition
+            public IndexDefinition<T> Definition
             {
                 get { return nodeGroup.Scanner2.Definition; }
             }
@@ -266,9 +266,9 @@ internal partial class SearchIndex<T0>
                 return this.GetEnumerator();
             }
 
-            public abstract T0 GetSingleItem();
+            public abstract T GetSingleItem();
 
-            public abstract IEnumerator<T0> GetEnumerator();
+            public abstract IEnumerator<T> GetEnumerator();
 
             #endregion
 
@@ -283,7 +283,7 @@ internal partial class SearchIndex<T0>
                 var tree = a.CreateTree((IIndexContext)this);
 
                 // populate subindex with the current values of the parent index
-                foreach (var s in (IEnumerable<T0>)this)
+                foreach (var s in (IEnumerable<T>)this)
                 {
                     tree.ApplyChange(s, SourceChangeType.Add);
                 }
@@ -296,7 +296,7 @@ internal partial class SearchIndex<T0>
                 SubindexNodes.Add(tree);
             }
 
-            public override void CopyFrom(RBNodeBase<T1> a)
+            public override void CopyFrom(RBNodeBase<TKey> a)
             {
                 var other = (IndexNode)a;
                 base.CopyFrom(a);
@@ -308,19 +308,19 @@ internal partial class SearchIndex<T0>
 
             #region ** helper class
 
-            private class NodeGroup : IndexedGroup<T1, T0>
+            private class NodeGroup : IndexedGroup<TKey, T>
             {
                 private readonly IndexNode owner;
-                public readonly IndexBase<T1> Scanner2;
+                public readonly IndexBase<TKey> Scanner2;
 
-                public NodeGroup(IndexNode parent, IndexBase<T1> idx)
+                public NodeGroup(IndexNode parent, IndexBase<TKey> idx)
                     : base(ParentGroupOf(idx))
                 {
                     owner = parent;
                     this.Scanner2 = idx;
                 }
 
-                private static IndexedGroup<T0> ParentGroupOf(IndexBase<T1> idx)
+                private static IndexedGroup<T> ParentGroupOf(IndexBase<TKey> idx)
                 {
                     // A top-level index has no parent group, so the group is created with a null
                     // parent.
@@ -329,9 +329,9 @@ internal partial class SearchIndex<T0>
                     return idx.parent.GetIndexedGroup();
                 }
 
-                public override T1 Key { get { return owner.Key; } }
+                public override TKey Key { get { return owner.Key; } }
 
-                public override IEnumerator<T0> GetEnumerator()
+                public override IEnumerator<T> GetEnumerator()
                 {
                     // A single-item node is yielded through GetSingleItem and enumeration stops
                     // there.
@@ -345,28 +345,28 @@ internal partial class SearchIndex<T0>
                         yield return n;
                 }
 
-                public override IIndexScanner<T0, TKey2> Subindex<TKey2>(Subindex<T0, TKey2> a)
+                public override IIndexScanner<T, TKey2> Subindex<TKey2>(Subindex<T, TKey2> a)
                 {
                     var definition = a;
                     Argument.NotNull(definition, "definition");
 
                     // The lookup is deferred until the scanner is used, so the dead-subindex check
                     // runs at enumeration time rather than when Subindex is called.
-                    return IndexScanExtensions.CreateLazyScanner<T0, TKey2>(() =>
+                    return IndexScanExtensions.CreateLazyScanner<T, TKey2>(() =>
                         {
-                            if (((Subindex<T0>)definition).a)
+                            if (((Subindex<T>)definition).a)
                                 throw new InvalidOperationException(
                                     EMIndexing.RBIndex_SubindexIsDead.InvariantFormat(definition.a));
 
                             // Subindex trees are stored by depth, so Depth indexes SubindexNodes
                             // directly; a wrong key type yields null from the cast.
-                            return owner.SubindexNodes[definition.Depth] as IIndexScanner<T0, TKey2>;
+                            return owner.SubindexNodes[definition.Depth] as IIndexScanner<T, TKey2>;
                         },
                         definition,
                         this);
                 }
 
-                internal override IIndexScanner<T0, T1> ParentScanner
+                internal override IIndexScanner<T, TKey> ParentScanner
                 {
                     get { return this.Scanner2; }
                 }
@@ -378,16 +378,16 @@ internal partial class SearchIndex<T0>
 
         #region ** FindQuery
 
-        private sealed partial class FindQuery : IndexQueryBase<T1>
+        private sealed partial class FindQuery : IndexQueryBase<TKey>
         {
             #region ** fields
-            private readonly T1 key;
-            private OrderSpec<T0> cachedOrder;
+            private readonly TKey key;
+            private OrderSpec<T> cachedOrder;
             #endregion
 
             #region ** ctor
 
-            public FindQuery(IndexBase<T1> a, T1 b)
+            public FindQuery(IndexBase<TKey> a, TKey b)
                 : base(a)
             {
                 key = b;
@@ -396,22 +396,22 @@ internal partial class SearchIndex<T0>
             #endregion
 
             #region ** implementation
-            public override IEnumerator<T0> GetEnumerator()
+            public override IEnumerator<T> GetEnumerator()
             {
                 // An absent key gives an empty result rather than null.
                 var node = Tree.FindNode(key) as IndexNode;
                 if (node == null)
                 {
-                    return EmptyEnumerator<T0>.Instance;
+                    return EmptyEnumerator<T>.Instance;
                 }
                 if (node.ItemCount == 1)
                 {
-                    return new SingleItemEnumerator<T0>(node.GetSingleItem());
+                    return new SingleItemEnumerator<T>(node.GetSingleItem());
                 }
                 return node.GetEnumerator();
             }
 
-            internal override OrderSpec<T0> Order
+            internal override OrderSpec<T> Order
             {
                 get
                 {
@@ -419,7 +419,7 @@ internal partial class SearchIndex<T0>
                     // index key in ascending order.
                     if (cachedOrder == null)
                     {
-                        cachedOrder = OrderSpec<T0>.d<T1>(Tree.definition2.KeyFunctionObject, true);
+                        cachedOrder = OrderSpec<T>.d<TKey>(Tree.definition2.KeyFunctionObject, true);
                     }
                     return cachedOrder;
                 }
@@ -427,26 +427,26 @@ internal partial class SearchIndex<T0>
             #endregion
 
             #region ** subindexes
-            public override IIndexScanner<T0, TKey2> Subindex<TKey2>(Subindex<T0, TKey2> a)
+            public override IIndexScanner<T, TKey2> Subindex<TKey2>(Subindex<T, TKey2> a)
             {
                 Argument.NotNull(a, "definition");
                 // Only subindexes defined on this query's own index are accepted; the check
                 // compares references, not values.
                 if ((object)a.Parent != (object)Tree.Definition)
                     throw new ArgumentException(EMIndexing.ForeignSubindex);
-                return IndexScanExtensions.CreateCompositeScanner<T0, TKey2>(SubindexScanners<TKey2>(a), a, this);
+                return IndexScanExtensions.CreateCompositeScanner<T, TKey2>(SubindexScanners<TKey2>(a), a, this);
             }
 
             /// <summary>
             /// This yields no scanners when the key is missing, so the composite scanner is empty.
             /// </summary>
-            private IEnumerable<IIndexScanner<T0, TKey2>> SubindexScanners<TKey2>(Subindex<T0, TKey2> definition)
+            private IEnumerable<IIndexScanner<T, TKey2>> SubindexScanners<TKey2>(Subindex<T, TKey2> definition)
             {
                 var node = (IndexNode)Tree.FindNode(key);
                 if (node == null)
                     yield break;
 
-                var sub = node.SubindexNodes[definition.Depth] as IIndexScanner<T0, TKey2>;
+                var sub = node.SubindexNodes[definition.Depth] as IIndexScanner<T, TKey2>;
                 // A null here means the stored subindex has a different key type than TKey2.
                 if (sub == null)
                     throw new InvalidCastException(EMIndexing.RBIndex_InvalidSubindexKeyType);
@@ -456,17 +456,17 @@ internal partial class SearchIndex<T0>
             #endregion
 
             #region ** helper class
-            public override GroupingQuery<T1, T0> GroupByKey()
+            public override GroupingQuery<TKey, T> GroupByKey()
             {
                 return new KeyGroupingQuery(this);
             }
 
-            private sealed class KeyGroupingQuery : GroupingQuery<T1, T0>, IEnumerable
+            private sealed class KeyGroupingQuery : GroupingQuery<TKey, T>, IEnumerable
             {
                 #region ** fields
 
                 private readonly FindQuery scanner;
-                private OrderSpec<IndexedGroup<T1, T0>> groupOrder;
+                private OrderSpec<IndexedGroup<TKey, T>> groupOrder;
                 #endregion
 
                 #region ** ctor
@@ -480,18 +480,18 @@ internal partial class SearchIndex<T0>
 
                 #region ** IEnumerable<IndexedGroup<TKey, T>>
 
-                internal override IndexQuery<T0, T1> UnderlyingQuery
+                internal override IndexQuery<T, TKey> UnderlyingQuery
                 {
                     get { return scanner; }
                 }
 
-                internal override OrderSpec<IndexedGroup<T1, T0>> Order
+                internal override OrderSpec<IndexedGroup<TKey, T>> Order
                 {
                     get
                     {
                         // Groups are ordered ascending by key; the spec is cached after the first
                         // read.
-                        return groupOrder ?? (groupOrder = OrderSpec<IndexedGroup<T1, T0>>.c<T1>(
+                        return groupOrder ?? (groupOrder = OrderSpec<IndexedGroup<TKey, T>>.c<TKey>(
                                             x => x.Key,
                                             true)); 
                     }
@@ -500,7 +500,7 @@ internal partial class SearchIndex<T0>
                 /// <summary>
                 /// A key lookup returns at most one group, or none when the key is absent.
                 /// </summary>
-                public override IEnumerator<IndexedGroup<T1, T0>> GetEnumerator()
+                public override IEnumerator<IndexedGroup<TKey, T>> GetEnumerator()
                 {
                     var tree = scanner.Tree.FindNode(scanner.key) as IndexNode;
                     if (tree != null)

@@ -1,6 +1,6 @@
-internal partial class SearchIndex<TSource>
+internal partial class SearchIndex<T>
 {
-	private abstract partial class IndexBase<TKey> : IndexQueryBase2<TKey, TSource>, IJoinableScanner<TSource, TKey>, C1.LiveLinq.Indexing.Search.IIndexScanner<TSource, TKey>, C1.LiveLinq.Indexing.Search.IIndexScanner<TSource>, SearchIndex<TSource>.IIndexMarker, System.Collections.Generic.IEnumerable<TSource>, System.Collections.IEnumerable, IValidatable
+	private abstract partial class IndexBase<TKey> : IndexQueryBase2<TKey, T>, IJoinableScanner<T, TKey>, C1.LiveLinq.Indexing.Search.IIndexScanner<T, TKey>, C1.LiveLinq.Indexing.Search.IIndexScanner<T>, SearchIndex<T>.IIndexMarker, System.Collections.Generic.IEnumerable<T>, System.Collections.IEnumerable, IValidatable
 	{
 		
 		 internal sealed partial class PrefixStackEnumerable : System.Collections.Generic.IEnumerable<C1.LiveLinq.DataStructures.RBNodeBase<string>>, System.Collections.IEnumerable, System.Collections.Generic.IEnumerator<C1.LiveLinq.DataStructures.RBNodeBase<string>>, System.IDisposable, System.Collections.IEnumerator
@@ -53,7 +53,7 @@ internal partial class SearchIndex<TSource>
 			
 			public System.Collections.Generic.IEnumerable<TKey> SourceKeys;
 			
-			public SearchIndex<TSource>.IndexBase<TKey> Owner;
+			public SearchIndex<T>.IndexBase<TKey> Owner;
 			
 			private C1.LiveLinq.Order order;
 			
@@ -82,7 +82,7 @@ internal partial class SearchIndex<TSource>
 			/// </summary>
 			bool System.Collections.IEnumerator.MoveNext()
 			{
-				SearchIndex<TSource>.IndexBase<TKey> owner = this.Owner;
+				SearchIndex<T>.IndexBase<TKey> owner = this.Owner;
 				switch (this.state)
 				{
 					case 0:
@@ -201,29 +201,29 @@ internal partial class SearchIndex<TSource>
 	/// Top-level red-black index. It keeps the source and the key comparer and hands every query,
 	/// join and change to Tree.
 	/// </summary>
-	private abstract class IndexBase2<TKey> : C1.LiveLinq.Indexing.Index<TSource, TKey>, SearchIndex<TSource>.IKeyedIndex<TKey>, SearchIndex<TSource>.ISubindexHost
+	private abstract class IndexBase2<TKey> : C1.LiveLinq.Indexing.Index<T, TKey>, SearchIndex<T>.IKeyedIndex<TKey>, SearchIndex<T>.ISubindexHost
 	{
 		internal IndexBase Container;
 		
-		public readonly System.Collections.Generic.IEnumerable<TSource> Source;
+		public readonly System.Collections.Generic.IEnumerable<T> Source;
 		
-		public readonly SearchIndex<TSource>.IndexBase<TKey> Tree;
+		public readonly SearchIndex<T>.IndexBase<TKey> Tree;
 		
 		private System.Collections.Generic.IComparer<TKey> comparer;
 		
-		public abstract SearchIndex<TSource>.IndexBase<TSubkey> CreateGroupTree<TSubkey>(SearchIndex<TSource>.IKeyedIndex<TSubkey> keyIndex, SearchIndex<TSource>.IIndexContext context);
+		public abstract SearchIndex<T>.IndexBase<TSubkey> CreateGroupTree<TSubkey>(SearchIndex<T>.IKeyedIndex<TSubkey> keyIndex, SearchIndex<T>.IIndexContext context);
 		
-		internal override IOrderedSequence<TResult> Join<T2, TResult>(C1.LiveLinq.Indexing.Search.IIndexScanner<T2, TKey> scanner, JoinSpecification<TSource, T2, TResult> join)
+		internal override IOrderedSequence<TResult> Join<T2, TResult>(C1.LiveLinq.Indexing.Search.IIndexScanner<T2, TKey> scanner, JoinSpecification<T, T2, TResult> join)
 		{
 			return this.Tree.Join<T2, TResult>(scanner, join);
 		}
 		
-		internal override IOrderedSequence<TResult> Join<T2, TResult>(System.Collections.Generic.IEnumerable<T2> outer, C1.LiveLinq.Expressions.Function<T2, TKey> outerKeySelector, JoinSpecification<TSource, T2, TResult> join)
+		internal override IOrderedSequence<TResult> Join<T2, TResult>(System.Collections.Generic.IEnumerable<T2> outer, C1.LiveLinq.Expressions.Function<T2, TKey> outerKeySelector, JoinSpecification<T, T2, TResult> join)
 		{
 			return this.Tree.Join<T2, TResult>(outer, outerKeySelector, join);
 		}
 		
-		internal override int ItemCount
+		internal override int EntryCount
 		{
 			get
 			{
@@ -251,7 +251,7 @@ internal partial class SearchIndex<TSource>
 			}
 		}
 		
-		C1.LiveLinq.Expressions.Function<TSource, TKey> SearchIndex<TSource>.IKeyedIndex<TKey>.KeyFunctionObject
+		C1.LiveLinq.Expressions.Function<T, TKey> SearchIndex<T>.IKeyedIndex<TKey>.KeyFunctionObject
 		{
 			get
 			{
@@ -267,16 +267,16 @@ internal partial class SearchIndex<TSource>
 			}
 		}
 		
-		protected IndexBase2(C1.LiveLinq.Expressions.Function<TSource, TKey> keySelector, bool unique, System.Collections.Generic.IEnumerable<TSource> source, System.Globalization.CultureInfo locale) : base(keySelector, unique, locale)
+		protected IndexBase2(C1.LiveLinq.Expressions.Function<T, TKey> keySelector, bool unique, System.Collections.Generic.IEnumerable<T> source, System.Globalization.CultureInfo locale) : base(keySelector, unique, locale)
 		{
-			C1.Argument.NotNull<C1.LiveLinq.Expressions.Function<TSource, TKey>>(keySelector, "keySelector");
-			C1.Argument.NotNull<System.Collections.Generic.IEnumerable<TSource>>(source, "source");
+			C1.Argument.NotNull<C1.LiveLinq.Expressions.Function<T, TKey>>(keySelector, "keySelector");
+			C1.Argument.NotNull<System.Collections.Generic.IEnumerable<T>>(source, "source");
 			this.Source = source;
 			// KeyComparer is set before CreateGroupTree runs, because that call receives this
 			// object as its key index. This is a virtual call made from the constructor, so the
 			// derived class's own field initializers and constructor body have not run yet when it
 			// executes.
-			this.KeyComparer = C1.LiveLinq.Comparers.ComparerExtensions.CreateKeyComparer<TSource, TKey>(keySelector.Expression, base.Locale);
+			this.KeyComparer = C1.LiveLinq.Comparers.ComparerExtensions.CreateKeyComparer<T, TKey>(keySelector.Expression, base.Locale);
 			this.Tree = this.CreateGroupTree<TKey>(this, null);
 		}
 		
@@ -285,7 +285,7 @@ internal partial class SearchIndex<TSource>
 			this.Tree.Rebuild2();
 		}
 		
-		public virtual void ApplyChange(TSource item, C1.LiveLinq.SourceChangeType change)
+		public virtual void ApplyChange(T item, C1.LiveLinq.SourceChangeType change)
 		{
 			this.Tree.ApplyChange(item, change);
 		}
@@ -300,58 +300,58 @@ internal partial class SearchIndex<TSource>
 			return this.Tree.Keys(order);
 		}
 		
-		public override C1.LiveLinq.Indexing.Search.IndexQuery<TSource, TKey> Find(TKey key)
+		public override C1.LiveLinq.Indexing.Search.IndexQuery<T, TKey> Find(TKey key)
 		{
 			return this.Tree.Find(key);
 		}
 		
-		public override TSource FindSingle(TKey key)
+		public override T FindSingle(TKey key)
 		{
 			return this.Tree.FindItem(key);
 		}
 		
-		public override C1.LiveLinq.Indexing.Search.IndexQuery<TSource, TKey> FindKeys(System.Collections.Generic.IEnumerable<TKey> keys, C1.LiveLinq.Order order)
+		public override C1.LiveLinq.Indexing.Search.IndexQuery<T, TKey> FindKeys(System.Collections.Generic.IEnumerable<TKey> keys, C1.LiveLinq.Order order)
 		{
 			C1.Argument.NotNull<System.Collections.Generic.IEnumerable<TKey>>(keys, "keys");
 			return this.Tree.FindKeys(keys, order);
 		}
 		
-		public override C1.LiveLinq.Indexing.Search.IndexQuery<TSource, TKey> FindBetween(TKey minKey, bool minKeyInclusive, TKey maxKey, bool maxKeyInclusive, System.Func<TKey, bool> resolver, C1.LiveLinq.Order order)
+		public override C1.LiveLinq.Indexing.Search.IndexQuery<T, TKey> FindBetween(TKey minKey, bool minKeyInclusive, TKey maxKey, bool maxKeyInclusive, System.Func<TKey, bool> resolver, C1.LiveLinq.Order order)
 		{
 			return this.Tree.FindBetween(minKey, minKeyInclusive, maxKey, maxKeyInclusive, resolver, order);
 		}
 		
-		public override C1.LiveLinq.Indexing.Search.IndexQuery<TSource, TKey> FindGreater(TKey lowerKey, bool inclusive, System.Func<TKey, bool> resolver, C1.LiveLinq.Order order)
+		public override C1.LiveLinq.Indexing.Search.IndexQuery<T, TKey> FindGreater(TKey lowerKey, bool inclusive, System.Func<TKey, bool> resolver, C1.LiveLinq.Order order)
 		{
 			return this.Tree.FindGreater(lowerKey, inclusive, resolver, order);
 		}
 		
-		public override C1.LiveLinq.Indexing.Search.IndexQuery<TSource, TKey> FindLess(TKey upperKey, bool inclusive, System.Func<TKey, bool> resolver, C1.LiveLinq.Order order)
+		public override C1.LiveLinq.Indexing.Search.IndexQuery<T, TKey> FindLess(TKey upperKey, bool inclusive, System.Func<TKey, bool> resolver, C1.LiveLinq.Order order)
 		{
 			return this.Tree.FindLess(upperKey, inclusive, resolver, order);
 		}
 		
-		internal override C1.LiveLinq.Indexing.Search.IndexQuery<TSource, string> FindByPrefix(string prefix, System.Func<string, bool> resolver, C1.LiveLinq.Order order)
+		internal override C1.LiveLinq.Indexing.Search.IndexQuery<T, string> FindByPrefix(string prefix, System.Func<string, bool> resolver, C1.LiveLinq.Order order)
 		{
 			return this.Tree.FindStartingWith(prefix, resolver, order);
 		}
 		
-		internal override IOrderedSequence<TResult> GroupJoin<T2, TResult>(C1.LiveLinq.Indexing.Search.IIndexScanner<T2, TKey> scanner, JoinSpecification<TSource, System.Collections.Generic.IEnumerable<T2>, TResult> join)
+		internal override IOrderedSequence<TResult> GroupJoin<T2, TResult>(C1.LiveLinq.Indexing.Search.IIndexScanner<T2, TKey> scanner, JoinSpecification<T, System.Collections.Generic.IEnumerable<T2>, TResult> join)
 		{
 			return this.Tree.GroupJoin<T2, TResult>(scanner, join);
 		}
 		
-		internal override IOrderedSequence<TResult> GroupJoin<T2, TResult>(System.Collections.Generic.IEnumerable<T2> outer, C1.LiveLinq.Expressions.Function<T2, TKey> outerKeySelector, JoinSpecification<System.Collections.Generic.IEnumerable<TSource>, T2, TResult> join)
+		internal override IOrderedSequence<TResult> GroupJoin<T2, TResult>(System.Collections.Generic.IEnumerable<T2> outer, C1.LiveLinq.Expressions.Function<T2, TKey> outerKeySelector, JoinSpecification<System.Collections.Generic.IEnumerable<T>, T2, TResult> join)
 		{
 			return this.Tree.GroupJoin<T2, TResult>(outer, outerKeySelector, join);
 		}
 		
-		internal override IOrderedSequence<TResult> GroupJoin<T2, TResult>(System.Collections.Generic.IEnumerable<T2> outer, C1.LiveLinq.Expressions.Function<T2, TKey> outerKeySelector, JoinSpecification<TSource, System.Collections.Generic.IEnumerable<T2>, TResult> join)
+		internal override IOrderedSequence<TResult> GroupJoin<T2, TResult>(System.Collections.Generic.IEnumerable<T2> outer, C1.LiveLinq.Expressions.Function<T2, TKey> outerKeySelector, JoinSpecification<T, System.Collections.Generic.IEnumerable<T2>, TResult> join)
 		{
 			return this.Tree.GroupJoin<T2, TResult>(outer, outerKeySelector, join);
 		}
 		
-		bool SearchIndex<TSource>.IKeyedIndex<TKey>.IsUnique
+		bool SearchIndex<T>.IKeyedIndex<TKey>.IsUnique
 		{
 			get
 			{
@@ -364,7 +364,7 @@ internal partial class SearchIndex<TSource>
 		/// references, so only the RedBlackTree instance itself passes. If no locale is given, the
 		/// subindex uses this index's locale.
 		/// </summary>
-		internal override C1.LiveLinq.Indexing.Subindex<TSource, TSubkey> CreateSubindex<TSubkey>(C1.LiveLinq.Indexing.IndexDefinition<TSource> parent, C1.LiveLinq.Expressions.Function<TSource, TSubkey> subkeySelector, C1.LiveLinq.Indexing.IndexingAlgorithm algorithm, bool unique, System.Globalization.CultureInfo locale)
+		internal override C1.LiveLinq.Indexing.Subindex<T, TSubkey> CreateSubindex<TSubkey>(C1.LiveLinq.Indexing.IndexDefinition<T> parent, C1.LiveLinq.Expressions.Function<T, TSubkey> subkeySelector, C1.LiveLinq.Indexing.IndexingAlgorithm algorithm, bool unique, System.Globalization.CultureInfo locale)
 		{
 			if (this.KeyIsUnique)
 			{
@@ -374,18 +374,18 @@ internal partial class SearchIndex<TSource>
 			{
 				throw new System.ArgumentException(C1.StringExtensions.InvariantFormat(C1.LiveLinq.Indexing.EMIndexing.RBIndex_UnsupportedAlgorithmOfSubindex, algorithm), "algorithm");
 			}
-			SearchIndex<TSource>.ISubindexHost host = parent as SearchIndex<TSource>.ISubindexHost;
-			SearchIndex<TSource>.RedBlackSubindex<TSubkey> subindex = new SearchIndex<TSource>.RedBlackSubindex<TSubkey>(subkeySelector, host, unique, locale ?? base.Locale);
+			SearchIndex<T>.ISubindexHost host = parent as SearchIndex<T>.ISubindexHost;
+			SearchIndex<T>.RedBlackSubindex<TSubkey> subindex = new SearchIndex<T>.RedBlackSubindex<TSubkey>(subkeySelector, host, unique, locale ?? base.Locale);
 			this.AddSubindex<TSubkey>(subindex);
 			return subindex;
 		}
 		
-		private void AddSubindex<TSubkey>(SearchIndex<TSource>.RedBlackSubindex<TSubkey> subindex)
+		private void AddSubindex<TSubkey>(SearchIndex<T>.RedBlackSubindex<TSubkey> subindex)
 		{
 			this.Tree.CreateSubindex<TSubkey>(subindex);
 		}
 		
-		internal override bool CanRemoveSubindex(C1.LiveLinq.Indexing.Subindex<TSource> subindex)
+		internal override bool CanRemoveSubindex(C1.LiveLinq.Indexing.Subindex<T> subindex)
 		{
 			// Only subindexes whose Root is this index are removed from the tree. For any other
 			// subindex this returns false and changes nothing.
@@ -401,7 +401,7 @@ internal partial class SearchIndex<TSource>
 		{
 		}
 		
-		public override C1.LiveLinq.Indexing.Search.IndexQuery<TSource, TKey> All(C1.LiveLinq.Order order)
+		public override C1.LiveLinq.Indexing.Search.IndexQuery<T, TKey> All(C1.LiveLinq.Order order)
 		{
 			return this.Tree.All(order);
 		}
@@ -416,16 +416,16 @@ internal partial class SearchIndex<TSource>
 	/// Base class for queries that run against one tree. The tree is also the query's parent
 	/// scanner.
 	/// </summary>
-	private abstract class IndexQueryBase<TKey> : C1.LiveLinq.Indexing.Search.IndexQuery<TSource, TKey>
+	private abstract class IndexQueryBase<TKey> : C1.LiveLinq.Indexing.Search.IndexQuery<T, TKey>
 	{
-		protected readonly SearchIndex<TSource>.IndexBase<TKey> Tree;
+		protected readonly SearchIndex<T>.IndexBase<TKey> Tree;
 		
-		protected IndexQueryBase(SearchIndex<TSource>.IndexBase<TKey> tree)
+		protected IndexQueryBase(SearchIndex<T>.IndexBase<TKey> tree)
 		{
 			this.Tree = tree;
 		}
 		
-		internal override C1.LiveLinq.Indexing.Search.IIndexScanner<TSource, TKey> ParentScanner
+		internal override C1.LiveLinq.Indexing.Search.IIndexScanner<T, TKey> ParentScanner
 		{
 			get
 			{
@@ -434,7 +434,7 @@ internal partial class SearchIndex<TSource>
 		}
 	}
 
-	private sealed class RedBlackSubindex<TKey> : C1.LiveLinq.Indexing.Subindex<TSource, TKey>, SearchIndex<TSource>.ISubindexLink, SearchIndex<TSource>.IKeyedIndex<TKey>, SearchIndex<TSource>.ISubindexHost
+	private sealed class RedBlackSubindex<TKey> : C1.LiveLinq.Indexing.Subindex<T, TKey>, SearchIndex<T>.ISubindexLink, SearchIndex<T>.IKeyedIndex<TKey>, SearchIndex<T>.ISubindexHost
 	{
 		private System.Collections.Generic.IComparer<TKey> comparer;
 		
@@ -450,7 +450,7 @@ internal partial class SearchIndex<TSource>
 			}
 		}
 		
-		C1.LiveLinq.Expressions.Function<TSource, TKey> SearchIndex<TSource>.IKeyedIndex<TKey>.KeyFunctionObject
+		C1.LiveLinq.Expressions.Function<T, TKey> SearchIndex<T>.IKeyedIndex<TKey>.KeyFunctionObject
 		{
 			get
 			{
@@ -458,7 +458,7 @@ internal partial class SearchIndex<TSource>
 			}
 		}
 		
-		bool SearchIndex<TSource>.IKeyedIndex<TKey>.IsUnique
+		bool SearchIndex<T>.IKeyedIndex<TKey>.IsUnique
 		{
 			get
 			{
@@ -466,7 +466,7 @@ internal partial class SearchIndex<TSource>
 			}
 		}
 		
-		int SearchIndex<TSource>.ISubindexLink.Level
+		int SearchIndex<T>.ISubindexLink.Level
 		{
 			get
 			{
@@ -482,12 +482,12 @@ internal partial class SearchIndex<TSource>
 			}
 		}
 		
-		public RedBlackSubindex(C1.LiveLinq.Expressions.Function<TSource, TKey> subkeySelector, SearchIndex<TSource>.ISubindexHost parent, bool unique, System.Globalization.CultureInfo locale) : base(subkeySelector, (C1.LiveLinq.Indexing.IndexDefinition<TSource>)parent, unique, locale)
+		public RedBlackSubindex(C1.LiveLinq.Expressions.Function<T, TKey> subkeySelector, SearchIndex<T>.ISubindexHost parent, bool unique, System.Globalization.CultureInfo locale) : base(subkeySelector, (C1.LiveLinq.Indexing.IndexDefinition<T>)parent, unique, locale)
 		{
-			this.KeyComparer = C1.LiveLinq.Comparers.ComparerExtensions.CreateKeyComparer<TSource, TKey>(subkeySelector.Expression, locale);
+			this.KeyComparer = C1.LiveLinq.Comparers.ComparerExtensions.CreateKeyComparer<T, TKey>(subkeySelector.Expression, locale);
 		}
 		
-		public SearchIndex<TSource>.IIndexMarker CreateTree(SearchIndex<TSource>.IIndexContext context)
+		public SearchIndex<T>.IIndexMarker CreateTree(SearchIndex<T>.IIndexContext context)
 		{
 			return this.CreateGroupTree<TKey>(this, context);
 		}
@@ -496,13 +496,13 @@ internal partial class SearchIndex<TSource>
 		/// A unique subkey always gets its own UniqueTree. Otherwise the choice of tree type is
 		/// passed up to the parent host.
 		/// </summary>
-		public SearchIndex<TSource>.IndexBase<TSubkey> CreateGroupTree<TSubkey>(SearchIndex<TSource>.IKeyedIndex<TSubkey> keyIndex, SearchIndex<TSource>.IIndexContext context)
+		public SearchIndex<T>.IndexBase<TSubkey> CreateGroupTree<TSubkey>(SearchIndex<T>.IKeyedIndex<TSubkey> keyIndex, SearchIndex<T>.IIndexContext context)
 		{
 			if (this.KeyIsUnique)
 			{
-				return new SearchIndex<TSource>.SequenceIndex<TSubkey>.UniqueTree(keyIndex, context);
+				return new SearchIndex<T>.SequenceIndex<TSubkey>.UniqueTree(keyIndex, context);
 			}
-			return ((this.Parent as SearchIndex<TSource>.ISubindexHost)).CreateGroupTree<TSubkey>(keyIndex, context);
+			return ((this.Parent as SearchIndex<T>.ISubindexHost)).CreateGroupTree<TSubkey>(keyIndex, context);
 		}
 	}
 
@@ -510,42 +510,42 @@ internal partial class SearchIndex<TSource>
 	/// Index constructed with unique set to true. Every tree it creates is a UniqueTree, so each
 	/// key holds at most one item.
 	/// </summary>
-	private sealed class SequenceIndex<TKey> : SearchIndex<TSource>.IndexBase2<TKey>
+	private sealed class SequenceIndex<TKey> : SearchIndex<T>.IndexBase2<TKey>
 	{
-		public SequenceIndex(C1.LiveLinq.Expressions.Function<TSource, TKey> keySelector, System.Collections.Generic.IEnumerable<TSource> source, System.Globalization.CultureInfo locale) : base(keySelector, true, source, locale)
+		public SequenceIndex(C1.LiveLinq.Expressions.Function<T, TKey> keySelector, System.Collections.Generic.IEnumerable<T> source, System.Globalization.CultureInfo locale) : base(keySelector, true, source, locale)
 		{
 		}
 		
-		public override SearchIndex<TSource>.IndexBase<TSubkey> CreateGroupTree<TSubkey>(SearchIndex<TSource>.IKeyedIndex<TSubkey> keyIndex, SearchIndex<TSource>.IIndexContext context)
+		public override SearchIndex<T>.IndexBase<TSubkey> CreateGroupTree<TSubkey>(SearchIndex<T>.IKeyedIndex<TSubkey> keyIndex, SearchIndex<T>.IIndexContext context)
 		{
-			return new SearchIndex<TSource>.SequenceIndex<TSubkey>.UniqueTree(keyIndex, context);
+			return new SearchIndex<T>.SequenceIndex<TSubkey>.UniqueTree(keyIndex, context);
 		}
 
-		internal sealed class UniqueTree : SearchIndex<TSource>.IndexBase<TKey>
+		internal sealed class UniqueTree : SearchIndex<T>.IndexBase<TKey>
 		{
-			public UniqueTree(SearchIndex<TSource>.IKeyedIndex<TKey> keyIndex, SearchIndex<TSource>.IIndexContext context) : base(keyIndex, context)
+			public UniqueTree(SearchIndex<T>.IKeyedIndex<TKey> keyIndex, SearchIndex<T>.IIndexContext context) : base(keyIndex, context)
 			{
 			}
 			
-			protected override C1.LiveLinq.DataStructures.RBNodeBase<TKey> CreateNode(TKey key, TSource item)
+			protected override C1.LiveLinq.DataStructures.RBNodeBase<TKey> CreateNode(TKey key, T item)
 			{
-				return new SearchIndex<TSource>.SequenceIndex<TKey>.UniqueTree.UniqueNode(this, key, item);
+				return new SearchIndex<T>.SequenceIndex<TKey>.UniqueTree.UniqueNode(this, key, item);
 			}
 			
 			/// <summary>
 			/// A node moves Empty -&gt; Occupied on its first item. A second item for an occupied
 			/// key throws. In the Removed state the item is not stored.
 			/// </summary>
-			protected override void AddToBucket(SearchIndex<TSource>.IndexBase<TKey>.IndexNode node, TSource item)
+			protected override void AddToBucket(SearchIndex<T>.IndexBase<TKey>.IndexNode node, T item)
 			{
-				SearchIndex<TSource>.SequenceIndex<TKey>.UniqueTree.UniqueNode uniqueNode = (node as SearchIndex<TSource>.SequenceIndex<TKey>.UniqueTree.UniqueNode);
+				SearchIndex<T>.SequenceIndex<TKey>.UniqueTree.UniqueNode uniqueNode = (node as SearchIndex<T>.SequenceIndex<TKey>.UniqueTree.UniqueNode);
 				switch (uniqueNode.State)
 				{
-					case SearchIndex<TSource>.SequenceIndex<TKey>.UniqueTree.UniqueNodeState.Empty:
+					case SearchIndex<T>.SequenceIndex<TKey>.UniqueTree.UniqueNodeState.Empty:
 						uniqueNode.Item = item;
-						uniqueNode.State = SearchIndex<TSource>.SequenceIndex<TKey>.UniqueTree.UniqueNodeState.Occupied;
+						uniqueNode.State = SearchIndex<T>.SequenceIndex<TKey>.UniqueTree.UniqueNodeState.Occupied;
 						return;
-					case SearchIndex<TSource>.SequenceIndex<TKey>.UniqueTree.UniqueNodeState.Occupied:
+					case SearchIndex<T>.SequenceIndex<TKey>.UniqueTree.UniqueNodeState.Occupied:
 						throw new System.InvalidOperationException(C1.LiveLinq.Indexing.EMIndexing.RBUniqueIndex_DuplicateKeyItem);
 					default:
 						return;
@@ -556,37 +556,37 @@ internal partial class SearchIndex<TSource>
 			/// Removal only marks the node Removed and always reports true. The node keeps its Item
 			/// value.
 			/// </summary>
-			protected override bool RemoveItem(SearchIndex<TSource>.IndexBase<TKey>.IndexNode node, TSource item, TKey key)
+			protected override bool RemoveItem(SearchIndex<T>.IndexBase<TKey>.IndexNode node, T item, TKey key)
 			{
-				(node as SearchIndex<TSource>.SequenceIndex<TKey>.UniqueTree.UniqueNode).AsGroup();
+				(node as SearchIndex<T>.SequenceIndex<TKey>.UniqueTree.UniqueNode).AsGroup();
 				return true;
 			}
 
-			private sealed class UniqueNode : SearchIndex<TSource>.IndexBase<TKey>.IndexNode
+			private sealed class UniqueNode : SearchIndex<T>.IndexBase<TKey>.IndexNode
 			{
-				public TSource Item;
+				public T Item;
 				
-				public SearchIndex<TSource>.SequenceIndex<TKey>.UniqueTree.UniqueNodeState State;
+				public SearchIndex<T>.SequenceIndex<TKey>.UniqueTree.UniqueNodeState State;
 				
-				public override System.Collections.Generic.IEnumerator<TSource> GetEnumerator()
+				public override System.Collections.Generic.IEnumerator<T> GetEnumerator()
 				{
-					if (this.State == SearchIndex<TSource>.SequenceIndex<TKey>.UniqueTree.UniqueNodeState.Occupied)
+					if (this.State == SearchIndex<T>.SequenceIndex<TKey>.UniqueTree.UniqueNodeState.Occupied)
 					{
-						return new SingleItemEnumerator<TSource>(this.Item);
+						return new SingleItemEnumerator<T>(this.Item);
 					}
-					return EmptyEnumerator<TSource>.Instance;
+					return EmptyEnumerator<T>.Instance;
 				}
 				
 				public void AsGroup()
 				{
-					this.State = SearchIndex<TSource>.SequenceIndex<TKey>.UniqueTree.UniqueNodeState.Removed;
+					this.State = SearchIndex<T>.SequenceIndex<TKey>.UniqueTree.UniqueNodeState.Removed;
 				}
 				
 				/// <summary>
 				/// State is left at its default, Empty, so the item passed here is not counted
 				/// until AddToBucket marks the node Occupied.
 				/// </summary>
-				public UniqueNode(SearchIndex<TSource>.IndexBase<TKey> tree, TKey key, TSource item) : base(key, tree)
+				public UniqueNode(SearchIndex<T>.IndexBase<TKey> tree, TKey key, T item) : base(key, tree)
 				{
 					this.Item = item;
 				}
@@ -599,7 +599,7 @@ internal partial class SearchIndex<TSource>
 				{
 					get
 					{
-						if (this.State != SearchIndex<TSource>.SequenceIndex<TKey>.UniqueTree.UniqueNodeState.Occupied)
+						if (this.State != SearchIndex<T>.SequenceIndex<TKey>.UniqueTree.UniqueNodeState.Occupied)
 						{
 							return 0;
 						}
@@ -610,7 +610,7 @@ internal partial class SearchIndex<TSource>
 				/// <summary>
 				/// Returns Item whatever the state, including after the node was marked Removed.
 				/// </summary>
-				public override TSource GetSingleItem()
+				public override T GetSingleItem()
 				{
 					return this.Item;
 				}
@@ -622,7 +622,7 @@ internal partial class SearchIndex<TSource>
 				public override void CopyFrom(C1.LiveLinq.DataStructures.RBNodeBase<TKey> node)
 				{
 					base.CopyFrom(node);
-					SearchIndex<TSource>.SequenceIndex<TKey>.UniqueTree.UniqueNode uniqueNode = (node as SearchIndex<TSource>.SequenceIndex<TKey>.UniqueTree.UniqueNode);
+					SearchIndex<T>.SequenceIndex<TKey>.UniqueTree.UniqueNode uniqueNode = (node as SearchIndex<T>.SequenceIndex<TKey>.UniqueTree.UniqueNode);
 					this.Item = uniqueNode.Item;
 					this.State = uniqueNode.State;
 				}
@@ -646,12 +646,12 @@ internal partial class SearchIndex<TSource>
 	/// </summary>
 	private interface IIdGetter
 	{
-		int CountItems(TSource item);
+		int CountItems(T item);
 	}
 
 	private interface ISubindexHost
 	{
-		SearchIndex<TSource>.IndexBase<TKey> CreateGroupTree<TKey>(SearchIndex<TSource>.IKeyedIndex<TKey> keyIndex, SearchIndex<TSource>.IIndexContext context);
+		SearchIndex<T>.IndexBase<TKey> CreateGroupTree<TKey>(SearchIndex<T>.IKeyedIndex<TKey> keyIndex, SearchIndex<T>.IIndexContext context);
 		
 		System.Globalization.CultureInfo Locale
 		{
@@ -659,14 +659,14 @@ internal partial class SearchIndex<TSource>
 		}
 	}
 
-	private interface IKeyedIndex<TKey> : SearchIndex<TSource>.ISubindexHost
+	private interface IKeyedIndex<TKey> : SearchIndex<T>.ISubindexHost
 	{
 		System.Collections.Generic.IComparer<TKey> KeyComparer
 		{
 			get;
 		}
 		
-		C1.LiveLinq.Expressions.Function<TSource, TKey> KeyFunctionObject
+		C1.LiveLinq.Expressions.Function<T, TKey> KeyFunctionObject
 		{
 			get;
 		}
@@ -676,7 +676,7 @@ internal partial class SearchIndex<TSource>
 			get;
 		}
 		
-		C1.LiveLinq.Indexing.SubindexCollection<TSource> Subindexes
+		C1.LiveLinq.Indexing.SubindexCollection<T> Subindexes
 		{
 			get;
 		}
@@ -684,19 +684,19 @@ internal partial class SearchIndex<TSource>
 
 	private interface IIndexContext
 	{
-		C1.LiveLinq.Indexing.Search.IndexedGroup<TSource> GetIndexedGroup();
+		C1.LiveLinq.Indexing.Search.IndexedGroup<T> GetIndexedGroup();
 		
-		C1.LiveLinq.Indexing.IndexDefinition<TSource> Definition
+		C1.LiveLinq.Indexing.IndexDefinition<T> Definition
 		{
 			get;
 		}
 		
-		SearchIndex<TSource>.ISubindexHost OwnerIndex
+		SearchIndex<T>.ISubindexHost OwnerIndex
 		{
 			get;
 		}
 		
-		C1.LiveLinq.Indexing.Search.IIndexScanner<TSource> Scanner
+		C1.LiveLinq.Indexing.Search.IIndexScanner<T> Scanner
 		{
 			get;
 		}
@@ -704,7 +704,7 @@ internal partial class SearchIndex<TSource>
 
 	private interface ISubindexLink
 	{
-		SearchIndex<TSource>.IIndexMarker CreateTree(SearchIndex<TSource>.IIndexContext context);
+		SearchIndex<T>.IIndexMarker CreateTree(SearchIndex<T>.IIndexContext context);
 		
 		int Level
 		{
@@ -712,9 +712,9 @@ internal partial class SearchIndex<TSource>
 		}
 	}
 
-	private interface IIndexMarker : System.Collections.Generic.IEnumerable<TSource>, System.Collections.IEnumerable, IValidatable
+	private interface IIndexMarker : System.Collections.Generic.IEnumerable<T>, System.Collections.IEnumerable, IValidatable
 	{
-		void ApplyChange(TSource item, C1.LiveLinq.SourceChangeType change);
+		void ApplyChange(T item, C1.LiveLinq.SourceChangeType change);
 		
 		bool IsEmpty
 		{
@@ -726,10 +726,10 @@ internal partial class SearchIndex<TSource>
 			get;
 		}
 		
-		void CreateSubindex<TSubkey>(SearchIndex<TSource>.RedBlackSubindex<TSubkey> subindex);
+		void CreateSubindex<TSubkey>(SearchIndex<T>.RedBlackSubindex<TSubkey> subindex);
 		
-		void RemoveSubindex(C1.LiveLinq.Indexing.Subindex<TSource> subindex);
+		void RemoveSubindex(C1.LiveLinq.Indexing.Subindex<T> subindex);
 		
-		TSource GetItem();
+		T GetItem();
 	}
 }

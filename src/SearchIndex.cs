@@ -318,8 +318,6 @@ internal partial class SearchIndex<T>
         /// </summary>
         protected abstract bool RemoveItem(IndexNode node, T item, TKey key);
 
-        private static readonly IndexNode[] EmptyNodes;
-
         public IEnumerable<TResult> Join<TSource, TResult>(IIndexScanner<TSource, TKey> secondIndex, Func<T, TSource, TResult> resultSelector, JoinOperator op)
         {
             Argument.NotNull(secondIndex, "secondIndex");

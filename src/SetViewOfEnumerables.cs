@@ -16,6 +16,11 @@ abstract class UnionViewBase<TSource> : BinaryViewBase<TSource>
     get { return OperatorType.Union; }
   }
 
+  protected override IEnumerable<TSource> CreateQuery()
+  {
+    return FirstArgument.View.AsItems().Union(SecondArgument.View.AsItems());
+  }
+
   internal override IEnumerable<TSource> ExpectedValues
   {
     get { return FirstArgument.View.AsItems().Union(SecondArgument.View.AsItems()); }

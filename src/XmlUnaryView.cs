@@ -5,7 +5,6 @@ using System.Linq;
 using System.ComponentModel;
 using C1.LiveLinq;
 using C1.LiveLinq.LiveViews;
-using C1.LiveLinq.LiveViews.ViewImpl;
 using C1.LiveLinq.LiveViews.Xml;
 using C1.LiveLinq.Optimization.LogicalOperators;
 

@@ -9,84 +9,43 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq.Expressions;
 
-internal partial class SearchIndex<T0>
+internal partial class SearchIndex<T>
 {
-  private abstract partial class IndexBase<T1> : IndexQueryBase2<T1, T0>, IJoinableScanner<T0, T1>, IIndexScanner<T0, T1>, IIndexScanner<T0>, SearchIndex<T0>.IIndexMarker, IEnumerable<T0>, IEnumerable, IValidatable
+  private abstract partial class IndexBase<TKey> : IndexQueryBase2<TKey, T>, IJoinableScanner<T, TKey>, IIndexScanner<T, TKey>, IIndexScanner<T>, SearchIndex<T>.IIndexMarker, IEnumerable<T>, IEnumerable, IValidatable
   {
-    private sealed partial class FindQuery : IndexQueryBase<T1>
+    private sealed partial class FindQuery : IndexQueryBase<TKey>
     {
-      internal sealed partial class SubindexEnumerable<TKey2> : IEnumerable<IIndexScanner<T0, TKey2>>, IEnumerable, IEnumerator<IIndexScanner<T0, TKey2>>, IDisposable, IEnumerator
-      {
-        [DebuggerHidden]
-        void IEnumerator.Reset()
-        {
-          throw new NotSupportedException();
-        }
-
-        object IEnumerator.Current
-        {
-          [DebuggerHidden]
-          get
-          {
-            return current;
-          }
-        }
-
-        [DebuggerHidden]
-        IEnumerator<IIndexScanner<T0, TKey2>> IEnumerable<IIndexScanner<T0, TKey2>>.GetEnumerator()
-        {
-          SubindexEnumerable<TKey2> enumerator;
-          if (state == -2 && threadId == Environment.CurrentManagedThreadId)
-          {
-            state = 0;
-            enumerator = this;
-          }
-          else
-          {
-            enumerator = new SubindexEnumerable<TKey2>(0);
-            enumerator.owner = owner;
-          }
-          enumerator.definition = Definition3;
-          return enumerator;
-        }
-
-        [DebuggerHidden]
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-          return ((IEnumerable<IIndexScanner<T0, TKey2>>)this).GetEnumerator();
-        }
-      }
     }
 
-    private sealed class IndexQueryImpl : IndexQueryBase<T1>
+    private sealed class IndexQueryImpl : IndexQueryBase<TKey>
     {
       /// <summary>
       /// Key nodes in the order they will be enumerated; the items, the groups and the subindex
       /// scanners all walk this same sequence, so all three follow one key order.
       /// </summary>
-      private readonly IEnumerable<RBNodeBase<T1>> keyNodes;
+      private readonly IEnumerable<RBNodeBase<TKey>> keyNodes;
       private readonly C1.LiveLinq.Order sortOrder;
-      private OrderSpec<T0> cachedOrder;
+      private OrderSpec<T> cachedOrder;
 
-      internal override OrderSpec<T0> Order
+      internal override OrderSpec<T> Order
       {
         get
         {
           if (cachedOrder == null && sortOrder != C1.LiveLinq.Order.DontCare)
           {
-            cachedOrder = OrderSpec<T0>.c<T1>(Tree.definition2.KeyFunctionObject.Expression, sortOrder == C1.LiveLinq.Order.Ascending);
+            cachedOrder = OrderSpec<T>.c<TKey>(Tree.definition2.KeyFunctionObject.Expression, sortOrder == C1.LiveLinq.Order.Ascending);
           }
           return cachedOrder;
         }
       }
 
-      public IndexQueryImpl(IndexBase<T1> tree, IEnumerable<RBNodeBase<T1>> keyNodes, C1.LiveLinq.Order sortOrder) : base(tree)
+      public IndexQueryImpl(IndexBase<TKey> tree, IEnumerable<RBNodeBase<TKey>> keyNodes, C1.LiveLinq.Order sortOrder) : base(tree)
       {
         this.keyNodes = keyNodes;
         this.sortOrder = sortOrder;
       }
 
-      public override IEnumerator<T0> GetEnumerator()
+      public override IEnumerator<T> GetEnumerator()
       {
         foreach (IndexNode node in keyNodes)
         {
@@ -96,7 +55,7 @@ internal partial class SearchIndex<T0>
           }
           else
           {
-            foreach (T0 item in node)
+            foreach (T item in node)
             {
               yield return item;
             }
@@ -104,7 +63,7 @@ internal partial class SearchIndex<T0>
         }
       }
 
-      public override IIndexScanner<T0, TKey2> Subindex<TKey2>(Subindex<T0, TKey2> definition)
+      public override IIndexScanner<T, TKey2> Subindex<TKey2>(Subindex<T, TKey2> definition)
       {
         Argument.NotNull(definition, "definition");
         // Only subindexes defined directly under this index's definition are accepted; a reference
@@ -113,14 +72,14 @@ internal partial class SearchIndex<T0>
         {
           throw new ArgumentException(EMIndexing.ForeignSubindex);
         }
-        return IndexScanExtensions.CreateCompositeScanner<T0, TKey2>(SubindexScanners(definition), definition, this);
+        return IndexScanExtensions.CreateCompositeScanner<T, TKey2>(SubindexScanners(definition), definition, this);
       }
 
-      private IEnumerable<IIndexScanner<T0, TKey2>> SubindexScanners<TKey2>(Subindex<T0, TKey2> definition)
+      private IEnumerable<IIndexScanner<T, TKey2>> SubindexScanners<TKey2>(Subindex<T, TKey2> definition)
       {
         foreach (IndexNode node in keyNodes)
         {
-          IIndexScanner<T0, TKey2> scanner = node.SubindexNodes[definition.Depth] as IIndexScanner<T0, TKey2>;
+          IIndexScanner<T, TKey2> scanner = node.SubindexNodes[definition.Depth] as IIndexScanner<T, TKey2>;
           if (scanner == null)
           {
             throw new InvalidCastException(EMIndexing.RBIndex_InvalidSubindexKeyType);
@@ -129,17 +88,17 @@ internal partial class SearchIndex<T0>
         }
       }
 
-      public override GroupingQuery<T1, T0> GroupByKey()
+      public override GroupingQuery<TKey, T> GroupByKey()
       {
         return new GroupedIndexQuery(this);
       }
 
-      private sealed class GroupedIndexQuery : GroupingQuery<T1, T0>, IEnumerable
+      private sealed class GroupedIndexQuery : GroupingQuery<TKey, T>, IEnumerable
       {
         private readonly IndexQueryImpl owner;
-        private OrderSpec<IndexedGroup<T1, T0>> groupOrder;
+        private OrderSpec<IndexedGroup<TKey, T>> groupOrder;
 
-        internal override IndexQuery<T0, T1> UnderlyingQuery
+        internal override IndexQuery<T, TKey> UnderlyingQuery
         {
           get
           {
@@ -152,19 +111,19 @@ internal partial class SearchIndex<T0>
           this.owner = owner;
         }
 
-        internal override OrderSpec<IndexedGroup<T1, T0>> Order
+        internal override OrderSpec<IndexedGroup<TKey, T>> Order
         {
           get
           {
             if (groupOrder == null && owner.sortOrder != C1.LiveLinq.Order.DontCare)
             {
-              groupOrder = OrderSpec<IndexedGroup<T1, T0>>.c<T1>((Expression<Func<IndexedGroup<T1, T0>, T1>>)(x => x.Key), owner.sortOrder == C1.LiveLinq.Order.Ascending);
+              groupOrder = OrderSpec<IndexedGroup<TKey, T>>.c<TKey>((Expression<Func<IndexedGroup<TKey, T>, TKey>>)(x => x.Key), owner.sortOrder == C1.LiveLinq.Order.Ascending);
             }
             return groupOrder;
           }
         }
 
-        public override IEnumerator<IndexedGroup<T1, T0>> GetEnumerator()
+        public override IEnumerator<IndexedGroup<TKey, T>> GetEnumerator()
         {
           foreach (IndexNode node in owner.keyNodes)
           {
@@ -179,13 +138,13 @@ internal partial class SearchIndex<T0>
       }
     }
 
-    internal sealed class IndexEnumerator : IEnumerator<T0>, IDisposable, IEnumerator
+    internal sealed class IndexEnumerator : IEnumerator<T>, IDisposable, IEnumerator
     {
       private int state;
-      private T0 current;
-      public IndexBase<T1> owner;
-      private IEnumerator<RBNodeBase<T1>> outerEnumerator;
-      private IEnumerator<T0> innerEnumerator;
+      private T current;
+      public IndexBase<TKey> owner;
+      private IEnumerator<RBNodeBase<TKey>> outerEnumerator;
+      private IEnumerator<T> innerEnumerator;
 
       [DebuggerHidden]
       public IndexEnumerator(int state)
@@ -299,7 +258,7 @@ internal partial class SearchIndex<T0>
         }
       }
 
-      T0 IEnumerator<T0>.Current
+      T IEnumerator<T>.Current
       {
         [DebuggerHidden]
         get
@@ -324,15 +283,15 @@ internal partial class SearchIndex<T0>
       }
     }
 
-    internal sealed class KeyEnumerable : IEnumerable<T1>, IEnumerable, IEnumerator<T1>, IDisposable, IEnumerator
+    internal sealed class KeyEnumerable : IEnumerable<TKey>, IEnumerable, IEnumerator<TKey>, IDisposable, IEnumerator
     {
       private int state;
-      private T1 current;
+      private TKey current;
       private int threadId;
-      public IndexBase<T1> owner;
+      public IndexBase<TKey> owner;
       private C1.LiveLinq.Order order;
       public C1.LiveLinq.Order SortDirection;
-      private IEnumerator<RBNodeBase<T1>> nodeEnumerator;
+      private IEnumerator<RBNodeBase<TKey>> nodeEnumerator;
 
       [DebuggerHidden]
       public KeyEnumerable(int state)
@@ -401,7 +360,7 @@ internal partial class SearchIndex<T0>
         }
       }
 
-      T1 IEnumerator<T1>.Current
+      TKey IEnumerator<TKey>.Current
       {
         [DebuggerHidden]
         get
@@ -426,7 +385,7 @@ internal partial class SearchIndex<T0>
       }
 
       [DebuggerHidden]
-      IEnumerator<T1> IEnumerable<T1>.GetEnumerator()
+      IEnumerator<TKey> IEnumerable<TKey>.GetEnumerator()
       {
         KeyEnumerable enumerator;
         if (state == -2 && threadId == Environment.CurrentManagedThreadId)
@@ -448,7 +407,7 @@ internal partial class SearchIndex<T0>
       [DebuggerHidden]
       IEnumerator IEnumerable.GetEnumerator()
       {
-        return ((IEnumerable<T1>)this).GetEnumerator();
+        return ((IEnumerable<TKey>)this).GetEnumerator();
       }
     }
 

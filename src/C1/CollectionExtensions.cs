@@ -464,11 +464,13 @@ namespace C1
               {
                 items.Insert(e.NewStartingIndex - pageStart, (T)e.NewItems[0]);
               }
-              else
+              else if (pageStart < sourceList.Count)
               {
-                items.Insert(0, (T)sourceList[pageStart - 1]);
+                items.Insert(0, (T)sourceList[pageStart]);
               }
             }
+            while (items.Count > pageSize)
+              items.RemoveAt(items.Count - 1);
             while (items.Count < pageSize && (pageStart + items.Count) < sourceList.Count)
               items.Add((T)sourceList[pageStart + items.Count]);
             break;
@@ -531,7 +533,7 @@ namespace C1
     {
       CollectionExtensions.SubscribeItems<DependencyObject>(
         collection,
-        x => dependencyProperties.Select(p => BindingObserver.Subscribe(x, p, changeHandler)).Aggregate(Disposable.Concat),
+        x => dependencyProperties.Select<string, IDisposable>(p => BindingObserver.Subscribe(x, p, changeHandler)).Aggregate(Disposable.Concat),
         _ => changeHandler());
     }
   }

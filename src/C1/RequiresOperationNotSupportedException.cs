@@ -43,7 +43,7 @@ namespace C1
         public UnexpectedEnumValueException(T value)
             : base(MakeMessage(value))
         {
-            Argument.ThrowIf(typeof(T).IsEnum, "value", "Value is not enum");
+            Argument.ThrowIf(!typeof(T).IsEnum, "value", "Value is not enum");
             Value = value;
         }
 

@@ -72,9 +72,9 @@ namespace C1.LiveLinq
           stack = new Stack<BinaryExpression>();
           do
           {
+            stack.Push(binaryExpression);
             expression3 = binaryExpression.Left;
             binaryExpression = expression3 as BinaryExpression;
-            stack.Push(binaryExpression);
           }
           while (binaryExpression.Left.NodeType == node.NodeType && binaryExpression.Left.IsAssociative());
         }

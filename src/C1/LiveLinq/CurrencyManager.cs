@@ -117,6 +117,11 @@ namespace C1.LiveLinq
             }
         }
 
+        internal void a(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            OnSourceChanged(sender, e);
+        }
+
         public int CurrentPosition
         {
             get { return _currentPosition; }
@@ -253,6 +258,11 @@ namespace C1.LiveLinq
                     this.OnCurrentChanged();
                 }
             });
+        }
+
+        internal IDisposable d()
+        {
+            return DeferNotifications();
         }
 
         /// <summary>

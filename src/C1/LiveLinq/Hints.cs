@@ -199,6 +199,110 @@ namespace C1.LiveLinq
             return new QueryOptimizationException(StringExtensions.InvariantFormat(EMOptimization.Linq_ForcedIndexingFailed_Short, method.Name));
         }
 
+        // The members below are the names the optimizer, the ADO.NET and the XML code use for the
+        // operations above.
+
+        internal static IExpressionConverter GetHint(Expression expression)
+        {
+            return GetConverter(expression);
+        }
+
+        internal static ConverterResult StripHints(ref Expression expression)
+        {
+            return ExtractHint(ref expression);
+        }
+
+        internal static ConverterResult Get(ref Expression expression)
+        {
+            return ExtractHint(ref expression);
+        }
+
+        internal static ConverterResult c(ref Expression expression)
+        {
+            return ExtractHint(ref expression);
+        }
+
+        internal static bool RequiresIndex(ConverterResult behavior)
+        {
+            return behavior.IsRequiredIndex();
+        }
+
+        internal static bool IsForced(ConverterResult behavior)
+        {
+            return behavior.IsRequiredIndex();
+        }
+
+        internal static bool f(ConverterResult behavior)
+        {
+            return behavior.IsRequiredIndex();
+        }
+
+        internal static bool g(ConverterResult behavior)
+        {
+            return behavior.IsRequiredIndex();
+        }
+
+        /// <summary>
+        /// True when the expression holds a hint that requires an index anywhere inside it.
+        /// </summary>
+        internal static bool IsForced(Expression expression)
+        {
+            return expression.ContainsIndexingHint();
+        }
+
+        /// <summary>
+        /// An index may be created for the hinted expression (Mandatory and Optional hints).
+        /// </summary>
+        internal static bool AllowsIndexCreation(ConverterResult behavior)
+        {
+            return behavior.IsOptionalIndex();
+        }
+
+        internal static bool ToQueryHints(ConverterResult behavior)
+        {
+            return behavior.IsOptionalIndex();
+        }
+
+        internal static QueryOptimizationException IndexNotFound(Expression expression, Expression originalExpression)
+        {
+            return CreateForcedIndexingFailure(expression, originalExpression);
+        }
+
+        internal static QueryOptimizationException j(Expression expression, Expression originalExpression)
+        {
+            return CreateForcedIndexingFailure(expression, originalExpression);
+        }
+
+        internal static QueryOptimizationException OptimizationFailed(Expression expression, Expression originalExpression)
+        {
+            return CreateForcedIndexingFailure(expression, originalExpression);
+        }
+
+        internal static QueryOptimizationException Hint(MethodBase method)
+        {
+            return CreateForcedIndexingFailureForMethod(method);
+        }
+
+        internal static QueryOptimizationException l(MethodBase method)
+        {
+            return CreateForcedIndexingFailureForMethod(method);
+        }
+
+        internal static QueryOptimizationException NewException(MethodBase method)
+        {
+            return CreateForcedIndexingFailureForMethod(method);
+        }
+
+        internal static ConverterResult IndexingHint(IndexingHintAction action)
+        {
+            return action.ToIndexingResult();
+        }
+
+        internal static ConverterResult ToConverterResult(IndexingHintAction action)
+        {
+            return action.ToIndexingResult();
+        }
+
         /// <summary>
         /// Makes the expression "indexed" in accordance with the chosen <paramref name="action"/>.
         /// Returns the original value supplied in the <paramref name="value"/> parameter.

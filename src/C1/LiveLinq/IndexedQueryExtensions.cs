@@ -262,7 +262,7 @@ namespace C1.LiveLinq
             MemberExpression groupKey = Expression.Property(groupParam, "Key");
             Function<IGrouping<TKey, TElement>, TResult> boundGroupingFunc
                 = new Function<IGrouping<TKey, TElement>, TResult>(
-                    resultSelector.Body.Replace(x => x.NodeType == ExpressionType.Parameter, x => x == resultSelector.Parameters[0] ? (Expression)groupKey : groupParam),
+                    resultSelector.Body.Replace(x => resultSelector.Parameters.Contains(x as ParameterExpression), x => x == resultSelector.Parameters[0] ? (Expression)groupKey : groupParam),
                     groupParam); // bind resultSelector outer parameter to the key name
 
             return new ProjectionSource<IGrouping<TKey, TElement>, TResult>(groupings, boundGroupingFunc).GetOptimized();

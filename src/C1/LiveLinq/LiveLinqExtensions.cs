@@ -7,7 +7,7 @@ using System.Linq.Expressions;
 using System.Text;
 using System.Xml.Linq;
 using C1.LiveLinq.LiveViews;
-using static C1.LiveLinq.EMCommon;
+using static C1.EMCommon;
 
 namespace C1.LiveLinq
 {
@@ -97,6 +97,34 @@ namespace C1.LiveLinq
         {
             var writer = new XmlOperatorWriter();
             return writer.Write(op);
+        }
+
+        internal static XElement ToXml(ViewImpl view)
+        {
+            return ToXmlLinq(view);
+        }
+
+        /// <summary>
+        /// The operator tree of the query as it will run: optimized, with the orderings it keeps.
+        /// </summary>
+        internal static XElement SetupToEvaluateOrder<TSource>(SourceBase<TSource> source)
+        {
+            return ToXmlLinq(source.Optimize());
+        }
+
+        internal static string ToStringImpl(IList<IKeyComponent> keys, bool forXml)
+        {
+            return GroupByToString(keys, forXml);
+        }
+
+        internal static object ToDebugString(IList<IKeyComponent> keys, bool withPipes)
+        {
+            return GroupByToString(keys, withPipes);
+        }
+
+        internal static TKey InvokeSelector<T, TKey>(Func<T, TKey> selector, T item)
+        {
+            return selector.CallKeySelector(item);
         }
 
         internal static void Add<T1, T2>(this IList<Tuple<T1, T2>> list, T1 a, T2 b)

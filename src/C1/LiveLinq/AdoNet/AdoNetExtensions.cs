@@ -286,6 +286,14 @@ namespace C1.LiveLinq.AdoNet
 
 				return RewriteMethodCall(mce, mi);
 			}
+
+			/// <summary>
+			/// Gives the call the form of the overload with a hint, with a constant hint.
+			/// </summary>
+			private static Expression RewriteMethodCall(MethodCallExpression methodCall, MethodInfo fullMethod)
+			{
+				return EnsureIndexedCall(methodCall, fullMethod);
+			}
 		}
 	}
 }

@@ -642,6 +642,14 @@ namespace C1.LiveLinq.AdoNet
 			get { return CreateRow; }
 		}
 
+		private void CopyToArray(Array array, int index)
+		{
+			foreach (DataRowView rowView in AssociatedView)
+			{
+				array.SetValue(rowView.Row, index++);
+			}
+		}
+
 		private TRow CreateRow()
 		{
 			return (TRow)Table.NewRow();

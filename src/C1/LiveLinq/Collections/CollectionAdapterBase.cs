@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using C1.LiveLinq.Listeners;
-using C1.LiveLinq.Internal;
 
 namespace C1.LiveLinq.Collections
 {
@@ -69,6 +68,36 @@ namespace C1.LiveLinq.Collections
 				itemPropertyChangeListener.StartListening(item);
 		}
 
+		/// <summary>
+		/// Whether items carry the collection's sequence numbers, i.e. derive from IndexableObject.
+		/// </summary>
+		internal bool SupportsIndex
+		{
+			get { return isIndexable; }
+		}
+
+		/// <summary>
+		/// The collection's next sequence number (see IndexedCollection.nextOrdinal).
+		/// </summary>
+		private int _nextIndex
+		{
+			get { return nextOrdinal; }
+			set { nextOrdinal = value; }
+		}
+
+		internal override void RaiseChanged(SourceChangeEventArgs<T> e)
+		{
+			OnSourceChanged(e);
+		}
+
+		/// <summary>
+		/// Raises the change notices of this collection; derived adapters add their own events.
+		/// </summary>
+		internal virtual void OnSourceChanged(SourceChangeEventArgs<T> e)
+		{
+			base.RaiseChanged(e);
+		}
+
 		// Very private. Used by classes inherited from CollectionAdapterBase<T>. Such as BindingListAdapter<T>
 		internal bool BypassNotifications
 		{
@@ -122,11 +151,13 @@ namespace C1.LiveLinq.Collections
 			// Clears the local list directly instead of through ClearItems, so the source is left
 			// alone.
 			base.ClearItems();
-			JointDataCfg.Clear();
 
 			//Updating ItemList.
 			foreach (var item in SourceList)
+			{
 				ItemList.Add(item);
+				ItemPropertyListener.StartListening(item);
+			}
 
 			//Updating subscribers.
 			OnChanged(SourceChangeEventArgs<T>.Reset);

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq.Expressions;
-using C1.LiveLinq.Linq;
 using System.ComponentModel;
 
 namespace C1.LiveLinq.DataStructures

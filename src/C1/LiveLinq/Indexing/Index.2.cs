@@ -122,7 +122,7 @@ namespace C1.LiveLinq.Indexing
     /// The untyped scanner entry points are sealed so derived indexes only override the typed
     /// members, and both paths reach the same implementation.
     /// </summary>
-    internal sealed override IndexQuery<T> IIndexScannerUntypedAll( Order order )
+    internal sealed override IndexQuery<T> QueryAll( Order order )
     {
       return All( order );
     }
@@ -136,7 +136,7 @@ namespace C1.LiveLinq.Indexing
       return IndexedQueryExtensions.ConvertTo<TKey>( value );
     }
 
-    internal sealed override Boolean IIndexScannerUntypedContainsKey( object key )
+    internal sealed override Boolean HasKey( object key )
     {
       return ContainsKey( ConvertKey( key ) );
     }
@@ -158,18 +158,18 @@ namespace C1.LiveLinq.Indexing
       return Find( key ).Single();
     }
 
-    internal sealed override IndexQuery<T> IIndexScannerUntypedFind( object key )
+    internal sealed override IndexQuery<T> FindByKey( object key )
     {
       return Find( ConvertKey( key ) );
     }
 
-    internal sealed override IndexQuery<T> IIndexScannerUntypedFindKeys( System.Collections.IEnumerable keys, Order order )
+    internal sealed override IndexQuery<T> FindByKeys( System.Collections.IEnumerable keys, Order order )
     {
       // The untyped key sequence is turned into a typed sequence before the typed FindKeys runs.
       return FindKeys( IndexedQueryExtensions.AsTypedSequence<TKey>( keys ), order );
     }
 
-    internal sealed override IndexQuery<T> IIndexScannerUntypedFindGreater( object key, bool inclusive, Order order )
+    internal sealed override IndexQuery<T> FindGreaterThan( object key, bool inclusive, Order order )
     {
       // Untyped range calls pass a null key predicate, meaning no extra key filter.
       return FindGreater( ConvertKey( key ), inclusive, null, order );
@@ -191,7 +191,7 @@ namespace C1.LiveLinq.Indexing
       throw ExceptionFactory.NotSupported( Algorithm.SupportsRangeQueries );
     }
 
-    internal sealed override IndexQuery<T> IIndexScannerUntypedFindLess( object key, bool inclusive, Order order )
+    internal sealed override IndexQuery<T> FindLessThan( object key, bool inclusive, Order order )
     {
       return FindLess( ConvertKey( key ), inclusive, null, order );
     }
@@ -210,7 +210,7 @@ namespace C1.LiveLinq.Indexing
       throw ExceptionFactory.NotSupported( Algorithm.SupportsRangeQueries );
     }
 
-    internal sealed override IndexQuery<T> IIndexScannerUntypedFindBetween( object minKey, Boolean minInclusive, object maxKey, Boolean maxInclusive, Order order )
+    internal sealed override IndexQuery<T> FindInRange( object minKey, Boolean minInclusive, object maxKey, Boolean maxInclusive, Order order )
     {
       return FindBetween( ConvertKey( minKey ), minInclusive, ConvertKey( maxKey ), maxInclusive, null, order );
     }
@@ -243,7 +243,7 @@ namespace C1.LiveLinq.Indexing
       return x => (TKey) localCopy( x );
     }
 
-    internal sealed override IEnumerable<TResult> IIndexScannerUntypedJoin<THave, TResult>( IEnumerable<THave> source, Func<THave, object> keySelector, Func<T, THave, TResult> resultSelector, JoinOperator op )
+    internal sealed override IEnumerable<TResult> JoinCore<THave, TResult>( IEnumerable<THave> source, Func<THave, object> keySelector, Func<T, THave, TResult> resultSelector, JoinOperator op )
     {
       return Join( source, FuncObject2FuncTKey( keySelector ), resultSelector, op );
     }
@@ -307,7 +307,7 @@ namespace C1.LiveLinq.Indexing
       throw ExceptionFactory.NotSupported( Algorithm.SupportsJoin );
     }
 
-    internal sealed override IEnumerable<TResult> IIndexScannerUntypedJoin<TInner, TResult>( IIndexScanner<TInner> source, Func<T, TInner, TResult> join, JoinOperator op )
+    internal sealed override IEnumerable<TResult> JoinCore<TInner, TResult>( IIndexScanner<TInner> source, Func<T, TInner, TResult> join, JoinOperator op )
     {
       // The cast assumes the inner scanner has the same key type; any other key type throws
       // InvalidCastException here.
@@ -339,7 +339,7 @@ namespace C1.LiveLinq.Indexing
     }
 
     // Reference: http://msdn.microsoft.com/en-us/library/bb535054.aspx
-    internal sealed override IEnumerable<TResult> IIndexScannerUntypedGroupJoin<THave, TResult>( IIndexScanner<THave> source, Func<T, IEnumerable<THave>, TResult> resultSelector )
+    internal sealed override IEnumerable<TResult> GroupJoinCore<THave, TResult>( IIndexScanner<THave> source, Func<T, IEnumerable<THave>, TResult> resultSelector )
     {
       Argument.NotNull( source, "source" );
 
@@ -374,7 +374,7 @@ namespace C1.LiveLinq.Indexing
       return GroupJoin( source, keySelector.ToFunc(), new JoinSpecification<IEnumerable<T>, T2, TResult>( resultSelector ) );
     }
 
-    internal sealed override IEnumerable<TResult> IIndexScannerUntypedGroupJoin<THave, TResult>( IEnumerable<THave> inner, Func<THave, object> innerKeyFunc, Func<IEnumerable<T>, THave, TResult> resultSelector )
+    internal sealed override IEnumerable<TResult> GroupJoinCore<THave, TResult>( IEnumerable<THave> inner, Func<THave, object> innerKeyFunc, Func<IEnumerable<T>, THave, TResult> resultSelector )
     {
       return GroupJoin( inner, FuncObject2FuncTKey( innerKeyFunc ), resultSelector );
     }
@@ -405,7 +405,7 @@ namespace C1.LiveLinq.Indexing
       return GroupJoin( source, keySelector.ToFunc(), new JoinSpecification<T, IEnumerable<T2>, TResult>( resultSelector ) );
     }
 
-    internal override IEnumerable<TResult> IIndexScannerUntypedGroupJoin<THave, TResult>( IEnumerable<THave> source,
+    internal override IEnumerable<TResult> GroupJoinCore<THave, TResult>( IEnumerable<THave> source,
       Func<THave, object> keySelector, Func<T, IEnumerable<THave>, TResult> resultSelector )
     {
       return GroupJoin( source, FuncObject2FuncTKey( keySelector ), resultSelector );

@@ -44,6 +44,33 @@ namespace C1.LiveLinq.Indexing
         }
 
         /// <summary>
+        /// Other names under which callers read <see cref="ChangeCount"/>.
+        /// </summary>
+        internal int Version
+        {
+            get { return this.changeCount; }
+        }
+
+        internal int ModificationCount
+        {
+            get { return this.changeCount; }
+        }
+
+        internal int cc_
+        {
+            get { return this.changeCount; }
+        }
+
+        /// <summary>
+        /// Whether a query may build an index of its own here when none fits; only a collection
+        /// that keeps indexes can.
+        /// </summary>
+        internal bool UseDefault
+        {
+            get { return this.IsIndexed; }
+        }
+
+        /// <summary>
         /// Only IndexCollection returns true; the empty collection keeps this false so callers can
         /// skip index-based planning.
         /// </summary>
@@ -126,6 +153,11 @@ namespace C1.LiveLinq.Indexing
         /// Returns null on a miss unless makeImplicit is true, in which case a non-unique index is
         /// built on demand.
         /// </summary>
+        internal IIndexScanner<T, TKey> FindScanner<TKey>(Function<T, TKey> keySelector, bool makeImplicit)
+        {
+            return this.FindOrCreateScanner(keySelector, makeImplicit);
+        }
+
         internal IIndexScanner<T, TKey> FindOrCreateScanner<TKey>(Function<T, TKey> keySelector, bool makeImplicit)
         {
             var result = Find<TKey>(keySelector.Expression);
@@ -337,6 +369,14 @@ namespace C1.LiveLinq.Indexing
             var result = mi.Invoke(this, a) as IIndexScanner<T>;
             created = (bool)a[5];
             return result;
+        }
+
+        /// <summary>
+        /// The index with the key selector; one is built when there is none.
+        /// </summary>
+        internal IIndexScanner<T> FindOrCreateDefault(LambdaExpression keySelector)
+        {
+            return this.Find(keySelector) ?? this.CreateLateBoundScanner(keySelector);
         }
 
         internal IIndexScanner<T> CreateLateBoundScanner(LambdaExpression keySelector)

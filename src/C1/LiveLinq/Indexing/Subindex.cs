@@ -26,6 +26,14 @@ namespace C1.LiveLinq.Indexing
             get { return this.Parent == null; }
         }
 
+        /// <summary>
+        /// True when this subindex is dead: it no longer stands in its parent's subindexes.
+        /// </summary>
+        internal bool a
+        {
+            get { return this.HasNoParent || !this.Parent.Subindexes.subindexes.Contains(this); }
+        }
+
         private int depth;
 
         internal int Depth
@@ -96,6 +104,19 @@ namespace C1.LiveLinq.Indexing
         }
 
         internal override object KeyFunctionObject
+        {
+            get { return Selector; }
+        }
+
+        internal Function<T, TKey> KeyFunction
+        {
+            get { return Selector; }
+        }
+
+        /// <summary>
+        /// Same as <see cref="KeyFunction"/>.
+        /// </summary>
+        internal new Function<T, TKey> a
         {
             get { return Selector; }
         }

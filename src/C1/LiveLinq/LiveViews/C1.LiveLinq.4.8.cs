@@ -621,6 +621,32 @@ internal class ChangeLog<T0>
         Append(new C1.LiveLinq.LiveViews.ChangeLogEntry<T0>(row, additionalInfo, changeType, ordinal, time, pinning));
     }
 
+    public C1.LiveLinq.LiveViews.ChangeLogEntry<T0> aj_
+    {
+        get
+        {
+            return Tail;
+        }
+    }
+
+    public void c(C1.LiveLinq.LiveViews.RowChange<T0> change)
+    {
+        AddChange(change);
+    }
+
+    /// <summary>
+    /// Readers positioned before this call get a Reset instead of the entries logged so far.
+    /// </summary>
+    public void Clear()
+    {
+        RecordChange(null, null, C1.LiveLinq.LiveViews.RowChangeType.Reset, -1);
+    }
+
+    public C1.LiveLinq.LiveViews.SourceChanges<T0> f(C1.LiveLinq.LiveViews.ChangeLogEntry<T0> since, bool preserveOrder, out C1.LiveLinq.LiveViews.ChangeLogEntry<T0> last)
+    {
+        return GetChangesSince(since, preserveOrder, out last);
+    }
+
     public C1.LiveLinq.LiveViews.SourceChanges<T0> GetChangesSince(C1.LiveLinq.LiveViews.ChangeLogEntry<T0> since, bool preserveOrder, out C1.LiveLinq.LiveViews.ChangeLogEntry<T0> last)
     {
         entriesLock.EnterReadLock();

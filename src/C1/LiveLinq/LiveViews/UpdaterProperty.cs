@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 using C1.LiveLinq;
 using C1.LiveLinq.LiveViews;
@@ -112,6 +113,23 @@ namespace C1.LiveLinq.LiveViews
 		{
 			this.Path = path;
 			this.CanBeUpdated = true;
+		}
+
+		/// <summary>
+		/// Writes a value of this property of <paramref name="row"/>: through the source property to the
+		/// row this row was made from, or, when the view stores the property, to the row's item.
+		/// </summary>
+		internal void SetValue(ViewRow row, object value)
+		{
+			if (!this.CanBeUpdated)
+				throw new InvalidOperationException(EMLiveViews.Row_IsNotUpdatable);
+			using (row.OwnerView.TransactionScope())
+			{
+				if (this.SourceProperty != null)
+					this.SourceProperty.SetValue(row.GetSourceRow(), value);
+				else
+					this.Descriptor.SetValue(row.ValueInternal, value);
+			}
 		}
 
 		public override string ToString()

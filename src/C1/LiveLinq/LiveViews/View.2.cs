@@ -331,6 +331,11 @@ namespace C1.LiveLinq.LiveViews
             return RootOp.ToArg();
         }
 
+        internal ViewArgument<T> ToArgument()
+        {
+            return CreateArgument();
+        }
+
         internal UnaryViewArguments<T> MakeUnaryViewArgs()
         {
             return RootOp.MakeUnaryViewArgs();
@@ -734,7 +739,16 @@ namespace C1.LiveLinq.LiveViews
         {
             // WPF binding gets a collection-view proxy; every other binding mode binds directly to
             // the row collection.
-            return ResolveBindingMode() != C1.LiveLinq.LiveViews.DataBindingMode.WPF ? (IList)RowCollection : new Utils.DataBinding.CollectionViewProxy(this);
+            return ResolveBindingMode() != C1.LiveLinq.LiveViews.DataBindingMode.WPF ? (IList)RowCollection : CreateCollectionViewProxy();
+        }
+
+        /// <summary>
+        /// Kept in a separate method so that the WPF collection view type is loaded only when WPF
+        /// binding is used.
+        /// </summary>
+        private IList CreateCollectionViewProxy()
+        {
+            return new Utils.DataBinding.CollectionViewProxy(this);
         }
 
         #endregion Selection
@@ -753,6 +767,14 @@ namespace C1.LiveLinq.LiveViews
         internal override void RemoveHandler(Delegate listener)
         {
             RootOp.DecreaseListenerCount(listener);
+        }
+
+        /// <summary>
+        /// Counts a Changed subscriber as a listener of the root operator, unless a batch is open.
+        /// </summary>
+        internal void _rows_AddHandler(Delegate listener, bool add)
+        {
+            ProcessSubscriptionChange(listener, add);
         }
 
         #endregion Monkeying with who listens

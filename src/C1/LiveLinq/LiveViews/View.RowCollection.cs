@@ -75,6 +75,7 @@ namespace C1.LiveLinq.LiveViews {
 		public IEnumerator<ViewRow> GetEnumerator() {
 			Implementation.CheckAnonymousTypesUsage();
 			Implementation.OnExpectedToBeLoaded();
+			EnsureMaintained();
 			return _rows.GetEnumerator();
 		}
 
@@ -84,6 +85,17 @@ namespace C1.LiveLinq.LiveViews {
 
 		internal void EnsureMaintained() {
 			Implementation.Maintain(false);
+		}
+
+		/// <summary>
+		/// Called when the row was added through another view of the same data: the view is
+		/// brought up to date, and the rows are read again if the view holds the row but they
+		/// do not yet.
+		/// </summary>
+		internal void EnsureRow(ViewRow row) {
+			EnsureMaintained();
+			if (!_rows.Contains(row) && Implementation.Contains(row))
+				Rebuild();
 		}
 
 		[Conditional("DEBUG")]

@@ -1,5 +1,4 @@
 using System;
-using C1.LiveLinq.EditorBrowsableStates;
 using System.Collections.Specialized;
 using System.Linq.Expressions;
 using System.ComponentModel;
@@ -8,23 +7,14 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using C1.LiveLinq.Metadata;
-using C1.LiveLinq.Transactions;
 using C1.LiveLinq.Utils;
 using C1.LiveLinq.DataStructures;
 using System.Linq;
-using C1.LiveLinq.Metadata.Converter;
 using C1.LiveLinq.Optimization.LogicalOperators;
-using C1.LiveLinq.Optimization.CollectionOperators;
 using System.Collections;
-using C1.LiveLinq.Visualization;
-using C1.LiveLinq.Xml;
-using C1.LiveLinq.Transactions.Internals;
-using C1.LiveLinq.Maintenance;
-using C1.LiveLinq.Diagnostics;
 using C1.LiveLinq.Threading;
 using System.Xml.Linq;
 using C1.LiveLinq.LiveViews.Transformation;
-using C1.LiveLinq.Xaml;
 
 namespace C1.LiveLinq.LiveViews
 {
@@ -124,7 +114,7 @@ namespace C1.LiveLinq.LiveViews
 
         #region Build
 
-        internal enum ViewState { NotInitialized, Initialized, Built, Disposing, Disposed }
+        internal enum ViewState { NotInitialized, Initialized, Built, Disposing, Disposed, Uninitialized = NotInitialized, ComputingChangesOver = Initialized, Idle = Built }
 
         public View Wrapper
         {

@@ -102,6 +102,14 @@ namespace C1.LiveLinq.Metadata
             return component;
         }
 
+        /// <summary>
+        /// The component is valid when the object it maps to is a component of this property.
+        /// </summary>
+        protected override bool IsValidComponent(object component)
+        {
+            return base.IsValidComponent(GetTarget(component));
+        }
+
         /// <inheritdoc />
         protected override object GetValueCore(object component)
         {

@@ -272,7 +272,13 @@ namespace C1.LiveLinq.LiveViews.Relation
 
 				output.Commit = createCommitAction((list, i) => list.EndNew(i), o => o.EndEdit());
 				
-				output.Cancel = createCommitAction((list, i) => list.CancelNew(i), o => o.CancelEdit());
+				var cancel = createCommitAction((list, i) => list.CancelNew(i), o => o.CancelEdit());
+				// A list that cannot cancel a pending add keeps the item AddNew inserted, so it is
+				// removed again.
+				output.Cancel = _list is ICancelAddNew ? cancel : () => {
+					cancel();
+					_list.Remove(newItem);
+				};
 			}
 			
 			public override bool CanDelete { get { return _list.AllowRemove; } }

@@ -1,6 +1,5 @@
 #nullable disable
 namespace C1.LiveLinq.LiveViews.Selection {
-    using C1.LiveLinq.Linq;
     using C1.LiveLinq.Optimization.LogicalOperators;
     using System;
     using System.Collections;

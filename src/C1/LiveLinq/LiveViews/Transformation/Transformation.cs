@@ -880,6 +880,10 @@ namespace C1.LiveLinq.LiveViews.Transformation
 
 			internal readonly PropertyPath Path;
 
+			internal int a { get { return this.ParamOrdinal; } }
+
+			internal PropertyPath b { get { return this.Path; } }
+
 			public PropertyChainInfo2(int paramOrdinal, PropertyPath path)
 			{
 				this.ParamOrdinal = paramOrdinal;

@@ -9,7 +9,6 @@ using System.ComponentModel;
 using System.Collections.Concurrent;
 using C1.LiveLinq.Expressions;
 using C1.LiveLinq.LiveViews.Transformation;
-using C1.LiveLinq.Validation;
 
 class BinaryTransformation<T0, T1, T2>: C1.LiveLinq.LiveViews.Transformation.Transformation<T2>, IBinaryRowProjection<T0, T1, T2>, IRowValidator<T2>
 {

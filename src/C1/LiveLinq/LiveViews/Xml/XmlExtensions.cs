@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
-using C1.LiveLinq.LiveViews.ViewImpl;
 using C1.LiveLinq.LiveViews;
 using C1.LiveLinq.Optimization.LogicalOperators;
 using MethodBase = System.Reflection.MethodBase;

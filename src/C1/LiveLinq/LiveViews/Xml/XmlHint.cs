@@ -258,5 +258,17 @@ namespace C1.LiveLinq.LiveViews.Xml
             }
             return FixVariableSetting(methodCall, fullMethod);
         }
+        private static Exception ConvertError(Expression expression)
+        {
+            return CreateUnexpectedException(expression);
+        }
+        /// <summary>
+        /// The call is turned into the given overload that takes the action, with the action as a
+        /// constant.
+        /// </summary>
+        private static Expression FixVariableSetting(MethodCallExpression methodCall, MethodInfo fullMethod)
+        {
+            return EnsureIndexedCall(methodCall, fullMethod);
+        }
     }
 }

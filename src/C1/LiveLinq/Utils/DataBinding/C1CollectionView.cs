@@ -418,8 +418,9 @@ namespace C1.LiveLinq.Utils.DataBinding
       List<IComparer<T>> list = new List<IComparer<T>>();
       // Group keys come before sort keys in the composite comparer, so items of one group stay
       // next to each other and each group is sorted inside. Group names are compared as strings in
-      // Culture, with case sensitivity.
-      if (Enumerable.Any<GroupDescription>((IEnumerable<GroupDescription>) this.GroupDescriptions))
+      // Culture, with case sensitivity. Without a grouping there are no group descriptions, and
+      // the (WPF) grouping is not created just to find that out.
+      if (this.groupedView != null && Enumerable.Any<GroupDescription>((IEnumerable<GroupDescription>) this.GroupDescriptions))
       {
         IComparer<string> stringComparer1 = (IComparer<string>) StringComparer.Create(this.Culture, false);
         for (int level = 0; level < this.GroupDescriptions.Count; ++level)
@@ -839,6 +840,11 @@ namespace C1.LiveLinq.Utils.DataBinding
     {
       CollectionExtensions.CopyToArray<T>(this, array, arrayIndex);
     }
+
+    internal void CopyToArray(Array array, int arrayIndex)
+    {
+      CollectionExtensions.CopyToArray<T>(this, array, arrayIndex);
+    }
     #endregion
 
     #region Enumerable (ICollectionView)
@@ -1157,7 +1163,7 @@ namespace C1.LiveLinq.Utils.DataBinding
     /// The Windows Forms binding-list adapter is created on first use and reports the same event
     /// sender as this view.
     /// </summary>
-    private CollectionViewBindingList BindingList => this.bindingList ?? (this.bindingList = new CollectionViewBindingList(this, (object) null, this.eventSource));
+    private CollectionViewBindingList BindingList => this.bindingList ?? (this.bindingList = new CollectionViewBindingList(this, (Func<object, string, object>) null, this.eventSource));
     #endregion
 
     #region IBindingList

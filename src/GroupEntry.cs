@@ -1,0 +1,28 @@
+using C1.LiveLinq.DataStructures;
+
+/// <summary>
+/// A tree node that keeps one value under its key.
+/// </summary>
+internal class GroupEntry<TKey, TValue> : RBNodeBase<TKey>
+{
+    public GroupEntry(TKey key, TValue value)
+        : base(key)
+    {
+        Value = value;
+    }
+
+    public TValue Value { get; set; }
+
+    /// <summary>Same as <see cref="Value"/>.</summary>
+    public TValue a
+    {
+        get { return Value; }
+        set { Value = value; }
+    }
+
+    public override void CopyFrom(RBNodeBase<TKey> source)
+    {
+        base.CopyFrom(source);
+        Value = ((GroupEntry<TKey, TValue>)source).Value;
+    }
+}

@@ -1,0 +1,143 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using C1.LiveLinq;
+using C1.LiveLinq.Collections;
+using C1.LiveLinq.LiveViews;
+using Xunit;
+
+namespace ObservableLinq.Tests
+{
+    public class CombinedViewTests
+    {
+        public class Person : INotifyPropertyChanged
+        {
+            string name;
+            int cityId;
+            public string Name { get { return name; } set { name = value; Changed("Name"); } }
+            public int CityId { get { return cityId; } set { cityId = value; Changed("CityId"); } }
+            public IndexedCollection<string> Pets { get; } = new IndexedCollection<string>();
+            public event PropertyChangedEventHandler PropertyChanged;
+            void Changed(string property) { var h = PropertyChanged; if (h != null) h(this, new PropertyChangedEventArgs(property)); }
+        }
+
+        public class City
+        {
+            public int Id { get; set; }
+            public string Name { get; set; }
+        }
+
+        static IndexedCollection<Person> People()
+        {
+            var people = new IndexedCollection<Person>();
+            foreach (var p in new[] { "Ann:1", "Bob:2", "Cid:1", "Dee:3", "Eli:2" })
+                people.Add(new Person { Name = p.Split(':')[0], CityId = int.Parse(p.Split(':')[1]) });
+            people[0].Pets.Add("cat");
+            people[1].Pets.Add("dog");
+            people[1].Pets.Add("fish");
+            return people;
+        }
+
+        static IndexedCollection<City> Cities()
+        {
+            var cities = new IndexedCollection<City>();
+            cities.Add(new City { Id = 1, Name = "Rome" });
+            cities.Add(new City { Id = 2, Name = "Oslo" });
+            return cities;
+        }
+
+        static List<string> Sorted(IEnumerable<string> items)
+        {
+            return items.OrderBy(s => s, System.StringComparer.Ordinal).ToList();
+        }
+
+        [Fact]
+        public void JoinFollowsAddRemoveAndKeyChangeOnBothSides()
+        {
+            var people = People();
+            var cities = Cities();
+            var view = people.AsLive().Join(cities, p => p.CityId, c => c.Id, (p, c) => p.Name + "@" + c.Name);
+            System.Func<List<string>> expected = () => Sorted(people.Join(cities, p => p.CityId, c => c.Id, (p, c) => p.Name + "@" + c.Name));
+            Assert.Equal(expected(), Sorted(view));
+
+            people.Add(new Person { Name = "Fay", CityId = 2 });
+            people.Remove(people[0]);
+            people[1].CityId = 2;
+            cities.Remove(cities[0]);
+            Assert.Equal(expected(), Sorted(view));
+
+            // Dee's city 3 appears only now: the join partner arrives late.
+            cities.Add(new City { Id = 3, Name = "Lima" });
+            Assert.True(view.Contains("Dee@Lima"), string.Join(",", Sorted(view)));
+            Assert.Equal(expected(), Sorted(view));
+        }
+
+        [Fact]
+        public void GroupJoinGivesEachOuterItemItsInnerGroup()
+        {
+            var people = People();
+            var cities = Cities();
+            var view = cities.AsLive().GroupJoin(people, c => c.Id, p => p.CityId, (c, g) => c.Name + ":" + g.Count());
+            System.Func<List<string>> expected = () => Sorted(cities.GroupJoin(people, c => c.Id, p => p.CityId, (c, g) => c.Name + ":" + g.Count()));
+            Assert.Equal(expected(), Sorted(view));
+
+            people.Add(new Person { Name = "Fay", CityId = 1 });
+            people.Remove(people[1]);
+            people[3].CityId = 1;
+            Assert.Equal(expected(), Sorted(view));
+        }
+
+        [Fact]
+        public void GroupByMovesRowsBetweenGroupsAndPurgesEmptyOnes()
+        {
+            var people = People();
+            var view = people.AsLive().GroupBy(p => p.CityId);
+            System.Func<View<GroupView<int, Person>>, List<string>> shape = v =>
+                Sorted(v.Select(g => g.Key + ":" + string.Join(",", g.Select(p => p.Name).OrderBy(n => n))));
+            System.Func<List<string>> expected = () =>
+                Sorted(people.GroupBy(p => p.CityId).Select(g => g.Key + ":" + string.Join(",", g.Select(p => p.Name).OrderBy(n => n))));
+            Assert.Equal(expected(), shape(view));
+
+            // Dee moves from group 3 to group 1, which empties group 3.
+            people[3].CityId = 1;
+            people.Add(new Person { Name = "Fay", CityId = 4 });
+            people.Remove(people[1]);
+            view.PurgeEmptyGroups();
+            Assert.Equal(expected(), shape(view));
+            Assert.DoesNotContain(view, g => g.Key == 3);
+        }
+
+        [Fact]
+        public void SelectManyExpandsChildListsAndFollowsThem()
+        {
+            var people = People();
+            var view = people.AsLive().SelectMany(p => p.Pets, (p, pet) => p.Name + ":" + pet);
+            System.Func<List<string>> expected = () => Sorted(people.SelectMany(p => p.Pets, (p, pet) => p.Name + ":" + pet));
+            Assert.Equal(expected(), Sorted(view));
+
+            people[0].Pets.Add("owl");
+            people[1].Pets.Remove("dog");
+            people.Remove(people[0]);
+            Assert.Equal(expected(), Sorted(view));
+        }
+
+        [Fact]
+        public void ConcatKeepsDuplicatesAndUnionDropsThem()
+        {
+            var first = new IndexedCollection<int> { 1, 2, 3 };
+            var second = new IndexedCollection<int> { 3, 4 };
+            var concat = first.AsLive().Concat(second);
+            var union = first.AsLive().Union(second);
+            Assert.Equal(new[] { 1, 2, 3, 3, 4 }, concat.OrderBy(x => x));
+            Assert.Equal(new[] { 1, 2, 3, 4 }, union.OrderBy(x => x));
+
+            // 3 stays in the union while either side still has it.
+            first.Remove(3);
+            second.Add(5);
+            Assert.Equal(first.Concat(second).OrderBy(x => x), concat.OrderBy(x => x));
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, union.OrderBy(x => x));
+            second.Remove(3);
+            Assert.Equal(first.Union(second).OrderBy(x => x), union.OrderBy(x => x));
+        }
+    }
+}

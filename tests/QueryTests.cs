@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using C1.LiveLinq;
+using C1.LiveLinq.Collections;
+using Xunit;
+
+namespace ObservableLinq.Tests
+{
+    public class QueryTests
+    {
+        public class ReadCounter
+        {
+            public int Reads;
+        }
+
+        public class Item
+        {
+            private readonly ReadCounter _counter;
+            private int _value;
+
+            public Item(ReadCounter counter, int id, int value, string name)
+            {
+                _counter = counter;
+                Id = id;
+                _value = value;
+                Name = name;
+            }
+
+            public int Id { get; set; }
+            public string Name { get; set; }
+            public int Group { get { return Id % 4; } }
+
+            // Counts reads, so a test can tell an index lookup from a scan of every item.
+            public int Value
+            {
+                get { _counter.Reads++; return _value; }
+                set { _value = value; }
+            }
+        }
+
+        public class Tag
+        {
+            public int Value { get; set; }
+            public string Label { get; set; }
+        }
+
+        private static IndexedCollection<Item> CreateItems(ReadCounter counter)
+        {
+            var items = new IndexedCollection<Item>();
+            for (int i = 0; i < 40; i++)
+                items.Add(new Item(counter, i, (i * 7) % 23, "n" + (i % 9)));
+            items.Indexes.Add(x => x.Value);
+            return items;
+        }
+
+        private static IndexedCollection<Tag> CreateTags()
+        {
+            var tags = new IndexedCollection<Tag>();
+            for (int i = 0; i < 30; i += 2)
+                tags.Add(new Tag { Value = i, Label = "t" + i });
+            tags.Indexes.Add(t => t.Value);
+            return tags;
+        }
+
+        private static void SameItems<T, TKey>(IEnumerable<T> expected, IEnumerable<T> actual, Func<T, TKey> key)
+        {
+            Assert.Equal(expected.OrderBy(key).ToList(), actual.OrderBy(key).ToList());
+        }
+
+        [Fact]
+        public void IndexedQueriesGiveTheResultsOfLinqToObjects()
+        {
+            var counter = new ReadCounter();
+            var items = CreateItems(counter);
+            var tags = CreateTags();
+            IEnumerable<Item> plain = items.ToList();
+            int low = 5, high = 12;
+
+            SameItems(plain.Where(x => x.Value == 7), items.Where(x => x.Value == 7), x => x.Id);
+            SameItems(plain.Where(x => x.Value > 15), items.Where(x => x.Value > 15), x => x.Id);
+            SameItems(plain.Where(x => x.Value <= 3), items.Where(x => x.Value <= 3), x => x.Id);
+            SameItems(plain.Where(x => x.Value >= low && x.Value < high), items.Where(x => x.Value >= low && x.Value < high), x => x.Id);
+            SameItems(plain.Where(x => x.Value > 4 && x.Name == "n2"), items.Where(x => x.Value > 4 && x.Name == "n2"), x => x.Id);
+
+            Assert.Null(items.Indexes.Find(x => x.Name));
+            SameItems(plain.Where(x => x.Name == "n3"), items.Where(x => x.Name.Indexed() == "n3"), x => x.Id);
+            Assert.NotNull(items.Indexes.Find(x => x.Name));
+
+            SameItems(plain.Select(x => x.Id * 2), items.Select(x => x.Id * 2), x => x);
+            SameItems(plain.SelectMany(x => new[] { x.Id, -x.Id }, (x, y) => y + x.Value), items.SelectMany(x => new[] { x.Id, -x.Id }, (x, y) => y + x.Value), x => x);
+            SameItems(plain.Join(tags, x => x.Value, t => t.Value, (x, t) => x.Id + ":" + t.Label),
+                items.Join(tags, x => x.Value, t => t.Value, (x, t) => x.Id + ":" + t.Label), x => x);
+            SameItems(plain.GroupJoin(tags, x => x.Value, t => t.Value, (x, ts) => x.Id + ":" + string.Join(",", ts.Select(t => t.Label))),
+                items.GroupJoin(tags, x => x.Value, t => t.Value, (x, ts) => x.Id + ":" + string.Join(",", ts.Select(t => t.Label))), x => x);
+            SameItems(plain.SelectMany(x => tags, (x, t) => x.Id + ":" + t.Label), items.SelectMany(x => tags, (x, t) => x.Id + ":" + t.Label), x => x);
+            SameItems(plain.GroupBy(x => x.Group, (k, g) => k + ":" + g.Sum(x => x.Id)), items.GroupBy(x => x.Group, (k, g) => k + ":" + g.Sum(x => x.Id)), x => x);
+            SameItems(plain.GroupBy(x => x.Value, x => x.Id).Select(g => g.Key + ":" + g.Sum()), items.GroupBy(x => x.Value, x => x.Id).ToList().Select(g => g.Key + ":" + g.Sum()), x => x);
+            Assert.Equal(plain.OrderBy(x => x.Value).Select(x => x.Value), items.OrderBy(x => x.Value).Select(x => x.Value));
+            Assert.Equal(plain.OrderByDescending(x => x.Name).Select(x => x.Name), items.OrderByDescending(x => x.Name).Select(x => x.Name));
+        }
+
+        [Fact]
+        public void PredicatesOnTheIndexedKeyAreAnsweredByTheIndex()
+        {
+            var counter = new ReadCounter();
+            var items = CreateItems(counter);
+
+            counter.Reads = 0;
+            var equal = items.Where(x => x.Value == 7).ToList();
+            Assert.Equal(0, counter.Reads);
+
+            // Both bounds of the range are answered by the index, so no item is checked against either.
+            var range = items.Where(x => x.Value > 10 && x.Value <= 13).ToList();
+            Assert.Equal(0, counter.Reads);
+
+            Assert.Equal(items.Count(x => x.Value == 7), equal.Count);
+            Assert.Equal(items.Count(x => x.Value > 10 && x.Value <= 13), range.Count);
+        }
+
+        [Fact]
+        public void APredicateNoIndexFitsScansEveryItem()
+        {
+            var counter = new ReadCounter();
+            var items = CreateItems(counter);
+
+            counter.Reads = 0;
+            var odd = items.Where(x => x.Value % 2 == 1).ToList();
+
+            Assert.True(counter.Reads >= items.Count);
+            Assert.Equal(items.ToList().Where(x => x.Value % 2 == 1).Select(x => x.Id), odd.Select(x => x.Id));
+        }
+
+        [Fact]
+        public void ARequiredIndexThatCannotBeUsedFails()
+        {
+            var items = CreateItems(new ReadCounter());
+
+            Assert.Throws<QueryOptimizationException>(() =>
+                items.Where(x => x.Name.Indexed(IndexingHintAction.UseExistingIndex) == "n1").ToList());
+            Assert.Null(items.Indexes.Find(x => x.Name));
+        }
+
+        [Fact]
+        public void OrderIsKeptOrDroppedAsAsked()
+        {
+            var items = CreateItems(new ReadCounter());
+            var byName = items.ToList().OrderBy(x => x.Name).Where(x => x.Value > 8).ToList();
+
+            // Kept when asked: the filter keeps the order of the ordering below it.
+            var kept = items.OrderBy(x => x.Name).Where(x => x.Value > 8, true);
+            Assert.Contains("Ordering", kept.ToString());
+            Assert.Equal(byName.Select(x => x.Name), kept.Select(x => x.Name).ToList());
+            SameItems(byName, kept, x => x.Id);
+
+            // Dropped otherwise: the optimizer removes the ordering below the filter.
+            var dropped = items.OrderBy(x => x.Name).Where(x => x.Value > 8);
+            Assert.DoesNotContain("Ordering", dropped.ToString());
+            SameItems(byName, dropped, x => x.Id);
+
+            // An ordering above a filter is served in the requested direction.
+            var descending = items.Where(x => x.Value > 8).OrderByDescending(x => x.Value).Select(x => x.Value).ToList();
+            Assert.Equal(items.ToList().Where(x => x.Value > 8).Select(x => x.Value).OrderByDescending(v => v), descending);
+        }
+    }
+}

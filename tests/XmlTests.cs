@@ -1,0 +1,83 @@
+using System.Linq;
+using System.Xml.Linq;
+using C1.LiveLinq;
+using C1.LiveLinq.LiveViews;
+using C1.LiveLinq.LiveViews.Xml;
+using Xunit;
+
+namespace ObservableLinq.Tests
+{
+    public class XmlTests
+    {
+        static XDocument Document()
+        {
+            return new XDocument(new XElement("root",
+                Enumerable.Range(1, 12).Select(i => new XElement("item",
+                    new XAttribute("city", i % 3 == 0 ? "Rome" : "Oslo"),
+                    new XElement("name", "n" + i)))));
+        }
+
+        static string[] Names(System.Collections.Generic.IEnumerable<XElement> items)
+        {
+            return items.Select(e => (string)e.Element("name")).OrderBy(n => n, System.StringComparer.Ordinal).ToArray();
+        }
+
+        [Fact]
+        public void ElementsAndWhereViewsFollowTheDocument()
+        {
+            var doc = Document();
+            var items = doc.AsLive().Root().Elements("item");
+            var inRome = items.Where(e => (string)e.Attribute("city") == "Rome");
+            var hinted = items.AsIndexed().Where(e => (string)e.IndexedAttribute("city") == "Rome");
+            Assert.Equal(12, items.Count);
+            Assert.Equal(new[] { "n12", "n3", "n6", "n9" }, Names(inRome));
+            Assert.Equal(Names(inRome), Names(hinted));
+
+            doc.Root.Add(new XElement("item", new XAttribute("city", "Rome"), new XElement("name", "n13")));
+            doc.Root.Elements("item").First(e => (string)e.Element("name") == "n3").Remove();
+            doc.Root.Elements("item").First().SetAttributeValue("city", "Rome");
+            var expected = Names(doc.Root.Elements("item").Where(e => (string)e.Attribute("city") == "Rome"));
+            Assert.Equal(13 - 1, items.Count);
+            Assert.Equal(expected, Names(inRome));
+            Assert.Equal(expected, Names(hinted));
+        }
+
+        [Fact]
+        public void DescendantsAndAttributesMatchTheDocumentAxes()
+        {
+            var doc = Document();
+            var live = doc.AsLive();
+            Assert.Equal(doc.Descendants("name").Select(e => e.Value), live.Descendants("name").Select(e => e.Value));
+            Assert.Equal(doc.Root.Elements().Attributes("city").Select(a => a.Value), live.Root().Elements().Attributes("city").Select(a => a.Value));
+            Assert.Equal(doc.Descendants().Count(), live.Descendants().Count);
+        }
+
+        [Fact]
+        public void ChangesDeepInTheTreeAndTextNodesReachTheViews()
+        {
+            var doc = Document();
+            var named = doc.AsLive().Root().Elements("item").Where(e => (string)e.Element("name") == "x");
+            Assert.Empty(named);
+
+            doc.Root.Elements("item").First().Element("name").Value = "x";
+            Assert.Single(named);
+            ((XText)doc.Root.Elements("item").Last().Element("name").FirstNode).Value = "x";
+            Assert.Equal(2, named.Count);
+        }
+
+        [Fact]
+        public void BeginUpdateDefersTheViewsUntilEndUpdate()
+        {
+            var doc = Document();
+            var items = doc.AsLive().Root().Elements("item");
+            Assert.Equal(12, items.Count);
+
+            doc.BeginUpdate();
+            doc.Root.Add(new XElement("item"));
+            doc.Root.Add(new XElement("item"));
+            Assert.Equal(12, items.Count);
+            doc.EndUpdate();
+            Assert.Equal(14, items.Count);
+        }
+    }
+}

@@ -20,11 +20,4 @@ internal static class ActionQueue {
   internal static void Invoke(Action action) {
     action();
   }
-
-  /// <summary>
-  /// Runs the action at once, on the calling thread.
-  /// </summary>
-  internal static void a(Action action) {
-    Invoke(action);
-  }
 }

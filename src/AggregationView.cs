@@ -129,11 +129,11 @@ internal abstract class AggregationCoreBase<TSource, TKey, TState, TValue> : Agg
 		_orginalValue = true;
 		foreach (ViewRow<TSource> row in Source.View)
 		{
-			// Null items are skipped unless the view accepts them, so they are neither mapped nor
-			// counted.
+			// Every row is mapped, as AddRow does, so a later removal finds it. Null items are
+			// skipped unless the view accepts them, so they are not counted.
+			MapRow(row);
 			if (row.Item != null || AcceptsNullItems)
 			{
-				MapRow(row);
 				AddItem(ref _state, row.Item, ref _orginalValue);
 			}
 		}
@@ -220,7 +220,11 @@ internal abstract class AggregationCoreBase<TSource, TKey, TState, TValue> : Agg
 			// the loop stops there.
 			if (ChangeItem(change))
 			{
+				// RebuildCore stores the new value without a notice; putting the old one back
+				// lets UpdateAndNotify below compare and report the change.
+				var oldValue = _valueHolder.Item;
 				RebuildCore();
+				_valueHolder.Item = oldValue;
 				break;
 			}
 		}
@@ -261,7 +265,7 @@ internal abstract class AggregationCoreBase<TSource, TKey, TState, TValue> : Agg
 		var value = ComputeResult(_state);
 		// Skip publishing when the value is unchanged, unless the view is empty or just changed
 		// between empty and non-empty, because GetValue reads those states differently.
-		if (!_orginalValue && !_changeOrginalValue && _valueHolder.a(value))
+		if (!_orginalValue && !_changeOrginalValue && _valueHolder.ValueEquals(value))
 			return;
 
 		_changeOrginalValue = false;
@@ -447,7 +451,7 @@ internal class NonEmptyAggregateView<TSource, TState, TValue> : AggregationCoreB
 internal class IdentityAggregateView<TSource, TValue> : NonEmptyAggregateView<TSource, TSource, TValue>
 {
 	internal IdentityAggregateView(ViewArgument<TSource> argument, Function<TSource, TSource, TSource> add, Function<TSource, TSource, TSource> remove, Function<TSource, TSource, bool> where, Function<TSource, TValue> selector)
-		: base(argument, add, remove, where, IdentitySelector<TSource>.a, selector)
+		: base(argument, add, remove, where, IdentitySelector<TSource>.Identity, selector)
 	{
 	}
 
@@ -460,7 +464,7 @@ internal class IdentityAggregateView<TSource, TValue> : NonEmptyAggregateView<TS
 internal class SameTypeAggregateView<TSource> : IdentityAggregateView<TSource, TSource>
 {
 	internal SameTypeAggregateView(ViewArgument<TSource> argument, Function<TSource, TSource, TSource> add, Function<TSource, TSource, TSource> remove, Function<TSource, TSource, bool> where)
-		: base(argument, add, remove, where, IdentitySelector<TSource>.a)
+		: base(argument, add, remove, where, IdentitySelector<TSource>.Identity)
 	{
 	}
 

@@ -15,7 +15,7 @@ internal sealed class PinnedDataRow<T> : ViewRow<T>
   internal PinnedDataRow(T data, ViewImpl<T> view) : base(data, view) { }
   internal override ViewRow bd() => this;
 
-  private BaseDataView<T>.SourceUpdater changeNotifier => ((BaseDataView<T>)this.av_).Updater;
+  private BaseDataView<T>.SourceUpdater changeNotifier => ((BaseDataView<T>)this.OwnerView).Updater;
   internal override void bx()
   {
     base.bx();
@@ -85,7 +85,7 @@ internal class ViewRowList<T> : IEnumerable<ViewRow<T>>
 
         foreach (var item in rowsToRemove)
         {
-            if (item.bd().ar_ == ViewRowState.Detached)
+            if (item.bd().State == ViewRowState.Detached)
             {
                 this.Remove(item);
             }

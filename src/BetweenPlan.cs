@@ -52,7 +52,7 @@ sealed class BetweenPlan<T, TKey> : KeyedQuery<T, TKey>
 		if( findQuery == null || !PlanExpression( rangeStart, findQueryStart ) || !PlanExpression( rangeEnd, findQueryEnd ) )
 		{
 			this.findQuery = 
-				this.GetIndexScanner().FindBetween( rangeStart, this.LowerInclusive, rangeEnd, this.UpperInclusive, (Func<TKey, bool>)(Lambda<Func<TKey, bool>>)this.KeyFilter, SortOrder );
+				this.GetIndexScanner().FindBetween( rangeStart, this.LowerInclusive, rangeEnd, this.UpperInclusive, (Func<TKey, bool>)(Lambda<Func<TKey, bool>>)this.KeyFilter, RequestedOrder );
 
 			findQueryEnd = rangeEnd;
 			findQueryStart = rangeStart;

@@ -136,11 +136,11 @@ abstract class BinaryViewBase<TSource> : BinaryViewImpl<TSource, TSource, TSourc
   {
     // A row is deleted from whichever argument owns its view, checking the first argument before
     // the second. A row owned by neither is ignored.
-    if (((ViewImpl)FirstArgument.View).HasRowsOf(row.View))
+    if (((ViewImpl)FirstArgument.View).HasRowsOf(row.OwnerView))
     {
       FirstArgument.View.Delete(row);
     }
-    else if (((ViewImpl)SecondArgument.View).HasRowsOf(row.View))
+    else if (((ViewImpl)SecondArgument.View).HasRowsOf(row.OwnerView))
     {
       SecondArgument.View.Delete(row);
     }

@@ -33,14 +33,4 @@ internal class BindingSources<T1, T2>
     {
         get { return SecondFunction.Expression; }
     }
-
-    internal static System.Linq.Expressions.LambdaExpression d
-    {
-        get { return FirstExpression; }
-    }
-
-    internal static System.Linq.Expressions.LambdaExpression f
-    {
-        get { return SecondExpression; }
-    }
 }

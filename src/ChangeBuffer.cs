@@ -127,25 +127,6 @@ internal class ChangeBuffer<T>
 		}
 	}
 
-	/// <summary>
-	/// Same as IsDeferred: changes are to be queued rather than reported.
-	/// </summary>
-	public bool IsActive
-	{
-		get
-		{
-			return this.IsDeferred;
-		}
-	}
-
-	/// <summary>
-	/// Queues a change made during the batch; same as Apply.
-	/// </summary>
-	public void QueueEvent(SourceChangeEventArgs<T> e)
-	{
-		this.Apply(e);
-	}
-
 	public static ChangeBuffer<T> operator ++(ChangeBuffer<T> update)
 	{
 		update.updatesCount++;

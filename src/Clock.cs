@@ -13,16 +13,4 @@ internal static class Clock
 	{
 		get { return Interlocked.Increment(ref ticks); }
 	}
-
-	/// <summary>A new time (same as <see cref="Now"/>).</summary>
-	internal static long a()
-	{
-		return Now;
-	}
-
-	/// <summary>A new time (same as <see cref="Now"/>).</summary>
-	internal static long b
-	{
-		get { return Now; }
-	}
 }

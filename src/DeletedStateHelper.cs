@@ -38,16 +38,6 @@ internal static class DeletedStateHelper<TSource>
         return IsDeletedStateAvailableFor(null);
     }
 
-    public static bool a()
-    {
-        return IsDeletedStateAvailable();
-    }
-
-    public static bool IsAvailable(IObservableSource<TSource> source)
-    {
-        return IsDeletedStateAvailableFor(source);
-    }
-
     public static bool IsDeletedStateAvailableFor(IObservableSource<TSource> source)
     {
         if (!_isCompileTimeAvailable.HasValue)

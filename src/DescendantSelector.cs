@@ -118,7 +118,7 @@ internal sealed class DescendantSelector<T0, T1> : XmlAxis<T0, T1> where T0 : XC
 
     public override void Handle(ViewRow<T0> row, NodeChange change)
     {
-        this.UpdateOrdinals(row, change.Node, change);
+        this.UpdateOrdinals(row, change.Subtree, change);
         int count = change.Ancestors.Length;
         // A change to the container itself matters only when the container is among the selected
         // nodes.
@@ -145,10 +145,10 @@ internal sealed class DescendantSelector<T0, T1> : XmlAxis<T0, T1> where T0 : XC
             case ExpressionPhase.Phase1:
                 // An added node brings its whole subtree, so the node and all matching descendants
                 // are added.
-                this.OwnerView.AddRows(row, this.EnumerateNodes(change.Node, true));
+                this.OwnerView.AddRows(row, this.EnumerateNodes(change.Subtree, true));
                 return;
             case ExpressionPhase.Phase4:
-                this.RemoveRecursively(row, change.Node);
+                this.RemoveRecursively(row, change.Subtree);
                 return;
         }
     }

@@ -125,7 +125,7 @@ sealed class DistinctUnionView<T0> : UnionViewBase<T0>
     var rows = TryGetRows(key);
     if (rows == null)
     {
-      throw ExceptionHelper.ItemNotFound(key);
+      throw ExceptionHelper.CreateItemNotAddedException(key);
     }
     return rows.Value;
   }
@@ -139,7 +139,7 @@ sealed class DistinctUnionView<T0> : UnionViewBase<T0>
   void Replace(ViewRow<T0> row, T0 oldItem)
   {
     var oldRows = GetRowsOrFail(oldItem);
-    if (row.EqualsByKey(oldItem))
+    if (row.ValueEquals(oldItem))
     {
       if (ReferenceEquals(oldRows.Row, row))
       {
@@ -160,7 +160,12 @@ sealed class DistinctUnionView<T0> : UnionViewBase<T0>
       else
       {
         Remove(row, oldItem, oldRows);
-        Add(row, notify: true);
+        // Joining a group whose item is already shown hides the row, so the Remove held back
+        // for it is raised after all.
+        if (!Add(row, notify: true) && _removedRows.Remove(row))
+        {
+          base.OnChanged(new RowChange<T0>(row, RowChangeType.Remove, -1, oldItem));
+        }
       }
     }
   }
@@ -226,7 +231,7 @@ sealed class DistinctUnionView<T0> : UnionViewBase<T0>
       T0 oldItem;
       if (_removedRows.TryGetValue(row, out oldItem))
       {
-        if (!row.IsPresent)
+        if (row.IsDetached)
         {
           _removedRows.Remove(row);
           OnChanged(new RowChange<T0>(row, RowChangeType.Remove, -1, oldItem));
@@ -256,7 +261,7 @@ sealed class DistinctUnionView<T0> : UnionViewBase<T0>
       case RowChangeType.Remove:
         // A Remove for a row that is still present is held back instead of being raised, because
         // it may be followed by an Add.
-        if (change.Row.IsPresent)
+        if (!change.Row.IsDetached)
         {
           _removedRows.Add(change.Row, change.Row.Item);
           return;

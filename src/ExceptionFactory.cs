@@ -18,34 +18,4 @@ internal static class ExceptionFactory
         if (!supported) return new NotSupportedException();
         else return new NotImplementedException();
     }
-
-    public static UnexpectedEnumValueException<T> a<T>(T value) where T : struct, IComparable
-    {
-        return CreateUnexpectedEnumException(value);
-    }
-
-    public static UnexpectedEnumValueException<T> InvalidEnumValue<T>(T value) where T : struct, IComparable
-    {
-        return CreateUnexpectedEnumException(value);
-    }
-
-    public static UnexpectedEnumValueException<T> UnhandledCase<T>(T value) where T : struct, IComparable
-    {
-        return CreateUnexpectedEnumException(value);
-    }
-
-    public static Exception b(bool supported)
-    {
-        return CreateNotSupportedException(supported);
-    }
-
-    public static Exception NotSupported(bool supported)
-    {
-        return CreateNotSupportedException(supported);
-    }
-
-    public static Exception ThrowUnimplemented(bool supported)
-    {
-        return CreateNotSupportedException(supported);
-    }
 }

@@ -17,26 +17,6 @@ internal static class ExceptionHelper
           C1.StringExtensions.InvariantFormat(C1.LiveLinq.Indexing.EMIndexing.IndexCollection_DuplicateKeySelector,
                                               keySelector, keySelector.Body));
     }
-    internal static System.ArgumentException IndexExists(System.Linq.Expressions.LambdaExpression keySelector)
-    {
-        return CreateDuplicateKeyException(keySelector);
-    }
-    internal static System.ArgumentException KeySelectorAlreadyExists(System.Linq.Expressions.LambdaExpression keySelector)
-    {
-        return CreateDuplicateKeyException(keySelector);
-    }
-    internal static System.Exception ItemNotFound(object item)
-    {
-        return CreateItemNotAddedException(item);
-    }
-    internal static System.Exception ArgumentRowNotFound(object row)
-    {
-        return CreateItemNotAddedException(row);
-    }
-    internal static System.Exception a(object row)
-    {
-        return CreateItemNotAddedException(row);
-    }
     internal static C1.LiveLinq.Indexing.IndexingException NewInconsistentIndexingDataException(object item)
     {
         return new C1.LiveLinq.Indexing.IndexingException(

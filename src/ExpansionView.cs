@@ -374,7 +374,7 @@ internal abstract class ExpansionView<T0, T1, T2> : UnaryView<T0, T2>, IKeyedOpe
                     bool newInnerView = false;
 
                     // The selector is evaluated again only when as_ is false.
-                    if (!resultRow.as_)
+                    if (!resultRow.IsPinned)
                     {
                         // Evaluate the selector with the new source row and compare the result with the old one
                         IObservableSource<T1> newInner = SelectSource(resultRow.Item);
@@ -479,7 +479,7 @@ internal abstract class ExpansionView<T0, T1, T2> : UnaryView<T0, T2>, IKeyedOpe
     {
         // Inner changes are relayed to this view's listeners. The subscription is kept so
         // StopListening can end it.
-        view.Subscription = view.Listeners.bj(Listeners);
+        view.Subscription = view.Listeners.Subscribe(Listeners);
         view.MaintenanceMode = MaintenanceMode;
     }
 
@@ -512,6 +512,23 @@ internal abstract class ExpansionView<T0, T1, T2> : UnaryView<T0, T2>, IKeyedOpe
 
         StartListening(entry.View);
         NotifyRowChange(entry, RowChangeType.Add, index);
+    }
+
+    /// <summary>
+    /// The inner sources are not arguments of this view, so their changes never show in the source
+    /// logs. A deferred view therefore maintains its inner views each time it is maintained.
+    /// </summary>
+    public override bool Maintain(bool force = false)
+    {
+        bool changed = base.Maintain(force);
+        if (DeferredMaintenance && RowEntries != null && !IsUpdatingRows && !IsDisposedOrDisposing)
+        {
+            foreach (var entry in RowEntries.Values)
+            {
+                entry.View.Maintain(false);
+            }
+        }
+        return changed;
     }
 
     internal sealed override bool MaintainFromLogs()

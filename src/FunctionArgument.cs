@@ -69,21 +69,6 @@ internal class FunctionArgument<TSource, TResult> : ViewArgument<TSource>
 		return Select(row.Item);
 	}
 
-	internal KeySelectorCache<TSource, TResult> bw_
-	{
-		get { return KeySelectorCache; }
-	}
-
-	internal Func<TSource, TResult> a()
-	{
-		return GetDelegate();
-	}
-
-	internal TResult b(TSource item)
-	{
-		return Select(item);
-	}
-
 	public FunctionArgument<TSource, TResult> Copy()
 	{
 		return new FunctionArgument<TSource, TResult>(View, Function);

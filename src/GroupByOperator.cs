@@ -282,7 +282,7 @@ internal class GroupByOperator<TSource, TKey, TElement> : SourcedQuery<IGrouping
         _hasStringContentType = true;
       // The first component whose hints call for an index is remembered, so that the fallback path
       // can report the missing index instead of grouping without one.
-      if (C1.LiveLinq.Hints.f(keyInfo.Hints) && _requiredIndexIndex == -1)
+      if (C1.LiveLinq.Hints.IsRequiredIndex(keyInfo.Hints) && _requiredIndexIndex == -1)
         _requiredIndexIndex = i;
       // The flag stays set only when every component is computed; in that case both index
       // strategies are skipped.
@@ -294,7 +294,7 @@ internal class GroupByOperator<TSource, TKey, TElement> : SourcedQuery<IGrouping
     this.CalculateOrderKeys();
   }
   public GroupByOperator(SourceBase<TSource> source, TypedKeyComponent<TKey> keyInfo, Function<TSource, TElement> elementSelector)
-    : this(source, new[] { keyInfo }, IdentitySelector<TKey>.a.Expression, elementSelector) { }
+    : this(source, new[] { keyInfo }, IdentitySelector<TKey>.Identity.Expression, elementSelector) { }
 
   public GroupByOperator(SourceBase<TSource> source, Function<TSource, TKey> keySelector, Order order, Function<TSource, TElement> elementSelector)
     : this(source, new TypedKeyComponent<TKey>(keySelector, order), elementSelector) { }
@@ -364,7 +364,7 @@ internal class GroupByOperator<TSource, TKey, TElement> : SourcedQuery<IGrouping
     // last build, unless every component is computed and so no index is ever used.
     if (_enumerable == null
       || _comparerCulture != CultureInfo.CurrentCulture
-      || (!_hasCompareIndexedFlag && Input.Indexes.cc_ != _enumerableVersion))
+      || (!_hasCompareIndexedFlag && Input.Indexes.ChangeCount != _enumerableVersion))
     {
       // Only string components have culture-dependent comparers, so the comparers are rebuilt only
       // when a string component exists and the culture has changed.
@@ -375,7 +375,7 @@ internal class GroupByOperator<TSource, TKey, TElement> : SourcedQuery<IGrouping
       // source's indexes, then group without indexes. The first result that is not null wins.
       _enumerable = TryGroupByAndSort() ?? TryGroupByScanningIndexes() ?? FallbackGroupBy();
 
-      _enumerableVersion = Input.Indexes.cc_;
+      _enumerableVersion = Input.Indexes.ChangeCount;
       _comparerCulture = CultureInfo.CurrentCulture;
     }
   }
@@ -408,14 +408,14 @@ internal class GroupByOperator<TSource, TKey, TElement> : SourcedQuery<IGrouping
     {
       source = levels.Peek();
       KeyBinding mapInfo;
-      if (!source.Definition2.Algorithm.bl ||
+      if (!source.Definition2.Algorithm.SupportsKeyIteration ||
           !indexedComponents.TryGetValue(source.Definition2.KeySelector, out mapInfo) ||
-          mapInfo.Component.Order != C1.LiveLinq.Order.Unordered && !source.Definition2.Algorithm.bk ||
+          mapInfo.Component.Order != C1.LiveLinq.Order.Unordered && !source.Definition2.Algorithm.SupportsSorting ||
           _keyComponents[position].Order != C1.LiveLinq.Order.Unordered && (
             position != mapInfo.Index ||
             source.Order == null ||
-            position >= source.Order.k_.Count ||
-            source.Order.k_[position].Ascending != _keyComponents[position].IsAscending))
+            position >= source.Order.Keys.Count ||
+            source.Order.Keys[position].Ascending != _keyComponents[position].IsAscending))
         break;
       levels.Pop();
       // mapping[i] records at which depth component i was found; CalcKeyBuilder turns that depth
@@ -623,7 +623,7 @@ internal class GroupByOperator<TSource, TKey, TElement> : SourcedQuery<IGrouping
     // A component that required an index must never be grouped without one, so the fallback
     // throws.
     if (_requiredIndexIndex != -1)
-      throw C1.LiveLinq.Hints.j(_keyComponents[_requiredIndexIndex].KeySelector, null);
+      throw C1.LiveLinq.Hints.CreateForcedIndexingFailure(_keyComponents[_requiredIndexIndex].KeySelector, null);
     if (!HasOrderedKeys)
       return this.NotIndexGroupBy();
     // Ordered keys are grouped through the composite comparer; the direction of each component is
@@ -662,7 +662,7 @@ internal class GroupByOperator<TSource, TKey, TElement> : SourcedQuery<IGrouping
       var body = keyExpression.Body;
       // The hints are read from the key body, which may be rewritten; the selector is rebuilt only
       // if the body changed, and it keeps the original parameter.
-      Hints = C1.LiveLinq.Hints.c(ref body);
+      Hints = C1.LiveLinq.Hints.ExtractHint(ref body);
       if (body == keyExpression.Body)
         KeySelector = keyExpression;
       else
@@ -836,18 +836,18 @@ internal class GroupByOperator<TSource, TKey, TElement> : SourcedQuery<IGrouping
     internal override IIndexScanner<TSource> FindIndex(IIndexedSource<TSource> source)
     {
       var idx = source.Indexes.Find<TResult>(SourceKeySelector.Expression);
-      if (idx == null && C1.LiveLinq.Hints.g(Hints))
-        throw C1.LiveLinq.Hints.j(SourceKeySelector.Expression, null);
+      if (idx == null && C1.LiveLinq.Hints.IsRequiredIndex(Hints))
+        throw C1.LiveLinq.Hints.CreateForcedIndexingFailure(SourceKeySelector.Expression, null);
 
       if (idx != null)
       {
-        if (!idx.Definition.Algorithm.bl && C1.LiveLinq.Hints.g(Hints))
+        if (!idx.Definition.Algorithm.SupportsKeyIteration && C1.LiveLinq.Hints.IsRequiredIndex(Hints))
         {
           throw new QueryOptimizationException(StringExtensions.InvariantFormat(
             EMOptimization.LogOp_IndexDoesntSupportGroupBy, this, idx.Definition.Algorithm));
         }
 
-        if (Order != Order.Unordered && !idx.Definition.Algorithm.bk)
+        if (Order != Order.Unordered && !idx.Definition.Algorithm.SupportsSorting)
         {
           throw new QueryOptimizationException(StringExtensions.InvariantFormat(
             EMOptimization.LogOp_IndexDoesntSupportOrdering, this, idx.Definition.Algorithm));

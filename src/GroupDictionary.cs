@@ -25,10 +25,4 @@ internal class GroupDictionary<TKey, TValue> : IndexQueryBase2<TKey, TValue>
         bool created;
         return FindOrCreateChildNode(key, out created);
     }
-
-    /// <summary>Same as <see cref="GetOrAdd"/>.</summary>
-    public RBNodeBase<TKey> e(TKey key)
-    {
-        return GetOrAdd(key);
-    }
 }

@@ -13,13 +13,6 @@ internal class GroupEntry<TKey, TValue> : RBNodeBase<TKey>
 
     public TValue Value { get; set; }
 
-    /// <summary>Same as <see cref="Value"/>.</summary>
-    public TValue a
-    {
-        get { return Value; }
-        set { Value = value; }
-    }
-
     public override void CopyFrom(RBNodeBase<TKey> source)
     {
         base.CopyFrom(source);

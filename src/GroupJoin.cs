@@ -69,19 +69,6 @@ internal abstract class GroupJoinView<TOuter, TInner, TKey, TResult> :
             return EqualityComparer<TKey>.Default.Equals(Key, key);
         }
 
-        public bool HasResult(TResult result)
-        {
-            return EqualityComparer<TResult>.Default.Equals(Item, result);
-        }
-
-        /// <summary>
-        /// A pinned row keeps its membership, so it keeps its group while it is edited.
-        /// </summary>
-        internal bool IgnoreSourceChange
-        {
-            get { return PinningState.KeepMembership; }
-        }
-
         internal GroupJoinRow(ViewRow<TOuter> outer,
             IdentityGroupView<TInner, TKey, TInner> inners, 
             TResult item, 
@@ -110,14 +97,6 @@ internal abstract class GroupJoinView<TOuter, TInner, TKey, TResult> :
         public new GroupJoinTransformation GetBindingValues()
         {
             return (GroupJoinTransformation) CloneDetached();
-        }
-
-        /// <summary>
-        /// Result info of the inner (group) argument.
-        /// </summary>
-        internal IViewResultInfo csv
-        {
-            get { return secondSource; }
         }
     }
 
@@ -507,7 +486,7 @@ internal abstract class GroupJoinView<TOuter, TInner, TKey, TResult> :
     {
         TKey oldKey;
         if (!innerKeys.TryGetValue(changedRow, out oldKey))
-            throw ExceptionHelper.ArgumentRowNotFound(changedRow);
+            throw ExceptionHelper.CreateItemNotAddedException(changedRow);
 
         Trace.WriteLineIf(traceEnabled, "Old key of {0} is {1}", changedRow.Item, oldKey);
 
@@ -585,7 +564,7 @@ internal abstract class GroupJoinView<TOuter, TInner, TKey, TResult> :
         // An inner row that is missing from the key map is treated as an error and is not ignored.
         if (!innerKeys.Remove(outOfUniverse, out key))
         {
-            throw ExceptionHelper.ArgumentRowNotFound(outOfUniverse);
+            throw ExceptionHelper.CreateItemNotAddedException(outOfUniverse);
         }
 
         ForEachRowWithKey(key, (row, index) =>
@@ -593,7 +572,7 @@ internal abstract class GroupJoinView<TOuter, TInner, TKey, TResult> :
             // Every group for the key must hold the removed row; if it does not, the view is out
             // of sync and the operation fails.
             if (!row.group.ApplyModify(outOfUniverse, innerItem))
-                throw ExceptionHelper.ArgumentRowNotFound(outOfUniverse);
+                throw ExceptionHelper.CreateItemNotAddedException(outOfUniverse);
             NotifyRowChanged(row, index);
         });
     }
@@ -611,7 +590,7 @@ internal abstract class GroupJoinView<TOuter, TInner, TKey, TResult> :
         ResultTransformation.TryInsert(outRow, index, !outerItemChanged);
 
         // Rows flagged to ignore source changes keep their current group and result.
-        if (outRow.IgnoreSourceChange)
+        if (outRow.PinningState.KeepMembership)
             return;
 
         TKey newKey = FirstArgument.SelectRow(outRow.Value);
@@ -635,7 +614,7 @@ internal abstract class GroupJoinView<TOuter, TInner, TKey, TResult> :
 
         // value changed if result is not equal to new result or the transformation depends on 
         // the outer parameter.
-        bool valueChanged = !outRow.HasResult(newItem) ||
+        bool valueChanged = !outRow.ValueEquals(newItem) ||
                             ResultTransformation.CanInsert;
 
         var oldItem = outRow.Item;

@@ -204,7 +204,7 @@ internal abstract class GroupViewBase2<TSource, TKey, TElement> : UnaryView<TSou
 	/// </summary>
 	internal void MoveRow(ViewRow<TSource> elem, GroupRow<TSource, TKey, TElement> elemNewGroup, int newIndex)
 	{
-		if (elem.IsDeleted || elemNewGroup.IsDeleted)
+		if (elem.IsDetached || elemNewGroup.IsDetached)
 			return;
 		var elemGroupKey = GetRowKey(elem);
 		if (elemNewGroup.MatchesKey(elemGroupKey))
@@ -262,7 +262,7 @@ internal abstract class GroupViewBase2<TSource, TKey, TElement> : UnaryView<TSou
 
 						// Same group, or a deleted row or group: only a Modify notice is raised
 						// and membership stays as it is.
-						if (ReferenceEquals(elemGroup, elemNewGroup) || change.Row.IsDeleted || elemNewGroup.IsDeleted)
+						if (ReferenceEquals(elemGroup, elemNewGroup) || change.Row.IsDetached || elemNewGroup.IsDetached)
 						{
 							OnChanged(elemNewGroup, RowChangeType.Modify, elemOrdinal);
 						}
@@ -436,7 +436,7 @@ internal abstract class GroupViewBase2<TSource, TKey, TElement> : UnaryView<TSou
 		if (base.SkipValidationFor(elem))
 			return true;
 
-		var allElemsUpdated = elem.Item.GetImpl<TSource>().AsRowSequence().Cast<ViewRow<TElement>>().Any(x => !x.IsDeleted);
+		var allElemsUpdated = elem.Item.GetImpl<TSource>().AsRowSequence().Cast<ViewRow<TElement>>().Any(x => !x.IsDetached);
 		return !allElemsUpdated;
 	}
 
@@ -455,8 +455,8 @@ internal abstract class GroupViewBase2<TSource, TKey, TElement> : UnaryView<TSou
 	public override void PurgeEmptyGroups()
 	{
 		// ToList takes a snapshot first, so the view can be changed while the empty groups are
-		// removed.
-		foreach (GroupRow<TSource, TKey, TElement> group in this.Where(g => g.Item.Count() == 0).ToList())
+		// removed (counting a group's items may already maintain this view).
+		foreach (GroupRow<TSource, TKey, TElement> group in this.ToList().Where(g => g.Item.Count() == 0))
 			RemoveRow(group, -1);
 	}
 

@@ -29,7 +29,7 @@ internal abstract class RedBlackTree2<T> : NodeTraversal<T>.IRootHolder
             case Order.Descending:
                 return new DescendingRangeEnumerable(this, lowerBound, lowerInclusive, upperBound, upperInclusive, predicate);
             default:
-                throw ExceptionFactory.InvalidEnumValue(order);
+                throw ExceptionFactory.CreateUnexpectedEnumException(order);
         }
     }
 
@@ -830,7 +830,7 @@ internal abstract class RedBlackTree2<T> : NodeTraversal<T>.IRootHolder
             case Order.Descending:
                 return TailDescending(limit, inclusive, keyPredicate);
             default:
-                throw ExceptionFactory.InvalidEnumValue(order);
+                throw ExceptionFactory.CreateUnexpectedEnumException(order);
         }
     }
 
@@ -1031,7 +1031,7 @@ internal abstract class RedBlackTree2<T> : NodeTraversal<T>.IRootHolder
                 {
                     // AdvanceTo moves the lagging cursor forward towards the other key; failing
                     // means it ran out, and no more pairs can exist.
-                    if (!innerCursor.AdvanceTo(outerCursor.CurrentNode.Key))
+                    if (!innerCursor.AdvanceTo(outerCursor.Current.Key))
                     {
                         yield break;
                     }
@@ -1039,7 +1039,7 @@ internal abstract class RedBlackTree2<T> : NodeTraversal<T>.IRootHolder
                 }
                 if (cmp < 0)
                 {
-                    if (!outerCursor.AdvanceTo(innerCursor.CurrentNode.Key))
+                    if (!outerCursor.AdvanceTo(innerCursor.Current.Key))
                     {
                         yield break;
                     }
@@ -1058,7 +1058,7 @@ internal abstract class RedBlackTree2<T> : NodeTraversal<T>.IRootHolder
 
                 // After a match the outer side steps on and the inner side catches up to it;
                 // either running out ends the join.
-                if (!outerCursor.MoveNext() || !innerCursor.AdvanceTo(outerCursor.CurrentNode.Key))
+                if (!outerCursor.MoveNext() || !innerCursor.AdvanceTo(outerCursor.Current.Key))
                 {
                     yield break;
                 }
@@ -1092,7 +1092,7 @@ internal abstract class RedBlackTree2<T> : NodeTraversal<T>.IRootHolder
                 {
                     // Descending mirror: the cursor with the larger key retreats towards the other
                     // one.
-                    if (!outerCursor.RetreatTo(innerCursor.CurrentNode.Key))
+                    if (!outerCursor.RetreatTo(innerCursor.Current.Key))
                     {
                         yield break;
                     }
@@ -1100,7 +1100,7 @@ internal abstract class RedBlackTree2<T> : NodeTraversal<T>.IRootHolder
                 }
                 if (cmp < 0)
                 {
-                    if (!innerCursor.RetreatTo(outerCursor.CurrentNode.Key))
+                    if (!innerCursor.RetreatTo(outerCursor.Current.Key))
                     {
                         yield break;
                     }
@@ -1116,7 +1116,7 @@ internal abstract class RedBlackTree2<T> : NodeTraversal<T>.IRootHolder
                     };
                 }
 
-                if (!outerCursor.MovePrevious() || !innerCursor.RetreatTo(outerCursor.CurrentNode.Key))
+                if (!outerCursor.MovePrevious() || !innerCursor.RetreatTo(outerCursor.Current.Key))
                 {
                     yield break;
                 }
@@ -1197,7 +1197,7 @@ internal abstract class RedBlackTree2<T> : NodeTraversal<T>.IRootHolder
 
                 // Reached after a match or when the inner side is behind; once the inner tree runs
                 // out, the remaining outer nodes follow unpaired.
-                if (!innerCursor.AdvanceTo(outerCursor.CurrentNode.Key))
+                if (!innerCursor.AdvanceTo(outerCursor.Current.Key))
                 {
                     break;
                 }
@@ -1275,7 +1275,7 @@ internal abstract class RedBlackTree2<T> : NodeTraversal<T>.IRootHolder
                     }
                 }
 
-                if (!innerCursor.RetreatTo(outerCursor.CurrentNode.Key))
+                if (!innerCursor.RetreatTo(outerCursor.Current.Key))
                 {
                     break;
                 }

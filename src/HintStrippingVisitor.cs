@@ -10,7 +10,7 @@ internal class HintStrippingVisitor : AssociativeExpressionRewriter
 {
     override protected Expression Visit(Expression packetExpression)
     {
-        IExpressionConverter hint = Hints.GetHint(packetExpression);
+        IExpressionConverter hint = Hints.GetConverter(packetExpression);
         if (hint != null)
         {
             packetExpression = hint.Rewrite(packetExpression);

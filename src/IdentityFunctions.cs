@@ -8,9 +8,4 @@ internal static class IdentityFunctions<T1, T2>
 
     public static C1.LiveLinq.Expressions.Function<T1, T2, int> ReturnZero
         = new C1.LiveLinq.Expressions.Function<T1, T2, int>((x, y) => 0);
-
-    internal static C1.LiveLinq.Expressions.Function<T1, T2, bool> a
-    {
-        get { return AlwaysTrue; }
-    }
 }

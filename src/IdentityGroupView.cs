@@ -54,12 +54,12 @@ internal class IdentityGroupView<TSource, TKey, TElement> : GroupViewBase<TSourc
 
 	protected override void ReplaceAt(int index, TSource item)
 	{
-		rows.SetAt(index, (TElement)(object)item);
+		rows.DispatchWithContext(index, (TElement)(object)item);
 	}
 
 	protected override IEnumerator<ViewRow<TElement>> GetEnumeratorCore()
 	{
-		return rows.GetRowEnumerator();
+		return rows.GetRows();
 	}
 
 	protected override TElement CreateNewRow()

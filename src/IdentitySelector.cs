@@ -16,19 +16,4 @@ internal class IdentitySelector<T>
     {
         get { return Identity.Expression; }
     }
-
-    internal static C1.LiveLinq.Expressions.Function<T, T> a
-    {
-        get { return Identity; }
-    }
-
-    internal static C1.LiveLinq.Expressions.Function<T, T> Instance
-    {
-        get { return Identity; }
-    }
-
-    internal static System.Linq.Expressions.LambdaExpression c
-    {
-        get { return ExpressionTree; }
-    }
 }

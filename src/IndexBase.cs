@@ -17,7 +17,7 @@ internal partial class SearchIndex<T>
 
 		private TKey EvaluateKey(T item)
 		{
-			return LiveLinqExtensions.InvokeSelector(definition2.KeyFunctionObject.AsDelegate(), item);
+			return LiveLinqExtensions.CallKeySelector(definition2.KeyFunctionObject.AsDelegate(), item);
 		}
 
 		public void Rebuild2()
@@ -324,7 +324,7 @@ internal partial class SearchIndex<T>
 					// InvalidOperationException.
 					if (cachedReverseJoin == null)
 					{
-						Func<TElement1, T, TResult> baseSelector = joinSpec.ResultSelector.SwapArguments().AsDelegate();
+						Func<TElement1, T, TResult> baseSelector = joinSpec.ResultSelector.Swap().AsDelegate();
 						Func<TElement1, T, TResult> resultSelector = (i, o) =>
 						{
 							try

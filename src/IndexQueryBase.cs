@@ -13,19 +13,6 @@ internal abstract class IndexQueryBase<T0> : FilterSource<T0>
     public readonly IndexCandidate<T0> IndexSource;
     public readonly C1.LiveLinq.Order RequestedOrder;
 
-    /// <summary>
-    /// The order the plan asks of the index scanner.
-    /// </summary>
-    public C1.LiveLinq.Order SortOrder
-    {
-        get { return RequestedOrder; }
-    }
-
-    public IndexCandidate<T0> Candidate
-    {
-        get { return IndexSource; }
-    }
-
     public abstract Type KeyType { get; }
 
     public abstract IndexQuery<T0> GetIndexQuery();
@@ -76,8 +63,8 @@ internal abstract class IndexQueryBase<T0> : FilterSource<T0>
     protected sealed override IndexCandidate<T0> CreatePlan(LambdaExpression predicate, bool temporary)
     {
         bool isTemporary = temporary;
-        // FindSubindex may change isTemporary, and the candidate records that value.
-        Subindex<T0> def = IndexSource.definition.Subindexes.FindSubindex(predicate, ref isTemporary);
+        // FindOrCreate may change isTemporary, and the candidate records that value.
+        Subindex<T0> def = IndexSource.definition.Subindexes.FindOrCreate(predicate, ref isTemporary);
 
         // No matching subindex gives the empty candidate.
         if (def == null)

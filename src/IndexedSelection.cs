@@ -52,7 +52,7 @@ internal class IndexedSelection<T> : SourcedQuery<T, T>, IFilterOperator, IUnary
     /// </summary>
     public IndexedSelection(SourceBase<T> source, Function<T, bool> f, bool alwaysUseSelect, OrderSpec<T> order)
         : base(OperatorType.Selection, source) {
-        Initialize(ExpressionHelper.PrepareSearchFunction<T, bool>(f), order, alwaysUseSelect);
+        Initialize(ExpressionHelper.Normalize<T, bool>(f), order, alwaysUseSelect);
     }
     private void Initialize(Function<T, bool> preparedPredicate, OrderSpec<T> order, bool alwaysUseSelect) {
         Argument.NotNull(preparedPredicate, "preparedPredicate");
@@ -91,7 +91,7 @@ internal class IndexedSelection<T> : SourcedQuery<T, T>, IFilterOperator, IUnary
     }
 
     private QueryOptimizationException ExceptionForForce(Expression forceNode) {
-        return Hints.OptimizationFailed(forceNode, Predicate3.Expression);
+        return Hints.CreateForcedIndexingFailure(forceNode, Predicate3.Expression);
     }
 
     /// <summary>
@@ -99,7 +99,7 @@ internal class IndexedSelection<T> : SourcedQuery<T, T>, IFilterOperator, IUnary
     /// rather than a silent scan.
     /// </summary>
     private FilteredSource<T> CreateCompiledWhere(IEnumerable<T> source, Expression predicate) {
-        if (Hints.IsForced(predicate)) {
+        if (Hints.ContainsIndexingHint(predicate)) {
             throw ExceptionForForce(predicate);
         }
 
@@ -168,8 +168,8 @@ internal class IndexedSelection<T> : SourcedQuery<T, T>, IFilterOperator, IUnary
     /// components, 0 gives the first direction, 1 the second, and 2 or -1 give Unordered.
     /// </summary>
     private C1.LiveLinq.Order GetSorting(int completedComponents) {
-        if (SortSpec != null && completedComponents >= 0 && completedComponents < SortSpec.Components.Count) {
-            if (SortSpec.Components[completedComponents].Ascending) {
+        if (SortSpec != null && completedComponents >= 0 && completedComponents < SortSpec.Keys.Count) {
+            if (SortSpec.Keys[completedComponents].Ascending) {
                 return C1.LiveLinq.Order.Ascending;
             } else {
                 return C1.LiveLinq.Order.Descending;
@@ -196,10 +196,10 @@ internal class IndexedSelection<T> : SourcedQuery<T, T>, IFilterOperator, IUnary
             }
         } else {
             // Rebuild when the indexes or the current culture change
-            if (_cache == null || this.Input.Indexes.Version != _indexesVersion ||
+            if (_cache == null || this.Input.Indexes.ChangeCount != _indexesVersion ||
                 CultureInfo.CurrentCulture != _culture) {
                 _cache = CreateResultCache();
-                _indexesVersion = this.Input.Indexes.Version;
+                _indexesVersion = this.Input.Indexes.ChangeCount;
                 _culture = CultureInfo.CurrentCulture;
             }
         }
@@ -279,17 +279,17 @@ internal class IndexedSelection<T> : SourcedQuery<T, T>, IFilterOperator, IUnary
             }
         }
 
-        ConverterResult hints = Hints.Get(ref forcedNode);
+        ConverterResult hints = Hints.ExtractHint(ref forcedNode);
         if (hints == ConverterResult.Computed) {
             return null;
         }
 
-        IndexCandidate<T> meta = context.PlanExpression(forcedNode, Hints.ToQueryHints(hints));
+        IndexCandidate<T> meta = context.PlanExpression(forcedNode, Hints.IsOptionalIndex(hints));
         if (meta.IsEmpty) {
             // With no index on the compared expression, x.Date.Year style tests are still tried
             // against an index on the date itself.
             FilterSource<T> next = CreateComparingYearWhere(context, tree, forcedNode, opType, valueExpression, order);
-            if (next == null && Hints.IsForced(hints)) {
+            if (next == null && Hints.IsRequiredIndex(hints)) {
                 throw ExceptionForForce(tree);
             }
             return next;
@@ -297,8 +297,8 @@ internal class IndexedSelection<T> : SourcedQuery<T, T>, IFilterOperator, IUnary
 
         // Equality works with any index; ordering comparisons need an algorithm that allows range
         // search.
-        if (opType != ExpressionType.Equal && !meta.definition.Algorithm.AllowsRangeSearch) {
-            if (Hints.IsForced(hints))
+        if (opType != ExpressionType.Equal && !meta.definition.Algorithm.SupportsRangeQueries) {
+            if (Hints.IsRequiredIndex(hints))
                 throw new QueryOptimizationException(StringExtensions.InvariantFormat(
                     EMOptimization.LogOp_IndexDoesntSupportRangeSearch, forcedNode, meta.definition.Algorithm));
             return null;
@@ -306,7 +306,7 @@ internal class IndexedSelection<T> : SourcedQuery<T, T>, IFilterOperator, IUnary
 
         C1.LiveLinq.Order sorting = GetSorting(order);
         // If the index cannot deliver ordered output, the plan is left unordered.
-        if (sorting != C1.LiveLinq.Order.Unordered && !meta.definition.Algorithm.AllowsOrdering)
+        if (sorting != C1.LiveLinq.Order.Unordered && !meta.definition.Algorithm.SupportsSorting)
             sorting = C1.LiveLinq.Order.Unordered;
 
         switch (opType) {
@@ -321,7 +321,7 @@ internal class IndexedSelection<T> : SourcedQuery<T, T>, IFilterOperator, IUnary
         case ExpressionType.LessThanOrEqual:
             return CreateCompiledWhere(meta, valueExpression, true, false, sorting);
         default:
-            throw ExceptionFactory.UnhandledCase(opType);
+            throw ExceptionFactory.CreateUnexpectedEnumException(opType);
         }
     }
     /// <summary>
@@ -341,20 +341,20 @@ internal class IndexedSelection<T> : SourcedQuery<T, T>, IFilterOperator, IUnary
         }
 
         forcedExpr = memberAccess.Expression;
-        ConverterResult hints = Hints.Get(ref forcedExpr);
+        ConverterResult hints = Hints.ExtractHint(ref forcedExpr);
         if (hints == ConverterResult.Computed) {
             return null;
         }
-        IndexCandidate<T> meta = cache.PlanExpression(forcedExpr, Hints.ToQueryHints(hints));
+        IndexCandidate<T> meta = cache.PlanExpression(forcedExpr, Hints.IsOptionalIndex(hints));
         if (meta.IsEmpty) {
-            if (Hints.IsForced(hints)) {
+            if (Hints.IsRequiredIndex(hints)) {
                 throw ExceptionForForce(tree);
             }
             return null;
         }
 
-        if (!meta.definition.Algorithm.AllowsRangeSearch) {
-            if (Hints.IsForced(hints))
+        if (!meta.definition.Algorithm.SupportsRangeQueries) {
+            if (Hints.IsRequiredIndex(hints))
                 throw new QueryOptimizationException(StringExtensions.InvariantFormat(
                     EMOptimization.LogOp_IndexDoesntSupportRangeSearch, forcedExpr, meta.definition.Algorithm));
             return null;
@@ -379,7 +379,7 @@ internal class IndexedSelection<T> : SourcedQuery<T, T>, IFilterOperator, IUnary
             // Year <= v ends at the upper limit of v, exclusive, so the whole year v is kept.
             return CreateCompiledWhere(meta, ExpressionHelper.GetUpperLimit(valueExpression), false, false, sorting);
         default:
-            throw ExceptionFactory.UnhandledCase(opType);
+            throw ExceptionFactory.CreateUnexpectedEnumException(opType);
         }
     }
     private FilterSource<T> CreateConjunctedWhere(FilterSource<T> cache, Expression tree, int order) {
@@ -441,7 +441,7 @@ internal class IndexedSelection<T> : SourcedQuery<T, T>, IFilterOperator, IUnary
                 if (x == null || y == null) {
                     return null;
                 }
-                if (!ReferenceEquals(x.Candidate.definition, y.Candidate.definition)) {
+                if (!ReferenceEquals(x.IndexSource.definition, y.IndexSource.definition)) {
                     return null;
                 }
                 return CreateCompiledWhere(x, y);
@@ -450,7 +450,7 @@ internal class IndexedSelection<T> : SourcedQuery<T, T>, IFilterOperator, IUnary
         return success;
     }
     private FilterSource<T> CreateStartsWithWhere(FilterSource<T> cache, Expression tree, int order) {
-        ConverterResult hints = Hints.Get(ref tree);
+        ConverterResult hints = Hints.ExtractHint(ref tree);
         if (hints == ConverterResult.Computed) {
             return null;
         }
@@ -467,20 +467,20 @@ internal class IndexedSelection<T> : SourcedQuery<T, T>, IFilterOperator, IUnary
         }
 
         tree = call.Object;
-        hints = Hints.Get(ref tree);
+        hints = Hints.ExtractHint(ref tree);
         if (hints == ConverterResult.Computed) {
             return null;
         }
-        IndexCandidate<T> meta = cache.PlanExpression(tree, Hints.ToQueryHints(hints));
+        IndexCandidate<T> meta = cache.PlanExpression(tree, Hints.IsOptionalIndex(hints));
         if (meta.IsEmpty) {
-            if (Hints.IsForced(hints)) {
+            if (Hints.IsRequiredIndex(hints)) {
                 throw ExceptionForForce(tree);
             }
             return null;
         }
 
-        if (!meta.definition.Algorithm.SupportsStartsWithToken) {
-            if (Hints.IsForced(hints)) {
+        if (!meta.definition.Algorithm.PrefixSearch) {
+            if (Hints.IsRequiredIndex(hints)) {
                 throw new QueryOptimizationException(StringExtensions.InvariantFormat(
                     EMOptimization.LogOp_IndexDoesntSupportStartsWith, tree, meta.definition.Algorithm));
             }
@@ -539,13 +539,13 @@ internal class IndexedSelection<T> : SourcedQuery<T, T>, IFilterOperator, IUnary
             return null;
         }
 
-        ConverterResult hints = Hints.Get(ref element);
+        ConverterResult hints = Hints.ExtractHint(ref element);
         if (hints == ConverterResult.Computed) {
             return null;
         }
-        IndexCandidate<T> meta = cache.PlanExpression(element, Hints.ToQueryHints(hints));
+        IndexCandidate<T> meta = cache.PlanExpression(element, Hints.IsOptionalIndex(hints));
         if (meta.IsEmpty) {
-            if (Hints.IsForced(hints)) {
+            if (Hints.IsRequiredIndex(hints)) {
                 throw ExceptionForForce(tree);
             }
             return null;
@@ -561,11 +561,11 @@ internal class IndexedSelection<T> : SourcedQuery<T, T>, IFilterOperator, IUnary
             if (_orderMode == null) {
                 if (FilterOnly) {
                     _orderMode = OrderMode.Preserved;
-                } else if (SortSpec == null || SortSpec.Components.Count == 0) {
+                } else if (SortSpec == null || SortSpec.Keys.Count == 0) {
                     _orderMode = null;
                 } else {
                     _orderMode = new KeyComponentOrder(new ReadOnlyCollection<IKeyComponent>(
-                        SortSpec.Components.Cast<IKeyComponent>().ToList()));
+                        SortSpec.Keys.Cast<IKeyComponent>().ToList()));
                 }
             }
             return _orderMode;

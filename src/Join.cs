@@ -158,7 +158,7 @@ internal sealed class JoinQuery<TOuter, TInner, TKeyType, TResultElement>
                 if (SortOrder == C1.LiveLinq.Order.Undefined)
                     return Enumerable.Join<TOuter, TInner, TKeyType, TResultElement>(outer.items, inner.items, outer.keySelector.AsDelegate(), inner.keySelector.AsDelegate(), ResultSelector.AsDelegate());
 
-                _resultOrder = OrderSpec<TResultElement>.ForJoin<TInner, TOuter, TResultElement, TKeyType>(SortOrder, outerInput.KeySelector, innerInput.KeySelector, ResultSelector);
+                _resultOrder = OrderSpec<TResultElement>.Combine<TInner, TOuter, TResultElement, TKeyType>(SortOrder, outerInput.KeySelector, innerInput.KeySelector, ResultSelector);
 
                 // Create a (new) key comparer if necessary
                 if (innerKeyComparer == null)
@@ -286,7 +286,7 @@ internal abstract class JoinBase<TOuter, TInner, TKeyType, TResultElement>
     private static ConverterResult ApplyHints<TSource>(ref Expression<Func<TSource, TKeyType>> keySelector)
     {
         Expression body = keySelector.Body;
-        ConverterResult result = Hints.StripHints(ref body);
+        ConverterResult result = Hints.ExtractHint(ref body);
         if (body != keySelector.Body)
             keySelector = Expression.Lambda<Func<TSource, TKeyType>>(body, keySelector.Parameters[0]);
         return result;
@@ -309,9 +309,9 @@ internal abstract class JoinBase<TOuter, TInner, TKeyType, TResultElement>
 
         // A default index may be created only when the hint permits it and the source allows
         // defaults; a hint that requires an index turns a failed lookup into an exception.
-        IIndexScanner<TSource, TKeyType> scanner = source.Indexes.FindScanner<TKeyType>(keySelector, Hints.AllowsIndexCreation(result) && source.Indexes.UseDefault);
-        if (scanner == null && Hints.RequiresIndex(result))
-            throw Hints.IndexNotFound(keySelector.Expression, null);
+        IIndexScanner<TSource, TKeyType> scanner = source.Indexes.FindOrCreateScanner<TKeyType>(keySelector, Hints.IsOptionalIndex(result) && source.Indexes.IsIndexed);
+        if (scanner == null && Hints.IsRequiredIndex(result))
+            throw Hints.CreateForcedIndexingFailure(keySelector.Expression, null);
         return scanner;
     }
 
@@ -350,7 +350,7 @@ internal abstract class JoinBase<TOuter, TInner, TKeyType, TResultElement>
             // disagree with current comparisons.
             if (prepared.indexScanner != null)
             {
-                if (!prepared.indexScanner.Definition.Algorithm.CanBeUsedForJoins
+                if (!prepared.indexScanner.Definition.Algorithm.SupportsJoin
                     || KeySelector.Expression.Body.Type == typeof(string) && prepared.indexScanner.Definition.Locale != CultureInfo.CurrentCulture)
                     prepared.indexScanner = null;
             }
@@ -361,12 +361,12 @@ internal abstract class JoinBase<TOuter, TInner, TKeyType, TResultElement>
 
         internal bool IsIndexStale
         {
-            get { return Source.Indexes.ModificationCount != indexVersion; }
+            get { return Source.Indexes.ChangeCount != indexVersion; }
         }
 
         internal void MarkIndexVersion()
         {
-            indexVersion = Source.Indexes.ModificationCount;
+            indexVersion = Source.Indexes.ChangeCount;
         }
 
         public bool IsValid

@@ -38,8 +38,8 @@ internal abstract class JoinView2<T0, T1, T2, T3> : JoinView3<T0, T1, T2, T3>
         // The join is over view rows rather than items, so each match keeps both source rows and
         // can be tracked when either side changes.
         JoinedRows = ((IEnumerable<ViewRow<T0>>)FirstArgument.View).Join((IEnumerable<ViewRow<T1>>)SecondArgument.View,
-            FirstArgument.bw_.AsDelegate(),
-            SecondArgument.bw_.AsDelegate(),
+            FirstArgument.KeySelectorCache.AsDelegate(),
+            SecondArgument.KeySelectorCache.AsDelegate(),
             (o, i) => {
                 return this.BuildJoinRow(o, i); 
             });
@@ -52,7 +52,7 @@ internal abstract class JoinView2<T0, T1, T2, T3> : JoinView3<T0, T1, T2, T3>
     {
         // The key is read from the outer item, and the projection is computed once per match and
         // stored in the row.
-        return CreateJoinRow2(o, i, FirstArgument.b(o.Item), Transform.Invoke22(o.Item, i.Item));
+        return CreateJoinRow2(o, i, FirstArgument.Select(o.Item), Transform.Invoke22(o.Item, i.Item));
     }
 
     protected virtual JoinRow CreateJoinRow2(ViewRow<T0> o, ViewRow<T1> i, T2 left, T3 selection)
@@ -63,8 +63,8 @@ internal abstract class JoinView2<T0, T1, T2, T3> : JoinView3<T0, T1, T2, T3>
     protected override IEnumerable<T3> CreateQuery()
     {
         return FirstArgument.View.AsItems().Join(SecondArgument.View.AsItems(),
-            FirstArgument.a(),
-            SecondArgument.a(),
+            FirstArgument.GetDelegate(),
+            SecondArgument.GetDelegate(),
             Transform.GetBindingValues());
     }
 
@@ -112,7 +112,7 @@ internal abstract class JoinView2<T0, T1, T2, T3> : JoinView3<T0, T1, T2, T3>
             base.NotifyRemoved();
             // The change is raised only if the owner is a JoinView and the match was still
             // registered, so one match never reports removal twice.
-            var viewImpl = av_ as JoinView<T0, T1, T2, T3>;
+            var viewImpl = OwnerView as JoinView<T0, T1, T2, T3>;
 
             if (viewImpl != null && viewImpl.TryRemoveMatch(this))
                 viewImpl.OnChanged(this, RowChangeType.Remove);

@@ -63,7 +63,7 @@ internal class JoinedViewRow<T0, T1, TResult> : ViewRow<TResult>
   /// </summary>
   internal override ViewRow GetSourceRow()
   {
-    switch ((av_ as BinaryViewImpl<T0, T1, TResult>).Side)
+    switch ((OwnerView as BinaryViewImpl<T0, T1, TResult>).Side)
     {
       case OptionKind.First: return null;
       case OptionKind.Second: return First;

@@ -76,7 +76,7 @@ sealed class KeySetPlan<T, TKey> : KeyedQuery<T, TKey>
 			foreach( var key in this.Entries )
 				this.findQueryKeys[idx++] = key.GetValue();
 
-			return this.findQuery = this.GetIndexScanner().FindKeys( this.findQueryKeys, this.SortOrder );
+			return this.findQuery = this.GetIndexScanner().FindKeys( this.findQueryKeys, this.RequestedOrder );
 		}
 		else
 		{
@@ -92,7 +92,7 @@ sealed class KeySetPlan<T, TKey> : KeyedQuery<T, TKey>
 				this.findQueryKeys[idx++] = newKey;
 			}
 			if( this.findQuery == null )
-				this.findQuery = this.GetIndexScanner().FindKeys( this.findQueryKeys, this.SortOrder );
+				this.findQuery = this.GetIndexScanner().FindKeys( this.findQueryKeys, this.RequestedOrder );
 			return this.findQuery;
 		}
 	}

@@ -45,13 +45,6 @@ internal static class ListChangedAdapter {
     }
 
     /// <summary>
-    /// Same as ToNotifyCollectionChangedEventArgs: null for a Modify.
-    /// </summary>
-    internal static System.Collections.Specialized.NotifyCollectionChangedEventArgs b<T>(C1.LiveLinq.SourceChangeEventArgs<T> e) {
-        return ToNotifyCollectionChangedEventArgs(e);
-    }
-
-    /// <summary>
     /// Like ToNotifyCollectionChangedEventArgs, but never null: a Modify is reported as the item
     /// replacing itself at e.Ordinal.
     /// </summary>

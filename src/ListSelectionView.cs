@@ -153,7 +153,7 @@ internal sealed class ListSelectionView<T> : SelectionView<T>
     {
       if (realOrdinal == -1) realOrdinal = GetRealOrdinal(currentRow, changeOrdinal);
 
-      _rows.c(realOrdinal, change.Row.Item);
+      _rows.DispatchWithContext(realOrdinal, change.Row.Item);
     }
 
     else if (targetViewNeedsItem)
@@ -226,7 +226,7 @@ internal sealed class ListSelectionView<T> : SelectionView<T>
     if (ordinal >= _rows.count) localOrdinal = _rows.count - 1;
     var realOrdinal = _rows.LastIndexOfAt(row, localOrdinal);
     if (realOrdinal >= 0)
-      _rows.c(realOrdinal, oldItem);
+      _rows.DispatchWithContext(realOrdinal, oldItem);
   }
 
   internal override void ValidateAnyway(bool deep)

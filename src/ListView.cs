@@ -159,7 +159,7 @@ internal class ListView<TSource, TResult> : ProjectionView<TSource, TResult>
 		if(_order != ViewOrder.Preserved) {
 			ordinal = GetOrdinal(row);
 			if(ordinal == -1)
-				throw ExceptionHelper.ItemNotFound(row);
+				throw ExceptionHelper.CreateItemNotAddedException(row);
 		} else if(ordinal < 0 || ordinal >= Count) {
 			throw new InvalidOperationException(
 				EMLiveViews.View_InvalidOrdinalInOrderedView.InvariantFormat(

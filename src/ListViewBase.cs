@@ -22,11 +22,6 @@ internal class ListViewBase<T>
         private set { _source = value; }
     }
 
-    protected IListSource2<T> List
-    {
-        get { return Source; }
-    }
-
     public int Count
     {
         get { return Source.Count; }
@@ -44,11 +39,6 @@ internal class ListViewBase<T>
     {
         return PropertyDescriptorExtensions.CreateValueComparer(getValue, valueType, direction == ListSortDirection.Ascending, 
                  PropertyDescriptorExtensions.SortErrorMode.CompareTypeNames);
-    }
-
-    internal static IComparer<T> a(Func<T, object> getValue, Type valueType, ListSortDirection direction)
-    {
-        return CreateComparer(getValue, valueType, direction);
     }
 
     /// <summary>
@@ -109,14 +99,6 @@ internal class ListViewBase<T>
         {
             Source.Reset();
         }
-    }
-
-    /// <summary>
-    /// Sorts the source with the comparer, which becomes the sort state; null only clears it.
-    /// </summary>
-    protected void ApplyComparer(IComparer<T> comparer)
-    {
-        Sort(comparer);
     }
 
     public IComparer<T> Comparer

@@ -8,7 +8,7 @@ using C1.LiveLinq.LiveViews;
 internal class MappedAggregateView<TSource, TResult> : SeededAggregateView<TSource, TResult, TResult, TResult>
 {
     internal MappedAggregateView(ViewArgument<TSource> argument, Function<TResult, TResult, TResult> accumulate, Function<TResult, TResult, TResult> remove, Function<TSource, TResult> selector)
-        : base(argument, default(TResult), accumulate, remove, IdentityFunctions<TResult, TResult>.a, selector, IdentitySelector<TResult>.a)
+        : base(argument, default(TResult), accumulate, remove, IdentityFunctions<TResult, TResult>.AlwaysTrue, selector, IdentitySelector<TResult>.Identity)
     {
     }
 

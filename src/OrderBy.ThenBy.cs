@@ -133,7 +133,7 @@ internal sealed class SortedView<T> : UnaryView<T, T>, IOrderByOperator, IUnaryO
             else
             {
                 if (a.Row == null) Ensure.Fail("Row expected");
-                else if (a.Row.IsRemoved)
+                else if (a.Row.IsDetached)
                 {
                     // this is a removed item in the log that we will skip
                     continue;
@@ -310,7 +310,7 @@ internal sealed class SortedView<T> : UnaryView<T, T>, IOrderByOperator, IUnaryO
                         if (k.ChangeType == RowChangeType.Replace) newItem = k.TypedInfo;
                         OnChanged(new RowChange<T>(log[i].Row, k.ChangeType, i, k.info));
                         // A row already marked removed keeps its slot and is not re-sorted.
-                        bool keepInPlace = e.Row.IsRemoved;
+                        bool keepInPlace = e.Row.IsDetached;
                         if (!keepInPlace)
                         {
                             // New keys go into a fresh array so the stored keys can still be
@@ -348,7 +348,7 @@ internal sealed class SortedView<T> : UnaryView<T, T>, IOrderByOperator, IUnaryO
                     case RowChangeType.Remove:
                         if (k.modification != null)
                             OnChanged(new RowChange<T>(e.Row,
-                                k.modification.IsLimitTransition ? RowChangeType.Remove : RowChangeType.Add,
+                                k.modification.isModify ? RowChangeType.Remove : RowChangeType.Add,
                                                        i, k.info));
 
                         newItem = k.TypedInfo;

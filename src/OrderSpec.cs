@@ -226,102 +226,6 @@ sealed class OrderSpec<T> : IEquatable<OrderSpec<T>>
         return null;
     }
 
-    /// <summary>
-    /// The order of an equi-join result: the join key carried through the result selector.
-    /// </summary>
-    internal static OrderSpec<TOut> ForJoin<TArg1, TArg0, TOut, K>(Order order, Function<TArg0, K> selector0, Function<TArg1, K> selector1, Function<TArg0, TArg1, TOut> projectFn)
-    {
-        return Combine<TArg1, TArg0, TOut, K>(order, selector0, selector1, projectFn);
-    }
-
-    /// <summary>
-    /// The order of a group join result: the outer key carried through the result selector.
-    /// </summary>
-    internal static OrderSpec<TOut> FromJoin<TArg1, TArg0, TOut, K>(Order order, Function<TArg0, K> selector0, Function<TArg1, K> selector1, Function<TArg0, TArg1, TOut> projectFn)
-    {
-        return Combine<TArg1, TArg0, TOut, K>(order, selector0, selector1, projectFn);
-    }
-
-    internal OrderSpec<E> Transform<E>(Function<E, T> keySelectorTransformation)
-    {
-        return Project(keySelectorTransformation);
-    }
-
-    /// <summary>
-    /// The sort keys (same as <see cref="Keys"/>).
-    /// </summary>
-    internal ReadOnlyCollection<OrderKey<T>> Components
-    {
-        get { return Keys; }
-    }
-
-    internal ReadOnlyCollection<OrderKey<T>> k_
-    {
-        get { return Keys; }
-    }
-
-    internal ReadOnlyCollection<OrderKey<T>> keys
-    {
-        get { return Keys; }
-    }
-
-    /// <summary>
-    /// Same as <see cref="FromExpression{K}"/>.
-    /// </summary>
-    internal static OrderSpec<T> c<K>(Expression<Func<T, K>> keySelectorExpression, bool ascending)
-    {
-        return FromExpression(keySelectorExpression, ascending);
-    }
-
-    /// <summary>
-    /// Same as <see cref="FromExpression{K}"/>.
-    /// </summary>
-    internal static OrderSpec<T> OrderBy<K>(Expression<Func<T, K>> keySelectorExpression, bool ascending)
-    {
-        return FromExpression(keySelectorExpression, ascending);
-    }
-
-    /// <summary>
-    /// Same as <see cref="FromFunction{K}"/>.
-    /// </summary>
-    internal static OrderSpec<T> d<K>(Function<T, K> keySelector, bool ascending)
-    {
-        return FromFunction(keySelector, ascending);
-    }
-
-    /// <summary>
-    /// Same as <see cref="ForJoin{TArg1,TArg0,TOut,K}"/>.
-    /// </summary>
-    internal static OrderSpec<TOut> m<TArg1, TArg0, TOut, K>(Order order, Function<TArg0, K> selector0, Function<TArg1, K> selector1, Function<TArg0, TArg1, TOut> projectFn)
-    {
-        return ForJoin<TArg1, TArg0, TOut, K>(order, selector0, selector1, projectFn);
-    }
-
-    /// <summary>
-    /// An order that is still open can take a further key with <see cref="ThenBy{K}"/>.
-    /// </summary>
-    internal bool CanThenBy
-    {
-        get { return isOrdered; }
-    }
-
-    /// <summary>
-    /// The same keys, open for a further key or not as <paramref name="ordered"/> says.
-    /// </summary>
-    internal OrderSpec<T> CanDropThenBy(bool ordered)
-    {
-        return WithOrdering(ordered);
-    }
-
-    /// <summary>
-    /// Carries this order over to the results of a projection, given how each result reaches back
-    /// to the item it was made from.
-    /// </summary>
-    internal OrderSpec<E> MapThrough<E>(Function<E, T> keySelectorTransformation)
-    {
-        return Project(keySelectorTransformation);
-    }
-
     public override string ToString()
     {
         // Cached, since Keys is set only while an instance is built.
@@ -333,7 +237,7 @@ sealed class OrderSpec<T> : IEquatable<OrderSpec<T>>
 
     public string ToString(bool forXml)
     {
-        return LiveLinqExtensions.ToStringImpl(KeyComponents, forXml);
+        return LiveLinqExtensions.GroupByToString(KeyComponents, forXml);
     }
 
     public IList<IKeyComponent> KeyComponents

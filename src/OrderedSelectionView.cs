@@ -59,7 +59,7 @@ internal sealed class OrderedSelectionView<T> : SelectionView<T>
     }
     else if (!isNotInTargetView && !targetViewNeedsItem)
     {
-      _rows.c(rowOrdinal, change.Row.Item);
+      _rows.DispatchWithContext(rowOrdinal, change.Row.Item);
     }
     else if (targetViewNeedsItem)
     {
@@ -82,7 +82,7 @@ internal sealed class OrderedSelectionView<T> : SelectionView<T>
       ordinal = _rows.IndexOf(row);
     }
     if (ordinal >= 0)
-      _rows.c(ordinal, oldItem);
+      _rows.DispatchWithContext(ordinal, oldItem);
   }
 
   public override ViewRow<T> this[int ordinal] => _rows[ordinal];

@@ -11,12 +11,4 @@ internal class OrdinalRowStore<T> : RowChangeSink<ViewRow<T>, T>
 
     public OrdinalRowStore(Action<RowChange<T>> onChange) : base(onChange)
     {}
-
-    /// <summary>
-    /// Removes the row at the ordinal and reports the removal with the item it held.
-    /// </summary>
-    internal void c(int ordinal, T item)
-    {
-        DispatchWithContext(ordinal, item);
-    }
 }

@@ -72,9 +72,9 @@ sealed class RangePlan<T, TKey> : KeyedQuery<T, TKey>, ICompletable
 		if( findQuery == null || !object.Equals( comparand, findComparand ) )
 		{
 			if( Descending )
-				findQuery = this.GetIndexScanner().FindGreater( comparand, Inclusive, (Func<TKey, bool>)(Lambda<Func<TKey, bool>>)KeyFilter, SortOrder );
+				findQuery = this.GetIndexScanner().FindGreater( comparand, Inclusive, (Func<TKey, bool>)(Lambda<Func<TKey, bool>>)KeyFilter, RequestedOrder );
 			else
-				findQuery = this.GetIndexScanner().FindLess( comparand, Inclusive, (Func<TKey, bool>)(Lambda<Func<TKey, bool>>)KeyFilter, SortOrder );
+				findQuery = this.GetIndexScanner().FindLess( comparand, Inclusive, (Func<TKey, bool>)(Lambda<Func<TKey, bool>>)KeyFilter, RequestedOrder );
 
 			findComparand = comparand;
 		}
@@ -211,12 +211,12 @@ sealed class RangePlan<T, TKey> : KeyedQuery<T, TKey>, ICompletable
 		var find = scanner as RangePlan<T, TKey>;
 		if( find != null
 			&& find.Descending != this.Descending // lesser && greater || greater && lesser
-			&& find.SortOrder == this.SortOrder ) // of the same order
+			&& find.RequestedOrder == this.RequestedOrder ) // of the same order
 		{
 			if( this.Descending )
-				return new BetweenPlan<T, TKey>( this.IndexSource, this.Bound, this.Inclusive, find.Bound, find.Inclusive, this.SortOrder );
+				return new BetweenPlan<T, TKey>( this.IndexSource, this.Bound, this.Inclusive, find.Bound, find.Inclusive, this.RequestedOrder );
 			else
-				return new BetweenPlan<T, TKey>( this.IndexSource, find.Bound, find.Inclusive, this.Bound, this.Inclusive, this.SortOrder );
+				return new BetweenPlan<T, TKey>( this.IndexSource, find.Bound, find.Inclusive, this.Bound, this.Inclusive, this.RequestedOrder );
 		}
 
 		return base.TryMerge( scanner, transformation );

@@ -39,7 +39,7 @@ internal sealed class IndexScanSource<T> : FilterSource<T>
         // ordering was asked for and the index collection allows defaults.
         IIndexScanner<T> index = _scanSource.Indexes.Find(predicate);
 
-        if (index == null && orderResult && _scanSource.Indexes.UseDefault)
+        if (index == null && orderResult && _scanSource.Indexes.IsIndexed)
         {
             index = _scanSource.Indexes.FindOrCreateDefault(predicate);
         }
@@ -88,7 +88,7 @@ internal class PrefixFilter<T> : KeyedQuery<T, string>
     public override IndexQuery<T> GetIndexQuery()
     {
         // if the Key has changed, create a new query
-        var otherStr = _left.GetSideEvaluator();
+        var otherStr = _left.GetValue();
         if (this._innerQuery == null || _innerOther != otherStr)
         {
             _innerQuery = this.GetIndexScanner().FindStartingWith(otherStr, (Func<string, bool>)KeyFilter, KeyOperator);

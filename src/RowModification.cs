@@ -8,9 +8,6 @@ internal class RowModification
 
 	public bool IsReplace { get { return !this.isModify; } }
 
-	/// <summary>True when the change only modified the item in place (it crossed a limit), not replaced it.</summary>
-	public bool IsLimitTransition { get { return this.isModify; } }
-
 	public RowModification(bool isModify, object payload)
 	{
 		this.isModify = isModify;

@@ -116,7 +116,7 @@ partial class SearchIndex<T> {
 					// check, marks it as built.
 					if (!orderBuilt) {
 						var inner = joinSpec;
-						orderCache = OrderSpec<f>.m<T3, T2, f, TKey>(inner.Ordering, OuterKeySelector, InnerKeySelector, joinSpec.ResultSelector);
+						orderCache = OrderSpec<f>.Combine<T3, T2, f, TKey>(inner.Ordering, OuterKeySelector, InnerKeySelector, joinSpec.ResultSelector);
 						orderBuilt = true;
 					}
 
@@ -176,12 +176,12 @@ partial class SearchIndex<T> {
 				foreach (var item in source3) {
 					// The dictionary hands back one entry per key; its list is created on the
 					// first item with that key, so keys with no items get no list.
-					var val = (GroupEntry<TKey, System.Collections.Generic.List<h>>)keys.e(selector(item));
+					var val = (GroupEntry<TKey, System.Collections.Generic.List<h>>)keys.GetOrAdd(selector(item));
 
-					if (val.a == null)
-						val.a = new System.Collections.Generic.List<h>();
+					if (val.Value == null)
+						val.Value = new System.Collections.Generic.List<h>();
 
-					val.a.Add(item);
+					val.Value.Add(item);
 				}
 				// The index is paired with the grouped keys; an index node with no matching key
 				// comes back with a null Right and gets an empty group.
@@ -192,7 +192,7 @@ partial class SearchIndex<T> {
 
 					if (item.Right != null) {
 						var v = (GroupEntry<TKey, System.Collections.Generic.List<h>>)item.Right;
-						val = v.a;
+						val = v.Value;
 					}
 
 					if (key.ItemCount == 1) {
@@ -257,7 +257,7 @@ partial class SearchIndex<T> {
 					case C1.LiveLinq.Indexing.Search.JoinOperator.Greater: return EnumerateAbove(nodes, false);
 					case C1.LiveLinq.Indexing.Search.JoinOperator.GreaterOrEqual: return EnumerateAbove(nodes, true);
 					// Only the four comparison operators are handled; any other value throws.
-					default: throw ExceptionFactory.a<C1.LiveLinq.Indexing.Search.JoinOperator>(join.Operator);
+					default: throw ExceptionFactory.CreateUnexpectedEnumException<C1.LiveLinq.Indexing.Search.JoinOperator>(join.Operator);
 				}
 			}
 			System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()

@@ -356,7 +356,7 @@ internal partial class SearchIndex<T>
                         {
                             if (((Subindex<T>)definition).a)
                                 throw new InvalidOperationException(
-                                    EMIndexing.RBIndex_SubindexIsDead.InvariantFormat(definition.a));
+                                    EMIndexing.RBIndex_SubindexIsDead.InvariantFormat(definition.Selector));
 
                             // Subindex trees are stored by depth, so Depth indexes SubindexNodes
                             // directly; a wrong key type yields null from the cast.
@@ -419,7 +419,7 @@ internal partial class SearchIndex<T>
                     // index key in ascending order.
                     if (cachedOrder == null)
                     {
-                        cachedOrder = OrderSpec<T>.d<TKey>(Tree.definition2.KeyFunctionObject, true);
+                        cachedOrder = OrderSpec<T>.FromFunction<TKey>(Tree.definition2.KeyFunctionObject, true);
                     }
                     return cachedOrder;
                 }
@@ -491,7 +491,7 @@ internal partial class SearchIndex<T>
                     {
                         // Groups are ordered ascending by key; the spec is cached after the first
                         // read.
-                        return groupOrder ?? (groupOrder = OrderSpec<IndexedGroup<TKey, T>>.c<TKey>(
+                        return groupOrder ?? (groupOrder = OrderSpec<IndexedGroup<TKey, T>>.FromExpression<TKey>(
                                             x => x.Key,
                                             true)); 
                     }

@@ -90,7 +90,7 @@ internal partial class SearchIndex<T>
 						// The keys are copied and sorted with owner.ehq on the first MoveNext
 						// only, so the key sequence is read once per enumeration.
 						this.sortedKeys = new ItemBuffer<TKey>(this.keys);
-						this.sortedKeys.Sort(owner.ehq);
+						this.sortedKeys.Sort(owner.Comparer);
 						// Descending order starts at the last sorted key. With no keys this gives
 						// -1 (descending) or 0 with Count 0 (ascending), and either loop ends at
 						// once.
@@ -113,7 +113,7 @@ internal partial class SearchIndex<T>
 					{
 						// Keys for which q gives null are skipped. Duplicate keys in the input
 						// sort next to each other and each one yields a node again.
-						C1.LiveLinq.DataStructures.RBNodeBase<TKey> node = owner.q(this.sortedKeys.Items[this.position]);
+						C1.LiveLinq.DataStructures.RBNodeBase<TKey> node = owner.FindNode(this.sortedKeys.Items[this.position]);
 						if (node != null)
 						{
 							this.current = node;
@@ -128,7 +128,7 @@ internal partial class SearchIndex<T>
 				{
 					for (; this.position < this.sortedKeys.Count; this.position++)
 					{
-						C1.LiveLinq.DataStructures.RBNodeBase<TKey> node = owner.q(this.sortedKeys.Items[this.position]);
+						C1.LiveLinq.DataStructures.RBNodeBase<TKey> node = owner.FindNode(this.sortedKeys.Items[this.position]);
 						if (node != null)
 						{
 							this.current = node;
@@ -235,7 +235,7 @@ internal partial class SearchIndex<T>
 		{
 			get
 			{
-				return this.Tree.ehp;
+				return this.Tree.Count;
 			}
 		}
 		
@@ -454,7 +454,7 @@ internal partial class SearchIndex<T>
 		{
 			get
 			{
-				return this.a;
+				return this.Selector;
 			}
 		}
 		

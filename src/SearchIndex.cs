@@ -349,7 +349,7 @@ internal partial class SearchIndex<T>
             }
             // Fallback: the second index is scanned and joined as a plain sequence; ordering is
             // requested only when its algorithm supports ordered scans.
-            order = secondIndex.Definition.Algorithm.SupportsReverseOrder ? options.Ordering : Order.Unordered;
+            order = secondIndex.Definition.Algorithm.SupportsSorting ? options.Ordering : Order.Unordered;
             return Join<TSource, TResult>(secondIndex.All(order), IndexScanExtensions.GetDefinitionFunction<TSource, TKey>(secondIndex), options);
         }
 
@@ -401,7 +401,7 @@ internal partial class SearchIndex<T>
         /// </summary>
         protected IndexNode[] GetBuckets()
         {
-            if (Root == null)
+            if (Root2 == null)
                 return EmptyNodes;
 
             // The array is sized by Count, the number of distinct keys, which matches one entry
@@ -409,7 +409,7 @@ internal partial class SearchIndex<T>
             IndexNode[] destinationArray = new IndexNode[Count];
             Stack<IndexNode> stack = new Stack<IndexNode>();
             int nextIndex;
-            IndexNode node = (IndexNode)Root;
+            IndexNode node = (IndexNode)Root2;
             // Push the whole left spine first; each pop then yields the next smallest key and
             // pushes the left spine of its right subtree.
             while (node != null)
@@ -543,7 +543,7 @@ internal partial class SearchIndex<T>
 
         bool IIndexScanner<T>.ContainsKey(object key)
         {
-            return GetNode(IndexedQueryExtensions.ConvertTo<TKey>(key)) != null;
+            return FindNode(IndexedQueryExtensions.ConvertTo<TKey>(key)) != null;
         }
 
         public IEnumerator<T> GetEnumerator()
@@ -568,7 +568,7 @@ internal partial class SearchIndex<T>
         /// </summary>
         public IndexQuery<T, TKey> All(Order order)
         {
-            return CreateQuery(GetNodesAll(order), order);
+            return CreateQuery(NodesInOrder(order), order);
         }
 
         IndexQuery<T> IIndexScanner<T>.All(Order order)
@@ -599,7 +599,7 @@ internal partial class SearchIndex<T>
         {
             // Returns default(T) when the key is absent, which cannot be told apart from a stored
             // default value; with several items it gives the bucket's remembered first item.
-            var node = GetNode(key) as IndexNode;
+            var node = FindNode(key) as IndexNode;
             if (node == null)
                 return default(T);
             return node.GetSingleItem();
@@ -684,23 +684,23 @@ internal partial class SearchIndex<T>
 
         public IndexQuery<T, TKey> FindGreater(TKey value, bool orEqual, Func<TKey, bool> valueFilter, Order order)
         {
-            return CreateQuery(GetNodesAbove(value, orEqual, valueFilter, order), order);
+            return CreateQuery(Tail(value, orEqual, valueFilter, order), order);
         }
 
         public IndexQuery<T, TKey> FindLess(TKey value, bool orEqual, Func<TKey, bool> valueFilter, Order order)
         {
-            return CreateQuery(GetNodesBelow(value, orEqual, valueFilter, order), order);
+            return CreateQuery(Head(value, orEqual, valueFilter, order), order);
         }
 
         public IndexQuery<T, TKey> FindBetween(TKey lowerValue, bool lowerOrEqual, TKey upperValue, bool upperOrEqual, Func<TKey, bool> valueFilter, Order order)
         {
-            return CreateQuery(GetNodesBetween(lowerValue, lowerOrEqual, upperValue, upperOrEqual, valueFilter, order), order);
+            return CreateQuery(Between(lowerValue, lowerOrEqual, upperValue, upperOrEqual, valueFilter, order), order);
         }
 
         public T GetItem()
         {
             // Assumes a non-empty index; with no root this throws a NullReferenceException.
-            return (Root as IndexNode).GetSingleItem();
+            return (Root2 as IndexNode).GetSingleItem();
         }
 
         public int NodeCount

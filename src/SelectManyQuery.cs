@@ -83,7 +83,7 @@ internal sealed class SelectManyQuery<TSRC, TCollection, TResultType>
                 // The input order carries over only through the inverse of the result selector on
                 // its first argument, which maps results back to source items.
                 if (Input.Order != null)
-                    _order = Input.Order.Transform<TResultType>(ResultSelector.InvertFirst());
+                    _order = Input.Order.Project<TResultType>(ResultSelector.InvertFirst());
                 _orderCalculated = true;
             }
             return _order;

@@ -49,7 +49,7 @@ internal sealed class SetView3<T0, T1, T2, T3>: GroupJoinView<T0, T1, T2, T3>
         var transformation = new GroupJoinView<T0, T1, T2, T4>.GroupJoinTransformation(
             new Function<T0, GroupView<T2, T1>, T4>(resultSelector),
             ResultTransformation.firstSource,
-            ResultTransformation.csv);
+            ResultTransformation.secondSource);
         return new SetView3<T0, T1, T2, T4>(Side.Copy(), transformation);
     }
 
@@ -65,7 +65,7 @@ internal sealed class SetView3<T0, T1, T2, T3>: GroupJoinView<T0, T1, T2, T3>
         // A missing outer row means the change log and this dictionary are out of step, so it
         // throws rather than adding a row.
         if (!data.TryGetValue(row, out result))
-            throw ExceptionHelper.a(row);
+            throw ExceptionHelper.CreateItemNotAddedException(row);
         return result;
     }
 

@@ -7,7 +7,7 @@ using C1.LiveLinq.LiveViews;
 internal class SimpleAggregateView<T> : SeededAggregateView<T, T, T, T>
 {
     internal SimpleAggregateView(ViewArgument<T> argument, Function<T, T, T> accumulate, Function<T, T, T> remove)
-        : base(argument, default(T), accumulate, remove, IdentityFunctions<T, T>.a, IdentitySelector<T>.a, IdentitySelector<T>.a)
+        : base(argument, default(T), accumulate, remove, IdentityFunctions<T, T>.AlwaysTrue, IdentitySelector<T>.Identity, IdentitySelector<T>.Identity)
     {
     }
 

@@ -16,7 +16,7 @@ internal class SortableListView<T0> : ListViewBase<T0>
 		_filter = new PropertyFilter((x, propertyName) => list.GetPropertyValue((T0)x, propertyName));
 	}
 
-	public SortableView<T0> View { get { return (SortableView<T0>)base.List; } }
+	public SortableView<T0> View { get { return (SortableView<T0>)base.Source; } }
 
 	public ListSortDescriptionCollection SortDescriptions
 	{
@@ -65,7 +65,7 @@ internal class SortableListView<T0> : ListViewBase<T0>
 				x => lsd.PropertyDescriptor.GetValue(x),
 				lsd.PropertyDescriptor.PropertyType,
 				lsd.SortDirection));
-		ApplyComparer(sortComparer);
+		Sort(sortComparer);
 		// The descriptions are stored only after the comparer was applied, so a failure while
 		// sorting leaves the previous ones in place.
 		SortDescriptions = sorts;

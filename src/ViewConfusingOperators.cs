@@ -118,7 +118,7 @@ internal class NullableSumCountAggregateView<TSource, TKey, TValue> : SumCountAg
 		return new SumCount<TKey?>
 		{
 			Sum = !key.HasValue ? state.Sum : addFunction.Invoke(state.Sum.GetValueOrDefault(), key),
-			Count = state.Count + 1
+			Count = !key.HasValue ? state.Count : state.Count + 1
 		};
 	}
 
@@ -147,7 +147,7 @@ internal class CountAggregateView<TSource> : SeededAggregateView<TSource, int, i
 	internal override bool AcceptsNullItems { get { return true; } }
 
 	internal CountAggregateView(ViewArgument<TSource> argument)
-		: base(argument, 0, Increment, Decrement, IdentityFunctions<int, int>.a, CountOne, IdentitySelector<int>.a)
+		: base(argument, 0, Increment, Decrement, IdentityFunctions<int, int>.AlwaysTrue, CountOne, IdentitySelector<int>.Identity)
 	{
 	}
 
@@ -219,7 +219,7 @@ internal class CountWhereView<TSource> : CountAggregateView<TSource>
 internal class LatestValueView<TSource> : IdentityAggregateView<TSource, TSource>
 {
 	internal LatestValueView(ViewArgument<TSource> argument, Function<TSource, TSource, TSource> aggregation)
-		: base(argument, aggregation, KeepCurrent, IsNotCurrent, IdentitySelector<TSource>.a)
+		: base(argument, aggregation, KeepCurrent, IsNotCurrent, IdentitySelector<TSource>.Identity)
 	{
 	}
 
@@ -278,7 +278,7 @@ internal class NullableReduceView<TKey> : LatestValueView<TKey?>
 internal class ReduceView<TSource, TKey> : NonEmptyAggregateView<TSource, TKey, TKey>
 {
 	internal ReduceView(ViewArgument<TSource> argument, Function<TKey, TKey, TKey> aggregation, Function<TSource, TKey> key)
-		: base(argument, aggregation, KeepCurrent, IsNotCurrent, key, IdentitySelector<TKey>.a)
+		: base(argument, aggregation, KeepCurrent, IsNotCurrent, key, IdentitySelector<TKey>.Identity)
 	{
 	}
 

@@ -107,20 +107,6 @@ internal class RowChangeSink<TRow, T1> : RowChangeSinkBase<TRow, T1> where TRow 
   {
   }
 
-  /// <summary>
-  /// Takes the row at the index out of the list; its removal is reported with the item it had
-  /// (an identity group drops a source row this way, see IdentityGroupView.ReplaceAt).
-  /// </summary>
-  internal void SetAt(int index, T1 item)
-  {
-    DispatchWithContext(index, item);
-  }
-
-  internal IEnumerator<ViewRow<T1>> GetRowEnumerator()
-  {
-    return GetRows();
-  }
-
   internal IEnumerator<ViewRow<T1>> GetRows()
   {
     using (var rows = GetListEnumerator())

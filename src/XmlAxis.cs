@@ -57,7 +57,7 @@ internal abstract class XmlAxis<T0, T1> : IViewRowHandler<T0> where T0 : XContai
             case 0:
                 return;
             case 1:
-                T1 node = change.Node as T1;
+                T1 node = change.Subtree as T1;
                 if (node != null && this.IsMatch(node))
                 {
                     this.OnDirectChange(row, change);
@@ -76,7 +76,7 @@ internal abstract class XmlAxis<T0, T1> : IViewRowHandler<T0> where T0 : XContai
 
     private void OnDirectChange(ViewRow<T0> row, NodeChange change)
     {
-        T1 node = change.Node as T1;
+        T1 node = change.Subtree as T1;
         switch (change.Kind)
         {
             case ExpressionPhase.Phase1:
@@ -107,7 +107,7 @@ internal abstract class XmlAxis<T0, T1> : IViewRowHandler<T0> where T0 : XContai
 
     protected void OnNodeRemoved(ViewRow<T0> row, NodeChange change)
     {
-        T1 node = change.Node as T1;
+        T1 node = change.Subtree as T1;
         if (this.IsMatch(node))
             this.NotifyModified(row, node, change);
     }
@@ -115,7 +115,7 @@ internal abstract class XmlAxis<T0, T1> : IViewRowHandler<T0> where T0 : XContai
     protected void OnMoved(ViewRow<T0> row, NodeChange change, int skip)
     {
         NodeNameChange nameChange = change as NodeNameChange;
-        T1 node = change.Node as T1;
+        T1 node = change.Subtree as T1;
         bool matchesNow = this.IsMatch(node);
         // The rename notification carries the old name, so the node's membership before and after
         // can be compared: both kept is a modify, only before is a remove, only after is an add.

@@ -86,7 +86,7 @@ class XmlOperatorWriter : OperatorVisitor<int, XElement>
 
     protected override XElement VisitOrdering(IOrderByOperator a, int b)
     {
-        return new XElement("Ordering", new XAttribute("keys", LiveLinqExtensions.ToDebugString(a.Keys, true)), Write(a.Source));
+        return new XElement("Ordering", new XAttribute("keys", LiveLinqExtensions.GroupByToString(a.Keys, true)), Write(a.Source));
     }
 
     protected override XElement VisitExpansion(IKeyedOperator a, int b)

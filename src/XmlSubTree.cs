@@ -19,14 +19,6 @@ internal class NodeChange : IValidatable
     public XObject[] Ancestors;
     public ExpressionPhase Kind;
 
-    /// <summary>
-    /// The node the change happened to.
-    /// </summary>
-    public XObject Node
-    {
-        get { return this.Subtree; }
-    }
-
     public bool IsRoot
     {
         get

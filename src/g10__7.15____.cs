@@ -33,7 +33,7 @@ internal partial class SearchIndex<T>
         {
           if (cachedOrder == null && sortOrder != C1.LiveLinq.Order.DontCare)
           {
-            cachedOrder = OrderSpec<T>.c<TKey>(Tree.definition2.KeyFunctionObject.Expression, sortOrder == C1.LiveLinq.Order.Ascending);
+            cachedOrder = OrderSpec<T>.FromExpression<TKey>(Tree.definition2.KeyFunctionObject.Expression, sortOrder == C1.LiveLinq.Order.Ascending);
           }
           return cachedOrder;
         }
@@ -117,7 +117,7 @@ internal partial class SearchIndex<T>
           {
             if (groupOrder == null && owner.sortOrder != C1.LiveLinq.Order.DontCare)
             {
-              groupOrder = OrderSpec<IndexedGroup<TKey, T>>.c<TKey>((Expression<Func<IndexedGroup<TKey, T>, TKey>>)(x => x.Key), owner.sortOrder == C1.LiveLinq.Order.Ascending);
+              groupOrder = OrderSpec<IndexedGroup<TKey, T>>.FromExpression<TKey>((Expression<Func<IndexedGroup<TKey, T>, TKey>>)(x => x.Key), owner.sortOrder == C1.LiveLinq.Order.Ascending);
             }
             return groupOrder;
           }
@@ -185,7 +185,7 @@ internal partial class SearchIndex<T>
               // Set to -1 before the call, so an exception thrown while getting the enumerator
               // leaves nothing to dispose.
               state = -1;
-              outerEnumerator = owner.z().GetEnumerator();
+              outerEnumerator = owner.Nodes().GetEnumerator();
               state = -3;
               break;
             case 1:
@@ -318,7 +318,7 @@ internal partial class SearchIndex<T>
           {
             case 0:
               state = -1;
-              nodeEnumerator = owner.aa(order).GetEnumerator();
+              nodeEnumerator = owner.NodesInOrder(order).GetEnumerator();
               state = -3;
               break;
             case 1:
@@ -455,13 +455,13 @@ internal partial class SearchIndex<T>
               // Matching uses the culture of the index definition, so whether a key counts as a
               // prefix match depends on that locale's CompareInfo rules.
               comparer = tree.Definition.Locale.CompareInfo;
-              walker = new TreeWalker<string>(tree.eho);
+              walker = new TreeWalker<string>(tree.Root2);
               state = -3;
               do
               {
                 comparison = ComparePrefix(comparer, walker.Current, value);
               }
-              while (comparison >= 0 && walker.b());
+              while (comparison >= 0 && walker.GoLeft());
               checkCurrent = true;
               break;
             case 1:
@@ -611,13 +611,13 @@ internal partial class SearchIndex<T>
             case 0:
               state = -1;
               comparer = tree.Definition.Locale.CompareInfo;
-              walker = new TreeWalker<string>(tree.eho);
+              walker = new TreeWalker<string>(tree.Root2);
               state = -3;
               do
               {
                 comparison = ComparePrefix(comparer, walker.Current, value);
               }
-              while (comparison <= 0 && walker.d());
+              while (comparison <= 0 && walker.GoRight());
               checkCurrent = true;
               break;
             case 1:
@@ -651,7 +651,7 @@ internal partial class SearchIndex<T>
             }
             checkCurrent = true;
             comparison = ComparePrefix(comparer, walker.Current, value);
-            if (comparison < 0 || !walker.f())
+            if (comparison < 0 || !walker.MovePrevious())
             {
               break;
             }
@@ -763,13 +763,13 @@ internal partial class SearchIndex<T>
           case 0:
             state = -1;
             // An empty tree has no root and yields nothing.
-            if (tree.eho == null)
+            if (tree.Root2 == null)
             {
               return false;
             }
             comparer = tree.Definition.Locale.CompareInfo;
             nodeStack = new Stack<RBNodeBase<string>>();
-            nodeStack.Push(tree.eho);
+            nodeStack.Push(tree.Root2);
             break;
           case 1:
             state = -1;

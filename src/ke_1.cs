@@ -72,10 +72,10 @@ internal abstract class IndexScanner<T, K> : IJoinableScanner<T, K>, IIndexScann
         if (parent.Order == null) return null;
         // When the parent order cannot be extended, it is returned as is, so the index key adds no
         // secondary sort level.
-        if (!parent.Order.CanThenBy) return parent.Order;
+        if (!parent.Order.isOrdered) return parent.Order;
         // With no requested order, the parent order is kept but may drop its open ThenBy slot,
         // since this scan adds no key ordering.
-        if (order == Order.None) return parent.Order.CanDropThenBy(false);
+        if (order == Order.None) return parent.Order.WithOrdering(false);
         // Otherwise the index key becomes the next sort level, ascending or descending as
         // requested.
         return parent.Order.ThenBy(Definition.KeyFunctionObject as Function<T, K>, order == Order.Ascending);
@@ -86,7 +86,7 @@ internal abstract class IndexScanner<T, K> : IJoinableScanner<T, K>, IIndexScann
     /// </summary>
     private OrderSpec<Rn> GetParentOrder<Tn, Rn>(Order order, Function<T, Tn, Rn> thenKeyFunction)
     {
-        var customKeyFunction = thenKeyFunction.GetLeft();
+        var customKeyFunction = thenKeyFunction.InvertFirst();
         // A selector that does not map the left item through yields no usable order, so the
         // results count as unordered.
         if (customKeyFunction == null) return null;
@@ -94,7 +94,7 @@ internal abstract class IndexScanner<T, K> : IJoinableScanner<T, K>, IIndexScann
         if (parentOrder == null) return null;
         // Each sort key of the parent order is re-expressed in terms of the result through the
         // left-side mapping.
-        return parentOrder.MapThrough(customKeyFunction);
+        return parentOrder.Project(customKeyFunction);
     }
     /// <summary>
     /// Returns a query which queries all data items having one of the specified keys and orders
@@ -166,7 +166,7 @@ internal abstract class IndexScanner<T, K> : IJoinableScanner<T, K>, IIndexScann
     {
         // Ordered scanner-to-scanner joins need a merge join; an index algorithm without one can
         // only serve Order.None.
-        if(!Definition.Algorithm.HasMergeJoin && options.Ordering != Order.None) 
+        if(!Definition.Algorithm.SupportsIndexJoin && options.Ordering != Order.None) 
         {
             throw new NotSupportedException();
         }
@@ -228,8 +228,8 @@ internal abstract class IndexScanner<T, K> : IJoinableScanner<T, K>, IIndexScann
     {
         NotNull(value, "value");
         // Prefix search depends on the index algorithm; only algorithms reporting
-        // HasStringPrefixSearch support it.
-        if(!Definition.Algorithm.HasStringPrefixSearch)
+        // PrefixSearch support it.
+        if(!Definition.Algorithm.PrefixSearch)
         {
             throw new NotSupportedException();
         }
@@ -481,7 +481,7 @@ internal abstract class IndexScanner<T, K> : IJoinableScanner<T, K>, IIndexScann
                     {
                         // Group order follows the scan direction: for example, an ascending scan
                         // yields groups in ascending key order.
-                        inheritedOrder = OrderSpec<IndexedGroup<K, T>>.OrderBy<K>(group => group.Key, scanQuery.order == C1.LiveLinq.Order.Ascending);
+                        inheritedOrder = OrderSpec<IndexedGroup<K, T>>.FromExpression<K>(group => group.Key, scanQuery.order == C1.LiveLinq.Order.Ascending);
                     }
                     return inheritedOrder;
                 }

@@ -32,7 +32,7 @@ internal sealed class LiveJoin<T0, T1, T2, T3> : JoinBase<T0, T1, T2, T3>
 	{
 		// The reversed selector is created once on first use and cached.
 		if (_ro == null)
-			_ro = ResultSelector.Reverse();
+			_ro = ResultSelector.Swap();
 		return _ro;
 	}
 
@@ -46,7 +46,7 @@ internal sealed class LiveJoin<T0, T1, T2, T3> : JoinBase<T0, T1, T2, T3>
 			// check would recompute each time.
 			if (!_r)
 			{
-				_ryf = ResultSelector.ReverseYield();
+				_ryf = ResultSelector.InvertFirst();
 				_r = true;
 			}
 			return _ryf;
@@ -134,7 +134,7 @@ internal sealed class LiveJoin<T0, T1, T2, T3> : JoinBase<T0, T1, T2, T3>
 				if (SortOrder == C1.LiveLinq.Order.None)
 					return Enumerable.GroupJoin(o0.items, o1.items, o0.keySelector.AsDelegate(), o1.keySelector.AsDelegate(), ResultSelector.AsDelegate());
 
-				_order = OrderSpec<T3>.FromJoin<IEnumerable<T1>, T0, T3, T2>(SortOrder, outerInput.KeySelector, null, ResultSelector);
+				_order = OrderSpec<T3>.Combine<IEnumerable<T1>, T0, T3, T2>(SortOrder, outerInput.KeySelector, null, ResultSelector);
 				// The merge-join sequence is built once and reused on later rebuilds, so its
 				// comparer keeps the culture current at that first build.
 				if (_mk == null)

@@ -67,14 +67,19 @@ namespace ObservableLinq.Tests
             var max = view.LiveMax();
             // Taking the maximum out of the state is refused, so removing it rebuilds the value.
             var top = view.LiveAggregate((a, n) => Math.Max(a, n), (a, n) => a, (a, n) => n < a);
+            var maxNotices = 0;
+            ((INotifyPropertyChanged)max).PropertyChanged += (s, e) => maxNotices++;
             numbers.Remove(1);
             numbers.Remove(9);
             Assert.Equal(4, min.Value);
             Assert.Equal(9, max.Value);
             Assert.Equal(9, top.Value);
+            Assert.Equal(0, maxNotices);
             numbers.Remove(9);
             Assert.Equal(4, max.Value);
             Assert.Equal(4, top.Value);
+            // The rebuild after the last 9 left is reported once.
+            Assert.Equal(1, maxNotices);
         }
 
         [Fact]
@@ -90,6 +95,8 @@ namespace ObservableLinq.Tests
             var total = view.LiveSum(i => i.Price);
             var discounts = view.LiveSum(i => i.Discount);
             var maxDiscount = view.LiveMax(i => i.Discount);
+            var averageDiscount = view.LiveAverage(i => i.Discount);
+            Assert.Equal(items.Average(i => i.Discount), averageDiscount.Value);
             Assert.Equal(15, total.Value);
             Assert.Equal(5, discounts.Value);
             Assert.Equal(4, maxDiscount.Value);
@@ -99,6 +106,37 @@ namespace ObservableLinq.Tests
             Assert.Equal(22, total.Value);
             Assert.Equal(items.Sum(i => i.Discount), discounts.Value);
             Assert.Equal(items.Max(i => i.Discount), maxDiscount.Value);
+            Assert.Equal(items.Average(i => i.Discount), averageDiscount.Value);
+
+            foreach (var item in items)
+                item.Discount = null;
+            Assert.Null(averageDiscount.Value);
+            Assert.Null(maxDiscount.Value);
+
+            // A view of nullable values whose null rows later get a value or leave.
+            var values = view.Select(i => i.Discount);
+            var max = values.LiveMax();
+            var sum = values.LiveSum();
+            Assert.Null(max.Value);
+            Assert.Equal(0, sum.Value);
+            items[0].Discount = 5;
+            items[1].Discount = 2;
+            items.Remove(items[2]);
+            Assert.Equal(5, max.Value);
+            Assert.Equal(7, sum.Value);
+        }
+
+        [Fact]
+        public void OtherPredicatesSelectorsOrSeedsGiveOtherAggregates()
+        {
+            var view = new IndexedCollection<int> { 1, 5, 8 }.AsLive();
+            Assert.Equal(1, view.LiveCount(n => n > 6).Value);
+            Assert.Equal(2, view.LiveCount(n => n < 6).Value);
+            Assert.Equal(-1, view.LiveMax(n => -n).Value);
+            Assert.Equal(16, view.LiveMax(n => n * 2).Value);
+            Assert.Equal(14, view.LiveAggregate(0, (a, n) => a + n, (a, n) => a - n, (a, n) => true).Value);
+            Assert.Equal(114, view.LiveAggregate(100, (a, n) => a + n, (a, n) => a - n, (a, n) => true).Value);
+            Assert.Same(view.LiveCount(n => n > 6), view.LiveCount(n => n > 6));
         }
 
         [Fact]

@@ -41,29 +41,50 @@ namespace ObservableLinq.Tests
         }
 
         [Fact]
-        public void ViewBoundToADataGridViewFollowsItsSource()
+        public void WhereViewBoundToADataGridViewFollowsItsSourceSortsFiltersAndCancelsNew()
         {
             var people = People();
             var adults = people.AsLive().Where(p => p.Age >= 21);
             using (var form = new Form())
             {
-                var grid = new DataGridView { AllowUserToAddRows = false, Dock = DockStyle.Fill };
+                var source = new BindingSource { DataSource = adults };
+                var grid = new DataGridView { AllowUserToAddRows = false, Dock = DockStyle.Fill, DataSource = source };
                 form.Controls.Add(grid);
-                grid.DataSource = adults;
                 form.Show();
                 Application.DoEvents();
-                Assert.Equal(adults.Count, grid.Rows.Count);
-                Assert.Contains("Name", grid.Columns.Cast<DataGridViewColumn>().Select(c => c.DataPropertyName));
-                Assert.Contains("Age", grid.Columns.Cast<DataGridViewColumn>().Select(c => c.DataPropertyName));
+                Func<List<string>> shown = () => grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["Name"].Value).ToList();
+                Assert.Equal(people.Where(p => p.Age >= 21).Select(p => p.Name).OrderBy(n => n), shown().OrderBy(n => n));
+                Assert.Equal(new[] { "Name", "Age" }, grid.Columns.Cast<DataGridViewColumn>().Select(c => c.DataPropertyName));
 
                 people.Add(new Person { Name = "Max", Age = 40 });
+                people[3].Age = 18;
                 Application.DoEvents();
-                Assert.Equal(people.Count(p => p.Age >= 21), grid.Rows.Count);
+                Assert.Equal(people.Where(p => p.Age >= 21).Select(p => p.Name).OrderBy(n => n), shown().OrderBy(n => n));
+
+                source.Sort = "Age DESC";
+                Application.DoEvents();
+                Assert.Equal(people.Where(p => p.Age >= 21).OrderByDescending(p => p.Age).Select(p => p.Name), shown());
+                Assert.Equal(shown().IndexOf("Fay"), source.Find("Name", "Fay"));
+                Assert.Equal(-1, source.Find("Name", "Dee"));
+                source.Filter = "Name = 'Fay'";
+                Application.DoEvents();
+                Assert.Equal(new[] { "Fay" }, shown());
+                source.RemoveFilter();
+
+                // The new item (Age 0) fails the Where, but the view keeps it while it is pending.
+                var list = (IBindingList)source.List;
+                var before = people.ToList();
+                var added = list.AddNew();
+                Assert.Equal(before.Count + 1, people.Count);
+                Assert.Contains(added, list.Cast<object>());
+                ((ICancelAddNew)list).CancelNew(list.IndexOf(added));
+                Application.DoEvents();
+                Assert.Equal(before, people);
+                Assert.Equal(people.Where(p => p.Age >= 21).Count(), grid.Rows.Count);
 
                 var ran = 0;
-                var synced = new Synced();
-                synced.StartTimer(TimeSpan.FromMilliseconds(10), () => ran++, once: true);
-                var until = DateTime.Now.AddMilliseconds(500);
+                new Synced().StartTimer(TimeSpan.FromMilliseconds(10), () => ran++, once: true);
+                var until = DateTime.Now.AddMilliseconds(300);
                 while (DateTime.Now < until)
                     Application.DoEvents();
                 Assert.Equal(1, ran);
@@ -71,40 +92,38 @@ namespace ObservableLinq.Tests
         }
 
         [Fact]
-        public void BindingListReportsChangesSortsFiltersAndCancelsNew()
+        public void BindingListReportsEachChangeKindAndKeepsItsSortAndPendingRow()
         {
             var people = People();
-            var view = people.AsLive().Where(p => p.Age >= 21);
-            var list = (IBindingListView)((IListSource)view).GetList();
-            var kinds = new List<ListChangedType>();
-            list.ListChanged += (s, e) => kinds.Add(e.ListChangedType);
+            var list = (IBindingListView)((IListSource)people.AsLive().Where(p => p.Age >= 21)).GetList();
+            var changes = new List<ListChangedType>();
+            list.ListChanged += (s, e) => changes.Add(e.ListChangedType);
 
             people.Add(new Person { Name = "Max", Age = 40 });
-            people[2].Age = 50;
-            people.Remove(people[3]);
-            Assert.Contains(ListChangedType.ItemAdded, kinds);
-            Assert.Contains(ListChangedType.ItemChanged, kinds);
-            Assert.Contains(ListChangedType.ItemDeleted, kinds);
+            Assert.Equal(ListChangedType.ItemAdded, Assert.Single(changes));
+            changes.Clear();
+            people[5].Name = "Faye";
+            Assert.Equal(ListChangedType.ItemChanged, Assert.Single(changes.Distinct()));
+            changes.Clear();
+            people.Remove(people[4]);
+            Assert.Equal(ListChangedType.ItemDeleted, Assert.Single(changes));
 
+            // The sort stays on: an item added or changed later takes its sorted place.
             var age = ((ITypedList)list).GetItemProperties(null)["Age"];
-            list.ApplySort(new ListSortDescriptionCollection(new[] { new ListSortDescription(age, ListSortDirection.Descending) }));
-            Assert.Equal(people.Where(p => p.Age >= 21).OrderByDescending(p => p.Age).Select(p => p.Name), Names(list));
+            list.ApplySort(age, ListSortDirection.Descending);
             people.Add(new Person { Name = "Old", Age = 90 });
-            Assert.Equal("Old", Names(list)[0]);
+            people.First(p => p.Name == "Gus").Age = 20;
+            people.First(p => p.Name == "Kim").Age = 95;
+            Assert.Equal(people.Where(p => p.Age >= 21).OrderByDescending(p => p.Age).Select(p => p.Name), Names(list));
+            Assert.True(list.IsSorted);
 
-            var name = ((ITypedList)list).GetItemProperties(null)["Name"];
-            Assert.Equal(Names(list).IndexOf("Cid"), list.Find(name, "Cid"));
-            list.Filter = "Name = 'Cid'";
-            Assert.Equal(new[] { "Cid" }, Names(list));
-            list.RemoveFilter();
-
-            // A new item (Age 0) would fail the Where, so AddNew goes through an unfiltered view.
-            var all = (IBindingList)((IListSource)people.AsLive()).GetList();
-            var before = people.Count;
-            var added = all.AddNew();
-            Assert.Equal(before + 1, people.Count);
-            ((ICancelAddNew)all).CancelNew(all.IndexOf(added));
-            Assert.Equal(before, people.Count);
+            // A CancelNew for another index than the pending row's is ignored.
+            var added = list.AddNew();
+            ((ICancelAddNew)list).CancelNew(0);
+            Assert.Contains(added, list.Cast<object>());
+            ((ICancelAddNew)list).CancelNew(list.IndexOf(added));
+            Assert.DoesNotContain(added, list.Cast<object>());
+            Assert.Equal(13, people.Count);
         }
 
         [Fact]
@@ -154,6 +173,43 @@ namespace ObservableLinq.Tests
             // The last page runs off the end of the source.
             var last = CollectionExtensions.LivePage<int>(source, 4, 2);
             Assert.Equal(source.Skip(8), last);
+
+            // A page wholly past the end stays empty when an item before it leaves.
+            var beyond = CollectionExtensions.LivePage<int>(source, 4, 3);
+            source.RemoveAt(0);
+            source.Move(0, 5);
+            Assert.Empty(beyond);
+            Assert.Equal(source.Skip(8), last);
+            foreach (var x in new[] { 13, 14, 15 })
+                source.Add(x);
+            Assert.Equal(new[] { 15 }, beyond);
+        }
+
+        [Fact]
+        public void C1CollectionViewFollowsItsSourceAndCurrencyMovesOffARemovedLastItem()
+        {
+            var people = People();
+            var c1 = people.AsLive().Where(p => p.Age >= 21).CreateCollectionView();
+            c1.Filter = o => ((Person)o).Name != "Dee";
+            c1.SortDescriptions.Add(new SortDescription("Name", ListSortDirection.Descending));
+            var ida = people.First(p => p.Name == "Ida");
+            Assert.True(c1.MoveCurrentTo(ida));
+
+            people.Add(new Person { Name = "Max", Age = 40 });
+            people.First(p => p.Name == "Eli").Name = "Zed";
+            people.First(p => p.Name == "Lea").Age = 20;
+            Assert.Equal(people.Where(p => p.Age >= 21 && p.Name != "Dee").OrderByDescending(p => p.Name).Select(p => p.Name), Names(c1));
+            Assert.Same(ida, c1.CurrentItem);
+            Assert.Equal(Names(c1).IndexOf("Ida"), c1.CurrentPosition);
+
+            // The current item is the last one and leaves: currency moves to the new last item.
+            foreach (var view in new[] { c1, people.AsLive().Where(p => p.Age >= 21) })
+            {
+                Assert.True(view.MoveCurrentToLast());
+                people.Remove((Person)view.CurrentItem);
+                Assert.Equal(view.Cast<object>().Count() - 1, view.CurrentPosition);
+                Assert.Same(view.Cast<object>().Last(), view.CurrentItem);
+            }
         }
     }
 }

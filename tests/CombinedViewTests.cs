@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -21,10 +22,12 @@ namespace ObservableLinq.Tests
             void Changed(string property) { var h = PropertyChanged; if (h != null) h(this, new PropertyChangedEventArgs(property)); }
         }
 
-        public class City
+        public class City : INotifyPropertyChanged
         {
-            public int Id { get; set; }
+            int id;
+            public int Id { get { return id; } set { id = value; var h = PropertyChanged; if (h != null) h(this, new PropertyChangedEventArgs("Id")); } }
             public string Name { get; set; }
+            public event PropertyChangedEventHandler PropertyChanged;
         }
 
         static IndexedCollection<Person> People()
@@ -64,6 +67,7 @@ namespace ObservableLinq.Tests
             people.Remove(people[0]);
             people[1].CityId = 2;
             cities.Remove(cities[0]);
+            cities[0].Id = 1;
             Assert.Equal(expected(), Sorted(view));
 
             // Dee's city 3 appears only now: the join partner arrives late.
@@ -84,6 +88,11 @@ namespace ObservableLinq.Tests
             people.Add(new Person { Name = "Fay", CityId = 1 });
             people.Remove(people[1]);
             people[3].CityId = 1;
+            Assert.Equal(expected(), Sorted(view));
+
+            cities.Add(new City { Id = 3, Name = "Lima" });
+            cities[0].Id = 3;
+            cities.Remove(cities[1]);
             Assert.Equal(expected(), Sorted(view));
         }
 
@@ -108,6 +117,25 @@ namespace ObservableLinq.Tests
         }
 
         [Fact]
+        public void GroupEmptiedThroughItselfStaysUntilPurged()
+        {
+            var people = People();
+            var view = people.AsLive().GroupBy(p => p.CityId);
+            Assert.Contains(view, g => g.Key == 3);
+            // Emptied through the source, a group goes at once; a purge right after the change finds nothing left.
+            people.Remove(people[3]);
+            view.PurgeEmptyGroups();
+            Assert.DoesNotContain(view, g => g.Key == 3);
+
+            // Emptied through its own Clear, it stays, empty, until PurgeEmptyGroups.
+            ((IList)view.First(g => g.Key == 2)).Clear();
+            Assert.DoesNotContain(people, p => p.CityId == 2);
+            Assert.Empty(view.First(g => g.Key == 2));
+            view.PurgeEmptyGroups();
+            Assert.Equal(new[] { 1 }, view.Select(g => g.Key));
+        }
+
+        [Fact]
         public void SelectManyExpandsChildListsAndFollowsThem()
         {
             var people = People();
@@ -115,8 +143,12 @@ namespace ObservableLinq.Tests
             System.Func<List<string>> expected = () => Sorted(people.SelectMany(p => p.Pets, (p, pet) => p.Name + ":" + pet));
             Assert.Equal(expected(), Sorted(view));
 
+            // Changes inside the child lists alone reach the view.
             people[0].Pets.Add("owl");
             people[1].Pets.Remove("dog");
+            Assert.Equal(expected(), Sorted(view));
+
+            people[1].Name = "Bo";
             people.Remove(people[0]);
             Assert.Equal(expected(), Sorted(view));
         }
@@ -138,6 +170,31 @@ namespace ObservableLinq.Tests
             Assert.Equal(new[] { 1, 2, 3, 4, 5 }, union.OrderBy(x => x));
             second.Remove(3);
             Assert.Equal(first.Union(second).OrderBy(x => x), union.OrderBy(x => x));
+        }
+
+        [Fact]
+        public void ConcatAndUnionOfViewsFollowPropertyChanges()
+        {
+            var people = People();
+            var more = People();
+            var left = people.AsLive().Where(p => p.CityId == 1).Select(p => p.Name);
+            var right = more.AsLive().Where(p => p.CityId != 2).Select(p => p.Name);
+            var concat = left.Concat(right);
+            var union = left.Union(right);
+            System.Func<IEnumerable<string>> l = () => people.Where(p => p.CityId == 1).Select(p => p.Name);
+            System.Func<IEnumerable<string>> r = () => more.Where(p => p.CityId != 2).Select(p => p.Name);
+            Assert.Equal(Sorted(l().Union(r())), Sorted(union));
+
+            // Ann leaves the left side but stays in the union through the right one, until renamed there.
+            people[0].CityId = 2;
+            Assert.Contains("Ann", union);
+            more[0].Name = "Ada";
+            // Cid renamed to Dee, which the right side already shows: Dee stays once, then only through the left.
+            people[2].Name = "Dee";
+            Assert.Equal(Sorted(l().Union(r())), Sorted(union));
+            more[3].CityId = 2;
+            Assert.Equal(Sorted(l().Concat(r())), Sorted(concat));
+            Assert.Equal(Sorted(l().Union(r())), Sorted(union));
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Threading;
 using C1.LiveLinq;
 using C1.LiveLinq.Collections;
 using C1.LiveLinq.LiveViews;
@@ -56,56 +57,87 @@ namespace ObservableLinq.Tests
         }
 
         [Fact]
-        public void EditsThroughAWhereViewReachTheSource()
+        public void EditsThroughWhereAndSelectViewsReachTheSource()
         {
             var people = People();
             var view = people.AsLive().Where(p => p.Age > 30);
+            var editable = (IEditableCollectionView)view;
 
-            Assert.True(((ICollection<Person>)view).Remove(people[1]));
-
-            var added = view.Rows.CreateRow();
-            added["Name"] = "Eve";
-            added["Age"] = 60;
-            added.EndEdit();
-
-            var cancelled = view.Rows.CreateRow();
-            cancelled.CancelEdit();
-
+            editable.Remove(people[1]);
+            var eve = (Person)editable.AddNew();
+            eve.Name = "Eve";
+            eve.Age = 60;
+            editable.CommitNew();
+            editable.AddNew();
+            editable.CancelNew();
             view.Rows.Cast<ViewRow>().First(r => (string)r["Name"] == "Cid")["Name"] = "Carl";
-            view.Maintain();
 
             Assert.Equal(new[] { "Ann", "Carl", "Dan", "Eve" }, people.Select(p => p.Name));
             Assert.Equal(new[] { "Carl", "Dan", "Eve" }, view.Select(p => p.Name).OrderBy(n => n));
+
+            // An anonymous-type projection is edited through its dynamic view.
+            var names = people.AsLive().Select(p => new { p.Name, p.Age }).AsDynamic();
+            var name = ((ITypedList)names).GetItemProperties(null)["Name"];
+            name.SetValue(names.First(item => (string)name.GetValue(item) == "Ann"), "Anna");
+            Assert.Equal("Anna", people[0].Name);
+
+            // AsNonUpdatable keeps a view out of a join's writes: the same edit through it is refused.
+            var cities = new IndexedCollection<City> { new City { Id = 1, Name = "Rome" }, new City { Id = 2, Name = "Oslo" } };
+            var join = people.AsLive().AsUpdatable().AsNonUpdatable()
+                .Join(cities.AsLive().AsUpdatable(), p => p.CityId, c => c.Id, (p, c) => new { p.Name, City = c.Name }).AsDynamic();
+            Assert.True(((ITypedList)join).GetItemProperties(null)["Name"].IsReadOnly);
+            Assert.Throws<InvalidOperationException>(() => join.Rows[0]["Name"] = "Ada");
+            Assert.Equal("Anna", people[0].Name);
         }
 
         [Fact]
-        public void ANewRowThatFailsTheFilterStaysInTheSourceOnly()
+        public void ANewRowStaysInTheViewUntilCommittedThenFollowsTheFilter()
         {
             var people = People();
             var view = people.AsLive().Where(p => p.Age > 30);
+            var list = (IBindingList)((IListSource)view).GetList();
 
-            var added = view.Rows.CreateRow();
-            added["Name"] = "Kim";
-            added["Age"] = 10;
-            added.EndEdit();
-            view.Maintain();
+            var kim = (ViewRow)list.AddNew();
+            kim["Name"] = "Kim";
+            kim["Age"] = 10;
+            Assert.Contains(kim, list.Cast<ViewRow>());
+            ((ICancelAddNew)list).EndNew(list.IndexOf(kim));
 
             Assert.Contains(people, p => p.Name == "Kim");
             Assert.DoesNotContain(view, p => p.Name == "Kim");
+            Assert.DoesNotContain(kim, list.Cast<ViewRow>());
         }
 
         [Fact]
-        public void AnEditOfAProjectedMemberReachesTheSourceItem()
+        public void RowsOfAnAnonymousProjectionAreReadThroughItsDynamicView()
         {
-            var people = People();
-            var view = people.AsLive().Select(p => new { p.Name, p.Age });
+            var context = new CapturingContext();
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(context);
+            try
+            {
+                var view = People().AsLive().Select(p => new { p.Name, p.Age });
+                Assert.Equal(4, view.Rows.Count);
+                Assert.Throws<InvalidOperationException>(() => Assert.Single(context.Posted)());
 
-            // Rows of a view of anonymous-type items are reached through its implementation.
-            view.RootOp.AsRowSequence().Cast<ViewRow>().First(r => (string)r["Name"] == "Ann")["Name"] = "Anna";
-            view.Maintain();
+                context.Posted.Clear();
+                Assert.Equal(4, view.AsDynamic().Rows.Count);
+                Assert.Empty(context.Posted);
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
 
-            Assert.Equal("Anna", people[0].Name);
-            Assert.Contains("Anna", view.RootOp.AsRowSequence().Select(r => (string)r["Name"]));
+        class CapturingContext : SynchronizationContext
+        {
+            public readonly List<Action> Posted = new List<Action>();
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                Posted.Add(() => callback(state));
+            }
         }
 
         [Fact]

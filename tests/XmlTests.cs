@@ -63,6 +63,16 @@ namespace ObservableLinq.Tests
             Assert.Single(named);
             ((XText)doc.Root.Elements("item").Last().Element("name").FirstNode).Value = "x";
             Assert.Equal(2, named.Count);
+
+            // Paths of more than one step (.Value, an attribute of a child) read through the nodes.
+            var inRome = doc.AsLive().Root().Elements("item").Where(e => e.Attribute("city").Value == "Rome");
+            var marked = doc.AsLive().Root().Elements("item").Where(e => (string)e.Element("name").Attribute("mark") == "1");
+            Assert.Equal(4, inRome.Count);
+            Assert.Empty(marked);
+            doc.Root.Elements("item").First().Element("name").SetAttributeValue("mark", "1");
+            doc.Root.Elements("item").First().Attribute("city").Value = "Rome";
+            Assert.Same(doc.Root.Elements("item").First(), marked.Single());
+            Assert.Equal(5, inRome.Count);
         }
 
         [Fact]

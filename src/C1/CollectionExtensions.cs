@@ -449,7 +449,7 @@ namespace C1
           case NotifyCollectionChangedAction.Move:
           case NotifyCollectionChangedAction.Add:
           case NotifyCollectionChangedAction.Replace:
-            if (e.OldItems != null && e.OldStartingIndex < pageEnd)
+            if (e.OldItems != null && e.OldStartingIndex < pageEnd && items.Count > 0)
             {
               Ensure.That(e.OldItems.Count == 1);
               int startIndex = e.OldStartingIndex - pageStart;

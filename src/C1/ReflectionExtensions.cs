@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using C1.LiveLinq;
 using C1.LiveLinq.Metadata;
 
 namespace C1
@@ -42,11 +40,6 @@ namespace C1
 				return null;
 			var flags = publicOnly ? BindingFlags.Instance | BindingFlags.Public : AllInstanceMembers;
 			return type.GetConstructor(flags, null, Type.EmptyTypes, null);
-		}
-
-		public static IEnumerable<ClrMember> GetClrPropertiesAndFields(this Type type, bool declaredOnly)
-		{
-			return PropertyDescriptorExtensions.GetClrPropertiesAndFields(type, declaredOnly);
 		}
 
 		public static object GetDefaultValue(this Type type)
@@ -244,11 +237,6 @@ namespace C1
 		{
 			var type = property.DeclaringType;
 			return type.IsValueType ? Expression.Unbox(item, type) : (Expression)Expression.Convert(item, type);
-		}
-
-		public static ReadOnlyCollection<ItemPropertyInfo> ToItemPropertyInfos(this PropertyDescriptorCollection properties)
-		{
-			return BindingHelper.ToItemPropertyInfos(properties);
 		}
 
 		#endregion

@@ -36,7 +36,8 @@ namespace C1.LiveLinq
 
         /// <summary>
         /// An empty list always forces position -1. When the position is not on an item, changes
-        /// leave it where it is.
+        /// leave it where it is. After last is not checked for a removal: the list has already lost
+        /// the items, so a current last item would look after last; the Remove case handles it.
         /// </summary>
         internal void OnSourceChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
@@ -45,7 +46,7 @@ namespace C1.LiveLinq
                 this.CurrentPosition = -1;
                 return;
             }
-            if (this.IsCurrentAfterLast || this.IsCurrentBeforeFirst)
+            if (this.IsCurrentBeforeFirst || (this.IsCurrentAfterLast && e.Action != NotifyCollectionChangedAction.Remove))
             {
                 return;
             }
@@ -115,11 +116,6 @@ namespace C1.LiveLinq
                     MoveCurrentToRelevantPosition(_list.Count > 0 ? 0 : -1, forceCurrentChanged: true);
                     break;
             }
-        }
-
-        internal void a(object sender, NotifyCollectionChangedEventArgs e)
-        {
-            OnSourceChanged(sender, e);
         }
 
         public int CurrentPosition
@@ -258,11 +254,6 @@ namespace C1.LiveLinq
                     this.OnCurrentChanged();
                 }
             });
-        }
-
-        internal IDisposable d()
-        {
-            return DeferNotifications();
         }
 
         /// <summary>

@@ -48,7 +48,7 @@ namespace C1.LiveLinq
 
             // With useOriginal set, or when the source is not a list, the source is wrapped in an
             // identity projection ordered by viewOrder instead of being returned directly.
-            return new ListProjection<T, T>(source, IdentitySelector<T>.Instance, IdentitySelector<T>.Instance, OrderMode.FromViewOrder(viewOrder));
+            return new ListProjection<T, T>(source, IdentitySelector<T>.Identity, IdentitySelector<T>.Identity, OrderMode.FromViewOrder(viewOrder));
         }
 
         [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0", Justification = "Validated in DebugCheck.")]
@@ -99,32 +99,12 @@ namespace C1.LiveLinq
             return writer.Write(op);
         }
 
-        internal static XElement ToXml(ViewImpl view)
-        {
-            return ToXmlLinq(view);
-        }
-
         /// <summary>
         /// The operator tree of the query as it will run: optimized, with the orderings it keeps.
         /// </summary>
         internal static XElement SetupToEvaluateOrder<TSource>(SourceBase<TSource> source)
         {
             return ToXmlLinq(source.Optimize());
-        }
-
-        internal static string ToStringImpl(IList<IKeyComponent> keys, bool forXml)
-        {
-            return GroupByToString(keys, forXml);
-        }
-
-        internal static object ToDebugString(IList<IKeyComponent> keys, bool withPipes)
-        {
-            return GroupByToString(keys, withPipes);
-        }
-
-        internal static TKey InvokeSelector<T, TKey>(Func<T, TKey> selector, T item)
-        {
-            return selector.CallKeySelector(item);
         }
 
         internal static void Add<T1, T2>(this IList<Tuple<T1, T2>> list, T1 a, T2 b)

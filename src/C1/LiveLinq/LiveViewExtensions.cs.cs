@@ -117,7 +117,7 @@ namespace C1.LiveLinq
             index = 0;
             foreach (ViewRow<T> row in set)
             {
-                if (row.MatchesItem(item))
+                if (row.ValueEquals(item))
                 {
                     return row;
                 }
@@ -142,7 +142,7 @@ namespace C1.LiveLinq
             // with different lambdas get separate views. The view is passed as a factory, so it is
             // built only if the lookup needs a new one. The three lambdas are compiled with ToFunc
             // only inside that factory.
-            return AggregationKey.GetOrAddAggregation<TSource, TSource>(source, new AggregationKey(ViewCode.Code1, new LambdaExpression[] { funcAdd, funcRemove, funcRemoveDefined }), () => new SameTypeAggregateView<TSource>(source.ToArgument(), funcAdd.ToFunc(), funcRemove.ToFunc(), funcRemoveDefined.ToFunc()));
+            return AggregationKey.GetOrAddAggregation<TSource, TSource>(source, new AggregationKey(ViewCode.Code1, new LambdaExpression[] { funcAdd, funcRemove, funcRemoveDefined }), () => new SameTypeAggregateView<TSource>(source.CreateArgument(), funcAdd.ToFunc(), funcRemove.ToFunc(), funcRemoveDefined.ToFunc()));
         }
 
         /// <summary>
@@ -168,8 +168,8 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, TResult> LiveAggregate<TSource, TAccumulate, TResult>(this View<TSource> source, TAccumulate seed, Expression<Func<TAccumulate, TSource, TAccumulate>> funcAdd, Expression<Func<TAccumulate, TSource, TAccumulate>> funcRemove, Expression<Func<TAccumulate, TSource, bool>> funcRemoveDefined, Expression<Func<TAccumulate, TResult>> resultSelector)
         {
             // Code2 separates seeded aggregates from the unseeded Code1 form. The key holds the
-            // four expressions but not the seed, so the seed does not take part in the lookup.
-            return AggregationKey.GetOrAddAggregation<TSource, TResult>(source, new AggregationKey(ViewCode.Code2, new LambdaExpression[] { funcAdd, funcRemove, funcRemoveDefined, resultSelector }), () => new SeededAggregateView<TSource, TSource, TAccumulate, TResult>(source.ToArgument(), seed, funcAdd.ToFunc(), funcRemove.ToFunc(), funcRemoveDefined.ToFunc(), IdentitySelector<TSource>.Instance, resultSelector.ToFunc()));
+            // four expressions and the seed, so a different seed gives a different view.
+            return AggregationKey.GetOrAddAggregation<TSource, TResult>(source, new AggregationKey(ViewCode.Code2, new LambdaExpression[] { funcAdd, funcRemove, funcRemoveDefined, resultSelector, Expression.Lambda(Expression.Constant(seed, typeof(TAccumulate))) }), () => new SeededAggregateView<TSource, TSource, TAccumulate, TResult>(source.CreateArgument(), seed, funcAdd.ToFunc(), funcRemove.ToFunc(), funcRemoveDefined.ToFunc(), IdentitySelector<TSource>.Identity, resultSelector.ToFunc()));
         }
 
         #endregion
@@ -184,11 +184,11 @@ namespace C1.LiveLinq
             // Keeps a running sum and a row count. The result is sum divided by count as a double,
             // so the division is never integer division. For example, rows 3 and 4 give sum 7 and
             // count 2, so the result is 3.5.
-            return AggregationKey.GetOrAddAggregationByKey<int, double>(source, ViewCode.Code69, () => new SumCountAggregateView<int, int, double>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregationByKey<int, double>(source, ViewCode.Code69, () => new SumCountAggregateView<int, int, double>(source.CreateArgument(),
                  new Function<int, int, int>((a, x) => a + x),
                  new Function<int, int, int>((a, x) => a - x),
                  new Function<int, int, double>((a, x) => a/(double)x),
-                 IdentitySelector<int>.Instance));
+                 IdentitySelector<int>.Identity));
         }
 
         /// <summary>
@@ -199,11 +199,11 @@ namespace C1.LiveLinq
             // Nullable form: the lifted + and - give null when either operand is null. When the
             // count is zero, the result is null instead of a division by zero. For example, sum 9
             // over 3 counted values gives 3.0.
-            return AggregationKey.GetOrAddAggregationByKey<int?, double?>(source, ViewCode.Code70, () => new NullableSumCountAggregateView<int?, int, double>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregationByKey<int?, double?>(source, ViewCode.Code70, () => new NullableSumCountAggregateView<int?, int, double>(source.CreateArgument(),
                  new Function<int?, int?, int?>((a, x) => a + x),
                  new Function<int?, int?, int?>((a, x) => a - x),
                  new Function<int?, int, double?>((a, x) => x == 0 ? default(double?) : (double?)a / (double)x),
-                 IdentitySelector<int?>.Instance));
+                 IdentitySelector<int?>.Identity));
         }
 
         /// <summary>
@@ -213,7 +213,7 @@ namespace C1.LiveLinq
         {
             // Same as the int average, but each row's value comes from the selector. The key
             // includes the selector, so different selectors give different views.
-            return AggregationKey.GetOrAddAggregation<TSource, double>(source, new AggregationKey(ViewCode.Code71, new LambdaExpression[] { selector }), () => new SumCountAggregateView<TSource, int, double>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregation<TSource, double>(source, new AggregationKey(ViewCode.Code71, new LambdaExpression[] { selector }), () => new SumCountAggregateView<TSource, int, double>(source.CreateArgument(),
                  new Function<int, int, int>((a, x) => a + x),
                  new Function<int, int, int>((a, x) => a - x),
                  new Function<int, int, double>((a, x) => a / (double)x),
@@ -227,7 +227,7 @@ namespace C1.LiveLinq
         {
             // Selector-based nullable int average. A count of zero gives null. Otherwise the sum
             // is divided as a double.
-            return AggregationKey.GetOrAddAggregation<TSource, double?>(source, new AggregationKey(ViewCode.Code72, new LambdaExpression[] { selector }), () => new NullableSumCountAggregateView<TSource, int, double>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregation<TSource, double?>(source, new AggregationKey(ViewCode.Code72, new LambdaExpression[] { selector }), () => new NullableSumCountAggregateView<TSource, int, double>(source.CreateArgument(),
                  new Function<Nullable<int>, Nullable<int>, Nullable<int>>((a, x) => a + x),
                  new Function<Nullable<int>, Nullable<int>, Nullable<int>>((a, x) => a - x),
                  new Function<Nullable<int>, int, double?>((a, x) => x == 0 ? default(double?) : (double?)a / (double)x),
@@ -241,11 +241,11 @@ namespace C1.LiveLinq
         {
             // The sum accumulates in long while the count stays int. The result is double. For
             // example, 10 and 15 give 25 over 2, so 12.5.
-            return AggregationKey.GetOrAddAggregationByKey<long, double>(source, ViewCode.Code77, () => new SumCountAggregateView<long, long, double>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregationByKey<long, double>(source, ViewCode.Code77, () => new SumCountAggregateView<long, long, double>(source.CreateArgument(),
                  new Function<long, long, long>((a, x) => a + x),
                  new Function<long, long, long>((a, x) => a - x),
                  new Function<long, int, double>((a, x) => a / (double)x),
-                 IdentitySelector<long>.Instance));
+                 IdentitySelector<long>.Identity));
         }
 
         /// <summary>
@@ -255,11 +255,11 @@ namespace C1.LiveLinq
         {
             // Nullable long average. A count of zero gives null, and lifted arithmetic gives null
             // when either operand is null.
-            return AggregationKey.GetOrAddAggregationByKey<long?, double?>(source, ViewCode.Code78, () => new NullableSumCountAggregateView<long?, long, double>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregationByKey<long?, double?>(source, ViewCode.Code78, () => new NullableSumCountAggregateView<long?, long, double>(source.CreateArgument(),
                  new Function<long?, long?, long?>((a, x) => a + x),
                  new Function<long?, long?, long?>((a, x) => a - x),
                  new Function<long?, int, double?>((a, x) => x == 0 ? default(double?) : (double?)a / (double)x),
-                 IdentitySelector<long?>.Instance));
+                 IdentitySelector<long?>.Identity));
         }
 
         /// <summary>
@@ -268,7 +268,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, double> LiveAverage<TSource>(this View<TSource> source, Expression<Func<TSource, long>> selector)
         {
             // Selector-based long average, with the selector as part of the cache key.
-            return AggregationKey.GetOrAddAggregation<TSource, double>(source, new AggregationKey(ViewCode.Code79, new LambdaExpression[] { selector }), () => new SumCountAggregateView<TSource, long, double>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregation<TSource, double>(source, new AggregationKey(ViewCode.Code79, new LambdaExpression[] { selector }), () => new SumCountAggregateView<TSource, long, double>(source.CreateArgument(),
                  new Function<long, long, long>((a, x) => a + x),
                  new Function<long, long, long>((a, x) => a - x),
                  new Function<long, int, double>((a, x) => a / (double)x),
@@ -281,7 +281,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, double?> LiveAverage<TSource>(this View<TSource> source, Expression<Func<TSource, long?>> selector)
         {
             // Selector-based nullable long average, returning null when the count is zero.
-            return AggregationKey.GetOrAddAggregation<TSource, double?>(source, new AggregationKey(ViewCode.Code80, new LambdaExpression[] { selector }), () => new NullableSumCountAggregateView<TSource, long, double>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregation<TSource, double?>(source, new AggregationKey(ViewCode.Code80, new LambdaExpression[] { selector }), () => new NullableSumCountAggregateView<TSource, long, double>(source.CreateArgument(),
                  new Function<long?, long?, long?>((a, x) => a + x),
                  new Function<long?, long?, long?>((a, x) => a - x),
                  new Function<long?, int, double?>((a, x) => x == 0 ? default(double?) : (double?)a / (double)x),
@@ -295,11 +295,11 @@ namespace C1.LiveLinq
         {
             // Decimal average stays in decimal arithmetic, so the result has no binary
             // floating-point rounding. For example, 1.10 and 2.20 give 3.30 over 2, so 1.65.
-            return AggregationKey.GetOrAddAggregationByKey<decimal, decimal>(source, ViewCode.Code73, () => new SumCountAggregateView<decimal, decimal, decimal>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregationByKey<decimal, decimal>(source, ViewCode.Code73, () => new SumCountAggregateView<decimal, decimal, decimal>(source.CreateArgument(),
                  new Function<decimal, decimal, decimal>((a, x) => a + x),
                  new Function<decimal, decimal, decimal>((a, x) => a - x),
                  new Function<decimal, int, decimal>((a, x) => a / x),
-                 IdentitySelector<decimal>.Instance));
+                 IdentitySelector<decimal>.Identity));
         }
 
         /// <summary>
@@ -309,11 +309,11 @@ namespace C1.LiveLinq
         {
             // Nullable decimal average. A count of zero gives null, and otherwise the sum is
             // divided by the count converted to decimal.
-            return AggregationKey.GetOrAddAggregationByKey<decimal?, decimal?>(source, ViewCode.Code74, () => new NullableSumCountAggregateView<decimal?, decimal, decimal>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregationByKey<decimal?, decimal?>(source, ViewCode.Code74, () => new NullableSumCountAggregateView<decimal?, decimal, decimal>(source.CreateArgument(),
                  new Function<decimal?, decimal?, decimal?>((a, x) => a + x),
                  new Function<decimal?, decimal?, decimal?>((a, x) => a - x),
                  new Function<decimal?, int, decimal?>((a, x) => x == 0 ? default(decimal?) : (decimal?)a / (decimal)x),
-                 IdentitySelector<decimal?>.Instance));
+                 IdentitySelector<decimal?>.Identity));
         }
 
         /// <summary>
@@ -322,7 +322,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, decimal> LiveAverage<TSource>(this View<TSource> source, Expression<Func<TSource, decimal>> selector)
         {
             // Selector-based decimal average. The count is cast to decimal before dividing.
-            return AggregationKey.GetOrAddAggregation<TSource, decimal>(source, new AggregationKey(ViewCode.Code75, new LambdaExpression[] { selector }), () => new SumCountAggregateView<TSource, decimal, decimal>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregation<TSource, decimal>(source, new AggregationKey(ViewCode.Code75, new LambdaExpression[] { selector }), () => new SumCountAggregateView<TSource, decimal, decimal>(source.CreateArgument(),
                  new Function<decimal, decimal, decimal>((a, x) => a + x),
                  new Function<decimal, decimal, decimal>((a, x) => a - x),
                  new Function<decimal, int, decimal>((a, x) => a / (decimal)x),
@@ -335,7 +335,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, decimal?> LiveAverage<TSource>(this View<TSource> source, Expression<Func<TSource, decimal?>> selector)
         {
             // Selector-based nullable decimal average, returning null when the count is zero.
-            return AggregationKey.GetOrAddAggregation<TSource, decimal?>(source, new AggregationKey(ViewCode.Code76, new LambdaExpression[] { selector }), () => new NullableSumCountAggregateView<TSource, decimal, decimal>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregation<TSource, decimal?>(source, new AggregationKey(ViewCode.Code76, new LambdaExpression[] { selector }), () => new NullableSumCountAggregateView<TSource, decimal, decimal>(source.CreateArgument(),
                  new Function<decimal?, decimal?, decimal?>((a, x) => a + x),
                  new Function<decimal?, decimal?, decimal?>((a, x) => a - x),
                  new Function<decimal?, int, decimal?>((a, x) => x == 0 ? default(decimal?) : (decimal?)a / (decimal)x),
@@ -349,11 +349,11 @@ namespace C1.LiveLinq
         {
             // Double average. The sum is updated in place by adding and subtracting, so after many
             // changes it can pick up floating-point rounding.
-            return AggregationKey.GetOrAddAggregationByKey<double, double>(source, ViewCode.Code81, () => new SumCountAggregateView<double, double, double>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregationByKey<double, double>(source, ViewCode.Code81, () => new SumCountAggregateView<double, double, double>(source.CreateArgument(),
                  new Function<double, double, double>((a, x) => a + x),
                  new Function<double, double, double>((a, x) => a - x),
                  new Function<double, int, double>((a, x) => a / x),
-                 IdentitySelector<double>.Instance));
+                 IdentitySelector<double>.Identity));
         }
 
         /// <summary>
@@ -362,11 +362,11 @@ namespace C1.LiveLinq
         public static AggregationView<double?, double?> LiveAverage(this View<double?> source)
         {
             // Nullable double average, returning null when the count is zero.
-            return AggregationKey.GetOrAddAggregationByKey<double?, double?>(source, ViewCode.Code82, () => new NullableSumCountAggregateView<double?, double, double>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregationByKey<double?, double?>(source, ViewCode.Code82, () => new NullableSumCountAggregateView<double?, double, double>(source.CreateArgument(),
                  new Function<double?, double?, double?>((a, x) => a + x),
                  new Function<double?, double?, double?>((a, x) => a - x),
                  new Function<double?, int, double?>((a, x) => x == 0 ? default(double?) : (double?)a / (double)x),
-                 IdentitySelector<double?>.Instance));
+                 IdentitySelector<double?>.Identity));
         }
 
         /// <summary>
@@ -375,7 +375,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, double> LiveAverage<TSource>(this View<TSource> source, Expression<Func<TSource, double>> selector)
         {
             // Selector-based double average, with the selector as part of the cache key.
-            return AggregationKey.GetOrAddAggregation<TSource, double>(source, new AggregationKey(ViewCode.Code83, new LambdaExpression[] { selector }), () => new SumCountAggregateView<TSource, double, double>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregation<TSource, double>(source, new AggregationKey(ViewCode.Code83, new LambdaExpression[] { selector }), () => new SumCountAggregateView<TSource, double, double>(source.CreateArgument(),
                  new Function<double, double, double>((a, x) => a + x),
                  new Function<double, double, double>((a, x) => a - x),
                  new Function<double, int, double>((a, x) => a / (double)x),
@@ -388,7 +388,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, double?> LiveAverage<TSource>(this View<TSource> source, Expression<Func<TSource, double?>> selector)
         {
             // Selector-based nullable double average, returning null when the count is zero.
-            return AggregationKey.GetOrAddAggregation<TSource, double?>(source, new AggregationKey(ViewCode.Code84, new LambdaExpression[] { selector }), () => new NullableSumCountAggregateView<TSource, double, double>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregation<TSource, double?>(source, new AggregationKey(ViewCode.Code84, new LambdaExpression[] { selector }), () => new NullableSumCountAggregateView<TSource, double, double>(source.CreateArgument(),
                  new Function<double?, double?, double?>((a, x) => a + x),
                  new Function<double?, double?, double?>((a, x) => a - x),
                  new Function<double?, int, double?>((a, x) => x == 0 ? default(double?) : (double?)a / (double)x),
@@ -402,11 +402,11 @@ namespace C1.LiveLinq
         {
             // The sum accumulates in float but is widened to double before dividing. The result is
             // a double even though the running sum has only float precision.
-            return AggregationKey.GetOrAddAggregationByKey<float, double>(source, ViewCode.Code85, () => new SumCountAggregateView<float, float, double>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregationByKey<float, double>(source, ViewCode.Code85, () => new SumCountAggregateView<float, float, double>(source.CreateArgument(),
                  new Function<float, float, float>((a, x) => a + x),
                  new Function<float, float, float>((a, x) => a - x),
                  new Function<float, int, double>((a, x) => a / (double)x),
-                 IdentitySelector<float>.Instance));
+                 IdentitySelector<float>.Identity));
         }
 
         /// <summary>
@@ -416,11 +416,11 @@ namespace C1.LiveLinq
         {
             // Nullable float average. The sum is widened to double and the result is null when the
             // count is zero.
-            return AggregationKey.GetOrAddAggregationByKey<float?, double?>(source, ViewCode.Code86, () => new NullableSumCountAggregateView<float?, float, double>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregationByKey<float?, double?>(source, ViewCode.Code86, () => new NullableSumCountAggregateView<float?, float, double>(source.CreateArgument(),
                  new Function<float?, float?, float?>((a, x) => a + x),
                  new Function<float?, float?, float?>((a, x) => a - x),
                  new Function<float?, int, double?>((a, x) => x == 0 ? default(double?) : (double?)a / (double)x),
-                 IdentitySelector<float?>.Instance));
+                 IdentitySelector<float?>.Identity));
         }
 
         /// <summary>
@@ -430,7 +430,7 @@ namespace C1.LiveLinq
         {
             // Selector-based float average. The sum accumulates in float and is divided as a
             // double.
-            return AggregationKey.GetOrAddAggregation<TSource, double>(source, new AggregationKey(ViewCode.Code87, new LambdaExpression[] { selector }), () => new SumCountAggregateView<TSource, float, double>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregation<TSource, double>(source, new AggregationKey(ViewCode.Code87, new LambdaExpression[] { selector }), () => new SumCountAggregateView<TSource, float, double>(source.CreateArgument(),
                  new Function<float, float, float>((a, x) => a + x),
                  new Function<float, float, float>((a, x) => a - x),
                  new Function<float, int, double>((a, x) => a / (double)x),
@@ -443,7 +443,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, double?> LiveAverage<TSource>(this View<TSource> source, Expression<Func<TSource, float?>> selector)
         {
             // Selector-based nullable float average, returning null when the count is zero.
-            return AggregationKey.GetOrAddAggregation<TSource, double?>(source, new AggregationKey(ViewCode.Code88, new LambdaExpression[] { selector }), () => new NullableSumCountAggregateView<TSource, float, double>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregation<TSource, double?>(source, new AggregationKey(ViewCode.Code88, new LambdaExpression[] { selector }), () => new NullableSumCountAggregateView<TSource, float, double>(source.CreateArgument(),
                  new Function<float?, float?, float?>((a, x) => a + x),
                  new Function<float?, float?, float?>((a, x) => a - x),
                  new Function<float?, int, double?>((a, x) => x == 0 ? default(double?) : (double?)a / (double)x),
@@ -459,7 +459,7 @@ namespace C1.LiveLinq
         public static AggregationView<T, int> LiveCount<T>(this View<T> source)
         {
             // One count view per source, cached by Code3 alone.
-            return AggregationKey.GetOrAddAggregationByKey<T, int>(source, ViewCode.Code3, () => new CountAggregateView<T>(source.ToArgument()));
+            return AggregationKey.GetOrAddAggregationByKey<T, int>(source, ViewCode.Code3, () => new CountAggregateView<T>(source.CreateArgument()));
         }
 
         /// <summary>
@@ -469,8 +469,8 @@ namespace C1.LiveLinq
         /// <param name="predicate">The predicted condition to be satisfied by element.</param>
         public static AggregationView<T, int> LiveCount<T>(this View<T> source, Expression<Func<T, bool>> predicate)
         {
-            // The cache key is Code4 and the source only; the predicate is not part of the key.
-            return AggregationKey.GetOrAddAggregationByKey<T, int>(source, ViewCode.Code4, () => new CountWhereView<T>(source.ToArgument(), predicate.ToFunc()));
+            // The cache key is Code4 and the predicate.
+            return AggregationKey.GetOrAddAggregation<T, int>(source, new AggregationKey(ViewCode.Code4, new LambdaExpression[] { predicate }), () => new CountWhereView<T>(source.CreateArgument(), predicate.ToFunc()));
         }
         #endregion
 
@@ -483,7 +483,7 @@ namespace C1.LiveLinq
         {
             // Plain int minimum folded with Math.Min. Code25 here and Code29 for the max keep the
             // two apart in the cache.
-            return AggregationKey.GetOrAddAggregationByKey<int, int>(source, ViewCode.Code25, () => new LatestValueView<int>(source.ToArgument(), new Function<int, int, int>((a, x) => Math.Min(a, x))));
+            return AggregationKey.GetOrAddAggregationByKey<int, int>(source, ViewCode.Code25, () => new LatestValueView<int>(source.CreateArgument(), new Function<int, int, int>((a, x) => Math.Min(a, x))));
         }
 
         /// <summary>
@@ -493,7 +493,7 @@ namespace C1.LiveLinq
         {
             // Nullable int minimum. The fold works on the underlying int values, and the nullable
             // view decides how nulls and the empty view appear.
-            return AggregationKey.GetOrAddAggregationByKey<int?, int?>(source, ViewCode.Code27, () => new NullableReduceView<int>(source.ToArgument(), new Function<int, int, int>((a, x) => Math.Min(a, x))));
+            return AggregationKey.GetOrAddAggregationByKey<int?, int?>(source, ViewCode.Code27, () => new NullableReduceView<int>(source.CreateArgument(), new Function<int, int, int>((a, x) => Math.Min(a, x))));
         }
 
         /// <summary>
@@ -501,8 +501,8 @@ namespace C1.LiveLinq
         /// </summary>
         public static AggregationView<TSource, int> LiveMin<TSource>(this View<TSource> source, Expression<Func<TSource, int>> selector)
         {
-            // Selector-based int minimum. The key is the code alone, not the selector.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, int>(source, ViewCode.Code26, () => new ReduceView<TSource, int>(source.ToArgument(), new Function<int, int, int>((a, x) => Math.Min(a, x)), selector.ToFunc()));
+            // Selector-based int minimum. The key is the code and the selector.
+            return AggregationKey.GetOrAddAggregation<TSource, int>(source, new AggregationKey(ViewCode.Code26, new LambdaExpression[] { selector }), () => new ReduceView<TSource, int>(source.CreateArgument(), new Function<int, int, int>((a, x) => Math.Min(a, x)), selector.ToFunc()));
         }
 
         /// <summary>
@@ -512,7 +512,7 @@ namespace C1.LiveLinq
         {
             // Selector-based nullable int minimum over the non-null int values the view hands to
             // the fold.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, int?>(source, ViewCode.Code28, () => new NullableSelectReduceView<TSource, int>(source.ToArgument(), new Function<int, int, int>((a, x) => Math.Min(a, x)), selector.ToFunc()));
+            return AggregationKey.GetOrAddAggregation<TSource, int?>(source, new AggregationKey(ViewCode.Code28, new LambdaExpression[] { selector }), () => new NullableSelectReduceView<TSource, int>(source.CreateArgument(), new Function<int, int, int>((a, x) => Math.Min(a, x)), selector.ToFunc()));
         }
 
         /// <summary>
@@ -521,7 +521,7 @@ namespace C1.LiveLinq
         public static AggregationView<int, int> LiveMax(this View<int> source)
         {
             // Plain int maximum folded with Math.Max.
-            return AggregationKey.GetOrAddAggregationByKey<int, int>(source, ViewCode.Code29, () => new LatestValueView<int>(source.ToArgument(), new Function<int, int, int>((a, x) => Math.Max(a, x))));
+            return AggregationKey.GetOrAddAggregationByKey<int, int>(source, ViewCode.Code29, () => new LatestValueView<int>(source.CreateArgument(), new Function<int, int, int>((a, x) => Math.Max(a, x))));
         }
 
         /// <summary>
@@ -530,7 +530,7 @@ namespace C1.LiveLinq
         public static AggregationView<int?, int?> LiveMax(this View<int?> source)
         {
             // Nullable int maximum. The fold sees underlying int values.
-            return AggregationKey.GetOrAddAggregationByKey<int?, int?>(source, ViewCode.Code31, () => new NullableReduceView<int>(source.ToArgument(), new Function<int, int, int>((a, x) => Math.Max(a, x))));
+            return AggregationKey.GetOrAddAggregationByKey<int?, int?>(source, ViewCode.Code31, () => new NullableReduceView<int>(source.CreateArgument(), new Function<int, int, int>((a, x) => Math.Max(a, x))));
         }
 
         /// <summary>
@@ -538,8 +538,8 @@ namespace C1.LiveLinq
         /// </summary>
         public static AggregationView<TSource, int> LiveMax<TSource>(this View<TSource> source, Expression<Func<TSource, int>> selector)
         {
-            // Selector-based int maximum, keyed by Code30 alone.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, int>(source, ViewCode.Code30, () => new ReduceView<TSource, int>(source.ToArgument(), new Function<int, int, int>((a, x) => Math.Max(a, x)), selector.ToFunc()));
+            // Selector-based int maximum, keyed by Code30 and the selector.
+            return AggregationKey.GetOrAddAggregation<TSource, int>(source, new AggregationKey(ViewCode.Code30, new LambdaExpression[] { selector }), () => new ReduceView<TSource, int>(source.CreateArgument(), new Function<int, int, int>((a, x) => Math.Max(a, x)), selector.ToFunc()));
         }
 
         /// <summary>
@@ -548,7 +548,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, int?> LiveMax<TSource>(this View<TSource> source, Expression<Func<TSource, int?>> selector)
         {
             // Selector-based nullable int maximum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, int?>(source, ViewCode.Code32, () => new NullableSelectReduceView<TSource, int>(source.ToArgument(), new Function<int, int, int>((a, x) => Math.Max(a, x)), selector.ToFunc()));
+            return AggregationKey.GetOrAddAggregation<TSource, int?>(source, new AggregationKey(ViewCode.Code32, new LambdaExpression[] { selector }), () => new NullableSelectReduceView<TSource, int>(source.CreateArgument(), new Function<int, int, int>((a, x) => Math.Max(a, x)), selector.ToFunc()));
         }
 
         /// <summary>
@@ -558,7 +558,7 @@ namespace C1.LiveLinq
         {
             // Decimal minimum, with its own code so it is never confused with the int or long
             // views on the same source.
-            return AggregationKey.GetOrAddAggregationByKey<decimal, decimal>(source, ViewCode.Code33, () => new LatestValueView<decimal>(source.ToArgument(), new Function<decimal, decimal, decimal>((a, x) => Math.Min(a, x))));
+            return AggregationKey.GetOrAddAggregationByKey<decimal, decimal>(source, ViewCode.Code33, () => new LatestValueView<decimal>(source.CreateArgument(), new Function<decimal, decimal, decimal>((a, x) => Math.Min(a, x))));
         }
 
         /// <summary>
@@ -567,7 +567,7 @@ namespace C1.LiveLinq
         public static AggregationView<decimal?, decimal?> LiveMin(this View<decimal?> source)
         {
             // Nullable decimal minimum.
-            return AggregationKey.GetOrAddAggregationByKey<decimal?, decimal?>(source, ViewCode.Code35, () => new NullableReduceView<decimal>(source.ToArgument(), new Function<decimal, decimal, decimal>((a, x) => Math.Min(a, x))));
+            return AggregationKey.GetOrAddAggregationByKey<decimal?, decimal?>(source, ViewCode.Code35, () => new NullableReduceView<decimal>(source.CreateArgument(), new Function<decimal, decimal, decimal>((a, x) => Math.Min(a, x))));
         }
 
         /// <summary>
@@ -575,8 +575,8 @@ namespace C1.LiveLinq
         /// </summary>
         public static AggregationView<TSource, decimal> LiveMin<TSource>(this View<TSource> source, Expression<Func<TSource, decimal>> selector)
         {
-            // Selector-based decimal minimum, keyed by code alone.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, decimal>(source, ViewCode.Code34, () => new ReduceView<TSource, decimal>(source.ToArgument(), new Function<decimal, decimal, decimal>((a, x) => Math.Min(a, x)), selector.ToFunc()));
+            // Selector-based decimal minimum, keyed by code and selector.
+            return AggregationKey.GetOrAddAggregation<TSource, decimal>(source, new AggregationKey(ViewCode.Code34, new LambdaExpression[] { selector }), () => new ReduceView<TSource, decimal>(source.CreateArgument(), new Function<decimal, decimal, decimal>((a, x) => Math.Min(a, x)), selector.ToFunc()));
         }
 
         /// <summary>
@@ -585,7 +585,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, decimal?> LiveMin<TSource>(this View<TSource> source, Expression<Func<TSource, decimal?>> selector)
         {
             // Selector-based nullable decimal minimum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, decimal?>(source, ViewCode.Code36, () => new NullableSelectReduceView<TSource, decimal>(source.ToArgument(), new Function<decimal, decimal, decimal>((a, x) => Math.Min(a, x)), selector.ToFunc()));
+            return AggregationKey.GetOrAddAggregation<TSource, decimal?>(source, new AggregationKey(ViewCode.Code36, new LambdaExpression[] { selector }), () => new NullableSelectReduceView<TSource, decimal>(source.CreateArgument(), new Function<decimal, decimal, decimal>((a, x) => Math.Min(a, x)), selector.ToFunc()));
         }
 
         /// <summary>
@@ -594,7 +594,7 @@ namespace C1.LiveLinq
         public static AggregationView<decimal, decimal> LiveMax(this View<decimal> source)
         {
             // Decimal maximum.
-            return AggregationKey.GetOrAddAggregationByKey<decimal, decimal>(source, ViewCode.Code37, () => new LatestValueView<decimal>(source.ToArgument(), new Function<decimal, decimal, decimal>((a, x) => Math.Max(a, x))));
+            return AggregationKey.GetOrAddAggregationByKey<decimal, decimal>(source, ViewCode.Code37, () => new LatestValueView<decimal>(source.CreateArgument(), new Function<decimal, decimal, decimal>((a, x) => Math.Max(a, x))));
         }
 
         /// <summary>
@@ -603,7 +603,7 @@ namespace C1.LiveLinq
         public static AggregationView<decimal?, decimal?> LiveMax(this View<decimal?> source)
         {
             // Nullable decimal maximum.
-            return AggregationKey.GetOrAddAggregationByKey<decimal?, decimal?>(source, ViewCode.Code39, () => new NullableReduceView<decimal>(source.ToArgument(), new Function<decimal, decimal, decimal>((a, x) => Math.Max(a, x))));
+            return AggregationKey.GetOrAddAggregationByKey<decimal?, decimal?>(source, ViewCode.Code39, () => new NullableReduceView<decimal>(source.CreateArgument(), new Function<decimal, decimal, decimal>((a, x) => Math.Max(a, x))));
         }
 
         /// <summary>
@@ -612,7 +612,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, decimal> LiveMax<TSource>(this View<TSource> source, Expression<Func<TSource, decimal>> selector)
         {
             // Selector-based decimal maximum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, decimal>(source, ViewCode.Code38, () => new ReduceView<TSource, decimal>(source.ToArgument(), new Function<decimal, decimal, decimal>((a, x) => Math.Max(a, x)), selector.ToFunc()));
+            return AggregationKey.GetOrAddAggregation<TSource, decimal>(source, new AggregationKey(ViewCode.Code38, new LambdaExpression[] { selector }), () => new ReduceView<TSource, decimal>(source.CreateArgument(), new Function<decimal, decimal, decimal>((a, x) => Math.Max(a, x)), selector.ToFunc()));
         }
 
         /// <summary>
@@ -621,7 +621,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, decimal?> LiveMax<TSource>(this View<TSource> source, Expression<Func<TSource, decimal?>> selector)
         {
             // Selector-based nullable decimal maximum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, decimal?>(source, ViewCode.Code40, () => new NullableSelectReduceView<TSource, decimal>(source.ToArgument(), new Function<decimal, decimal, decimal>((a, x) => Math.Max(a, x)), selector.ToFunc()));
+            return AggregationKey.GetOrAddAggregation<TSource, decimal?>(source, new AggregationKey(ViewCode.Code40, new LambdaExpression[] { selector }), () => new NullableSelectReduceView<TSource, decimal>(source.CreateArgument(), new Function<decimal, decimal, decimal>((a, x) => Math.Max(a, x)), selector.ToFunc()));
         }
 
         /// <summary>
@@ -630,7 +630,7 @@ namespace C1.LiveLinq
         public static AggregationView<long, long> LiveMin(this View<long> source)
         {
             // Long minimum.
-            return AggregationKey.GetOrAddAggregationByKey<long, long>(source, ViewCode.Code41, () => new LatestValueView<long>(source.ToArgument(), new Function<long, long, long>((a, x) => Math.Min(a, x))));
+            return AggregationKey.GetOrAddAggregationByKey<long, long>(source, ViewCode.Code41, () => new LatestValueView<long>(source.CreateArgument(), new Function<long, long, long>((a, x) => Math.Min(a, x))));
         }
 
         /// <summary>
@@ -639,7 +639,7 @@ namespace C1.LiveLinq
         public static AggregationView<long?, long?> LiveMin(this View<long?> source)
         {
             // Nullable long minimum.
-            return AggregationKey.GetOrAddAggregationByKey<long?, long?>(source, ViewCode.Code43, () => new NullableReduceView<long>(source.ToArgument(), new Function<long, long, long>((a, x) => Math.Min(a, x))));
+            return AggregationKey.GetOrAddAggregationByKey<long?, long?>(source, ViewCode.Code43, () => new NullableReduceView<long>(source.CreateArgument(), new Function<long, long, long>((a, x) => Math.Min(a, x))));
         }
 
         /// <summary>
@@ -648,7 +648,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, long> LiveMin<TSource>(this View<TSource> source, Expression<Func<TSource, long>> selector)
         {
             // Selector-based long minimum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, long>(source, ViewCode.Code42, () => new ReduceView<TSource, long>(source.ToArgument(), new Function<long, long, long>((a, x) => Math.Min(a, x)), selector.ToFunc()));
+            return AggregationKey.GetOrAddAggregation<TSource, long>(source, new AggregationKey(ViewCode.Code42, new LambdaExpression[] { selector }), () => new ReduceView<TSource, long>(source.CreateArgument(), new Function<long, long, long>((a, x) => Math.Min(a, x)), selector.ToFunc()));
         }
 
         /// <summary>
@@ -657,7 +657,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, long?> LiveMin<TSource>(this View<TSource> source, Expression<Func<TSource, long?>> selector)
         {
             // Selector-based nullable long minimum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, long?>(source, ViewCode.Code44, () => new NullableSelectReduceView<TSource, long>(source.ToArgument(), new Function<long, long, long>((a, x) => Math.Min(a, x)), selector.ToFunc()));
+            return AggregationKey.GetOrAddAggregation<TSource, long?>(source, new AggregationKey(ViewCode.Code44, new LambdaExpression[] { selector }), () => new NullableSelectReduceView<TSource, long>(source.CreateArgument(), new Function<long, long, long>((a, x) => Math.Min(a, x)), selector.ToFunc()));
         }
 
         /// <summary>
@@ -666,7 +666,7 @@ namespace C1.LiveLinq
         public static AggregationView<long, long> LiveMax(this View<long> source)
         {
             // Long maximum.
-            return AggregationKey.GetOrAddAggregationByKey<long, long>(source, ViewCode.Code45, () => new LatestValueView<long>(source.ToArgument(), new Function<long, long, long>((a, x) => Math.Max(a, x))));
+            return AggregationKey.GetOrAddAggregationByKey<long, long>(source, ViewCode.Code45, () => new LatestValueView<long>(source.CreateArgument(), new Function<long, long, long>((a, x) => Math.Max(a, x))));
         }
 
         /// <summary>
@@ -675,7 +675,7 @@ namespace C1.LiveLinq
         public static AggregationView<long?, long?> LiveMax(this View<long?> source)
         {
             // Nullable long maximum.
-            return AggregationKey.GetOrAddAggregationByKey<long?, long?>(source, ViewCode.Code47, () => new NullableReduceView<long>(source.ToArgument(), new Function<long, long, long>((a, x) => Math.Max(a, x))));
+            return AggregationKey.GetOrAddAggregationByKey<long?, long?>(source, ViewCode.Code47, () => new NullableReduceView<long>(source.CreateArgument(), new Function<long, long, long>((a, x) => Math.Max(a, x))));
         }
 
         /// <summary>
@@ -684,7 +684,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, long> LiveMax<TSource>(this View<TSource> source, Expression<Func<TSource, long>> selector)
         {
             // Selector-based long maximum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, long>(source, ViewCode.Code46, () => new ReduceView<TSource, long>(source.ToArgument(), new Function<long, long, long>((a, x) => Math.Max(a, x)), selector.ToFunc()));
+            return AggregationKey.GetOrAddAggregation<TSource, long>(source, new AggregationKey(ViewCode.Code46, new LambdaExpression[] { selector }), () => new ReduceView<TSource, long>(source.CreateArgument(), new Function<long, long, long>((a, x) => Math.Max(a, x)), selector.ToFunc()));
         }
 
         /// <summary>
@@ -693,7 +693,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, long?> LiveMax<TSource>(this View<TSource> source, Expression<Func<TSource, long?>> selector)
         {
             // Selector-based nullable long maximum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, long?>(source, ViewCode.Code48, () => new NullableSelectReduceView<TSource, long>(source.ToArgument(), new Function<long, long, long>((a, x) => Math.Max(a, x)), selector.ToFunc()));
+            return AggregationKey.GetOrAddAggregation<TSource, long?>(source, new AggregationKey(ViewCode.Code48, new LambdaExpression[] { selector }), () => new NullableSelectReduceView<TSource, long>(source.CreateArgument(), new Function<long, long, long>((a, x) => Math.Max(a, x)), selector.ToFunc()));
         }
 
         /// <summary>
@@ -703,7 +703,7 @@ namespace C1.LiveLinq
         {
             // Double minimum. Math.Min returns NaN when either argument is NaN, so one NaN row
             // turns the folded result into NaN.
-            return AggregationKey.GetOrAddAggregationByKey<double, double>(source, ViewCode.Code49, () => new LatestValueView<double>(source.ToArgument(), new Function<double, double, double>((a, x) => Math.Min(a, x))));
+            return AggregationKey.GetOrAddAggregationByKey<double, double>(source, ViewCode.Code49, () => new LatestValueView<double>(source.CreateArgument(), new Function<double, double, double>((a, x) => Math.Min(a, x))));
         }
 
         /// <summary>
@@ -712,7 +712,7 @@ namespace C1.LiveLinq
         public static AggregationView<double?, double?> LiveMin(this View<double?> source)
         {
             // Nullable double minimum.
-            return AggregationKey.GetOrAddAggregationByKey<double?, double?>(source, ViewCode.Code51, () => new NullableReduceView<double>(source.ToArgument(), new Function<double, double, double>((a, x) => Math.Min(a, x))));
+            return AggregationKey.GetOrAddAggregationByKey<double?, double?>(source, ViewCode.Code51, () => new NullableReduceView<double>(source.CreateArgument(), new Function<double, double, double>((a, x) => Math.Min(a, x))));
         }
 
         /// <summary>
@@ -721,7 +721,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, double> LiveMin<TSource>(this View<TSource> source, Expression<Func<TSource, double>> selector)
         {
             // Selector-based double minimum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, double>(source, ViewCode.Code50, () => new ReduceView<TSource, double>(source.ToArgument(), new Function<double, double, double>((a, x) => Math.Min(a, x)), selector.ToFunc()));
+            return AggregationKey.GetOrAddAggregation<TSource, double>(source, new AggregationKey(ViewCode.Code50, new LambdaExpression[] { selector }), () => new ReduceView<TSource, double>(source.CreateArgument(), new Function<double, double, double>((a, x) => Math.Min(a, x)), selector.ToFunc()));
         }
 
         /// <summary>
@@ -730,7 +730,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, double?> LiveMin<TSource>(this View<TSource> source, Expression<Func<TSource, double?>> selector)
         {
             // Selector-based nullable double minimum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, double?>(source, ViewCode.Code52, () => new NullableSelectReduceView<TSource, double>(source.ToArgument(), new Function<double, double, double>((a, x) => Math.Min(a, x)), selector.ToFunc()));
+            return AggregationKey.GetOrAddAggregation<TSource, double?>(source, new AggregationKey(ViewCode.Code52, new LambdaExpression[] { selector }), () => new NullableSelectReduceView<TSource, double>(source.CreateArgument(), new Function<double, double, double>((a, x) => Math.Min(a, x)), selector.ToFunc()));
         }
 
         /// <summary>
@@ -739,7 +739,7 @@ namespace C1.LiveLinq
         public static AggregationView<double, double> LiveMax(this View<double> source)
         {
             // Double maximum. Math.Max also passes NaN through.
-            return AggregationKey.GetOrAddAggregationByKey<double, double>(source, ViewCode.Code53, () => new LatestValueView<double>(source.ToArgument(), new Function<double, double, double>((a, x) => Math.Max(a, x))));
+            return AggregationKey.GetOrAddAggregationByKey<double, double>(source, ViewCode.Code53, () => new LatestValueView<double>(source.CreateArgument(), new Function<double, double, double>((a, x) => Math.Max(a, x))));
         }
 
         /// <summary>
@@ -748,7 +748,7 @@ namespace C1.LiveLinq
         public static AggregationView<double?, double?> LiveMax(this View<double?> source)
         {
             // Nullable double maximum.
-            return AggregationKey.GetOrAddAggregationByKey<double?, double?>(source, ViewCode.Code55, () => new NullableReduceView<double>(source.ToArgument(), new Function<double, double, double>((a, x) => Math.Max(a, x))));
+            return AggregationKey.GetOrAddAggregationByKey<double?, double?>(source, ViewCode.Code55, () => new NullableReduceView<double>(source.CreateArgument(), new Function<double, double, double>((a, x) => Math.Max(a, x))));
         }
 
         /// <summary>
@@ -757,7 +757,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, double> LiveMax<TSource>(this View<TSource> source, Expression<Func<TSource, double>> selector)
         {
             // Selector-based double maximum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, double>(source, ViewCode.Code54, () => new ReduceView<TSource, double>(source.ToArgument(), new Function<double, double, double>((a, x) => Math.Max(a, x)), selector.ToFunc()));
+            return AggregationKey.GetOrAddAggregation<TSource, double>(source, new AggregationKey(ViewCode.Code54, new LambdaExpression[] { selector }), () => new ReduceView<TSource, double>(source.CreateArgument(), new Function<double, double, double>((a, x) => Math.Max(a, x)), selector.ToFunc()));
         }
 
         /// <summary>
@@ -766,7 +766,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, double?> LiveMax<TSource>(this View<TSource> source, Expression<Func<TSource, double?>> selector)
         {
             // Selector-based nullable double maximum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, double?>(source, ViewCode.Code56, () => new NullableSelectReduceView<TSource, double>(source.ToArgument(), new Function<double, double, double>((a, x) => Math.Max(a, x)), selector.ToFunc()));
+            return AggregationKey.GetOrAddAggregation<TSource, double?>(source, new AggregationKey(ViewCode.Code56, new LambdaExpression[] { selector }), () => new NullableSelectReduceView<TSource, double>(source.CreateArgument(), new Function<double, double, double>((a, x) => Math.Max(a, x)), selector.ToFunc()));
         }
 
         /// <summary>
@@ -775,7 +775,7 @@ namespace C1.LiveLinq
         public static AggregationView<float, float> LiveMin(this View<float> source)
         {
             // Float minimum. Math.Min with float arguments also passes NaN through.
-            return AggregationKey.GetOrAddAggregationByKey<float, float>(source, ViewCode.Code57, () => new LatestValueView<float>(source.ToArgument(), new Function<float, float, float>((a, x) => Math.Min(a, x))));
+            return AggregationKey.GetOrAddAggregationByKey<float, float>(source, ViewCode.Code57, () => new LatestValueView<float>(source.CreateArgument(), new Function<float, float, float>((a, x) => Math.Min(a, x))));
         }
 
         /// <summary>
@@ -784,7 +784,7 @@ namespace C1.LiveLinq
         public static AggregationView<float?, float?> LiveMin(this View<float?> source)
         {
             // Nullable float minimum.
-            return AggregationKey.GetOrAddAggregationByKey<float?, float?>(source, ViewCode.Code59, () => new NullableReduceView<float>(source.ToArgument(), new Function<float, float, float>((a, x) => Math.Min(a, x))));
+            return AggregationKey.GetOrAddAggregationByKey<float?, float?>(source, ViewCode.Code59, () => new NullableReduceView<float>(source.CreateArgument(), new Function<float, float, float>((a, x) => Math.Min(a, x))));
         }
 
         /// <summary>
@@ -793,7 +793,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, float> LiveMin<TSource>(this View<TSource> source, Expression<Func<TSource, float>> selector)
         {
             // Selector-based float minimum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, float>(source, ViewCode.Code58, () => new ReduceView<TSource, float>(source.ToArgument(), new Function<float, float, float>((a, x) => Math.Min(a, x)), selector.ToFunc()));
+            return AggregationKey.GetOrAddAggregation<TSource, float>(source, new AggregationKey(ViewCode.Code58, new LambdaExpression[] { selector }), () => new ReduceView<TSource, float>(source.CreateArgument(), new Function<float, float, float>((a, x) => Math.Min(a, x)), selector.ToFunc()));
         }
 
         /// <summary>
@@ -802,7 +802,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, float?> LiveMin<TSource>(this View<TSource> source, Expression<Func<TSource, float?>> selector)
         {
             // Selector-based nullable float minimum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, float?>(source, ViewCode.Code60, () => new NullableSelectReduceView<TSource, float>(source.ToArgument(), new Function<float, float, float>((a, x) => Math.Min(a, x)), selector.ToFunc()));
+            return AggregationKey.GetOrAddAggregation<TSource, float?>(source, new AggregationKey(ViewCode.Code60, new LambdaExpression[] { selector }), () => new NullableSelectReduceView<TSource, float>(source.CreateArgument(), new Function<float, float, float>((a, x) => Math.Min(a, x)), selector.ToFunc()));
         }
 
         /// <summary>
@@ -811,7 +811,7 @@ namespace C1.LiveLinq
         public static AggregationView<float, float> LiveMax(this View<float> source)
         {
             // Float maximum.
-            return AggregationKey.GetOrAddAggregationByKey<float, float>(source, ViewCode.Code61, () => new LatestValueView<float>(source.ToArgument(), new Function<float, float, float>((a, x) => Math.Max(a, x))));
+            return AggregationKey.GetOrAddAggregationByKey<float, float>(source, ViewCode.Code61, () => new LatestValueView<float>(source.CreateArgument(), new Function<float, float, float>((a, x) => Math.Max(a, x))));
         }
 
         /// <summary>
@@ -820,7 +820,7 @@ namespace C1.LiveLinq
         public static AggregationView<float?, float?> LiveMax(this View<float?> source)
         {
             // Nullable float maximum.
-            return AggregationKey.GetOrAddAggregationByKey<float?, float?>(source, ViewCode.Code63, () => new NullableReduceView<float>(source.ToArgument(), new Function<float, float, float>((a, x) => Math.Max(a, x))));
+            return AggregationKey.GetOrAddAggregationByKey<float?, float?>(source, ViewCode.Code63, () => new NullableReduceView<float>(source.CreateArgument(), new Function<float, float, float>((a, x) => Math.Max(a, x))));
         }
 
         /// <summary>
@@ -829,7 +829,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, float> LiveMax<TSource>(this View<TSource> source, Expression<Func<TSource, float>> selector)
         {
             // Selector-based float maximum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, float>(source, ViewCode.Code62, () => new ReduceView<TSource, float>(source.ToArgument(), new Function<float, float, float>((a, x) => Math.Max(a, x)), selector.ToFunc()));
+            return AggregationKey.GetOrAddAggregation<TSource, float>(source, new AggregationKey(ViewCode.Code62, new LambdaExpression[] { selector }), () => new ReduceView<TSource, float>(source.CreateArgument(), new Function<float, float, float>((a, x) => Math.Max(a, x)), selector.ToFunc()));
         }
 
         /// <summary>
@@ -838,7 +838,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, float?> LiveMax<TSource>(this View<TSource> source, Expression<Func<TSource, float?>> selector)
         {
             // Selector-based nullable float maximum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, float?>(source, ViewCode.Code64, () => new NullableSelectReduceView<TSource, float>(source.ToArgument(), new Function<float, float, float>((a, x) => Math.Max(a, x)), selector.ToFunc()));
+            return AggregationKey.GetOrAddAggregation<TSource, float?>(source, new AggregationKey(ViewCode.Code64, new LambdaExpression[] { selector }), () => new NullableSelectReduceView<TSource, float>(source.CreateArgument(), new Function<float, float, float>((a, x) => Math.Max(a, x)), selector.ToFunc()));
         }
         
         /// <summary>
@@ -852,8 +852,8 @@ namespace C1.LiveLinq
         {
             // Generic minimum for any result type, used when no typed overload matches. The last
             // argument true selects the minimum and false selects the maximum. It is keyed by
-            // Code66 alone.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, TResult>(source, ViewCode.Code66, () => new ExtremumView<TSource, TResult>(source.ToArgument(), selector.ToFunc(), true));
+            // Code66 and the selector.
+            return AggregationKey.GetOrAddAggregation<TSource, TResult>(source, new AggregationKey(ViewCode.Code66, new LambdaExpression[] { selector }), () => new ExtremumView<TSource, TResult>(source.CreateArgument(), selector.ToFunc(), true));
         }
 
         /// <summary>
@@ -865,7 +865,7 @@ namespace C1.LiveLinq
         {
             // Minimum over whole rows, using the identity selector. It runs through the same
             // extremum view with true for minimum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, TSource>(source, ViewCode.Code65, () => new ExtremumView<TSource, TSource>(source.ToArgument(), IdentitySelector<TSource>.Instance, true));
+            return AggregationKey.GetOrAddAggregationByKey<TSource, TSource>(source, ViewCode.Code65, () => new ExtremumView<TSource, TSource>(source.CreateArgument(), IdentitySelector<TSource>.Identity, true));
         }
 
         /// <summary>
@@ -878,7 +878,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, TResult> LiveMax<TSource, TResult>(this View<TSource> source, Expression<Func<TSource, TResult>> selector)
         {
             // Generic maximum, with false selecting the maximum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, TResult>(source, ViewCode.Code68, () => new ExtremumView<TSource, TResult>(source.ToArgument(), selector.ToFunc(), false));
+            return AggregationKey.GetOrAddAggregation<TSource, TResult>(source, new AggregationKey(ViewCode.Code68, new LambdaExpression[] { selector }), () => new ExtremumView<TSource, TResult>(source.CreateArgument(), selector.ToFunc(), false));
         }
 
         /// <summary>
@@ -889,7 +889,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, TSource> LiveMax<TSource>(this View<TSource> source)
         {
             // Maximum over whole rows, using the identity selector.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, TSource>(source, ViewCode.Code67, () => new ExtremumView<TSource, TSource>(source.ToArgument(), IdentitySelector<TSource>.Instance, false));            
+            return AggregationKey.GetOrAddAggregationByKey<TSource, TSource>(source, ViewCode.Code67, () => new ExtremumView<TSource, TSource>(source.CreateArgument(), IdentitySelector<TSource>.Identity, false));            
         }
         #endregion
 
@@ -903,7 +903,7 @@ namespace C1.LiveLinq
             // Running int sum: adding a row adds its value, and removing a row subtracts it. The
             // operators are unchecked, so an int total can wrap on overflow. For example, rows 2
             // and 5 give 7; removing 5 gives 2.
-            return AggregationKey.GetOrAddAggregationByKey<int, int>(source, ViewCode.Code5, () => new SimpleAggregateView<int>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregationByKey<int, int>(source, ViewCode.Code5, () => new SimpleAggregateView<int>(source.CreateArgument(),
                  new Function<int, int, int>((a, x) => a + x),
                  new Function<int, int, int>((a, x) => a - x)));
         }
@@ -915,7 +915,7 @@ namespace C1.LiveLinq
         {
             // Nullable int sum with lifted operators. Any null operand makes that step null, so
             // how nulls reach these functions depends on the nullable view.
-            return AggregationKey.GetOrAddAggregationByKey<int?, int?>(source, ViewCode.Code6, () => new NullableAggregateView<int>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregationByKey<int?, int?>(source, ViewCode.Code6, () => new NullableAggregateView<int>(source.CreateArgument(),
                  new Function<int?, int?, int?>((a, x) => a + x),
                  new Function<int?, int?, int?>((a, x) => a - x)));
         }
@@ -925,8 +925,8 @@ namespace C1.LiveLinq
         /// </summary>
         public static AggregationView<TSource, int> LiveSum<TSource>(this View<TSource> source, Expression<Func<TSource, int>> selector)
         {
-            // Selector-based int sum. The key is Code7 and the source only, not the selector.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, int>(source, ViewCode.Code7, () => new MappedAggregateView<TSource, int>(source.ToArgument(),
+            // Selector-based int sum. The key is Code7 and the selector.
+            return AggregationKey.GetOrAddAggregation<TSource, int>(source, new AggregationKey(ViewCode.Code7, new LambdaExpression[] { selector }), () => new MappedAggregateView<TSource, int>(source.CreateArgument(),
                  new Function<int, int, int>((a, x) => a + x),
                  new Function<int, int, int>((a, x) => a - x),
                  selector.ToFunc()));
@@ -938,7 +938,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, int?> LiveSum<TSource>(this View<TSource> source, Expression<Func<TSource, int?>> selector)
         {
             // Selector-based nullable int sum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, int?>(source, ViewCode.Code8, () => new NullableMappedAggregateView<TSource, int>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregation<TSource, int?>(source, new AggregationKey(ViewCode.Code8, new LambdaExpression[] { selector }), () => new NullableMappedAggregateView<TSource, int>(source.CreateArgument(),
                  new Function<int?, int?, int?>((a, x) => a + x),
                  new Function<int?, int?, int?>((a, x) => a - x),
                  selector.ToFunc()));
@@ -950,7 +950,7 @@ namespace C1.LiveLinq
         public static AggregationView<decimal, decimal> LiveSum(this View<decimal> source)
         {
             // Decimal sum. Decimal addition throws OverflowException instead of wrapping.
-            return AggregationKey.GetOrAddAggregationByKey<decimal, decimal>(source, ViewCode.Code9, () => new SimpleAggregateView<decimal>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregationByKey<decimal, decimal>(source, ViewCode.Code9, () => new SimpleAggregateView<decimal>(source.CreateArgument(),
                  new Function<decimal, decimal, decimal>((a, x) => a + x),
                  new Function<decimal, decimal, decimal>((a, x) => a - x)));
         }
@@ -961,7 +961,7 @@ namespace C1.LiveLinq
         public static AggregationView<decimal?, decimal?> LiveSum(this View<decimal?> source)
         {
             // Nullable decimal sum.
-            return AggregationKey.GetOrAddAggregationByKey<decimal?, decimal?>(source, ViewCode.Code10, () => new NullableAggregateView<decimal>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregationByKey<decimal?, decimal?>(source, ViewCode.Code10, () => new NullableAggregateView<decimal>(source.CreateArgument(),
                  new Function<decimal?, decimal?, decimal?>((a, x) => a + x),
                  new Function<decimal?, decimal?, decimal?>((a, x) => a - x)));
         }
@@ -972,7 +972,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, decimal> LiveSum<TSource>(this View<TSource> source, Expression<Func<TSource, decimal>> selector)
         {
             // Selector-based decimal sum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, decimal>(source, ViewCode.Code11, () => new MappedAggregateView<TSource, decimal>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregation<TSource, decimal>(source, new AggregationKey(ViewCode.Code11, new LambdaExpression[] { selector }), () => new MappedAggregateView<TSource, decimal>(source.CreateArgument(),
                  new Function<decimal, decimal, decimal>((a, x) => a + x),
                  new Function<decimal, decimal, decimal>((a, x) => a - x),
                  selector.ToFunc()));
@@ -984,7 +984,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, decimal?> LiveSum<TSource>(this View<TSource> source, Expression<Func<TSource, decimal?>> selector)
         {
             // Selector-based nullable decimal sum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, decimal?>(source, ViewCode.Code12, () => new NullableMappedAggregateView<TSource, decimal>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregation<TSource, decimal?>(source, new AggregationKey(ViewCode.Code12, new LambdaExpression[] { selector }), () => new NullableMappedAggregateView<TSource, decimal>(source.CreateArgument(),
                  new Function<decimal?, decimal?, decimal?>((a, x) => a + x),
                  new Function<decimal?, decimal?, decimal?>((a, x) => a - x),
                  selector.ToFunc()));
@@ -996,7 +996,7 @@ namespace C1.LiveLinq
         public static AggregationView<long, long> LiveSum(this View<long> source)
         {
             // Long sum. It wraps on overflow the same way as the int sum.
-            return AggregationKey.GetOrAddAggregationByKey<long, long>(source, ViewCode.Code13, () => new SimpleAggregateView<long>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregationByKey<long, long>(source, ViewCode.Code13, () => new SimpleAggregateView<long>(source.CreateArgument(),
                  new Function<long, long, long>((a, x) => a + x),
                  new Function<long, long, long>((a, x) => a - x)));
         }
@@ -1007,7 +1007,7 @@ namespace C1.LiveLinq
         public static AggregationView<long?, long?> LiveSum(this View<long?> source)
         {
             // Nullable long sum.
-            return AggregationKey.GetOrAddAggregationByKey<long?, long?>(source, ViewCode.Code14, () => new NullableAggregateView<long>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregationByKey<long?, long?>(source, ViewCode.Code14, () => new NullableAggregateView<long>(source.CreateArgument(),
                  new Function<long?, long?, long?>((a, x) => a + x),
                  new Function<long?, long?, long?>((a, x) => a - x)));
         }
@@ -1018,7 +1018,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, long> LiveSum<TSource>(this View<TSource> source, Expression<Func<TSource, long>> selector)
         {
             // Selector-based long sum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, long>(source, ViewCode.Code15, () => new MappedAggregateView<TSource, long>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregation<TSource, long>(source, new AggregationKey(ViewCode.Code15, new LambdaExpression[] { selector }), () => new MappedAggregateView<TSource, long>(source.CreateArgument(),
                  new Function<long, long, long>((a, x) => a + x),
                  new Function<long, long, long>((a, x) => a - x),
                  selector.ToFunc()));
@@ -1030,7 +1030,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, long?> LiveSum<TSource>(this View<TSource> source, Expression<Func<TSource, long?>> selector)
         {
             // Selector-based nullable long sum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, long?>(source, ViewCode.Code16, () => new NullableMappedAggregateView<TSource, long>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregation<TSource, long?>(source, new AggregationKey(ViewCode.Code16, new LambdaExpression[] { selector }), () => new NullableMappedAggregateView<TSource, long>(source.CreateArgument(),
                  new Function<long?, long?, long?>((a, x) => a + x),
                  new Function<long?, long?, long?>((a, x) => a - x),
                  selector.ToFunc()));
@@ -1043,7 +1043,7 @@ namespace C1.LiveLinq
         {
             // Double sum. Subtracting removed values may not return exactly to the earlier total
             // because of floating-point rounding.
-            return AggregationKey.GetOrAddAggregationByKey<double, double>(source, ViewCode.Code17, () => new SimpleAggregateView<double>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregationByKey<double, double>(source, ViewCode.Code17, () => new SimpleAggregateView<double>(source.CreateArgument(),
                  new Function<double, double, double>((a, x) => a + x),
                  new Function<double, double, double>((a, x) => a - x)));
         }
@@ -1054,7 +1054,7 @@ namespace C1.LiveLinq
         public static AggregationView<double?, double?> LiveSum(this View<double?> source)
         {
             // Nullable double sum.
-            return AggregationKey.GetOrAddAggregationByKey<double?, double?>(source, ViewCode.Code18, () => new NullableAggregateView<double>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregationByKey<double?, double?>(source, ViewCode.Code18, () => new NullableAggregateView<double>(source.CreateArgument(),
                  new Function<double?, double?, double?>((a, x) => a + x),
                  new Function<double?, double?, double?>((a, x) => a - x)));
         }
@@ -1065,7 +1065,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, double> LiveSum<TSource>(this View<TSource> source, Expression<Func<TSource, double>> selector)
         {
             // Selector-based double sum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, double>(source, ViewCode.Code19, () => new MappedAggregateView<TSource, double>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregation<TSource, double>(source, new AggregationKey(ViewCode.Code19, new LambdaExpression[] { selector }), () => new MappedAggregateView<TSource, double>(source.CreateArgument(),
                  new Function<double, double, double>((a, x) => a + x),
                  new Function<double, double, double>((a, x) => a - x),
                  selector.ToFunc()));
@@ -1077,7 +1077,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, double?> LiveSum<TSource>(this View<TSource> source, Expression<Func<TSource, double?>> selector)
         {
             // Selector-based nullable double sum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, double?>(source, ViewCode.Code20, () => new NullableMappedAggregateView<TSource, double>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregation<TSource, double?>(source, new AggregationKey(ViewCode.Code20, new LambdaExpression[] { selector }), () => new NullableMappedAggregateView<TSource, double>(source.CreateArgument(),
                  new Function<double?, double?, double?>((a, x) => a + x),
                  new Function<double?, double?, double?>((a, x) => a - x),
                  selector.ToFunc()));
@@ -1089,7 +1089,7 @@ namespace C1.LiveLinq
         public static AggregationView<float, float> LiveSum(this View<float> source)
         {
             // Float sum. Float precision limits how exactly removals undo additions.
-            return AggregationKey.GetOrAddAggregationByKey<float, float>(source, ViewCode.Code21, () => new SimpleAggregateView<float>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregationByKey<float, float>(source, ViewCode.Code21, () => new SimpleAggregateView<float>(source.CreateArgument(),
                  new Function<float, float, float>((a, x) => a + x),
                  new Function<float, float, float>((a, x) => a - x)));
         }
@@ -1100,7 +1100,7 @@ namespace C1.LiveLinq
         public static AggregationView<float?, float?> LiveSum(this View<float?> source)
         {
             // Nullable float sum.
-            return AggregationKey.GetOrAddAggregationByKey<float?, float?>(source, ViewCode.Code22, () => new NullableAggregateView<float>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregationByKey<float?, float?>(source, ViewCode.Code22, () => new NullableAggregateView<float>(source.CreateArgument(),
                  new Function<float?, float?, float?>((a, x) => a + x),
                  new Function<float?, float?, float?>((a, x) => a - x)));
         }
@@ -1111,7 +1111,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, float> LiveSum<TSource>(this View<TSource> source, Expression<Func<TSource, float>> selector)
         {
             // Selector-based float sum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, float>(source, ViewCode.Code23, () => new MappedAggregateView<TSource, float>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregation<TSource, float>(source, new AggregationKey(ViewCode.Code23, new LambdaExpression[] { selector }), () => new MappedAggregateView<TSource, float>(source.CreateArgument(),
                  new Function<float, float, float>((a, x) => a + x),
                  new Function<float, float, float>((a, x) => a - x),
                  selector.ToFunc()));
@@ -1123,7 +1123,7 @@ namespace C1.LiveLinq
         public static AggregationView<TSource, float?> LiveSum<TSource>(this View<TSource> source, Expression<Func<TSource, float?>> selector)
         {
             // Selector-based nullable float sum.
-            return AggregationKey.GetOrAddAggregationByKey<TSource, float?>(source, ViewCode.Code24, () => new NullableMappedAggregateView<TSource, float>(source.ToArgument(),
+            return AggregationKey.GetOrAddAggregation<TSource, float?>(source, new AggregationKey(ViewCode.Code24, new LambdaExpression[] { selector }), () => new NullableMappedAggregateView<TSource, float>(source.CreateArgument(),
                  new Function<float?, float?, float?>((a, x) => a + x),
                  new Function<float?, float?, float?>((a, x) => a - x),
                  selector.ToFunc()));

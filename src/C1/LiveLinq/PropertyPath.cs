@@ -715,6 +715,9 @@ namespace C1.LiveLinq
           {
             return null;
           }
+          // As with the cast, the call is the receiver of .Value (a static Value keeps e, which is
+          // no call).
+          e = (e as MemberExpression).Expression ?? e;
           type = typeof(string);
         }
         else

@@ -111,7 +111,7 @@ namespace C1.LiveLinq.AdoNet
 		{
 			// This is a marker method that only the query translator recognizes. Calling it
 			// directly always throws.
-			throw Hints.NewException(MethodInfo.GetCurrentMethod());
+			throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 		}
 
 		/// <summary>
@@ -120,7 +120,7 @@ namespace C1.LiveLinq.AdoNet
 		/// <exception cref="InvalidOperationException">The method is called directly instead of being used within a LINQ to the Live Datasets expression.</exception>
 		public static T IndexedField<T>(this DataRow row, DataColumn column)
 		{
-			throw Hints.NewException(MethodInfo.GetCurrentMethod());
+			throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 		}
 
 		/// <summary>
@@ -129,7 +129,7 @@ namespace C1.LiveLinq.AdoNet
 		/// <exception cref="InvalidOperationException">The method is called directly instead of being used within a LINQ to the Live Datasets expression.</exception>
 		public static T IndexedField<T>(this DataRow row, string columnName)
 		{
-			throw Hints.NewException(MethodInfo.GetCurrentMethod());
+			throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 		}
 
 		/// <summary>
@@ -139,7 +139,7 @@ namespace C1.LiveLinq.AdoNet
 		/// <exception cref="InvalidOperationException">The method is called directly instead of being used within a LINQ to the Live Datasets expression.</exception>
 		public static T IndexedField<T>(this DataRow row, int columnIndex, IndexingHintAction action)
 		{
-			throw Hints.NewException(MethodInfo.GetCurrentMethod());
+			throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 		}
 
 		/// <summary>
@@ -149,7 +149,7 @@ namespace C1.LiveLinq.AdoNet
 		/// <exception cref="InvalidOperationException">The method is called directly instead of being used within a LINQ to the Live Datasets expression.</exception>
 		public static T IndexedField<T>(this DataRow row, DataColumn column, IndexingHintAction action)
 		{
-			throw Hints.NewException(MethodInfo.GetCurrentMethod());
+			throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 		}
 
 		/// <summary>
@@ -159,7 +159,7 @@ namespace C1.LiveLinq.AdoNet
 		/// <exception cref="InvalidOperationException">The method is called directly instead of being used within a LINQ to the Live Datasets expression.</exception>
 		public static T IndexedField<T>(this DataRow row, string columnName, IndexingHintAction action)
 		{
-			throw Hints.NewException(MethodInfo.GetCurrentMethod());
+			throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 		}
 
 		/// <summary>
@@ -275,7 +275,7 @@ namespace C1.LiveLinq.AdoNet
 
 				// The hint argument is evaluated at conversion time, so it must be computable
 				// without a row.
-				return Hints.ToConverterResult(mce.Arguments[2].Eval<IndexingHintAction>());
+				return Hints.ToIndexingResult(mce.Arguments[2].Eval<IndexingHintAction>());
 			}
 
 			protected override Expression FixVariableSettingCore(Expression expression)
@@ -284,15 +284,7 @@ namespace C1.LiveLinq.AdoNet
 
 				var mi = _fullIndexedMethods[mce.Arguments[1].Type];
 
-				return RewriteMethodCall(mce, mi);
-			}
-
-			/// <summary>
-			/// Gives the call the form of the overload with a hint, with a constant hint.
-			/// </summary>
-			private static Expression RewriteMethodCall(MethodCallExpression methodCall, MethodInfo fullMethod)
-			{
-				return EnsureIndexedCall(methodCall, fullMethod);
+				return EnsureIndexedCall(mce, mi);
 			}
 		}
 	}

@@ -194,9 +194,9 @@ namespace C1.LiveLinq.AdoNet
 		private void OnChanged(SourceChangeEventArgs<TRow> e)
 		{
 			// During a batch, change events are queued in the buffer and not raised immediately.
-			if (_updateCount.IsActive)
+			if (_updateCount.IsDeferred)
 			{
-				_updateCount.QueueEvent(e);
+				_updateCount.Apply(e);
 			}
 			else
 			{
@@ -481,7 +481,7 @@ namespace C1.LiveLinq.AdoNet
 					// already taken by a column or a derived member is skipped.
 					for (var t = typeof(TRow); t != typeof(DataRow); t = t.BaseType)
 					{
-						foreach (var p in t.GetClrPropertiesAndFields(true))
+						foreach (var p in PropertyDescriptorExtensions.GetClrPropertiesAndFields(t, true))
 						{
 							if (names.Add(p.Name))
 								properties.Add(p);

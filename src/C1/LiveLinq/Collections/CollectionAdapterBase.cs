@@ -47,42 +47,25 @@ namespace C1.LiveLinq.Collections
 
 			// Each item gets a sequential index; an item that already has one is rejected as a
 			// duplicate.
-			if (SupportsIndex)
+			if (isIndexable)
 			{
 				foreach (var item in originalList)
 				{
-					// When SupportsIndex is true, every item must be an IndexableObject, otherwise
+					// When isIndexable is true, every item must be an IndexableObject, otherwise
 					// this cast gives null and the next line throws.
 					var indexable = item as IndexableObject;
 
-					if (indexable.IsIndexAssigned)
+					if (indexable.isAttached)
 						throw new InvalidOperationException(EMCommon.Collection_DuplicateItem.InvariantFormat(item));
 
-					indexable.Index = _nextIndex++;
-					indexable.IsIndexAssigned = true;
+					indexable.ordinal = nextOrdinal++;
+					indexable.isAttached = true;
 				}
 			}
 
 			//Listening all items.
 			foreach (var item in originalList)
 				itemPropertyChangeListener.StartListening(item);
-		}
-
-		/// <summary>
-		/// Whether items carry the collection's sequence numbers, i.e. derive from IndexableObject.
-		/// </summary>
-		internal bool SupportsIndex
-		{
-			get { return isIndexable; }
-		}
-
-		/// <summary>
-		/// The collection's next sequence number (see IndexedCollection.nextOrdinal).
-		/// </summary>
-		private int _nextIndex
-		{
-			get { return nextOrdinal; }
-			set { nextOrdinal = value; }
 		}
 
 		internal override void RaiseChanged(SourceChangeEventArgs<T> e)

@@ -19,24 +19,6 @@ namespace C1.LiveLinq.Collections
 		internal bool isAttached;
 
 		/// <summary>
-		/// The sequence number stamped by the owning collection (the same as <see cref="ordinal"/>).
-		/// </summary>
-		internal int Index
-		{
-			get { return ordinal; }
-			set { ordinal = value; }
-		}
-
-		/// <summary>
-		/// Whether the item sits in a collection (the same as <see cref="isAttached"/>).
-		/// </summary>
-		internal bool IsIndexAssigned
-		{
-			get { return isAttached; }
-			set { isAttached = value; }
-		}
-
-		/// <summary>
 		/// Occurs when a property value changes.
 		/// </summary>
 		public virtual event PropertyChangedEventHandler PropertyChanged;

@@ -34,11 +34,6 @@ namespace C1.LiveLinq.DataStructures
             get { return current; }
         }
 
-        public RBNodeBase<T> CurrentNode
-        {
-            get { return current; }
-        }
-
         object IEnumerator.Current
         {
             get { return current; }
@@ -52,24 +47,6 @@ namespace C1.LiveLinq.DataStructures
         public bool GoRight()
         {
             return GoDown(true);
-        }
-
-        /// <summary>Same as <see cref="GoLeft"/>.</summary>
-        public bool b()
-        {
-            return GoLeft();
-        }
-
-        /// <summary>Same as <see cref="GoRight"/>.</summary>
-        public bool d()
-        {
-            return GoRight();
-        }
-
-        /// <summary>Same as <see cref="MovePrevious"/>.</summary>
-        public bool f()
-        {
-            return MovePrevious();
         }
 
         private bool GoDown(bool right)

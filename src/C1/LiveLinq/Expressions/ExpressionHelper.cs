@@ -47,11 +47,6 @@ namespace C1.LiveLinq.Expressions
             return expression == function.Expression ? function : new Function<TSource, TKeyType>(expression);
         }
 
-        public static Function<T, TResult> PrepareSearchFunction<T, TResult>(Function<T, TResult> function)
-        {
-            return Normalize(function);
-        }
-
         /// <summary>
         /// Regroups chains of associative operators to the left, e.g. a &amp;&amp; (b &amp;&amp; c)
         /// into (a &amp;&amp; b) &amp;&amp; c, and turns Visual Basic string comparisons into

@@ -61,16 +61,6 @@ namespace C1.LiveLinq.Expressions
             return new Function<T2, T1, T3>(swapped, (y, x) => AsDelegate()(x, y));
         }
 
-        public Function<T2, T1, T3> SwapArguments()
-        {
-            return Swap();
-        }
-
-        public Function<T2, T1, T3> Reverse()
-        {
-            return Swap();
-        }
-
         /// <summary>
         /// The first argument recovered from the result, e.g. r =&gt; r.A for (a, b) =&gt; new { A
         /// = a, B = b }; null when the result does not keep it.
@@ -88,26 +78,6 @@ namespace C1.LiveLinq.Expressions
         {
             var inverse = Expression.Invert(1);
             return inverse == null ? null : new Function<T3, T2>(inverse);
-        }
-
-        public Function<T3, T1> fs()
-        {
-            return InvertFirst();
-        }
-
-        public Function<T3, T2> ft()
-        {
-            return InvertSecond();
-        }
-
-        public Function<T3, T1> GetLeft()
-        {
-            return InvertFirst();
-        }
-
-        public Function<T3, T1> ReverseYield()
-        {
-            return InvertFirst();
         }
 
         /// <summary>

@@ -45,13 +45,5 @@ namespace C1.LiveLinq.Expressions
                 _evaluator = System.Linq.Expressions.Expression.Lambda<Func<T>>(ConstantParameter).Compile();
             return _evaluator();
         }
-
-        /// <summary>
-        /// The current value of this side of the comparison.
-        /// </summary>
-        public T GetSideEvaluator()
-        {
-            return GetValue();
-        }
     }
 }

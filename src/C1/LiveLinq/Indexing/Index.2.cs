@@ -188,7 +188,7 @@ namespace C1.LiveLinq.Indexing
     {
       // The base class has no range support; an algorithm whose SupportsRangeQueries is true must
       // override FindGreater, FindLess and FindBetween.
-      throw ExceptionFactory.NotSupported( Algorithm.SupportsRangeQueries );
+      throw ExceptionFactory.CreateNotSupportedException( Algorithm.SupportsRangeQueries );
     }
 
     internal sealed override IndexQuery<T> FindLessThan( object key, bool inclusive, Order order )
@@ -207,7 +207,7 @@ namespace C1.LiveLinq.Indexing
     /// <returns>Returns an indexed query object whose enumeration gets entries found.</returns>
     public virtual IndexQuery<T, TKey> FindLess( TKey key, Boolean inclusive, Func<TKey, Boolean> keyPredicate, Order order )
     {
-      throw ExceptionFactory.NotSupported( Algorithm.SupportsRangeQueries );
+      throw ExceptionFactory.CreateNotSupportedException( Algorithm.SupportsRangeQueries );
     }
 
     internal sealed override IndexQuery<T> FindInRange( object minKey, Boolean minInclusive, object maxKey, Boolean maxInclusive, Order order )
@@ -229,7 +229,7 @@ namespace C1.LiveLinq.Indexing
     /// <returns>Returns an indexed query object whose enumeration gets entries found.</returns>
     public virtual IndexQuery<T, TKey> FindBetween( TKey min, bool minInclusive, TKey max, bool maxInclusive, Func<TKey, Boolean> keyPredicate, Order order )
     {
-      throw ExceptionFactory.NotSupported( Algorithm.SupportsRangeQueries );
+      throw ExceptionFactory.CreateNotSupportedException( Algorithm.SupportsRangeQueries );
     }
 
     /// <summary>
@@ -278,7 +278,7 @@ namespace C1.LiveLinq.Indexing
     /// </summary>
     internal virtual IOrderedSequence<TResult> Join<T2, TResult>( IEnumerable<T2> source, Function<T2, TKey> keyFunction, JoinSpecification<T, T2, TResult> adapter )
     {
-      throw ExceptionFactory.NotSupported( Algorithm.SupportsJoin );
+      throw ExceptionFactory.CreateNotSupportedException( Algorithm.SupportsJoin );
     }
 
     /// <summary>
@@ -304,7 +304,7 @@ namespace C1.LiveLinq.Indexing
 
     internal virtual IOrderedSequence<TResult> Join<T2, TResult>( IIndexScanner<T2, TKey> source, JoinSpecification<T, T2, TResult> adapter )
     {
-      throw ExceptionFactory.NotSupported( Algorithm.SupportsJoin );
+      throw ExceptionFactory.CreateNotSupportedException( Algorithm.SupportsJoin );
     }
 
     internal sealed override IEnumerable<TResult> JoinCore<TInner, TResult>( IIndexScanner<TInner> source, Func<T, TInner, TResult> join, JoinOperator op )
@@ -319,7 +319,7 @@ namespace C1.LiveLinq.Indexing
     /// </summary>
     internal virtual IOrderedSequence<TResult> GroupJoin<TInner, TResult>( IIndexScanner<TInner, TKey> source, JoinSpecification<T, IEnumerable<TInner>, TResult> adapter )
     {
-      throw ExceptionFactory.NotSupported( Algorithm.SupportsGroupJoin );
+      throw ExceptionFactory.CreateNotSupportedException( Algorithm.SupportsGroupJoin );
     }
 
     IOrderedSequence<TResult> IJoinableScanner<T, TKey>.GroupJoin<T2, TResult>( IIndexScanner<T2, TKey> keyedSource, JoinSpecification<T, IEnumerable<T2>, TResult> adapter )
@@ -354,7 +354,7 @@ namespace C1.LiveLinq.Indexing
     /// </summary>
     internal virtual IOrderedSequence<TResult> GroupJoin<T2, TResult>( IEnumerable<T2> source, Function<T2, TKey> keyFunction, JoinSpecification<IEnumerable<T>, T2, TResult> adapter )
     {
-      throw ExceptionFactory.NotSupported( Algorithm.SupportsGroupJoin );
+      throw ExceptionFactory.CreateNotSupportedException( Algorithm.SupportsGroupJoin );
     }
 
     IOrderedSequence<TResult> IJoinableScanner<T, TKey>.GroupJoin<T2, TResult>( IEnumerable<T2> unkeyedSource, Function<T2, TKey> keyFunction, JoinSpecification<IEnumerable<T>, T2, TResult> adapter )
@@ -385,7 +385,7 @@ namespace C1.LiveLinq.Indexing
     /// </summary>
     internal virtual IOrderedSequence<TResult> GroupJoin<T2, TResult>( IEnumerable<T2> source, Function<T2, TKey> keyFunction, JoinSpecification<T, IEnumerable<T2>, TResult> adapter )
     {
-      throw ExceptionFactory.NotSupported( Algorithm.SupportsGroupJoin );
+      throw ExceptionFactory.CreateNotSupportedException( Algorithm.SupportsGroupJoin );
     }
 
     IOrderedSequence<TResult> IJoinableScanner<T, TKey>.GroupJoin<T2, TResult>( IEnumerable<T2> source, Function<T2, TKey> keyFunction, JoinSpecification<T, IEnumerable<T2>, TResult> adapter )

@@ -130,7 +130,7 @@ namespace C1.LiveLinq.Indexing
             // This is the default for algorithms without ordered keys. Only a descendant that
             // overrides this hook supports FindGreater; on any other index the call throws instead
             // of falling back to a scan.
-            throw ExceptionFactory.CreateNotSupportedException(Algorithm.RangeSearch);
+            throw ExceptionFactory.CreateNotSupportedException(Algorithm.SupportsRangeQueries);
         }
         /// <summary>
         /// Find all items with keys less than the <paramref name="key"/>.
@@ -148,7 +148,7 @@ namespace C1.LiveLinq.Indexing
         {
             // This default has the same rule as FindGreaterThan: FindLess throws unless a
             // descendant overrides this method.
-            throw ExceptionFactory.CreateNotSupportedException(Algorithm.RangeSearch);
+            throw ExceptionFactory.CreateNotSupportedException(Algorithm.SupportsRangeQueries);
         }
         /// <summary>
         /// Find all items with the key between two specified.
@@ -169,7 +169,7 @@ namespace C1.LiveLinq.Indexing
         {
             // This default has the same rule as FindGreaterThan: FindBetween throws unless a
             // descendant overrides this method.
-            throw ExceptionFactory.CreateNotSupportedException(Algorithm.RangeSearch);
+            throw ExceptionFactory.CreateNotSupportedException(Algorithm.SupportsRangeQueries);
         }
         /// <summary>
         /// Searches for keys that start with the specified string. Preferred algorith: RBIndex.

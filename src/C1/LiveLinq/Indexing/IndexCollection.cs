@@ -65,7 +65,7 @@ namespace C1.LiveLinq.Indexing
                 if (onlyOnce)
                 {
                     // oops, already exists - bye bye
-                    throw ExceptionHelper.IndexExists(keySelector.Expression);
+                    throw ExceptionHelper.CreateDuplicateKeyException(keySelector.Expression);
                 }
 
                 // we can safely cast this
@@ -93,7 +93,7 @@ namespace C1.LiveLinq.Indexing
             }
             catch (ArgumentException)
             {
-                throw ExceptionHelper.IndexExists(index.KeyFunction.Expression);
+                throw ExceptionHelper.CreateDuplicateKeyException(index.KeyFunction.Expression);
             }
 
             // Subscribed only after a successful insert, so a rejected duplicate leaves no handler

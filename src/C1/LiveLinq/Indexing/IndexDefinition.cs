@@ -58,7 +58,7 @@ namespace C1.LiveLinq.Indexing
         return index.KeyFunction;
       var subindex = this as Subindex<T, TKey>;
       if( subindex != null )
-        return subindex.KeyFunction;
+        return subindex.Selector;
 
       throw new ArgumentException( EMIndexing.IndexDef_InvalidKeyType.InvariantFormat( KeyType ), "TKey" );
     }
@@ -145,7 +145,7 @@ namespace C1.LiveLinq.Indexing
       , CultureInfo locale
       )
     {
-      throw ExceptionFactory.NotSupported( Algorithm.SupportsSubindexes );
+      throw ExceptionFactory.CreateNotSupportedException( Algorithm.SupportsSubindexes );
     }
 
     internal virtual Subindex<T, TKey2> AddSubindex<TKey2>
@@ -166,7 +166,7 @@ namespace C1.LiveLinq.Indexing
       if( subindex != null )
       {
         if( errorIfAlreadyExists )
-          throw ExceptionHelper.KeySelectorAlreadyExists( keyFunction.Expression );
+          throw ExceptionHelper.CreateDuplicateKeyException( keyFunction.Expression );
         return subindex;
       }
 
@@ -217,7 +217,7 @@ namespace C1.LiveLinq.Indexing
 
     internal virtual Boolean CanRemoveSubindex( Subindex<T> subindex )
     {
-      throw ExceptionFactory.NotSupported( Algorithm.SupportsSubindexes );
+      throw ExceptionFactory.CreateNotSupportedException( Algorithm.SupportsSubindexes );
     }
 
     internal Boolean IsRoot

@@ -43,29 +43,6 @@ namespace C1.LiveLinq.Indexing
     internal virtual Boolean PrefixSearch { get { return false; } }
 
     /// <summary>
-    /// Other names under which callers read the flags above.
-    /// </summary>
-    internal Boolean RangeSearch { get { return SupportsRangeQueries; } }
-
-    internal Boolean AllowsRangeSearch { get { return SupportsRangeQueries; } }
-
-    internal Boolean AllowsOrdering { get { return SupportsSorting; } }
-
-    internal Boolean SupportsReverseOrder { get { return SupportsSorting; } }
-
-    internal Boolean bk { get { return SupportsSorting; } }
-
-    internal Boolean bl { get { return SupportsKeyIteration; } }
-
-    internal Boolean HasMergeJoin { get { return SupportsIndexJoin; } }
-
-    internal Boolean CanBeUsedForJoins { get { return SupportsJoin; } }
-
-    internal Boolean HasStringPrefixSearch { get { return PrefixSearch; } }
-
-    internal Boolean SupportsStartsWithToken { get { return PrefixSearch; } }
-
-    /// <summary>
     /// The constructor is internal, so only algorithms in this assembly can exist.
     /// </summary>
     internal IndexingAlgorithm()

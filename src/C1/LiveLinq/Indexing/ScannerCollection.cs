@@ -44,33 +44,6 @@ namespace C1.LiveLinq.Indexing
         }
 
         /// <summary>
-        /// Other names under which callers read <see cref="ChangeCount"/>.
-        /// </summary>
-        internal int Version
-        {
-            get { return this.changeCount; }
-        }
-
-        internal int ModificationCount
-        {
-            get { return this.changeCount; }
-        }
-
-        internal int cc_
-        {
-            get { return this.changeCount; }
-        }
-
-        /// <summary>
-        /// Whether a query may build an index of its own here when none fits; only a collection
-        /// that keeps indexes can.
-        /// </summary>
-        internal bool UseDefault
-        {
-            get { return this.IsIndexed; }
-        }
-
-        /// <summary>
         /// Only IndexCollection returns true; the empty collection keeps this false so callers can
         /// skip index-based planning.
         /// </summary>
@@ -153,11 +126,6 @@ namespace C1.LiveLinq.Indexing
         /// Returns null on a miss unless makeImplicit is true, in which case a non-unique index is
         /// built on demand.
         /// </summary>
-        internal IIndexScanner<T, TKey> FindScanner<TKey>(Function<T, TKey> keySelector, bool makeImplicit)
-        {
-            return this.FindOrCreateScanner(keySelector, makeImplicit);
-        }
-
         internal IIndexScanner<T, TKey> FindOrCreateScanner<TKey>(Function<T, TKey> keySelector, bool makeImplicit)
         {
             var result = Find<TKey>(keySelector.Expression);

@@ -108,19 +108,6 @@ namespace C1.LiveLinq.Indexing
             get { return Selector; }
         }
 
-        internal Function<T, TKey> KeyFunction
-        {
-            get { return Selector; }
-        }
-
-        /// <summary>
-        /// Same as <see cref="KeyFunction"/>.
-        /// </summary>
-        internal new Function<T, TKey> a
-        {
-            get { return Selector; }
-        }
-
         internal Subindex(
             Function<T, TKey> keySelector, IndexDefinition<T> parent, bool keyIsUnique, CultureInfo locale) :
             base(Lambda.AsLambdaSafe(keySelector, "keySelector"), parent, keyIsUnique, locale)

@@ -375,14 +375,6 @@ namespace C1.LiveLinq.Indexing
 		}
 
 		/// <summary>
-		/// Same as <see cref="FindOrCreate"/>.
-		/// </summary>
-		internal Subindex<T> FindSubindex(LambdaExpression keySelector, ref bool shouldCreate)
-		{
-			return FindOrCreate(keySelector, ref shouldCreate);
-		}
-
-		/// <summary>
 		/// Finds a sub index from the current index definition.
 		/// </summary>
 		/// <param name="keySelector">

@@ -103,6 +103,11 @@ internal class AttributePropertyDescriptor : XmlPropertyDescriptor<System.Xml.Li
         element.SetAttributeValue(XmlName, value);
     }
 
+    protected override System.Xml.Linq.XObject ReadNode(System.Xml.Linq.XElement element)
+    {
+        return element.Attribute(XmlName);
+    }
+
     protected override void ClearValue(System.Xml.Linq.XElement element)
     {
         System.Xml.Linq.XAttribute attribute = element.Attribute(XmlName);
@@ -130,6 +135,11 @@ internal class ElementPropertyDescriptor : XmlPropertyDescriptor<System.Xml.Linq
         }
 
         return null;
+    }
+
+    protected override System.Xml.Linq.XObject ReadNode(System.Xml.Linq.XContainer container)
+    {
+        return container.Element(XmlName);
     }
 
     protected override void WriteValue(System.Xml.Linq.XContainer container, string value)
@@ -172,6 +182,7 @@ internal abstract class XmlPropertyDescriptor<TContainer> : C1.LiveLinq.Metadata
     protected abstract string ReadValue(TContainer container);
     protected abstract void WriteValue(TContainer container, string value);
     protected abstract void ClearValue(TContainer container);
+    protected abstract System.Xml.Linq.XObject ReadNode(TContainer container);
 
     public System.Xml.Linq.XName XmlName
     {
@@ -265,6 +276,13 @@ internal abstract class XmlPropertyDescriptor<TContainer> : C1.LiveLinq.Metadata
     protected sealed override object GetValueCore(object component)
     {
         TContainer container = (TContainer)component;
+        // A step with no cast or .Value is typed as the element or attribute itself (see
+        // PropertyPath) and reads that node, so that a path can go on from it.
+        if (typeof(System.Xml.Linq.XObject).IsAssignableFrom(propertyType))
+        {
+            return ReadNode(container);
+        }
+
         string text = ReadValue(container);
         // A missing attribute or element reads as null, and a string property gets the raw text
         // back, so an empty string stays empty for strings.
@@ -366,7 +384,7 @@ internal class ViewList<T0> :
         this.view = view;
         this.rowCollection = view.FrontEnd.RowCollection;
         this.option = option;
-        this.view.Listeners.Register(this);
+        this.view.Listeners.AddListener(this);
     }
 
     ~ViewList()
@@ -390,7 +408,7 @@ internal class ViewList<T0> :
             System.GC.SuppressFinalize(this);
         }
 
-        view.Listeners.Unregister(this);
+        view.Listeners.RemoveListener(this);
     }
 
     public int Add(object value)
@@ -621,30 +639,12 @@ internal class ChangeLog<T0>
         Append(new C1.LiveLinq.LiveViews.ChangeLogEntry<T0>(row, additionalInfo, changeType, ordinal, time, pinning));
     }
 
-    public C1.LiveLinq.LiveViews.ChangeLogEntry<T0> aj_
-    {
-        get
-        {
-            return Tail;
-        }
-    }
-
-    public void c(C1.LiveLinq.LiveViews.RowChange<T0> change)
-    {
-        AddChange(change);
-    }
-
     /// <summary>
     /// Readers positioned before this call get a Reset instead of the entries logged so far.
     /// </summary>
     public void Clear()
     {
         RecordChange(null, null, C1.LiveLinq.LiveViews.RowChangeType.Reset, -1);
-    }
-
-    public C1.LiveLinq.LiveViews.SourceChanges<T0> f(C1.LiveLinq.LiveViews.ChangeLogEntry<T0> since, bool preserveOrder, out C1.LiveLinq.LiveViews.ChangeLogEntry<T0> last)
-    {
-        return GetChangesSince(since, preserveOrder, out last);
     }
 
     public C1.LiveLinq.LiveViews.SourceChanges<T0> GetChangesSince(C1.LiveLinq.LiveViews.ChangeLogEntry<T0> since, bool preserveOrder, out C1.LiveLinq.LiveViews.ChangeLogEntry<T0> last)

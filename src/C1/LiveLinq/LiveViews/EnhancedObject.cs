@@ -47,12 +47,12 @@ namespace C1.LiveLinq.LiveViews
 				// Listener registrations move from the old row to the new one, so each row counts
 				// only the current subscribers.
 				if (_row != null)
-					_row.Events.DecreaseListenerCount(_propertyChandedHandler);
+					_row.OwnerView.DecreaseListenerCount(_propertyChandedHandler);
 
 				_row = value;
 
 				if (_row != null)
-					_row.Events.IncreaseListenerCount(_propertyChandedHandler);
+					_row.OwnerView.IncreaseListenerCount(_propertyChandedHandler);
 			}
 		}
 
@@ -187,14 +187,14 @@ namespace C1.LiveLinq.LiveViews
 				_propertyChandedHandler += value;
 				var row = _item.GetRow();
 				if (row != null)
-					row.Events.IncreaseListenerCount(value);
+					row.OwnerView.IncreaseListenerCount(value);
 			}
 			remove
 			{
 				_propertyChandedHandler -= value;
 				var row = _item.GetRow();
 				if (row != null)
-					row.Events.DecreaseListenerCount(value);
+					row.OwnerView.DecreaseListenerCount(value);
 			}
 		}
 

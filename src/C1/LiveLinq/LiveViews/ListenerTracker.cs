@@ -282,26 +282,6 @@ namespace C1.LiveLinq.LiveViews
             ApplyListeners(new object[] { handle }, false);
         }
 
-        internal void Add(object handle)
-        {
-            AddListener(handle);
-        }
-
-        internal void Remove(object handle)
-        {
-            RemoveListener(handle);
-        }
-
-        internal void Register(object handle)
-        {
-            AddListener(handle);
-        }
-
-        internal void Unregister(object handle)
-        {
-            RemoveListener(handle);
-        }
-
         /// <summary>
         /// Adds the handle unless this tracker already has it.
         /// </summary>
@@ -309,14 +289,6 @@ namespace C1.LiveLinq.LiveViews
         {
             if (!ContainsListener(handle))
                 AddListener(handle);
-        }
-
-        /// <summary>
-        /// Same as <see cref="Subscribe"/>.
-        /// </summary>
-        internal IDisposable bj(ListenerTracker tracker)
-        {
-            return Subscribe(tracker);
         }
 
         /// <summary>

@@ -184,7 +184,7 @@ namespace C1.LiveLinq.LiveViews
         {
           return Source.View.IsDeletedStateAvailable;
         }
-        return DeletedStateHelper<TResult>.a();
+        return DeletedStateHelper<TResult>.IsDeletedStateAvailable();
       }
     }
 

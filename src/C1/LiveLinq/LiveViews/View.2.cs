@@ -294,14 +294,14 @@ namespace C1.LiveLinq.LiveViews
             add
             {
                 AttachRowHandlers(false);
-                _rows_AddHandler(value, true);
+                ProcessSubscriptionChange(value, true);
                 changedHandler += value;
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
             remove
             {
                 changedHandler -= value;
-                _rows_AddHandler(value, false);
+                ProcessSubscriptionChange(value, false);
             }
         }
 
@@ -329,11 +329,6 @@ namespace C1.LiveLinq.LiveViews
         internal ViewArgument<T> CreateArgument()
         {
             return RootOp.ToArg();
-        }
-
-        internal ViewArgument<T> ToArgument()
-        {
-            return CreateArgument();
         }
 
         internal UnaryViewArguments<T> MakeUnaryViewArgs()
@@ -767,14 +762,6 @@ namespace C1.LiveLinq.LiveViews
         internal override void RemoveHandler(Delegate listener)
         {
             RootOp.DecreaseListenerCount(listener);
-        }
-
-        /// <summary>
-        /// Counts a Changed subscriber as a listener of the root operator, unless a batch is open.
-        /// </summary>
-        internal void _rows_AddHandler(Delegate listener, bool add)
-        {
-            ProcessSubscriptionChange(listener, add);
         }
 
         #endregion Monkeying with who listens

@@ -107,9 +107,9 @@ namespace C1.LiveLinq.LiveViews {
 		private void WireIndexCollection<TIndexed>(Indexing.IndexCollection<TIndexed> indexCollection) {
 			indexCollection.IndexChanged += (s, e) => {
 				if (e.ChangeType == IndexChangeType.Added) {
-					RootOp.Listeners.Add(e.Definition);
+					RootOp.Listeners.AddListener(e.Definition);
 				} else {
-					RootOp.Listeners.Remove(e.Definition);
+					RootOp.Listeners.RemoveListener(e.Definition);
 				}
 			};
 		}

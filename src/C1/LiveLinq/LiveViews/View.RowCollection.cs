@@ -633,7 +633,7 @@ namespace C1.LiveLinq.LiveViews {
 #region ICollection
 		void System.Collections.ICollection.CopyTo(Array array, int index) {
 			EnsureMaintained();
-			_rows.CopyToArray(array, index);
+			((ICollection)_rows).CopyTo(array, index);
 		}
 
 		bool System.Collections.ICollection.IsSynchronized {
@@ -801,7 +801,7 @@ namespace C1.LiveLinq.LiveViews {
 			get {
 				return itemPropertyInfos ?? 
 					(itemPropertyInfos = 
-						GetItemProperties(null).ToItemPropertyInfos());
+						BindingHelper.ToItemPropertyInfos(GetItemProperties(null)));
 			}
 		}
 #endregion

@@ -125,7 +125,7 @@ namespace C1.LiveLinq.LiveViews
           View.Maintain(false);
           var change = MakeRowChange(s);
           if (!View.Contains(change.Row)) { return; }
-          View.Log.c(change);
+          View.Log.AddChange(change);
           DoChangeHandler(change);
         });
       };
@@ -232,7 +232,7 @@ namespace C1.LiveLinq.LiveViews
       // read.
       if (changePointer != null && changePointer.NextChange == null) return null;
       ChangeLogEntry<T> newPointer;
-      var result = View.Log.f(changePointer, preserveItemOrder, out newPointer);
+      var result = View.Log.GetChangesSince(changePointer, preserveItemOrder, out newPointer);
       // Passing false lets a caller preview changes without moving the pointer or resetting the
       // removal count.
       if (updateState)
@@ -245,7 +245,7 @@ namespace C1.LiveLinq.LiveViews
 
     public void ResetChangePointer()
     {
-      changePointer = View.Log.aj_;
+      changePointer = View.Log.Tail;
     }
 
     public IEnumerator<ViewRow<T>> GetEnumerator()

@@ -173,9 +173,9 @@ namespace C1.LiveLinq.LiveViews
                 };
                 if (this.Transformation.IsPropertyChain)
                 {
-                    IViewArgument argument = getArgument(this.Transformation.PropertyChainInfo.a);
+                    IViewArgument argument = getArgument(this.Transformation.PropertyChainInfo.ParamOrdinal);
                     if (argument != null)
-                        return argument.View.GetPropertiesOfNestedCollections(this.Transformation.PropertyChainInfo.b.AddLast(itemProperty));
+                        return argument.View.GetPropertiesOfNestedCollections(this.Transformation.PropertyChainInfo.Path.AddLast(itemProperty));
                 }
                 else
                 {
@@ -294,7 +294,7 @@ namespace C1.LiveLinq.LiveViews
                 return C1.LiveLinq.Threading.Trampoline.Current.EnsureRunning<bool>(() =>
                 {
                     bool changed = MaintainFromLogs();
-                    TimeLastMaintained = Clock.b;
+                    TimeLastMaintained = Clock.Now;
                     return changed;
                 });
             }
@@ -406,7 +406,7 @@ namespace C1.LiveLinq.LiveViews
             MaintainSources();
             RebuildCore();
             ResetSourceLogs();
-            TimeLastMaintained = Clock.a();
+            TimeLastMaintained = Clock.Now;
         }
 
         public override void PurgeEmptyGroups()
@@ -435,7 +435,7 @@ namespace C1.LiveLinq.LiveViews
             int ordinal = 0;
             foreach (ViewRow<T> row in AsRowSequence())
             {
-                if (row.cfh == 0 && row.a(item))
+                if (row.cfh == 0 && row.ValueEquals(item))
                     OnChanged(row, RowChangeType.Modify, ordinal);
                 ordinal++;
             }
@@ -498,7 +498,7 @@ namespace C1.LiveLinq.LiveViews
             SendChange(change);
             if (_itemListener != null)
                 _itemListener.ApplyRowChange(change);
-            TimeLastChanged = Clock.a();
+            TimeLastChanged = Clock.Now;
         }
 
         protected virtual void SendChange(RowChange<T> change)
@@ -651,7 +651,7 @@ namespace C1.LiveLinq.LiveViews
         /// </summary>
         public virtual ViewRow<T> this[int ordinal]
         {
-            get { throw ExceptionFactory.b(Type == ViewType.List); }
+            get { throw ExceptionFactory.CreateNotSupportedException(Type == ViewType.List); }
         }
 
         public override bool Contains(ViewRow row)
@@ -758,7 +758,7 @@ namespace C1.LiveLinq.LiveViews
 
         protected virtual bool SkipValidationFor(ViewRow<T> row)
         {
-            return row.as_;
+            return row.IsPinned;
         }
 
         protected virtual bool MatchesSkippedValidationRow(ViewRow<T> row, T item)

@@ -1102,7 +1102,7 @@ namespace C1.LiveLinq.LiveViews
 
         internal virtual XElement ToXml()
         {
-            return LiveLinqExtensions.ToXml(this);
+            return LiveLinqExtensions.ToXmlLinq(this);
         }
 
         internal virtual void ValidateAnyway(bool suppressItemValidation)

@@ -13,7 +13,6 @@ namespace C1.LiveLinq.LiveViews
 	/// </summary>
 	public abstract class ViewRow : INotifyPropertyChanged
 	{
-		internal readonly ViewImpl av_;
 		private ViewRowState _state;
 		private PendingRowAdd _pendingAdd;
 		private int _pinCount;
@@ -24,7 +23,7 @@ namespace C1.LiveLinq.LiveViews
 
 		internal ViewRow(ViewImpl view)
 		{
-			av_ = view;
+			OwnerView = view;
 		}
 
 		/// <summary>Occurs when the row's item is replaced or modified.</summary>
@@ -34,19 +33,13 @@ namespace C1.LiveLinq.LiveViews
 		internal event EventHandler b;
 
 		/// <summary>The view that owns this row.</summary>
-		internal ViewImpl OwnerView { get { return av_; } }
-
-		/// <summary>The view that owns this row.</summary>
-		internal ViewImpl View { get { return av_; } }
-
-		/// <summary>The view whose listener count follows the listeners of this row.</summary>
-		internal ViewImpl Events { get { return av_; } }
+		internal ViewImpl OwnerView { get; }
 
 		/// <summary>Row properties of the owning view.</summary>
-		public ViewRowPropertyDescriptorCollection Properties { get { return av_.Properties; } }
+		public ViewRowPropertyDescriptorCollection Properties { get { return OwnerView.Properties; } }
 
 		/// <summary>Item properties of the owning view.</summary>
-		internal PropertyDescriptorCollection EnhancedProperties { get { return av_.ItemProperties; } }
+		internal PropertyDescriptorCollection EnhancedProperties { get { return OwnerView.ItemProperties; } }
 
 		internal abstract object ValueInternal { get; }
 
@@ -62,15 +55,11 @@ namespace C1.LiveLinq.LiveViews
 		/// <summary>The second argument of the function that made the row's item.</summary>
 		internal virtual object SourceItem { get { return RowItem; } }
 
+		/// <summary>The item of the first argument row the row was made from.</summary>
 		internal virtual object LeftValue { get { return BoxedValue; } }
 
-		internal virtual object RightValue { get { return SourceItem; } }
-
-		/// <summary>The item of the first argument row the row was made from.</summary>
-		internal object ac { get { return LeftValue; } }
-
 		/// <summary>The item of the second argument row the row was made from.</summary>
-		internal object ad { get { return RightValue; } }
+		internal virtual object RightValue { get { return SourceItem; } }
 
 		/// <summary>Gets or sets the value of a property of the row's item.</summary>
 		public object this[PropertyDescriptor property]
@@ -104,24 +93,15 @@ namespace C1.LiveLinq.LiveViews
 		#region State
 
 		/// <summary>The life state of the row.</summary>
-		public ViewRowState State { get { return ar_; } }
-
-		internal ViewRowState ar_
+		public ViewRowState State
 		{
 			get { return _pendingAdd != null && _state != ViewRowState.Detached ? ViewRowState.New : _state; }
 		}
 
 		internal bool IsDetached { get { return _state == ViewRowState.Detached; } }
 
-		internal bool IsDeleted { get { return IsDetached; } }
-
-		internal bool IsRemoved { get { return IsDetached; } }
-
-		/// <summary>True while the row has not left its view.</summary>
-		internal bool IsPresent { get { return !IsDetached; } }
-
 		/// <summary>True for a row added with AddNew and not committed yet: each change of it is reported at once.</summary>
-		internal bool at_ { get { return ar_ == ViewRowState.New; } }
+		internal bool at_ { get { return State == ViewRowState.New; } }
 
 		/// <summary>True while the row's leaving is being announced.</summary>
 		internal bool IsDetaching { get; private set; }
@@ -248,9 +228,6 @@ namespace C1.LiveLinq.LiveViews
 
 		internal bool IsPinned { get { return _pinCount > 0; } }
 
-		/// <summary>True for rows that follow no query while they are pinned.</summary>
-		internal bool as_ { get { return IsPinned; } }
-
 		internal RowPinningState PinningState { get { return _pinningState; } }
 
 		/// <summary>Called when the first pin is taken.</summary>
@@ -261,7 +238,7 @@ namespace C1.LiveLinq.LiveViews
 		/// <summary>Called when the last pin is released.</summary>
 		internal virtual void by()
 		{
-			av_.OnRowUnpinning(this);
+			OwnerView.OnRowUnpinning(this);
 		}
 
 		/// <summary>Scope inside which the source rows of this row change.</summary>
@@ -283,7 +260,7 @@ namespace C1.LiveLinq.LiveViews
 				CancelEdit();
 				return;
 			}
-			av_.Delete(this);
+			OwnerView.Delete(this);
 		}
 
 		/// <summary>Commits a row added with AddNew.</summary>
@@ -308,12 +285,25 @@ namespace C1.LiveLinq.LiveViews
 			private readonly ViewRow _row;
 			private readonly Action _commit;
 			private readonly Action _cancel;
+			/// <summary>
+			/// The pending state pins the row and the rows it was made from (AddNew drops its own pins
+			/// once the state holds the row), so the new row stays in every view of the chain, filters
+			/// or not, until it is committed or cancelled; releasing the pins then lets the views place
+			/// it again.
+			/// </summary>
+			private readonly List<IDisposable> _pins = new List<IDisposable>();
 
 			internal PendingRowAdd(ViewRow row, Action commit, Action cancel)
 			{
 				_row = row;
 				_commit = commit;
 				_cancel = cancel;
+				while (row != null)
+				{
+					_pins.Add(row.Pin());
+					var source = row.GetSourceRow();
+					row = ReferenceEquals(source, row) ? null : source;
+				}
 			}
 
 			/// <summary>Ends the pending state of the row, then commits the new item.</summary>
@@ -322,6 +312,7 @@ namespace C1.LiveLinq.LiveViews
 				_row.SetState(null);
 				if (_commit != null)
 					_commit();
+				Unpin();
 			}
 
 			/// <summary>Ends the pending state of the row, then cancels the new item.</summary>
@@ -330,6 +321,17 @@ namespace C1.LiveLinq.LiveViews
 				_row.SetState(null);
 				if (_cancel != null)
 					_cancel();
+				Unpin();
+			}
+
+			/// <summary>
+			/// The top row is released first, so the change its source row then reports reaches
+			/// views that no longer hold the row pinned.
+			/// </summary>
+			private void Unpin()
+			{
+				foreach (var pin in _pins)
+					pin.Dispose();
 			}
 		}
 
@@ -396,33 +398,12 @@ namespace C1.LiveLinq.LiveViews
 					((ViewItemEnhancementHelper)property.GetValue(_item, null)).Row = this;
 		}
 
-		/// <summary>The item of the row.</summary>
-		public new T Value { get { return _item; } }
-
 		internal override object ValueInternal { get { return _item; } }
-
-		/// <summary>Tells whether the row holds that item.</summary>
-		internal bool a(T item)
-		{
-			return ValueEquals(item);
-		}
 
 		/// <summary>Tells whether the row holds that item.</summary>
 		public bool ValueEquals(T item)
 		{
 			return EqualityComparer<T>.Default.Equals(_item, item);
-		}
-
-		/// <summary>Tells whether the row holds that item.</summary>
-		internal bool MatchesItem(T item)
-		{
-			return ValueEquals(item);
-		}
-
-		/// <summary>Tells whether the row holds that item (the key of a distinct union).</summary>
-		internal bool EqualsByKey(T item)
-		{
-			return ValueEquals(item);
 		}
 
 		internal void OnPropertyChanged(RowChange<T> change)

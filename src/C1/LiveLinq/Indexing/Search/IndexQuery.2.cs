@@ -41,7 +41,7 @@ namespace C1.LiveLinq.Indexing.Search
 		/// </returns>
 		public virtual GroupingQuery<TKey, T> GroupByKey()
 		{
-			throw ExceptionFactory.ThrowUnimplemented(Definition2.Algorithm.SupportsIndexJoin);
+			throw ExceptionFactory.CreateNotSupportedException(Definition2.Algorithm.SupportsIndexJoin);
 		}
 
 		internal sealed override IIndexScanner<T> GetScanner()
@@ -76,7 +76,7 @@ namespace C1.LiveLinq.Indexing.Search
 					// null and is recomputed on each access.
 					if (orderCache == null && source.Order != null)
 					{
-						var orderFuncs = new OrderKey<IndexedGroup<T>>[source.Order.keys.Count];
+						var orderFuncs = new OrderKey<IndexedGroup<T>>[source.Order.Keys.Count];
 						var param = Expression.Parameter(typeof(IndexedGroup<T>), "g");
 						// Each typed order key is rewritten to take an untyped group and cast it
 						// to the typed group. This lets the same key expressions sort the untyped
@@ -85,11 +85,11 @@ namespace C1.LiveLinq.Indexing.Search
 
 						for (int i = 0; i < orderFuncs.Length; i++)
 						{
-							var orderKeyExpr = source.Order.keys[i].KeySelector;
+							var orderKeyExpr = source.Order.Keys[i].KeySelector;
 							// Replaces the selector's parameter with the cast, giving a lambda
 							// over the untyped group with the same body.
 							var expr = orderKeyExpr.Body.Replace(orderKeyExpr.Parameters[0], cast);
-							orderFuncs[i] = source.Order.keys[i].Create<IndexedGroup<T>>
+							orderFuncs[i] = source.Order.Keys[i].Create<IndexedGroup<T>>
 								(Lambda.Function(expr, param));
 						}
 						this.orderCache = new OrderSpec<IndexedGroup<T>>(orderFuncs);

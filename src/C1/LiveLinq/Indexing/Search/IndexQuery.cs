@@ -93,7 +93,7 @@ namespace C1.LiveLinq.Indexing.Search
 		internal virtual IndexQuery<T> Clone(IIndexScanner<T> source)
 		{
 			// Callers should check SupportsClone first. Otherwise this throws.
-			throw ExceptionFactory.ThrowUnimplemented(SupportsClone);
+			throw ExceptionFactory.CreateNotSupportedException(SupportsClone);
 		}
 
 		internal virtual bool SupportsKeyGrouping
@@ -114,7 +114,7 @@ namespace C1.LiveLinq.Indexing.Search
 		{
 			// Throws unless a derived query supports key grouping. Check SupportsKeyGrouping
 			// first.
-			throw ExceptionFactory.ThrowUnimplemented(SupportsKeyGrouping);
+			throw ExceptionFactory.CreateNotSupportedException(SupportsKeyGrouping);
 		}
 
 		#endregion Internal

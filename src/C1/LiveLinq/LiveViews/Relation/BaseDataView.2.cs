@@ -135,7 +135,7 @@ namespace C1.LiveLinq.LiveViews.Relation
 		
 		public override bool IsDeletedStateAvailable {
 			get {
-				return DeletedStateHelper<T>.IsAvailable(_source);
+				return DeletedStateHelper<T>.IsDeletedStateAvailableFor(_source);
 			}
 		}
 

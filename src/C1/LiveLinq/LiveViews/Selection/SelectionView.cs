@@ -138,7 +138,7 @@ namespace C1.LiveLinq.LiveViews.Selection {
                 case RowChangeType.Replace:
                     // When the flag is set the row's membership is not re-evaluated: a contained
                     // row only gets its ordinal refreshed and the change is forwarded.
-                    if (!change.Row.as_)
+                    if (!change.Row.IsPinned)
                     {
                         ProcessEdit(change);
                         break;

@@ -183,7 +183,7 @@ namespace C1.LiveLinq.LiveViews.Transformation
 					// An unchanged result is left alone and reported as no update. When the result
 					// holds a reference to the changed argument, the item is replaced even if the
 					// comparison would match.
-					if (!resultHasRefToChangedArg && row.a(item))
+					if (!resultHasRefToChangedArg && row.ValueEquals(item))
 					{
 						result = false;
 					}
@@ -754,16 +754,16 @@ namespace C1.LiveLinq.LiveViews.Transformation
 				{
 					if (p != this.p1)
 					{
-						sourceFunction = BindingSources<P1, P2>.f;
+						sourceFunction = BindingSources<P1, P2>.SecondExpression;
 					}
 					else
 					{
-						sourceFunction = BindingSources<P1, P2>.d;
+						sourceFunction = BindingSources<P1, P2>.FirstExpression;
 					}
 				}
 				else
 				{
-					sourceFunction = IdentitySelector<P1>.c;
+					sourceFunction = IdentitySelector<P1>.ExpressionTree;
 				}
 				LambdaExpression sourceFunction2 = sourceFunction;
 				this.AddBinding(this.CreateCachedBinding(foreignFunction, sourceFunction2));
@@ -879,10 +879,6 @@ namespace C1.LiveLinq.LiveViews.Transformation
 			internal readonly int ParamOrdinal;
 
 			internal readonly PropertyPath Path;
-
-			internal int a { get { return this.ParamOrdinal; } }
-
-			internal PropertyPath b { get { return this.Path; } }
 
 			public PropertyChainInfo2(int paramOrdinal, PropertyPath path)
 			{

@@ -161,10 +161,14 @@ namespace C1.LiveLinq.LiveViews.Transformation
 		}
 
 		/// <summary>
-		/// The rows of a view with one argument are nested rows whose source row holds the argument.
+		/// The rows of a view with one argument are nested rows whose inner row holds the argument
+		/// (an expansion row reports its outer row as source row, so the inner row is read first).
 		/// </summary>
 		static TSource SourceItemOf(ViewRow row)
 		{
+			var nested = row as NestedViewRow<TSource, TResult>;
+			if (nested != null)
+				return nested.Value;
 			var sourceRow = (ViewRow<TSource>)row.GetSourceRow();
 			return sourceRow == null ? default(TSource) : sourceRow.Item;
 		}
@@ -182,7 +186,7 @@ namespace C1.LiveLinq.LiveViews.Transformation
 
 			protected override LambdaExpression GetSourceLambda(int paramOrdinal)
 			{
-				return paramOrdinal == 0 ? IdentitySelector<TSource>.c : null;
+				return paramOrdinal == 0 ? IdentitySelector<TSource>.ExpressionTree : null;
 			}
 		}
 

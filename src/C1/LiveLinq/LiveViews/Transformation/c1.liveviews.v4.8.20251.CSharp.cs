@@ -48,12 +48,12 @@ class BinaryTransformation<T0, T1, T2>: C1.LiveLinq.LiveViews.Transformation.Tra
 
   protected T0 GetFirstArgument(ViewRow<T2> row)
 	{
-		return ((T0)row.ac);
+		return ((T0)row.LeftValue);
 	}
 
   protected T1 GetSecondArgument(ViewRow<T2> row)
 	{
-		return ((T1)row.ad);
+		return ((T1)row.RightValue);
 	}
 
   public BinaryTransformation(Function<T0, T1, T2> function, IViewResultInfo sourceInfo00, IViewResultInfo sourceInfo01)
@@ -64,7 +64,7 @@ class BinaryTransformation<T0, T1, T2>: C1.LiveLinq.LiveViews.Transformation.Tra
     // The lambda captures the parameter `function` itself, so if the rewrite has already run by
     // the time line 78 executes, Function2 receives the rewritten lambda. The bindings are always
     // built from whichever expression the rewrite leaves.
-    ActionQueue.a(() =>
+    ActionQueue.Invoke(() =>
     {
       var newFuncExpr = LiveViewEnhancer.RewriteLambda(function.Expression);
       if (newFuncExpr != function.Expression)
@@ -120,7 +120,7 @@ class BinaryTransformation<T0, T1, T2>: C1.LiveLinq.LiveViews.Transformation.Tra
       // that yields no getter would be analysed again on every read.
       if (!this.firstGetterResolved)
       {
-        var firstLambda = this.Function2.fs();
+        var firstLambda = this.Function2.InvertFirst();
         if (firstLambda != null)
         {
           this.firstGetter = firstLambda.AsDelegate();
@@ -140,7 +140,7 @@ class BinaryTransformation<T0, T1, T2>: C1.LiveLinq.LiveViews.Transformation.Tra
       // Same caching rule as GetFirst: a null getter is remembered, not recomputed.
       if (!this.secondGetterResolved)
       {
-        var secondLambda = this.Function2.ft();
+        var secondLambda = this.Function2.InvertSecond();
         if (secondLambda != null)
         {
           this.secondGetter = secondLambda.AsDelegate();
@@ -280,12 +280,12 @@ class BinaryTransformation<T0, T1, T2>: C1.LiveLinq.LiveViews.Transformation.Tra
     {
       if (index == 0)
       {
-        return BindingSources<T0, T1>.d;
+        return BindingSources<T0, T1>.FirstExpression;
       }
 
       if (index == 1)
       {
-        return BindingSources<T0, T1>.f;
+        return BindingSources<T0, T1>.SecondExpression;
       }
 
       return null;
@@ -363,8 +363,8 @@ class BinaryTransformation<T0, T1, T2>: C1.LiveLinq.LiveViews.Transformation.Tra
 	  public override object InvokeSourceFunction(ViewRow arg)
     {
       // These casts throw InvalidCastException if the row holds values of other types.
-      var tar0 = (T0)arg.ac;
-      var tar1 = (T1)arg.ad;
+      var tar0 = (T0)arg.LeftValue;
+      var tar1 = (T1)arg.RightValue;
       return (this.sourceFunction.Invoke(tar0, tar1));
     }
   }

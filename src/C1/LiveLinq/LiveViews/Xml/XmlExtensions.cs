@@ -335,7 +335,7 @@ namespace C1.LiveLinq.LiveViews.Xml
 		{
 			// All of the hint methods throw whenever they are called directly, so they only serve
 			// as markers inside expressions.
-			throw Hints.l( MethodBase.GetCurrentMethod() );
+			throw Hints.CreateForcedIndexingFailureForMethod( MethodBase.GetCurrentMethod() );
 		}
 
 		/// <related type="Article" href="XML_Hint_Extensions_.htm">XML Hint Extensions</related>
@@ -344,7 +344,7 @@ namespace C1.LiveLinq.LiveViews.Xml
 		/// <returns></returns>
 		public static XHint IndexedElement( this XContainer container, XName name )
 		{
-			throw Hints.l( MethodBase.GetCurrentMethod() );
+			throw Hints.CreateForcedIndexingFailureForMethod( MethodBase.GetCurrentMethod() );
 		}
 
 		/// <related type="Article" href="XML_Hint_Extensions_.htm">XML Hint Extensions</related>
@@ -352,7 +352,7 @@ namespace C1.LiveLinq.LiveViews.Xml
 		/// <returns></returns>
 		public static XHint IndexedElement( this XElement element )
 		{
-			throw Hints.l( MethodBase.GetCurrentMethod() );
+			throw Hints.CreateForcedIndexingFailureForMethod( MethodBase.GetCurrentMethod() );
 		}
 
 		/// <related type="Article" href="XML_Hint_Extensions_.htm">XML Hint Extensions</related>
@@ -360,7 +360,7 @@ namespace C1.LiveLinq.LiveViews.Xml
 		/// <returns></returns>
 		public static XHint IndexedAttribute( this XAttribute attribute )
 		{
-			throw Hints.l( MethodBase.GetCurrentMethod() );
+			throw Hints.CreateForcedIndexingFailureForMethod( MethodBase.GetCurrentMethod() );
 		}
 
 		/// <related type="Article" href="XML_Hint_Extensions_.htm">XML Hint Extensions</related>
@@ -368,7 +368,7 @@ namespace C1.LiveLinq.LiveViews.Xml
 		/// <returns></returns>
 		public static XHint IndexedAttribute( this XAttribute attribute, IndexingHintAction action )
 		{
-			throw Hints.l( MethodBase.GetCurrentMethod() );
+			throw Hints.CreateForcedIndexingFailureForMethod( MethodBase.GetCurrentMethod() );
 		}
 
 		/// <related type="Article" href="XML_Hint_Extensions_.htm">XML Hint Extensions</related>
@@ -377,7 +377,7 @@ namespace C1.LiveLinq.LiveViews.Xml
 		/// <returns></returns>
 		public static XHint IndexedAttribute( this XElement element, XName name, IndexingHintAction action )
 		{
-			throw Hints.l( MethodBase.GetCurrentMethod() );
+			throw Hints.CreateForcedIndexingFailureForMethod( MethodBase.GetCurrentMethod() );
 		}
 
 		/// <related type="Article" href="XML_Hint_Extensions_.htm">XML Hint Extensions</related>
@@ -385,7 +385,7 @@ namespace C1.LiveLinq.LiveViews.Xml
 		/// <returns></returns>
 		public static XHint IndexedElement( this XElement element, IndexingHintAction action )
 		{
-			throw Hints.l( MethodBase.GetCurrentMethod() );
+			throw Hints.CreateForcedIndexingFailureForMethod( MethodBase.GetCurrentMethod() );
 		}
 
 		/// <related type="Article" href="XML_Hint_Extensions_.htm">XML Hint Extensions</related>
@@ -394,7 +394,7 @@ namespace C1.LiveLinq.LiveViews.Xml
 		/// <param name="name"></param>
 		public static XHint IndexedElement( this XContainer container, XName name, IndexingHintAction action )
 		{
-			throw Hints.l( MethodBase.GetCurrentMethod() );
+			throw Hints.CreateForcedIndexingFailureForMethod( MethodBase.GetCurrentMethod() );
 		}
 
 		#endregion
@@ -495,7 +495,7 @@ namespace C1.LiveLinq.LiveViews.Xml
 					( (XDocumentType) node ).Name = Convert.ToString( newName );
 					break;
 				default:
-					throw ExceptionFactory.a( node.NodeType );
+					throw ExceptionFactory.CreateUnexpectedEnumException( node.NodeType );
 			}
 		}
 

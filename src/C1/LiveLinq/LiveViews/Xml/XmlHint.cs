@@ -30,125 +30,125 @@ namespace C1.LiveLinq.LiveViews.Xml
         /// </summary>
         public static explicit operator string(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
         }
         public static explicit operator bool(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator int(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator uint(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator long(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator ulong(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator float(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator double(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator decimal(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator DateTime(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator DateTimeOffset(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator TimeSpan(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator Guid(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator bool?(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator int?(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator uint?(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator long?(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator ulong?(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator float?(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator double?(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator decimal?(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator DateTime?(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator DateTimeOffset?(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
         }
         public static explicit operator TimeSpan?(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
         public static explicit operator Guid?(XHint hint)
         {
-            throw Hints.Hint(MethodInfo.GetCurrentMethod());
+            throw Hints.CreateForcedIndexingFailureForMethod(MethodInfo.GetCurrentMethod());
 
         }
     }
@@ -193,7 +193,7 @@ namespace C1.LiveLinq.LiveViews.Xml
             {
                 return ConvertMethodCall(ref expression);
             }
-            throw ConvertError(expression);
+            throw CreateUnexpectedException(expression);
         }
         private static ConverterResult ConvertMethodCall(ref Expression expression)
         {
@@ -217,18 +217,18 @@ namespace C1.LiveLinq.LiveViews.Xml
                         targetMethod = typeof(XContainer).GetMethod("Element");
                         break;
                     default:
-                        throw ConvertError(expression);
+                        throw CreateUnexpectedException(expression);
                 }
                 expression = Expression.Call(methodCall.Arguments[0], targetMethod, methodCall.Arguments[1]);
             }
             else
             {
-                throw ConvertError(expression);
+                throw CreateUnexpectedException(expression);
             }
 
             // The last argument is evaluated as the hinted action; with two arguments that is the
             // argument that followed the kept expression.
-            return Hints.IndexingHint(methodCall.Arguments[methodCall.Arguments.Count - 1].Eval<IndexingHintAction>());
+            return Hints.ToIndexingResult(methodCall.Arguments[methodCall.Arguments.Count - 1].Eval<IndexingHintAction>());
         }
         /// <summary>
         /// Strips the hint beneath a cast, then rebuilds the cast to the same type around the
@@ -256,18 +256,6 @@ namespace C1.LiveLinq.LiveViews.Xml
             {
                 fullMethod = methodCall.Method;
             }
-            return FixVariableSetting(methodCall, fullMethod);
-        }
-        private static Exception ConvertError(Expression expression)
-        {
-            return CreateUnexpectedException(expression);
-        }
-        /// <summary>
-        /// The call is turned into the given overload that takes the action, with the action as a
-        /// constant.
-        /// </summary>
-        private static Expression FixVariableSetting(MethodCallExpression methodCall, MethodInfo fullMethod)
-        {
             return EnsureIndexedCall(methodCall, fullMethod);
         }
     }

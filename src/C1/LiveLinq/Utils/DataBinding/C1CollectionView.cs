@@ -214,14 +214,14 @@ namespace C1.LiveLinq.Utils.DataBinding
       // handler are queued rather than nested.
       C1.LiveLinq.Threading.Trampoline.Current.EnsureRunning((Action) (() =>
       {
-        NotifyCollectionChangedEventArgs notifyCollectionChangedEventArgs = ListChangedAdapter.b<T>(args);
+        NotifyCollectionChangedEventArgs notifyCollectionChangedEventArgs = ListChangedAdapter.ToNotifyCollectionChangedEventArgs<T>(args);
         // When the change maps to a collection event and a currency manager exists, currency is
         // adjusted inside this scope before any listener runs. Listeners then read a consistent
         // CurrentPosition.
-        using (notifyCollectionChangedEventArgs != null && this.currencyManager != null ? this.currencyManager.d() : null)
+        using (notifyCollectionChangedEventArgs != null && this.currencyManager != null ? this.currencyManager.DeferNotifications() : null)
         {
           if (notifyCollectionChangedEventArgs != null && this.currencyManager != null)
-            this.currencyManager.a(this, notifyCollectionChangedEventArgs);
+            this.currencyManager.OnSourceChanged(this, notifyCollectionChangedEventArgs);
           this.Changed((object) this.eventSource, args);
           // While suspendDepth is above zero, only the CollectionChanged event is held back.
           if (notifyCollectionChangedEventArgs != null && this.suspendDepth == 0)
@@ -513,7 +513,7 @@ namespace C1.LiveLinq.Utils.DataBinding
           type = property.PropertyType;
         }
       }
-      return ListViewBase<T>.a(expression, type, sortDescription.Direction);
+      return ListViewBase<T>.CreateComparer(expression, type, sortDescription.Direction);
     }
 
     #endregion
@@ -837,11 +837,6 @@ namespace C1.LiveLinq.Utils.DataBinding
     bool System.Collections.IList.IsFixedSize => false;
 
     void System.Collections.ICollection.CopyTo(Array array, int arrayIndex)
-    {
-      CollectionExtensions.CopyToArray<T>(this, array, arrayIndex);
-    }
-
-    internal void CopyToArray(Array array, int arrayIndex)
     {
       CollectionExtensions.CopyToArray<T>(this, array, arrayIndex);
     }

@@ -87,8 +87,12 @@ namespace C1.LiveLinq.LiveViews
             _state = ViewState.Disposing;
 
             // Unsubscribes from the argument trackers before disposing the arguments themselves.
-            _argListenerDependency.Dispose();
-            PerformArgumentAction(a => a.Dispose());
+            // Not from the finalizer: the arguments are managed objects shared with other threads.
+            if (disposing)
+            {
+                _argListenerDependency.Dispose();
+                PerformArgumentAction(a => a.Dispose());
+            }
 
             var l = _listeners;
             if (l != null)

@@ -373,7 +373,7 @@ internal abstract class ExpansionView<T0, T1, T2> : UnaryView<T0, T2>, IKeyedOpe
 
                     bool newInnerView = false;
 
-                    // The selector is evaluated again only when as_ is false.
+                    // The selector is evaluated again only when IsPinned is false.
                     if (!resultRow.IsPinned)
                     {
                         // Evaluate the selector with the new source row and compare the result with the old one

@@ -72,14 +72,6 @@ internal class PrefixFilter<T> : KeyedQuery<T, string>
         this._left = left;
     }
 
-    /// <summary>
-    /// The order asked of the prefix search.
-    /// </summary>
-    private Order KeyOperator
-    {
-        get { return RequestedOrder; }
-    }
-
     protected override IEnumerator<T> EnumerateWith(KeyedQuery<T, string> caller)
     {
         return caller.EnumerateFrom(this);
@@ -91,7 +83,7 @@ internal class PrefixFilter<T> : KeyedQuery<T, string>
         var otherStr = _left.GetValue();
         if (this._innerQuery == null || _innerOther != otherStr)
         {
-            _innerQuery = this.GetIndexScanner().FindStartingWith(otherStr, (Func<string, bool>)KeyFilter, KeyOperator);
+            _innerQuery = this.GetIndexScanner().FindStartingWith(otherStr, (Func<string, bool>)KeyFilter, RequestedOrder);
             _innerOther = otherStr;
         }
 

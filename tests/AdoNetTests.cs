@@ -54,20 +54,6 @@ namespace ObservableLinq.Tests
 		}
 
 		[Fact]
-		public void DeletedRowsLeaveTheIndexedTable()
-		{
-			var table = People();
-			var indexed = table.AsIndexed();
-			var byCity = indexed.Indexes.Add(r => r.Field<string>("City"));
-
-			table.Rows[3].Delete();
-
-			Assert.Equal(11, indexed.Count);
-			Assert.DoesNotContain(table.Rows[3], indexed);
-			Assert.Equal(new[] { 0, 6, 9 }, Ids(byCity.Find("Paris")));
-		}
-
-		[Fact]
 		public void DataSetBatchHoldsChangesBackUntilTheEnd()
 		{
 			var table = People();

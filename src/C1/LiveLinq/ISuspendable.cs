@@ -1,10 +1,10 @@
 namespace C1.LiveLinq
 {
-	/// <summary>
-	/// An object whose notifications can be switched on and off.
-	/// </summary>
-	internal interface ISuspendable
-	{
-		bool IsSuspended { get; set; }
-	}
+    /// <summary>
+    /// An object whose notifications can be switched on and off.
+    /// </summary>
+    internal interface ISuspendable
+    {
+        bool IsSuspended { get; set; }
+    }
 }

@@ -9,6 +9,9 @@ namespace C1.LiveLinq.DataStructures
     /// <typeparam name="T">The type of the key.</typeparam>
     public abstract class RBNodeBase<T>
     {
+        /// <summary>
+        /// A node with the key and no children.
+        /// </summary>
         protected RBNodeBase(T key)
         {
             Key = key;

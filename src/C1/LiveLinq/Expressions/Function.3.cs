@@ -50,7 +50,7 @@ namespace C1.LiveLinq.Expressions
         {
             return AsDelegate()(argument1, argument2);
         }
-    
+
         /// <summary>
         /// The same function taking its arguments in the other order; it calls this function's
         /// delegate.

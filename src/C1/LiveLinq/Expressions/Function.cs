@@ -11,6 +11,9 @@ namespace C1.LiveLinq.Expressions
     /// <typeparam name="T2">The type of the result.</typeparam>
     public class Function<T1, T2> : Lambda<Func<T1, T2>>
     {
+        /// <summary>
+        /// Wraps the expression; the delegate is compiled on first use.
+        /// </summary>
         public Function(Expression<Func<T1, T2>> expression)
             : base(expression)
         {
@@ -25,6 +28,9 @@ namespace C1.LiveLinq.Expressions
         {
         }
 
+        /// <summary>
+        /// A function with the body over the parameter.
+        /// </summary>
         public Function(Expression body, ParameterExpression parameter)
             : base(System.Linq.Expressions.Expression.Lambda<Func<T1, T2>>(body, parameter))
         {
@@ -51,6 +57,9 @@ namespace C1.LiveLinq.Expressions
             get { return Expression.Body; }
         }
 
+        /// <summary>
+        /// Calls the function on the argument.
+        /// </summary>
         public T2 Invoke(T1 argument)
         {
             return AsDelegate()(argument);

@@ -59,6 +59,9 @@ namespace C1.LiveLinq.Expressions
             return lambda == null ? null : lambda.AsDelegate();
         }
 
+        /// <summary>
+        /// The text of the expression tree.
+        /// </summary>
         public override string ToString()
         {
             return _expression.ToString();

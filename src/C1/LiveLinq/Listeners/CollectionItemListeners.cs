@@ -8,161 +8,161 @@ using C1.LiveLinq.Listeners.Weak;
 
 namespace C1.LiveLinq.Listeners
 {
-	/// <summary>
-	/// Listens to items that are themselves lists raising <see cref="IBindingList.ListChanged"/>; any
-	/// change of the list is reported as a change of the item (with no property name).
-	/// </summary>
-	internal class BindingListListener<T, TElement> : PropertyChangeListener<T>
-	{
-		private readonly EventWeakListener<IBindingList> listener;
+    /// <summary>
+    /// Listens to items that are themselves lists raising <see cref="IBindingList.ListChanged"/>; any
+    /// change of the list is reported as a change of the item (with no property name).
+    /// </summary>
+    internal class BindingListListener<T, TElement> : PropertyChangeListener<T>
+    {
+        private readonly EventWeakListener<IBindingList> listener;
 
-		public BindingListListener()
-		{
-			this.listener = EventWeakListener.BindingListChanged((s, e) => OnPropertyChanged(s, new PropertyChangedEventArgs(null)));
-		}
+        public BindingListListener()
+        {
+            this.listener = EventWeakListener.BindingListChanged((s, e) => OnPropertyChanged(s, new PropertyChangedEventArgs(null)));
+        }
 
-		public override void StartListening(T item)
-		{
-			this.listener.StartListening((IBindingList)item);
-		}
+        public override void StartListening(T item)
+        {
+            this.listener.StartListening((IBindingList)item);
+        }
 
-		public override void StopListening(T item)
-		{
-			this.listener.StopListening((IBindingList)item);
-		}
+        public override void StopListening(T item)
+        {
+            this.listener.StopListening((IBindingList)item);
+        }
 
-		public override void Clear()
-		{
-			this.listener.Clear();
-		}
+        public override void Clear()
+        {
+            this.listener.Clear();
+        }
 
-		public override IEnumerable<string> GetListeningProperties()
-		{
-			return Enumerable.Empty<string>();
-		}
-	}
+        public override IEnumerable<string> GetListeningProperties()
+        {
+            return Enumerable.Empty<string>();
+        }
+    }
 
-	/// <summary>
-	/// Listens to items that are themselves collections raising
-	/// <see cref="INotifyCollectionChanged.CollectionChanged"/>; any change of the collection is
-	/// reported as a change of the item (with no property name).
-	/// </summary>
-	internal class CollectionChangedListener<T, TElement> : PropertyChangeListener<T>
-	{
-		private readonly EventWeakListener<INotifyCollectionChanged> listener;
+    /// <summary>
+    /// Listens to items that are themselves collections raising
+    /// <see cref="INotifyCollectionChanged.CollectionChanged"/>; any change of the collection is
+    /// reported as a change of the item (with no property name).
+    /// </summary>
+    internal class CollectionChangedListener<T, TElement> : PropertyChangeListener<T>
+    {
+        private readonly EventWeakListener<INotifyCollectionChanged> listener;
 
-		public CollectionChangedListener()
-		{
-			this.listener = EventWeakListener.CollectionChanged((s, e) => OnPropertyChanged(s, new PropertyChangedEventArgs(null)));
-		}
+        public CollectionChangedListener()
+        {
+            this.listener = EventWeakListener.CollectionChanged((s, e) => OnPropertyChanged(s, new PropertyChangedEventArgs(null)));
+        }
 
-		public override void StartListening(T item)
-		{
-			this.listener.StartListening((INotifyCollectionChanged)item);
-		}
+        public override void StartListening(T item)
+        {
+            this.listener.StartListening((INotifyCollectionChanged)item);
+        }
 
-		public override void StopListening(T item)
-		{
-			this.listener.StopListening((INotifyCollectionChanged)item);
-		}
+        public override void StopListening(T item)
+        {
+            this.listener.StopListening((INotifyCollectionChanged)item);
+        }
 
-		public override void Clear()
-		{
-			this.listener.Clear();
-		}
+        public override void Clear()
+        {
+            this.listener.Clear();
+        }
 
-		public override IEnumerable<string> GetListeningProperties()
-		{
-			return Enumerable.Empty<string>();
-		}
-	}
+        public override IEnumerable<string> GetListeningProperties()
+        {
+            return Enumerable.Empty<string>();
+        }
+    }
 
-	/// <summary>
-	/// Listens to items that are themselves observable sources of <typeparamref name="TElement"/>; any
-	/// change of the source is reported as a change of the item (with no property name).
-	/// </summary>
-	internal class ObservableSourceListener<T, TElement> : PropertyChangeListener<T>
-	{
-		private readonly WeakListener<IObservableSource<TElement>> listener;
+    /// <summary>
+    /// Listens to items that are themselves observable sources of <typeparamref name="TElement"/>; any
+    /// change of the source is reported as a change of the item (with no property name).
+    /// </summary>
+    internal class ObservableSourceListener<T, TElement> : PropertyChangeListener<T>
+    {
+        private readonly WeakListener<IObservableSource<TElement>> listener;
 
-		public ObservableSourceListener()
-		{
-			this.listener = EventWeakListener.Create<IObservableSource<TElement>, EventHandler<SourceChangeEventArgs<TElement>>, SourceChangeEventArgs<TElement>>(
-				(s, h) => s.Changed += h,
-				(s, h) => s.Changed -= h,
-				(s, e) => OnPropertyChanged(s, new PropertyChangedEventArgs(null)),
-				h => h);
-		}
+        public ObservableSourceListener()
+        {
+            this.listener = EventWeakListener.Create<IObservableSource<TElement>, EventHandler<SourceChangeEventArgs<TElement>>, SourceChangeEventArgs<TElement>>(
+                (s, h) => s.Changed += h,
+                (s, h) => s.Changed -= h,
+                (s, e) => OnPropertyChanged(s, new PropertyChangedEventArgs(null)),
+                h => h);
+        }
 
-		public override void StartListening(T item)
-		{
-			this.listener.StartListening((IObservableSource<TElement>)item);
-		}
+        public override void StartListening(T item)
+        {
+            this.listener.StartListening((IObservableSource<TElement>)item);
+        }
 
-		public override void StopListening(T item)
-		{
-			this.listener.StopListening((IObservableSource<TElement>)item);
-		}
+        public override void StopListening(T item)
+        {
+            this.listener.StopListening((IObservableSource<TElement>)item);
+        }
 
-		public override void Clear()
-		{
-			this.listener.Clear();
-		}
+        public override void Clear()
+        {
+            this.listener.Clear();
+        }
 
-		public override IEnumerable<string> GetListeningProperties()
-		{
-			return Enumerable.Empty<string>();
-		}
-	}
+        public override IEnumerable<string> GetListeningProperties()
+        {
+            return Enumerable.Empty<string>();
+        }
+    }
 
-	/// <summary>
-	/// Listens to XML containers; any change in the tree below an item is reported as a change of
-	/// the item (with no property name).
-	/// </summary>
-	internal class XContainerListener<T> : PropertyChangeListener<T>
-	{
-		// One handler per item, because XObject.Changed names the changed node as sender, not the
-		// container listened to.
-		private readonly Dictionary<XContainer, EventHandler<XObjectChangeEventArgs>> handlers = new Dictionary<XContainer, EventHandler<XObjectChangeEventArgs>>();
+    /// <summary>
+    /// Listens to XML containers; any change in the tree below an item is reported as a change of
+    /// the item (with no property name).
+    /// </summary>
+    internal class XContainerListener<T> : PropertyChangeListener<T>
+    {
+        // One handler per item, because XObject.Changed names the changed node as sender, not the
+        // container listened to.
+        private readonly Dictionary<XContainer, EventHandler<XObjectChangeEventArgs>> handlers = new Dictionary<XContainer, EventHandler<XObjectChangeEventArgs>>();
 
-		public override void StartListening(T item)
-		{
-			var container = (XContainer)(object)item;
+        public override void StartListening(T item)
+        {
+            var container = (XContainer)(object)item;
 
-			if (container == null || this.handlers.ContainsKey(container))
-			{
-				return;
-			}
+            if (container == null || this.handlers.ContainsKey(container))
+            {
+                return;
+            }
 
-			EventHandler<XObjectChangeEventArgs> handler = (s, e) => OnPropertyChanged(container, new PropertyChangedEventArgs(null));
-			this.handlers.Add(container, handler);
-			container.Changed += handler;
-		}
+            EventHandler<XObjectChangeEventArgs> handler = (s, e) => OnPropertyChanged(container, new PropertyChangedEventArgs(null));
+            this.handlers.Add(container, handler);
+            container.Changed += handler;
+        }
 
-		public override void StopListening(T item)
-		{
-			var container = (XContainer)(object)item;
-			EventHandler<XObjectChangeEventArgs> handler;
+        public override void StopListening(T item)
+        {
+            var container = (XContainer)(object)item;
+            EventHandler<XObjectChangeEventArgs> handler;
 
-			if (container != null && this.handlers.TryGetValue(container, out handler))
-			{
-				container.Changed -= handler;
-				this.handlers.Remove(container);
-			}
-		}
+            if (container != null && this.handlers.TryGetValue(container, out handler))
+            {
+                container.Changed -= handler;
+                this.handlers.Remove(container);
+            }
+        }
 
-		public override void Clear()
-		{
-			foreach (var pair in this.handlers)
-			{
-				pair.Key.Changed -= pair.Value;
-			}
-			this.handlers.Clear();
-		}
+        public override void Clear()
+        {
+            foreach (var pair in this.handlers)
+            {
+                pair.Key.Changed -= pair.Value;
+            }
+            this.handlers.Clear();
+        }
 
-		public override IEnumerable<string> GetListeningProperties()
-		{
-			return Enumerable.Empty<string>();
-		}
-	}
+        public override IEnumerable<string> GetListeningProperties()
+        {
+            return Enumerable.Empty<string>();
+        }
+    }
 }

@@ -12,12 +12,16 @@ namespace C1.LiveLinq.LiveViews
 		/// <summary>True when the argument has changes its owner has not read.</summary>
 		bool LogHasChanges { get; }
 
+		/// <summary>Reports changes along the given property path of the argument's items as changes of their rows.</summary>
 		void RequestChangeNotificationsFor(PropertyPath path);
 
+		/// <summary>Marks every change logged so far as read.</summary>
 		void ResetChangePointer();
 
+		/// <summary>Starts following the changes of the argument view.</summary>
 		void StartListening();
 
+		/// <summary>Stops following the argument view and its items.</summary>
 		void Dispose();
 	}
 }

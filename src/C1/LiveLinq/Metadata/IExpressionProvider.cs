@@ -2,11 +2,11 @@ using System.Linq.Expressions;
 
 namespace C1.LiveLinq.Metadata
 {
-	/// <summary>
-	/// A property descriptor that can describe itself as a lambda reading the property.
-	/// </summary>
-	internal interface IExpressionProvider
-	{
-		LambdaExpression AsExpression();
-	}
+    /// <summary>
+    /// A property descriptor that can describe itself as a lambda reading the property.
+    /// </summary>
+    internal interface IExpressionProvider
+    {
+        LambdaExpression AsExpression();
+    }
 }

@@ -1,9 +1,9 @@
 namespace C1.LiveLinq.Utils
 {
-	/// <summary>
-	/// The state of a transaction.
-	/// </summary>
-	internal enum TransactionState
-	{
-	}
+    /// <summary>
+    /// The state of a transaction.
+    /// </summary>
+    internal enum TransactionState
+    {
+    }
 }

@@ -160,15 +160,19 @@ namespace ObservableLinq.Tests
             var page = CollectionExtensions.LivePage<int>(source, 3, 1);
             var target = new List<int>();
             CollectionExtensions.SyncOneWay<int>(source, target);
+            var inOrder = new List<int>();
+            CollectionExtensions.SyncOneWay<int>(source, inOrder, null, false);
             Assert.Equal(new[] { 2, 4, 6, 8, 10 }, evens);
             Assert.Equal(new[] { 4, 5, 6 }, page);
 
             source.Add(12);
             source.Remove(4);
             source.Insert(0, 0);
+            source[1] = 42;
             Assert.Equal(source.Where(x => x % 2 == 0), evens);
             Assert.Equal(source.Skip(3).Take(3), page);
             Assert.Equal(source.OrderBy(x => x), target.OrderBy(x => x));
+            Assert.Equal(source, inOrder);
 
             // The last page runs off the end of the source.
             var last = CollectionExtensions.LivePage<int>(source, 4, 2);

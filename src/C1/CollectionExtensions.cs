@@ -327,9 +327,21 @@ namespace C1
             case NotifyCollectionChangedAction.Replace:
             case NotifyCollectionChangedAction.Add:
             case NotifyCollectionChangedAction.Remove:
+              if (e.OldItems != null)
+              {
+                if (syncAsSet)
+                {
+                  target.RemoveAll(x => e.OldItems.Contains(x));
+                }
+                else
+                {
+                  for (int i = 0; i < e.OldItems.Count; i++)
+                    target.RemoveAt(e.OldStartingIndex);
+                }
+              }
               if (e.NewItems != null)
               {
-                int index = Math.Max(e.NewStartingIndex, target.Count);
+                int index = e.NewStartingIndex < 0 ? target.Count : Math.Min(e.NewStartingIndex, target.Count);
                 foreach (T item in e.NewItems)
                 {
                   // The reason for the check is that we don't want to throw
@@ -342,18 +354,6 @@ namespace C1
                   // eat the exception and continue with the sync
                   if (!syncAsSet || !target.Contains(item))
                     target.Insert(index++, item);
-                }
-              }
-              if (e.OldItems != null)
-              {
-                if (syncAsSet)
-                {
-                  target.RemoveAll(x => e.OldItems.Contains(x));
-                }
-                else
-                {
-                  for (int i = 0; i < e.OldItems.Count; i++)
-                    target.RemoveAt(e.OldStartingIndex);
                 }
               }
               break;

@@ -7,7 +7,7 @@ namespace C1.LiveLinq.DataStructures
     /// values stored under the key.
     /// </summary>
     /// <typeparam name="T">The type of the key.</typeparam>
-    public abstract class RBNodeBase<T>
+    public abstract class RBNodeBase<T> : NodeTraversal<T>.IRootHolder
     {
         /// <summary>
         /// A node with the key and no children.
@@ -93,21 +93,16 @@ namespace C1.LiveLinq.DataStructures
         }
 
         /// <summary>
-        /// All nodes of this subtree, in no particular order.
+        /// All nodes of this subtree, in pre-order (node, left subtree, right subtree).
         /// </summary>
         internal IEnumerable<RBNodeBase<T>> Nodes()
         {
-            var nodes = new Stack<RBNodeBase<T>>();
-            nodes.Push(this);
-            while (nodes.Count > 0)
-            {
-                var node = nodes.Pop();
-                yield return node;
-                if (node.Right != null)
-                    nodes.Push(node.Right);
-                if (node.Left != null)
-                    nodes.Push(node.Left);
-            }
+            return NodeTraversal<T>.PreOrder(this);
+        }
+
+        RBNodeBase<T> NodeTraversal<T>.IRootHolder.Root
+        {
+            get { return this; }
         }
 
         /// <summary>

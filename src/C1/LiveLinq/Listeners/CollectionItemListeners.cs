@@ -9,26 +9,22 @@ using C1.LiveLinq.Listeners.Weak;
 namespace C1.LiveLinq.Listeners
 {
     /// <summary>
-    /// Listens to items that are themselves lists raising <see cref="IBindingList.ListChanged"/>; any
-    /// change of the list is reported as a change of the item (with no property name).
+    /// Listens to items that are themselves sources of change events, through a weak listener the
+    /// derived class creates; any change of such an item is reported as a change of the item (with
+    /// no property name).
     /// </summary>
-    internal class BindingListListener<T, TElement> : PropertyChangeListener<T>
+    internal abstract class WeakItemListener<T, TSource> : PropertyChangeListener<T>
     {
-        private readonly EventWeakListener<IBindingList> listener;
-
-        public BindingListListener()
-        {
-            this.listener = EventWeakListener.BindingListChanged((s, e) => OnPropertyChanged(s, new PropertyChangedEventArgs(null)));
-        }
+        protected WeakListener<TSource> listener;
 
         public override void StartListening(T item)
         {
-            this.listener.StartListening((IBindingList)item);
+            this.listener.StartListening((TSource)(object)item);
         }
 
         public override void StopListening(T item)
         {
-            this.listener.StopListening((IBindingList)item);
+            this.listener.StopListening((TSource)(object)item);
         }
 
         public override void Clear()
@@ -39,6 +35,17 @@ namespace C1.LiveLinq.Listeners
         public override IEnumerable<string> GetListeningProperties()
         {
             return Enumerable.Empty<string>();
+        }
+    }
+    /// <summary>
+    /// Listens to items that are themselves lists raising <see cref="IBindingList.ListChanged"/>; any
+    /// change of the list is reported as a change of the item (with no property name).
+    /// </summary>
+    internal class BindingListListener<T, TElement> : WeakItemListener<T, IBindingList>
+    {
+        public BindingListListener()
+        {
+            this.listener = EventWeakListener.BindingListChanged((s, e) => OnPropertyChanged(s, new PropertyChangedEventArgs(null)));
         }
     }
 
@@ -47,33 +54,11 @@ namespace C1.LiveLinq.Listeners
     /// <see cref="INotifyCollectionChanged.CollectionChanged"/>; any change of the collection is
     /// reported as a change of the item (with no property name).
     /// </summary>
-    internal class CollectionChangedListener<T, TElement> : PropertyChangeListener<T>
+    internal class CollectionChangedListener<T, TElement> : WeakItemListener<T, INotifyCollectionChanged>
     {
-        private readonly EventWeakListener<INotifyCollectionChanged> listener;
-
         public CollectionChangedListener()
         {
             this.listener = EventWeakListener.CollectionChanged((s, e) => OnPropertyChanged(s, new PropertyChangedEventArgs(null)));
-        }
-
-        public override void StartListening(T item)
-        {
-            this.listener.StartListening((INotifyCollectionChanged)item);
-        }
-
-        public override void StopListening(T item)
-        {
-            this.listener.StopListening((INotifyCollectionChanged)item);
-        }
-
-        public override void Clear()
-        {
-            this.listener.Clear();
-        }
-
-        public override IEnumerable<string> GetListeningProperties()
-        {
-            return Enumerable.Empty<string>();
         }
     }
 
@@ -81,10 +66,8 @@ namespace C1.LiveLinq.Listeners
     /// Listens to items that are themselves observable sources of <typeparamref name="TElement"/>; any
     /// change of the source is reported as a change of the item (with no property name).
     /// </summary>
-    internal class ObservableSourceListener<T, TElement> : PropertyChangeListener<T>
+    internal class ObservableSourceListener<T, TElement> : WeakItemListener<T, IObservableSource<TElement>>
     {
-        private readonly WeakListener<IObservableSource<TElement>> listener;
-
         public ObservableSourceListener()
         {
             this.listener = EventWeakListener.Create<IObservableSource<TElement>, EventHandler<SourceChangeEventArgs<TElement>>, SourceChangeEventArgs<TElement>>(
@@ -92,26 +75,6 @@ namespace C1.LiveLinq.Listeners
                 (s, h) => s.Changed -= h,
                 (s, e) => OnPropertyChanged(s, new PropertyChangedEventArgs(null)),
                 h => h);
-        }
-
-        public override void StartListening(T item)
-        {
-            this.listener.StartListening((IObservableSource<TElement>)item);
-        }
-
-        public override void StopListening(T item)
-        {
-            this.listener.StopListening((IObservableSource<TElement>)item);
-        }
-
-        public override void Clear()
-        {
-            this.listener.Clear();
-        }
-
-        public override IEnumerable<string> GetListeningProperties()
-        {
-            return Enumerable.Empty<string>();
         }
     }
 

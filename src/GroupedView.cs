@@ -86,9 +86,8 @@ internal class GroupedView<T>
         {
             return;
         }
-        // The ordinal is a position in the flat view, so the item goes right after its predecessor
-        // in the view; if that predecessor is in another leaf, IndexOf returns -1 and the item
-        // lands at position 0.
+        // The ordinal is a position in the flat view, so the item goes right after its nearest
+        // predecessor in the view that sits in the same leaf, or at position 0 when there is none.
         var addToLeaf = new Action<LeafGroup>(leaf =>
         {
             var q = leaf.Children;
@@ -103,10 +102,11 @@ internal class GroupedView<T>
             else
             {
                 // Example: ordinal 3 takes view item 2; if it sits at leaf index 1, the new item
-                // goes in at index 2.
-                var prev = ((IList<T>)view)[ordinal - 1];
-                var i = q.IndexOf(prev) + 1;
-                q.Insert(i, item);
+                // goes in at index 2. Items of other leaves are passed over.
+                var i = -1;
+                for (int k = ordinal - 1; k >= 0 && i == -1; k--)
+                    i = q.IndexOf(((IList<T>)view)[k]);
+                q.Insert(i + 1, item);
             }
             leafByItem[item] = leaf;
         });

@@ -150,6 +150,21 @@ namespace ObservableLinq.Tests
             var c1 = people.AsLive().Where(p => p.Age >= 21).CreateCollectionView();
             c1.SortDescriptions.Add(new SortDescription("Age", ListSortDirection.Ascending));
             Assert.Equal(people.Where(p => p.Age >= 21).OrderBy(p => p.Age).Select(p => p.Name), Names(c1));
+
+            // An item inserted under a filter, and under a filter and a sort, takes the place plain LINQ gives.
+            foreach (var sorted in new[] { false, true })
+            {
+                var coll = new IndexedCollection<Person>();
+                foreach (var a in new[] { 1, 2, 30, 40, 60 })
+                    coll.Add(new Person { Name = "p" + a, Age = a });
+                var view = (ICollectionView)coll.AsLive(ViewOrder.Preserved);
+                view.Filter = o => ((Person)o).Age > 10;
+                if (sorted)
+                    view.SortDescriptions.Add(new SortDescription("Age", ListSortDirection.Ascending));
+                Names(view);
+                coll.Insert(4, new Person { Name = "x", Age = 50 });
+                Assert.Equal(coll.Where(p => p.Age > 10).OrderBy(p => sorted ? p.Age : 0).Select(p => p.Name), Names(view));
+            }
         }
 
         [Fact]

@@ -82,17 +82,15 @@ namespace C1.LiveLinq.Utils.DataBinding
       // ordinal is ignored.
       if (this.SortComparer != null)
         ordinal = this.GetInsertIndex(item);
+      else
+        // Without a sort, the source ordinal is shifted down by one for each earlier source item
+        // the filter hides. Example: source ordinal 5 with two hidden items before it becomes
+        // view index 3.
+        ordinal -= Enumerable.Count<T>(Enumerable.Take<T>((IEnumerable<T>) this.source, ordinal), (T x) => !this.PassesFilter(x));
       // An ordinal out of range, -1 included, appends the item at the end.
       if (ordinal < 0 || ordinal >= this.Count)
       {
         ordinal = this.Count;
-      }
-      else
-      {
-        // When the item lands inside the view, the source ordinal is shifted down by one for each
-        // earlier source item the filter hides. Example: source ordinal 5 with two hidden items
-        // before it becomes view index 3.
-        ordinal -= Enumerable.Count<T>(Enumerable.Take<T>((IEnumerable<T>) this.source, ordinal), (T x) => !this.PassesFilter(x));
       }
       this.Items.Insert(ordinal, item);
     }

@@ -7,6 +7,7 @@ using System.Linq;
 using C1.LiveLinq;
 using C1.LiveLinq.Collections;
 using C1.LiveLinq.Collections.Adapters;
+using C1.LiveLinq.LiveViews;
 using C1.WPF.LiveLinq;
 using Xunit;
 
@@ -169,14 +170,17 @@ namespace ObservableLinq.Tests
 			Assert.Equal(new[] { "Remove:Bob@1", "Add:Eve@1", "Modify:Dan@-1", "Modify:Dan@3", "Reset:@-1", "Add:Fay@0" }, changes);
 			Assert.Equal(new[] { "Fay" }, adapter.Select(p => p.Name));
 
-			// The plain adapter reports no ordinal for a Modify, and ignores moves.
+			// The plain adapter reports no ordinal for a Modify, and a move as a remove and an add.
 			var plain = new ObservableAdapter<Person>(source, null);
 			var plainChanges = new List<string>();
 			plain.Changed += (s, e) => plainChanges.Add(e.ChangeType + ":" + e.Item + "@" + e.Ordinal);
+			var names = source.AsLive(ViewOrder.Preserved).Select(p => p.Name);
+			names.ToList();
 			source.Add(new Person { Name = "Gus" });
 			source.Move(1, 0);
 			source[0].City = "Oslo";
-			Assert.Equal(new[] { "Add:Gus@1", "Modify:Gus@-1" }, plainChanges);
+			Assert.Equal(new[] { "Add:Gus@1", "Remove:Gus@1", "Add:Gus@0", "Modify:Gus@-1" }, plainChanges);
+			Assert.Equal(new[] { "Gus", "Fay" }, names);
 		}
 	}
 }

@@ -92,11 +92,12 @@ namespace C1.LiveLinq.Collections.Adapters
 		{
 			switch (e.Action)
 			{
-				// Add, Remove and Replace share one path: old items are reported first, then new
-				// ones. Other actions raise no notice.
+				// Add, Remove, Replace and Move share one path: old items are reported first, then
+				// new ones.
 				case NotifyCollectionChangedAction.Add:
 				case NotifyCollectionChangedAction.Remove:
 				case NotifyCollectionChangedAction.Replace:
+				case NotifyCollectionChangedAction.Move:
 					if (e.OldItems != null)
 					{
 						foreach (T item in e.OldItems)

@@ -40,6 +40,13 @@ namespace ObservableLinq.Tests
             }
         }
 
+        public class SameNamePerson : Person
+        {
+            public override bool Equals(object obj) { return obj is Person && ((Person)obj).Name == Name; }
+
+            public override int GetHashCode() { return Name.GetHashCode(); }
+        }
+
         public class Town
         {
             public string Name { get; set; }
@@ -128,6 +135,18 @@ namespace ObservableLinq.Tests
 
             Assert.True(people.Indexes.Remove(p => p.City));
             Assert.Null(people.Indexes.Find(p => p.City));
+
+            // An item that only Equals the one it replaces still takes its place.
+            var twins = new IndexedCollection<Person> { new SameNamePerson { Name = "Ann", Age = 30 } };
+            var twinAges = twins.Indexes.Add(p => p.Age);
+            var older = twins.AsLive().Where(p => p.Age > 35);
+            Assert.Empty(older);
+            var newAnn = new SameNamePerson { Name = "Ann", Age = 40 };
+            twins[0] = newAnn;
+            newAnn.Age = 50;
+            Assert.Same(newAnn, twins[0]);
+            Assert.Same(newAnn, twinAges.FindSingle(50));
+            Assert.Same(newAnn, older.Single());
         }
 
         [Fact]

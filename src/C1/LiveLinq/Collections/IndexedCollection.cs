@@ -640,9 +640,9 @@ namespace C1.LiveLinq.Collections
 			}
 			var oldItem = this[ordinal];
 
-			// The default equality comparer is used, so an item that only Equals the old one is
-			// dropped and the old instance stays in place.
-			if (EqualityComparer<T>.Default.Equals(oldItem, newItem))
+			// Only the very same instance (or, for a value type, an equal value) is no change; an
+			// item that only Equals the old one replaces it.
+			if (typeof(T).IsValueType ? EqualityComparer<T>.Default.Equals(oldItem, newItem) : ReferenceEquals(oldItem, newItem))
 			{
 				// If we don't do this we generate a bogus Remove/Add change list.
 				return;

@@ -178,9 +178,9 @@ internal class BindingListAdapter<T> : CollectionAdapterBase<T>, ITypedList
 
 			if (e.ListChangedType == ListChangedType.ItemDeleted)
 			{
-				// A delete is ignored when the counts already match, meaning the adapter never
-				// took in that row.
-				if (_owner.Count == _owner.SourceList.Count)
+				// A delete past the adapter's rows is of the pending new row, which the adapter
+				// never took in.
+				if (e.NewIndex >= _owner.Count)
 					return;
 			}
 

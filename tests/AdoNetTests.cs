@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Data;
 using System.Linq;
 using C1.LiveLinq;
@@ -51,6 +52,16 @@ namespace ObservableLinq.Tests
 
 			Assert.Equal(new[] { 1, 3, 6, 9, 12 }, Ids(paris));
 			Assert.Equal(new[] { 1, 3, 6, 9, 12 }, Ids(byCity.Find("Paris")));
+
+			// A DataView source takes a delete made while a new row is pending, and the new row on EndEdit.
+			var view = new DataView(People());
+			var rows = ((IBindingList)view).ToIndexed<DataRowView>();
+			var pending = view.AddNew();
+			pending["Id"] = 100;
+			view.Delete(0);
+			Assert.Equal(Enumerable.Range(1, 11), Ids(rows.Select(r => r.Row)));
+			pending.EndEdit();
+			Assert.Equal(Enumerable.Range(1, 11).Concat(new[] { 100 }), Ids(rows.Select(r => r.Row)));
 		}
 
 		[Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -64,16 +65,27 @@ namespace ObservableLinq.Tests
             var editable = (IEditableCollectionView)view;
 
             editable.Remove(people[1]);
+            // An item the view has not taken in yet is not mistaken for the new one.
+            people.Add(new Person { Name = "Hal", Age = 70 });
+            editable.AddNew();
+            editable.CancelNew();
+            // A committed item takes its sorted place.
+            var sorted = (ICollectionView)view;
+            sorted.CollectionChanged += delegate { };
+            sorted.SortDescriptions.Add(new SortDescription("Name", ListSortDirection.Descending));
             var eve = (Person)editable.AddNew();
             eve.Name = "Eve";
             eve.Age = 60;
             editable.CommitNew();
-            editable.AddNew();
-            editable.CancelNew();
             view.Rows.Cast<ViewRow>().First(r => (string)r["Name"] == "Cid")["Name"] = "Carl";
 
-            Assert.Equal(new[] { "Ann", "Carl", "Dan", "Eve" }, people.Select(p => p.Name));
-            Assert.Equal(new[] { "Carl", "Dan", "Eve" }, view.Select(p => p.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "Ann", "Carl", "Dan", "Hal", "Eve" }, people.Select(p => p.Name));
+            Assert.Equal(new[] { "Carl", "Dan", "Eve", "Hal" }, view.Select(p => p.Name).OrderBy(n => n));
+            Assert.Equal(people.Where(p => p.Age > 30).OrderByDescending(p => p.Name), sorted.Cast<Person>());
+
+            // Clear on a filtered view deletes only its own items.
+            ((IList)people.AsLive().Where(p => p.Age > 50)).Clear();
+            Assert.Equal(new[] { "Ann", "Carl" }, people.Select(p => p.Name));
 
             // An anonymous-type projection is edited through its dynamic view.
             var names = people.AsLive().Select(p => new { p.Name, p.Age }).AsDynamic();
@@ -94,7 +106,7 @@ namespace ObservableLinq.Tests
         public void ANewRowStaysInTheViewUntilCommittedThenFollowsTheFilter()
         {
             var people = People();
-            var view = people.AsLive().Where(p => p.Age > 30);
+            var view = people.AsLive(ViewOrder.Preserved).Where(p => p.Age > 30);
             var list = (IBindingList)((IListSource)view).GetList();
 
             var kim = (ViewRow)list.AddNew();
@@ -106,6 +118,13 @@ namespace ObservableLinq.Tests
             Assert.Contains(people, p => p.Name == "Kim");
             Assert.DoesNotContain(view, p => p.Name == "Kim");
             Assert.DoesNotContain(kim, list.Cast<ViewRow>());
+
+            // A committed row that passes the filter is in the view once, in source order.
+            var eve = (ViewRow)list.AddNew();
+            eve["Name"] = "Eve";
+            eve["Age"] = 50;
+            ((ICancelAddNew)list).EndNew(list.IndexOf(eve));
+            Assert.Equal(people.Where(p => p.Age > 30), view);
         }
 
         [Fact]

@@ -110,8 +110,10 @@ namespace C1.LiveLinq.LiveViews
 
 		protected override void AddNewCore()
 		{
+			// Changes not yet taken in are applied first, so their Adds are not taken for the new row.
 			// The flag is cleared in finally so that a failing CreateRow does not leave later Add
 			// events treated as new rows.
+			_rows.EnsureMaintained();
 			_isAddingNew = true;
 			try
 			{
@@ -136,9 +138,10 @@ namespace C1.LiveLinq.LiveViews
 		public override void CommitNew()
 		{
 			var currentRow = (ViewRow)CurrentAddItem;
+			// The add ends before the edit, so the Modify of the commit re-sorts and re-filters the row.
+			CurrentAddItem = null;
 			if (currentRow != null)
 				currentRow.EndEdit();
-			CurrentAddItem = null;
 		}
 
 		public override bool CanRemove

@@ -328,7 +328,7 @@ namespace C1.LiveLinq.LiveViews.Relation
 			// Ordinals are only looked up when the view provides them and the row store is a list;
 			// otherwise -1 is reported.
 			if(_provideItemOrdinals) {
-				var list = _rows as IList;
+				var list = _rows as IList<ViewRow<T>>;
 				
 				if(list != null) {
 					ordinal = list.IndexOf(row);

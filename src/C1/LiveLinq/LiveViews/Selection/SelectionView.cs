@@ -184,6 +184,16 @@ namespace C1.LiveLinq.LiveViews.Selection {
             Trace.DecrementIndent();
         }
 
+        public override bool CanClear => CanDelete;
+
+        /// <summary>
+        /// Deletes only this view's rows, working on a copy because each delete changes them.
+        /// </summary>
+        public override void Clear()
+        {
+            foreach (var row in this.ToList()) Delete(row);
+        }
+
         protected override List<KeyValuePair<int?, LambdaExpression>> GetUsedExpressions()
         {
             var result = base.GetUsedExpressions();

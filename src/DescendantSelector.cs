@@ -128,7 +128,8 @@ internal sealed class DescendantSelector<T0, T1> : XmlAxis<T0, T1> where T0 : XC
         ExpressionPhase kind = change.Kind;
         if (kind == ExpressionPhase.Phase2)
         {
-            this.OnMoved(row, change, 0);
+            // The renamed node's own row gets the change with no ancestors, as a change to itself.
+            this.OnMoved(row, change, count);
             return;
         }
         if (kind == ExpressionPhase.Phase3)

@@ -50,6 +50,13 @@ namespace ObservableLinq.Tests
             Assert.Equal(doc.Descendants("name").Select(e => e.Value), live.Descendants("name").Select(e => e.Value));
             Assert.Equal(doc.Root.Elements().Attributes("city").Select(a => a.Value), live.Root().Elements().Attributes("city").Select(a => a.Value));
             Assert.Equal(doc.Descendants().Count(), live.Descendants().Count);
+
+            // A renamed element is a descendant of its ancestors only, never of itself.
+            var nested = XDocument.Parse("<root><a><b><c/></b></a></root>");
+            var renamed = nested.AsLive().Descendants().Descendants("x");
+            Assert.Empty(renamed);
+            nested.Descendants("b").First().Name = "x";
+            Assert.Equal(nested.Descendants().Descendants("x"), renamed);
         }
 
         [Fact]

@@ -399,39 +399,38 @@ internal class ExpressionParser
 
     return ParseCondExpression();
   }
-  // parser for logical operators (And, Or, In, Like)
+  // parser for logical operators (And, Or)
   private CompiledPredicate ParseCondExpression()
   {
     CompiledPredicate left = ParseCompareExpression();
 
-    // Operators in this group chain left to right with equal precedence, so "a Or b And c" groups
-    // as "(a Or b) And c".
+    // And binds tighter than Or: the right side of an Or is a whole And chain, so "a Or b And c"
+    // groups as "a Or (b And c)".
     while (currentToken.Kind == MergeMode.Step1)
     {
       Token token = currentToken;
-      if (token.Type == ChangeKind.Kind26)
-      {
-        // An In list ends the chain: nothing after the closing parenthesis is combined at this
-        // level.
-        IList<object> values = ParseArgumentList();
-        left = new InExpression(this, token, values, left);
-        GetNextToken();
-        break;
-      }
       GetNextToken();
-      CompiledPredicate right = ParseCompareExpression();
+      CompiledPredicate right = token.Type == ChangeKind.Kind3 ? ParseCondExpression() : ParseCompareExpression();
       left = new BinaryExpression2(token, left, right);
     }
 
     return left;
   }
+  // parser for comparisons, In and Like
   private CompiledPredicate ParseCompareExpression()
   {
     CompiledPredicate left = ParseExprExpression();
 
-    while (currentToken.Kind == MergeMode.Step2)
+    while (currentToken.Kind == MergeMode.Step2 || currentToken.Type == ChangeKind.Kind26 || currentToken.Type == ChangeKind.Kind27)
     {
       Token token = currentToken;
+      if (token.Type == ChangeKind.Kind26)
+      {
+        IList<object> values = ParseArgumentList();
+        left = new InExpression(this, token, values, left);
+        GetNextToken();
+        continue;
+      }
       GetNextToken();
       CompiledPredicate right = ParseExprExpression();
       left = new BinaryExpression2(token, left, right);
@@ -472,8 +471,9 @@ internal class ExpressionParser
     {
       Token token = currentToken;
       GetNextToken();
-      // Unary operators bind only to one operand, so -2*3 parses as (-2)*3.
-      return new UnaryExpression2(token, ParseArithOperand());
+      // Unary minus and plus bind only to one operand, so -2*3 parses as (-2)*3; Not applies to the
+      // comparison that follows it.
+      return new UnaryExpression2(token, token.Type == ChangeKind.Kind1 ? ParseCompareExpression() : ParseArithOperand());
     }
     return ParseArithOperand();
   }
@@ -854,9 +854,7 @@ internal class ExpressionParser
     }
     else if (startsWithStar)
     {
-      // For a leading wildcard only the first occurrence is checked, so 'abab' Like '*ab' is false
-      // because the first "ab" is at index 0.
-      return index == toCompare.Length - operand.Length;
+      return toCompare.EndsWith(operand, ignoreCase ? StringComparison.InvariantCultureIgnoreCase : StringComparison.InvariantCulture);
     }
     else if (endsWithStar)
     {

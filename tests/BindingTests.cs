@@ -124,6 +124,20 @@ namespace ObservableLinq.Tests
             ((ICancelAddNew)list).CancelNew(list.IndexOf(added));
             Assert.DoesNotContain(added, list.Cast<object>());
             Assert.Equal(13, people.Count);
+
+            // Text filters give the rows DataView.RowFilter gives for the same filter on the same data.
+            var few = new IndexedCollection<Person>();
+            foreach (var p in new[] { "Ann 28", "Bob 45", "Cid 33", "abab 60", "xab 60", "y 60" })
+                few.Add(new Person { Name = p.Split(' ')[0], Age = int.Parse(p.Split(' ')[1]) });
+            var filtered = (IBindingListView)((IListSource)few.AsLive(ViewOrder.Preserved)).GetList();
+            foreach (var f in new[] {
+                "Age = 28 Or Age = 45 And Name = 'Cid'|Ann", "Age = 45 And Name Like 'B*'|Bob",
+                "Age In (28,45) And Name = 'Ann'|Ann", "Name = 'Cid' Or Age In (28,45) And Name = 'Ann'|Ann Cid",
+                "Not Name = 'Ann'|Bob Cid abab xab y", "Not Age > 30|Ann", "Name Like '*ab'|abab xab" })
+            {
+                filtered.Filter = f.Split('|')[0];
+                Assert.Equal(f.Split('|')[1], string.Join(" ", Names(filtered)));
+            }
         }
 
         [Fact]

@@ -231,10 +231,10 @@ sealed class DistinctUnionView<T0> : UnionViewBase<T0>
       T0 oldItem;
       if (_removedRows.TryGetValue(row, out oldItem))
       {
-        if (row.IsDetached)
+        if (row.IsDetached || change.ChangeType == RowChangeType.Remove)
         {
           _removedRows.Remove(row);
-          OnChanged(new RowChange<T0>(row, RowChangeType.Remove, -1, oldItem));
+          base.OnChanged(new RowChange<T0>(row, RowChangeType.Remove, -1, oldItem));
         }
         else if (change.ChangeType == RowChangeType.Modify)
         {

@@ -278,7 +278,10 @@ internal abstract class GroupViewBase2<TSource, TKey, TElement> : UnaryView<TSou
 						}
 						break;
 					case RowChangeType.Remove:
-						RemoveItem(change.Row, change.AlternativeItem);
+						// The row may leave a group other than elemGroup when its key changed too.
+						var elemOldGroup = FindGroupRow(change.Row, out elemOrdinal);
+						if (RemoveItem(change.Row, change.AlternativeItem) && !ReferenceEquals(elemOldGroup, elemGroup) && OptimizeGroupAndAddWithModifyNotification(elemOldGroup, elemOrdinal))
+							groupOrdinal = IndexOf(elemGroup);
 						break;
 					default:
 						throw new ArgumentOutOfRangeException();

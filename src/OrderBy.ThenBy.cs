@@ -348,8 +348,8 @@ internal sealed class SortedView<T> : UnaryView<T, T>, IOrderByOperator, IUnaryO
                     case RowChangeType.Remove:
                         if (k.modification != null)
                             OnChanged(new RowChange<T>(e.Row,
-                                k.modification.isModify ? RowChangeType.Remove : RowChangeType.Add,
-                                                       i, k.info));
+                                k.modification.isModify ? RowChangeType.Modify : RowChangeType.Replace,
+                                                       i, k.modification.payload));
 
                         newItem = k.TypedInfo;
                         break;

@@ -136,6 +136,23 @@ namespace ObservableLinq.Tests
         }
 
         [Fact]
+        public void GroupEmptiedByKeyChangeAndRemovalGoes()
+        {
+            foreach (var changeFirst in new[] { true, false })
+            {
+                var people = People();
+                var view = people.AsLive().GroupBy(p => p.CityId);
+                Assert.Contains(view, g => g.Key == 3);
+                // Dee, alone in group 3, moves to group 1 and is removed, in either order.
+                var dee = people[3];
+                if (changeFirst) dee.CityId = 1;
+                people.Remove(dee);
+                if (!changeFirst) dee.CityId = 1;
+                Assert.Equal(new[] { 1, 2 }, view.Select(g => g.Key).OrderBy(k => k));
+            }
+        }
+
+        [Fact]
         public void SelectManyExpandsChildListsAndFollowsThem()
         {
             var people = People();
@@ -195,6 +212,22 @@ namespace ObservableLinq.Tests
             more[3].CityId = 2;
             Assert.Equal(Sorted(l().Concat(r())), Sorted(concat));
             Assert.Equal(Sorted(l().Union(r())), Sorted(union));
+        }
+
+        [Fact]
+        public void ItemLeavingAWhereSideLeavesTheUnion()
+        {
+            foreach (var order in new[] { ViewOrder.NotPreserved, ViewOrder.Preserved })
+            {
+                var people = People();
+                var more = People();
+                var union = people.AsLive(order).Where(p => p.CityId == 1).Union(more.AsLive(order).Where(p => p.CityId == 9));
+                var fay = new Person { Name = "Fay", CityId = 1 };
+                people.Add(fay);
+                Assert.Contains(fay, union);
+                fay.CityId = 2;
+                Assert.Equal(people.Where(p => p.CityId == 1), union.OrderBy(p => people.IndexOf(p)));
+            }
         }
     }
 }

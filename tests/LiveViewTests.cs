@@ -114,6 +114,28 @@ namespace ObservableLinq.Tests
         }
 
         [Fact]
+        public void OrderedViewsFollowAChangeThenARemove()
+        {
+            var people = People();
+            var others = People();
+            var live = people.AsLive();
+            var cases = new (View<string> view, System.Func<List<Person>, IEnumerable<string>> linq)[]
+            {
+                (live.OrderBy(p => p.Age).Select(p => p.Name), now => now.OrderBy(p => p.Age).Select(p => p.Name)),
+                (live.Select(p => p.Name + p.Age).OrderBy(s => s), now => now.Select(p => p.Name + p.Age).OrderBy(s => s)),
+                (live.Join(others.AsLive(), p => p.Name, o => o.Name, (p, o) => new { p, o }).OrderBy(z => z.p.Age).Select(z => z.o.Name),
+                    now => now.Join(others, p => p.Name, o => o.Name, (p, o) => new { p, o }).OrderBy(z => z.p.Age).Select(z => z.o.Name)),
+            };
+            foreach (var c in cases) Items(c.view);
+
+            // Ann is changed and then removed before the views are read again.
+            var ann = people.First(p => p.Name == "Ann");
+            ann.Age = 40;
+            people.Remove(ann);
+            foreach (var c in cases) Assert.Equal(c.linq(people.ToList()), Items(c.view));
+        }
+
+        [Fact]
         public void DeferredViewChangesOnlyAtMaintain()
         {
             var people = People();

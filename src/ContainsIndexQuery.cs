@@ -34,7 +34,9 @@ internal sealed class ContainsIndexQuery<T0, T1> : KeyedQuery<T0, T1>
         {
             // The contains predicate is built once and cached.
             if (this.predicate == null)
-                this.predicate = this.CreateFunction(Expression.Call(this.Source.Expression, this.ContainsMethod, new Expression[] { KeyBody }));
+                this.predicate = this.CreateFunction(this.ContainsMethod.IsStatic
+                    ? Expression.Call(this.ContainsMethod, this.Source.Expression, KeyBody)
+                    : Expression.Call(this.Source.Expression, this.ContainsMethod, new Expression[] { KeyBody }));
 
             return this.predicate;
         }
@@ -48,7 +50,7 @@ internal sealed class ContainsIndexQuery<T0, T1> : KeyedQuery<T0, T1>
         // the same collection object do not trigger a rebuild.
         if (this.cachedQuery == null || !ReferenceEquals(keys, this.cachedKeys))
         {
-            this.cachedQuery = this.GetIndexScanner().FindKeys(keys, RequestedOrder);
+            this.cachedQuery = this.GetIndexScanner().FindKeys(FilterKeys(keys), RequestedOrder);
             this.cachedKeys = keys;
         }
 

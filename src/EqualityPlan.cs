@@ -35,6 +35,8 @@ sealed class EqualityPlan<T, TKey> : KeyedQuery<T, TKey>
 	public override IndexQuery<T> GetIndexQuery()
 	{
 		var key = this.KeyValue.GetValue();
+		if( KeyFilter != null && !KeyFilter.Invoke( key ) )
+			return this.GetIndexScanner().FindKeys( new TKey[0], RequestedOrder );
 		return this.GetQuery( key );
 	}
 

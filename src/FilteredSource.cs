@@ -41,12 +41,4 @@ sealed class FilteredSource<T> : FilterSource<T>
 	{
 		return IndexCandidate<T>.Empty;
 	}
-
-	public override void Refresh()
-	{
-		// Refresh is passed to the inner source only when it is itself a FilterSource.
-		var queryScanner = this.Source as FilterSource<T>;
-		if( queryScanner != null )
-			queryScanner.Refresh();
-	}
 }

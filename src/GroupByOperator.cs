@@ -615,6 +615,10 @@ internal class GroupByOperator<TSource, TKey, TElement> : SourcedQuery<IGrouping
           return null;
       }
     }
+    // A scanner under a query that is no grouping level (a CompositeSearch under a filter) gives
+    // its groups per key of that query, so a key could come in several groups.
+    if (TryGetLevels(query).Count != _keyComponents.Count)
+      return null;
     return this.TryGroupByAndOrderMappingInfo(query.GroupByUntypedKey(), null, mapping);
   }
 

@@ -160,9 +160,7 @@ internal sealed class JoinQuery<TOuter, TInner, TKeyType, TResultElement>
 
                 _resultOrder = OrderSpec<TResultElement>.Combine<TInner, TOuter, TResultElement, TKeyType>(SortOrder, outerInput.KeySelector, innerInput.KeySelector, ResultSelector);
 
-                // Create a (new) key comparer if necessary
-                if (innerKeyComparer == null)
-                    innerKeyComparer = ComparerExtensions.CreateKeyComparer<TOuter, TKeyType>(outerInput.KeySelector.Expression, true, CultureInfo.CurrentCulture);
+                innerKeyComparer = ComparerExtensions.CreateKeyComparer<TOuter, TKeyType>(outerInput.KeySelector.Expression, true, CultureInfo.CurrentCulture);
                 // Merge join over the raw sources, ascending unless the requested order is
                 // descending.
                 return Algorithms.MergeJoin<TOuter, TInner, TKeyType, TResultElement>(Enumerable.AsEnumerable<TOuter>(outerInput.Source), innerInput.Source, outerInput.KeySelector.AsDelegate(), innerInput.KeySelector.AsDelegate(), innerKeyComparer, SortOrder == C1.LiveLinq.Order.Ascending, ResultSelector.AsDelegate());

@@ -44,15 +44,13 @@ sealed class KeySetPlan<T, TKey> : KeyedQuery<T, TKey>
 			{
 				var param = this.KeyBody;
 				Expression expr = null;
-				// The loop starts at the second node, so the first key takes no part in the
-				// predicate; with a single key expr stays null.
-				for( var node = this.KeyValues.First.Next; node != null; node = node.Next )
+				for( var node = this.KeyValues.First; node != null; node = node.Next )
 				{
 					var equal = Expression.Equal( param, node.Value.Expression );
 					if( expr == null )
 						expr = equal;
 					else
-						expr = Expression.And( expr, equal );
+						expr = Expression.OrElse( expr, equal );
 				}
 				filterPredicate = this.CreateFunction( expr );
 			}
@@ -76,7 +74,7 @@ sealed class KeySetPlan<T, TKey> : KeyedQuery<T, TKey>
 			foreach( var key in this.Entries )
 				this.findQueryKeys[idx++] = key.GetValue();
 
-			return this.findQuery = this.GetIndexScanner().FindKeys( this.findQueryKeys, this.RequestedOrder );
+			return this.findQuery = this.GetIndexScanner().FindKeys( FilterKeys( this.findQueryKeys ), this.RequestedOrder );
 		}
 		else
 		{
@@ -92,7 +90,7 @@ sealed class KeySetPlan<T, TKey> : KeyedQuery<T, TKey>
 				this.findQueryKeys[idx++] = newKey;
 			}
 			if( this.findQuery == null )
-				this.findQuery = this.GetIndexScanner().FindKeys( this.findQueryKeys, this.RequestedOrder );
+				this.findQuery = this.GetIndexScanner().FindKeys( FilterKeys( this.findQueryKeys ), this.RequestedOrder );
 			return this.findQuery;
 		}
 	}

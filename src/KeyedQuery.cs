@@ -58,6 +58,9 @@ abstract class KeyedQuery<T, TKey> : IndexQueryBase<T>
 
 	public IEnumerator<T> EnumerateFrom( KeyedQuery<T, TKey> fromNextScanner )
 	{
+		// The covering checks of Dispatch do not see a folded key test, so such plans are united.
+		if( this.KeyFilter != null || fromNextScanner.KeyFilter != null )
+			return this.concat( fromNextScanner );
 		return this.EnumerateWith( fromNextScanner );
 	}
 
@@ -86,6 +89,11 @@ abstract class KeyedQuery<T, TKey> : IndexQueryBase<T>
 		return this.concat( strategy );
 	}
 
+
+	protected IEnumerable<TKey> FilterKeys( IEnumerable<TKey> keys )
+	{
+		return KeyFilter == null ? keys : System.Linq.Enumerable.Where( keys, KeyFilter.AsDelegate() );
+	}
 
 	protected IIndexScanner<T, TKey> GetIndexScanner()
 	{

@@ -135,7 +135,9 @@ internal sealed class OrderedSource<TSource> : SourcedQuery<TSource, TSource>, I
       // looked up on the A-ordered sequence.
       source = scanner.All(this.KeyList[i].Descending);
     }
-    return source;
+    // A scanner under a filter's query (a CompositeSearch) orders only within each key of that
+    // query; its order then differs from the requested one and the sort is done manually.
+    return IsCurrentOrder(((IOrderedSequence<TSource>)source).Order) ? source : null;
   }
 
   private bool IsCurrentOrder(OrderSpec<TSource> order)

@@ -211,7 +211,8 @@ sealed class RangePlan<T, TKey> : KeyedQuery<T, TKey>, ICompletable
 		var find = scanner as RangePlan<T, TKey>;
 		if( find != null
 			&& find.Descending != this.Descending // lesser && greater || greater && lesser
-			&& find.RequestedOrder == this.RequestedOrder ) // of the same order
+			&& find.RequestedOrder == this.RequestedOrder // of the same order
+			&& ReferenceEquals( find.IndexSource.definition, this.IndexSource.definition ) ) // on the same index
 		{
 			if( this.Descending )
 				return new BetweenPlan<T, TKey>( this.IndexSource, this.Bound, this.Inclusive, find.Bound, find.Inclusive, this.RequestedOrder );

@@ -112,9 +112,9 @@ internal partial class SearchIndex<T>
 					for (; this.position >= 0; this.position--)
 					{
 						// Keys for which q gives null are skipped. Duplicate keys in the input
-						// sort next to each other and each one yields a node again.
+						// sort next to each other and find the node just returned, which is skipped.
 						C1.LiveLinq.DataStructures.RBNodeBase<TKey> node = owner.FindNode(this.sortedKeys.Items[this.position]);
-						if (node != null)
+						if (node != null && node != this.current)
 						{
 							this.current = node;
 							// The state records the direction so the next MoveNext moves the
@@ -129,7 +129,7 @@ internal partial class SearchIndex<T>
 					for (; this.position < this.sortedKeys.Count; this.position++)
 					{
 						C1.LiveLinq.DataStructures.RBNodeBase<TKey> node = owner.FindNode(this.sortedKeys.Items[this.position]);
-						if (node != null)
+						if (node != null && node != this.current)
 						{
 							this.current = node;
 							this.state = 2;

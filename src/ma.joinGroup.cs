@@ -135,13 +135,8 @@ internal sealed class LiveJoin<T0, T1, T2, T3> : JoinBase<T0, T1, T2, T3>
 					return Enumerable.GroupJoin(o0.items, o1.items, o0.keySelector.AsDelegate(), o1.keySelector.AsDelegate(), ResultSelector.AsDelegate());
 
 				_order = OrderSpec<T3>.Combine<IEnumerable<T1>, T0, T3, T2>(SortOrder, outerInput.KeySelector, null, ResultSelector);
-				// The merge-join sequence is built once and reused on later rebuilds, so its
-				// comparer keeps the culture current at that first build.
-				if (_mk == null)
-				{
-					IComparer<T2> comparer = ComparerExtensions.CreateKeyComparer<T0, T2>(outerInput.KeySelector.Expression, true, CultureInfo.CurrentCulture);
-					_mk = Algorithms.RBGroupMergeJoin<T0, T1, T2, T3>(outerInput.Source, innerInput.Source, outerInput.KeySelector.AsDelegate(), innerInput.KeySelector.AsDelegate(), comparer, SortOrder == C1.LiveLinq.Order.Ascending, ResultSelector.AsDelegate());
-				}
+				IComparer<T2> comparer = ComparerExtensions.CreateKeyComparer<T0, T2>(outerInput.KeySelector.Expression, true, CultureInfo.CurrentCulture);
+				_mk = Algorithms.RBGroupMergeJoin<T0, T1, T2, T3>(outerInput.Source, innerInput.Source, outerInput.KeySelector.AsDelegate(), innerInput.KeySelector.AsDelegate(), comparer, SortOrder == C1.LiveLinq.Order.Ascending, ResultSelector.AsDelegate());
 				return _mk;
 			}
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Expressions;
 using C1.LiveLinq;
 using C1.LiveLinq.Collections;
 using Xunit;
@@ -43,6 +44,23 @@ namespace ObservableLinq.Tests
         {
             public int Value { get; set; }
             public string Label { get; set; }
+        }
+
+        public class Row
+        {
+            public int Id { get; set; }
+            public int A { get; set; }
+            public int B { get; set; }
+            public int C { get; set; }
+            public string S { get; set; }
+        }
+
+        private static IndexedCollection<Row> CreateRows(int[] a, int[] b = null, int[] c = null, string[] s = null)
+        {
+            var rows = new IndexedCollection<Row>();
+            for (int i = 0; i < a.Length; i++)
+                rows.Add(new Row { Id = i, A = a[i], B = b == null ? 0 : b[i], C = c == null ? 0 : c[i], S = s == null ? "abc".Substring(i % 3, 1) : s[i] });
+            return rows;
         }
 
         private static IndexedCollection<Item> CreateItems(ReadCounter counter)
@@ -98,6 +116,70 @@ namespace ObservableLinq.Tests
             SameItems(plain.GroupBy(x => x.Value, x => x.Id).Select(g => g.Key + ":" + g.Sum()), items.GroupBy(x => x.Value, x => x.Id).ToList().Select(g => g.Key + ":" + g.Sum()), x => x);
             Assert.Equal(plain.OrderBy(x => x.Value).Select(x => x.Value), items.OrderBy(x => x.Value).Select(x => x.Value));
             Assert.Equal(plain.OrderByDescending(x => x.Name).Select(x => x.Name), items.OrderByDescending(x => x.Name).Select(x => x.Name));
+        }
+
+        [Fact]
+        public void CombinedPredicatesOnIndexesGiveTheResultsOfLinqToObjects()
+        {
+            var byA = CreateRows(new[] { 20, 25, 30, 35, 40 });
+            byA.Indexes.Add(x => x.A);
+            var small = CreateRows(new[] { 2, 3, 4 });
+            var smallA = small.Indexes.Add(x => x.A);
+            var byAB = CreateRows(new[] { 1, 1, 3, 7, 4 }, new[] { 5, 3, 1, 4, 0 });
+            byAB.Indexes.Add(x => x.A);
+            byAB.Indexes.Add(x => x.B);
+            var hinted = CreateRows(new[] { 1, 2, 3, 4, 5, 6, 7, 8, 9 }, new[] { 1, 4, 3, 5, 2, 6, 3, 7, 4 }, new[] { 3, 1, 3, 1, 2, 1, 3, 3, 1 });
+            var keys = new List<int> { 30 };
+            var three = new List<int> { 3 };
+            var arr = new[] { 2, 3 };
+            var cases = new List<Tuple<IndexedCollection<Row>, Expression<Func<Row, bool>>>>();
+            Action<IndexedCollection<Row>, Expression<Func<Row, bool>>> add = (c, p) => cases.Add(Tuple.Create(c, p));
+            add(byA, x => x.A > 20 && (x.A == 25 || x.A == 30));
+            add(byA, x => x.A > 20 && (x.A == 25 || x.A == 30 || x.A == 35));
+            add(byA, x => (x.A < 40 && x.A != 30) || x.A == 30);
+            add(byA, x => (x.A < 40 && x.A != 30) || keys.Contains(x.A));
+            add(byA, x => (x.A >= 25 && x.A <= 35 && x.A != 30) || x.A == 30);
+            add(byA, x => (x.A < 40 && x.A != 30) || x.A < 35);
+            add(small, x => three.Contains(x.A) && x.A < 2);
+            add(small, x => (x.A == 3 || x.A == 4) && x.A < 4);
+            add(small, x => new[] { 3, 3 }.Contains(x.A));
+            add(byAB, x => x.B > 3 && x.A <= 2);
+            add(byAB, x => x.A >= 0 && arr.Contains(x.B));
+            add(hinted, x => x.S.Indexed() == "c" && x.B.Indexed() > 2 && (x.C == 3 || x.C == 1));
+            foreach (var t in cases)
+                SameItems(t.Item1.ToList().Where(t.Item2.Compile()), t.Item1.Where(t.Item2), x => x.Id);
+            Assert.Empty(small.Where(x => x.A == 3 && x.A < 2).GroupBy(x => x.A));
+            Assert.Single(smallA.FindKeys(new[] { 3, 3 }, Order.Ascending));
+            Assert.Single(hinted.Indexes.Find(x => x.S).Subindexes);
+
+            // A subindex under the filtered index serves each key of the filter on its own.
+            var byC = CreateRows(new[] { 2, 1, 2 }, null, new[] { 0, 1, 1 });
+            byC.Indexes.Add(x => x.A);
+            byC.Indexes.Add(x => x.C).Subindexes.Add(x => x.A);
+            var plainC = byC.ToList().Where(x => x.C < 5);
+            Assert.Equal(plainC.OrderBy(x => x.A).Select(x => x.A), byC.Where(x => x.C < 5).OrderBy(x => x.A).Select(x => x.A));
+            SameItems(plainC.GroupBy(x => x.A, (k, g) => k + ":" + g.Count()), byC.Where(x => x.C < 5).GroupBy(x => x.A, (k, g) => k + ":" + g.Count()), x => x);
+
+            // Joins built under one culture sort by the current one after it changes.
+            var named = CreateRows(new[] { 1, 2, 3 }, s: new[] { "zeta", "alpha", "\u00e4rla" });
+            var list = named.ToList();
+            var groupJoin = named.GroupJoin(list, o => o.S, i => i.S, (o, g) => new { o, g }).OrderBy(r => r.o.S).Select(r => r.o.S);
+            var join = named.Join(list, o => o.S, i => i.S, (o, i) => new { o, i }).OrderBy(r => r.o.S).Select(r => r.o.S);
+            var thread = System.Threading.Thread.CurrentThread;
+            var culture = thread.CurrentCulture;
+            try
+            {
+                foreach (var name in new[] { "en-US", "sv-SE" })
+                {
+                    thread.CurrentCulture = new System.Globalization.CultureInfo(name);
+                    Assert.Equal(list.Select(x => x.S).OrderBy(x => x), groupJoin);
+                    Assert.Equal(list.Select(x => x.S).OrderBy(x => x), join);
+                }
+            }
+            finally
+            {
+                thread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

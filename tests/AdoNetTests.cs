@@ -53,6 +53,20 @@ namespace ObservableLinq.Tests
 			Assert.Equal(new[] { 1, 3, 6, 9, 12 }, Ids(paris));
 			Assert.Equal(new[] { 1, 3, 6, 9, 12 }, Ids(byCity.Find("Paris")));
 
+			// RejectChanges drops the added row, brings back the deleted one and restores the edited value.
+			table.RejectChanges();
+			Assert.Equal(new[] { 0, 3, 6, 9 }, Ids(paris));
+			Assert.Equal(new[] { 0, 3, 6, 9 }, Ids(byCity.Find("Paris")));
+
+			// A row added while nothing listens is still watched by a view made later.
+			var unwatched = People();
+			unwatched.AsIndexed().Where(r => r.Field<string>("City") == "Rome").ToList();
+			unwatched.Rows.Add(12, "P12", "Oslo");
+			var rome = unwatched.AsLive().Where(r => r.Field<string>("City") == "Rome");
+			rome.ToList();
+			unwatched.Rows[12]["City"] = "Rome";
+			Assert.Equal(new[] { 1, 4, 7, 10, 12 }, Ids(rome));
+
 			// A DataView source takes a delete made while a new row is pending, and the new row on EndEdit.
 			var view = new DataView(People());
 			var rows = ((IBindingList)view).ToIndexed<DataRowView>();
@@ -84,6 +98,20 @@ namespace ObservableLinq.Tests
 
 			// A batch with more than a single modification ends in one reset.
 			Assert.Equal(SourceChangeType.Reset, Assert.Single(changes));
+
+			// A table wrapped inside an open batch still batches later.
+			var other = People();
+			other.TableName = "Others";
+			dataSet.Tables.Add(other);
+			dataSet.BeginUpdate();
+			((IObservableSource<DataRow>)other.AsIndexed()).Changed += (s, e) => changes.Add(e.ChangeType);
+			dataSet.EndUpdate();
+			dataSet.BeginUpdate();
+			other.Rows.Add(12, "P12", "Paris");
+			other.Rows[0]["Name"] = "X";
+			Assert.Single(changes);
+			dataSet.EndUpdate();
+			Assert.Equal(new[] { SourceChangeType.Reset, SourceChangeType.Reset }, changes.ToArray());
 		}
 
 		[Fact]

@@ -57,6 +57,9 @@ namespace C1.LiveLinq.AdoNet
 				// sorting it through IBindingList does not affect other bindings of the table.
 				indexedDataTable = new IndexedDataTable<TRow>(new DataView(table));
 				table.ExtendedProperties.Add(IndexKey, indexedDataTable);
+				// A table wrapped while its data set's batch is open joins that batch.
+				if (table.DataSet != null && table.DataSet.ExtendedProperties[UpdateCountKey] as int? > 0)
+					indexedDataTable.BeginUpdate();
 			}
 			return indexedDataTable;
 		}
@@ -164,7 +167,7 @@ namespace C1.LiveLinq.AdoNet
 
 		/// <summary>
 		/// Only tables that already have an indexed wrapper are signalled. A table indexed while a
-		/// batch is open misses the BeginUpdate, and will later receive an unpaired EndUpdate.
+		/// batch is open begins its own update when it is wrapped.
 		/// </summary>
 		private static void SignalUpdateEvent(DataSet dataSet, bool isBegin)
 		{

@@ -35,9 +35,11 @@ namespace C1.LiveLinq.AdoNet
 		private int _ordinal;
 		private readonly EventWeakListenerManager _listenerManager = new EventWeakListenerManager();
 		private static readonly EventWeakListener.Factory<DataTable, DataRowChangeEventArgs> _deletedRowFactory = Prepare<DataRowChangeEventArgs>("RowDeleting");
+		private static readonly EventWeakListener.Factory<DataTable, DataRowChangeEventArgs> _rollbackRowFactory = Prepare<DataRowChangeEventArgs>("RowChanging");
 		private readonly DataRowPropertyChangeListener<TRow> _rowStateNotifier = new DataRowPropertyChangeListener<TRow>();
 		private EventHandler<SourceChangeEventArgs<TRow>> _changed;
 		private TRow _deletedRow;
+		private TRow _rolledBackRow;
 		private TRow _lastPhantomDataRow;
 		private PropertyDescriptorCollection _clrProperties;
 		private PropertyDescriptorCollection _columnProperties;
@@ -87,6 +89,7 @@ namespace C1.LiveLinq.AdoNet
 
 			_listenerManager.StartListening(table, EventWeakListener.BindingListChanged, OnTableChanged);
 			_listenerManager.StartListening(Table, _deletedRowFactory, OnDeletedRow);
+			_listenerManager.StartListening(Table, _rollbackRowFactory, OnRowChanging);
 
 			CatchupWithTable();
 
@@ -225,13 +228,20 @@ namespace C1.LiveLinq.AdoNet
 			_deletedRow = (TRow)e.Row;
 		}
 
+		private void OnRowChanging(object sender, DataRowChangeEventArgs e)
+		{
+			// RejectChanges removes an added row without RowDeleting, and restores an edited row
+			// without ColumnChanged. The row is kept for the view's event that follows.
+			if (e.Action != DataRowAction.Rollback)
+				return;
+			if (e.Row.RowState == DataRowState.Added)
+				_deletedRow = (TRow)e.Row;
+			else if (e.Row.RowState == DataRowState.Modified)
+				_rolledBackRow = (TRow)e.Row;
+		}
+
 		private void OnTableChanged(object sender, ListChangedEventArgs e)
 		{
-			// With no subscribers the event is skipped. The row listener is then not attached for
-			// added rows, so their modifications go unreported.
-			if (!HasListeners)
-				return;
-
 			TRow row = default(TRow);
 
 			SourceChangeType changeType;
@@ -259,8 +269,14 @@ namespace C1.LiveLinq.AdoNet
 
 					break;
 				case ListChangedType.ItemChanged:
-					// rows raise a separate change event, so we don't need to respond to this event at all
-					return;
+				case ListChangedType.ItemMoved:
+					// A column edit is reported by the row listener; only a rolled-back row is reported here.
+					row = (TRow)AssociatedView[e.NewIndex].Row;
+					if (row != _rolledBackRow)
+						return;
+					_rolledBackRow = null;
+					changeType = SourceChangeType.Modify;
+					break;
 				case ListChangedType.ItemDeleted:
 					changeType = SourceChangeType.Remove;
 
@@ -284,12 +300,11 @@ namespace C1.LiveLinq.AdoNet
 						
 					CatchupWithTable();
 					break;
-				case ListChangedType.ItemMoved:
-					return;
 			}
 
-			// For Reset, row stays null.
-			OnChanged(row, changeType, e.NewIndex);
+			// With no subscribers only the row listener is kept up to date. For Reset, row stays null.
+			if (HasListeners)
+				OnChanged(row, changeType, e.NewIndex);
 		}
 
 		void ICollection<TRow>.Add(TRow item)

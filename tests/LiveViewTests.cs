@@ -176,6 +176,24 @@ namespace ObservableLinq.Tests
             var fromCollection = collection.AsLive(ViewOrder.Preserved).Where(p => p.Age > 30);
             collection.RemoveAt(0);
             Assert.Equal(collection.Where(p => p.Age > 30), Items(fromCollection));
+
+            // An item held twice: a change of it reaches both of its rows.
+            var ann = new Person { Name = "Ann", Age = 3 };
+            var twice = new ObservableCollection<Person> { ann, new Person { Name = "Bob", Age = 4 }, ann };
+            foreach (var live in new[] { twice.AsLive(), twice.AsLive(ViewOrder.Preserved), new IndexedCollection<Person> { ann, twice[1], ann }.AsLive() })
+            {
+                var select = live.Select(p => p.Name + p.Age);
+                var where = live.Where(p => p.Age > 4);
+                var ordered = live.OrderBy(p => p.Age);
+                Items(select); Items(where); Items(ordered);
+                foreach (var age in new[] { 5, 1 })
+                {
+                    ann.Age = age;
+                    Assert.Equal(twice.Select(p => p.Name + p.Age).OrderBy(n => n), Items(select).OrderBy(n => n));
+                    Assert.Equal(twice.Where(p => p.Age > 4), Items(where));
+                    Assert.Equal(twice.OrderBy(p => p.Age), Items(ordered));
+                }
+            }
         }
     }
 }

@@ -65,6 +65,14 @@ namespace C1.LiveLinq.LiveViews
 			return found;
 		}
 
+		protected override IEnumerable<KeyValuePair<TRow, int>> FindRows(T item)
+		{
+			List<LinkedListNode<TRow>> nodes;
+			if (_rowsOfItem.TryGetValue(item, out nodes))
+				foreach (var node in nodes.ToArray())
+					yield return new KeyValuePair<TRow, int>(node.Value, -1);
+		}
+
 		protected override void RemoveRow(TRow row, int ordinal)
 		{
 			var item = ItemOf(row);

@@ -121,6 +121,13 @@ namespace C1.LiveLinq.LiveViews
 			return ordinal >= 0;
 		}
 
+		protected override IEnumerable<KeyValuePair<TRow, int>> FindRows(T item)
+		{
+			for (var ordinal = 0; ordinal < _rows.Count; ordinal++)
+				if (HoldsItem(_rows[ordinal], item))
+					yield return new KeyValuePair<TRow, int>(_rows[ordinal], ordinal);
+		}
+
 		protected override void RemoveRow(TRow row, int ordinal)
 		{
 			_rows.RemoveAt(ordinal);

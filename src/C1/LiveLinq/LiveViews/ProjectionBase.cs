@@ -141,6 +141,9 @@ namespace C1.LiveLinq.LiveViews
 		/// <summary>Finds the row of an item; returns false when there is none.</summary>
 		protected abstract bool FindRow(T item, int sourceOrdinal, out TRow row, out int ordinal);
 
+		/// <summary>Finds every row of an item with its position (-1 when rows have none); an item can be in the source several times.</summary>
+		protected abstract IEnumerable<KeyValuePair<TRow, int>> FindRows(T item);
+
 		/// <summary>Removes a row found by <see cref="FindRow"/>.</summary>
 		protected abstract void RemoveRow(TRow row, int ordinal);
 
@@ -162,8 +165,8 @@ namespace C1.LiveLinq.LiveViews
 					Raise(new SourceChangeEventArgs<TRow>(row, SourceChangeType.Remove, ordinal));
 					break;
 				case SourceChangeType.Modify:
-					if (FindRow(e.Item, e.Ordinal, out row, out ordinal))
-						Raise(new SourceChangeEventArgs<TRow>(row, SourceChangeType.Modify, ordinal));
+					foreach (var found in FindRows(e.Item))
+						Raise(new SourceChangeEventArgs<TRow>(found.Key, SourceChangeType.Modify, found.Value));
 					break;
 				case SourceChangeType.Reset:
 					Reset();

@@ -179,6 +179,22 @@ namespace ObservableLinq.Tests
                 coll.Insert(4, new Person { Name = "x", Age = 50 });
                 Assert.Equal(coll.Where(p => p.Age > 10).OrderBy(p => sorted ? p.Age : 0).Select(p => p.Name), Names(view));
             }
+
+            // An item added and an item leaving the Where between two reads: the added item takes its sorted place.
+            foreach (var filtered in new[] { false, true })
+            {
+                var coll = new IndexedCollection<Person>();
+                foreach (var a in new[] { 34, 25, 41, 30, 38 })
+                    coll.Add(new Person { Name = "p" + a, Age = a });
+                ICollectionView view = coll.AsLive().Where(p => p.Age >= 30);
+                if (filtered)
+                    view.Filter = o => ((Person)o).Name != "Lima";
+                view.SortDescriptions.Add(new SortDescription("Age", ListSortDirection.Ascending));
+                Names(view);
+                coll.Add(new Person { Name = "New", Age = 33 });
+                coll[2].Age = 28;
+                Assert.Equal(coll.Where(p => p.Age >= 30).OrderBy(p => p.Age).Select(p => p.Name), Names(view));
+            }
         }
 
         [Fact]

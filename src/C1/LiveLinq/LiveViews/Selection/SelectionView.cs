@@ -174,7 +174,9 @@ namespace C1.LiveLinq.LiveViews.Selection {
 
             Trace.IncrementIndent();
 
-            foreach (var change in changes)
+            // Without a kept order, changes to held rows are taken in before added rows, so a sort
+            // over this view places an added row among rows whose keys are already current.
+            foreach (var change in Order == ViewOrder.Preserved ? changes : changes.OrderByChangeType())
             {
                 ProcessChange(change);
             }

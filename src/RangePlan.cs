@@ -214,10 +214,14 @@ sealed class RangePlan<T, TKey> : KeyedQuery<T, TKey>, ICompletable
 			&& find.RequestedOrder == this.RequestedOrder // of the same order
 			&& ReferenceEquals( find.IndexSource.definition, this.IndexSource.definition ) ) // on the same index
 		{
+			// The key tests folded into either bound go with the range.
+			var keyFilter = this.KeyFilter;
+			if( find.KeyFilter != null )
+				keyFilter = keyFilter.AndAlso( find.KeyFilter.Expression );
 			if( this.Descending )
-				return new BetweenPlan<T, TKey>( this.IndexSource, this.Bound, this.Inclusive, find.Bound, find.Inclusive, this.RequestedOrder );
+				return new BetweenPlan<T, TKey>( this.IndexSource, this.Bound, this.Inclusive, find.Bound, find.Inclusive, this.RequestedOrder ) { KeyFilter = keyFilter };
 			else
-				return new BetweenPlan<T, TKey>( this.IndexSource, find.Bound, find.Inclusive, this.Bound, this.Inclusive, this.RequestedOrder );
+				return new BetweenPlan<T, TKey>( this.IndexSource, find.Bound, find.Inclusive, this.Bound, this.Inclusive, this.RequestedOrder ) { KeyFilter = keyFilter };
 		}
 
 		return base.TryMerge( scanner, transformation );

@@ -34,7 +34,7 @@ internal sealed class IndexScanSource<T> : FilterSource<T>
 
     protected override IndexCandidate<T> CreatePlan(LambdaExpression predicate, bool orderResult)
     {
-        bool userWantsOrdering = orderResult;
+        bool created = false;
         // An index matching the predicate is preferred; a default index is built only when
         // ordering was asked for and the index collection allows defaults.
         IIndexScanner<T> index = _scanSource.Indexes.Find(predicate);
@@ -42,6 +42,7 @@ internal sealed class IndexScanSource<T> : FilterSource<T>
         if (index == null && orderResult && _scanSource.Indexes.IsIndexed)
         {
             index = _scanSource.Indexes.FindOrCreateDefault(predicate);
+            created = true;
         }
 
         // With no usable index the plan is the empty candidate, which leaves the caller to fall
@@ -51,7 +52,7 @@ internal sealed class IndexScanSource<T> : FilterSource<T>
             return IndexCandidate<T>.Empty;
         }
 
-        return new IndexCandidate<T>(() => index, index.Definition, _scanSource, userWantsOrdering, _scanSource.Indexes);
+        return new IndexCandidate<T>(() => index, index.Definition, _scanSource, created, _scanSource.Indexes);
     }
 }
 

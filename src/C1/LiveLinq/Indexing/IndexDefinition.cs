@@ -201,7 +201,7 @@ namespace C1.LiveLinq.Indexing
       if( !CanRemoveSubindex( subindex ) )
         return false;
 
-      var list = this.Subindexes.subindexes;
+      var list = subindex.Parent.Subindexes.subindexes;
       // After RemoveAt, every later subindex moves down one place, so each Depth is decremented to
       // stay equal to its position.
       list.RemoveAt( subindex.Depth );

@@ -58,7 +58,9 @@ internal abstract class XmlAxis<T0, T1> : IViewRowHandler<T0> where T0 : XContai
                 return;
             case 1:
                 T1 node = change.Subtree as T1;
-                if (node != null && this.IsMatch(node))
+                // Every direct child's change is handed on, as a renamed or removed node may have
+                // matched under its old name.
+                if (node != null)
                 {
                     this.OnDirectChange(row, change);
                     return;
@@ -87,12 +89,8 @@ internal abstract class XmlAxis<T0, T1> : IViewRowHandler<T0> where T0 : XContai
                 }
                 break;
             case ExpressionPhase.Phase4:
-                if (this.IsMatch(node))
-                {
-                    this.RemoveItem(row, node);
-                    return;
-                }
-                break;
+                this.RemoveItem(row, node);
+                return;
             case ExpressionPhase.Phase2:
                 // Skip 1 drops the container from the ancestor chain before notifying.
                 this.OnMoved(row, change, 1);

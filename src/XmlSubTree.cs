@@ -197,11 +197,12 @@ internal class ChangeAccumulator
         if (this.items.Count > 0)
         {
             // A change inside a subtree already recorded as added or replaced is covered by that
-            // insertion.
+            // insertion, save a removal inside a replaced node: the node's removal drops only the
+            // rows inside it when it is applied.
             foreach (var ancestor in change.Ancestors)
             {
                 PendingChange ancestorItem;
-                if (this.items.TryGetValue(ancestor, out ancestorItem) && ancestorItem.IsInsertion)
+                if (this.items.TryGetValue(ancestor, out ancestorItem) && ancestorItem.IsInsertion && (ancestorItem.State == PendingChangeState.Added || change.Kind != ExpressionPhase.Phase4))
                 {
                     return;
                 }
@@ -313,12 +314,16 @@ internal class ChangeAccumulator
         {
             // Removing something added in this batch cancels out and leaves nothing.
             case PendingChangeState.Added:
-            case PendingChangeState.Replaced:
                 this.items.Remove(change.Subtree);
                 break;
+            // The removal replaces an update or rename; a replaced node keeps its first removal.
             case PendingChangeState.Updated:
             case PendingChangeState.Renamed:
             case PendingChangeState.RenamedAndUpdated:
+                item.Original = change;
+                goto case PendingChangeState.Replaced;
+            case PendingChangeState.Replaced:
+                item.Latest = null;
                 item.State = PendingChangeState.Removed;
                 break;
             default:

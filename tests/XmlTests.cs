@@ -57,6 +57,18 @@ namespace ObservableLinq.Tests
             Assert.Empty(renamed);
             nested.Descendants("b").First().Name = "x";
             Assert.Equal(nested.Descendants().Descendants("x"), renamed);
+
+            // An element renamed away from the selected name leaves the views.
+            var xs = XDocument.Parse("<r><a><x>1</x><y>2</y></a><b><x>3</x></b><x>4</x></r>");
+            var direct = xs.AsLive().Root().Elements("x");
+            var inChildren = xs.AsLive().Root().Elements().Elements("x");
+            var inDescendants = xs.AsLive().Descendants().Elements("x");
+            Assert.Equal(1 + 2 + 3, direct.Count + inChildren.Count + inDescendants.Count);
+            xs.Root.Element("a").Element("x").Name = "z";
+            xs.Root.Element("x").Name = "w";
+            Assert.Empty(direct);
+            Assert.Equal(xs.Root.Elements().Elements("x"), inChildren);
+            Assert.Equal(xs.Descendants().Elements("x"), inDescendants);
         }
 
         [Fact]
@@ -95,6 +107,52 @@ namespace ObservableLinq.Tests
             Assert.Equal(12, items.Count);
             doc.EndUpdate();
             Assert.Equal(14, items.Count);
+
+            // Edits made between two reads are folded right, inside BeginUpdate/EndUpdate too.
+            foreach (var batch in new[] { false, true })
+            {
+                var d = XDocument.Parse("<r><a k='1'/><b/></r>");
+                var attributes = d.AsLive().Descendants().Attributes();
+                var elements = d.AsLive().Root().Elements();
+                var bs = d.AsLive().Root().Elements("b");
+                Assert.Equal(1 + 2 + 1, attributes.Count + elements.Count + bs.Count);
+                if (batch) d.Root.BeginUpdate();
+                var k = d.Root.Element("a").Attribute("k");
+                k.Value = "2";
+                k.Remove();
+                var b = d.Root.Element("b");
+                b.Name = "z";
+                b.Remove();
+                if (batch) d.Root.EndUpdate();
+                Assert.Empty(attributes);
+                Assert.Equal(d.Root.Elements(), elements);
+                Assert.Empty(bs);
+
+                // Moved, then removed; moved twice.
+                d = XDocument.Parse("<r><a/><b/></r>");
+                elements = d.AsLive().Root().Elements();
+                Assert.Equal(2, elements.Count);
+                if (batch) d.Root.BeginUpdate();
+                var a = d.Root.Element("a");
+                a.Remove(); d.Root.Add(a); a.Remove();
+                if (batch) d.Root.EndUpdate();
+                Assert.Equal(d.Root.Elements(), elements);
+                if (batch) d.Root.BeginUpdate();
+                b = d.Root.Element("b");
+                b.Remove(); d.Root.Add(b); b.Remove(); d.Root.Add(b);
+                if (batch) d.Root.EndUpdate();
+                Assert.Equal(d.Root.Elements(), elements);
+
+                // Moved, then a node inside it removed.
+                d = XDocument.Parse("<r><a><b/></a><c/></r>");
+                var descendants = d.AsLive().Descendants();
+                Assert.Equal(4, descendants.Count);
+                if (batch) d.Root.BeginUpdate();
+                a = d.Root.Element("a");
+                a.Remove(); d.Root.Add(a); a.Element("b").Remove();
+                if (batch) d.Root.EndUpdate();
+                Assert.Equal(d.Descendants(), descendants);
+            }
         }
     }
 }

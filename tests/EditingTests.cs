@@ -93,6 +93,21 @@ namespace ObservableLinq.Tests
             name.SetValue(names.First(item => (string)name.GetValue(item) == "Ann"), "Anna");
             Assert.Equal("Anna", people[0].Name);
 
+            // A second RemoveAt before the view is read removes the row then at 0, on each view.
+            var shapes = new Func<View<Person>, View<Person>>[] { v => v.Where(p => p.Age > 30), v => v.OrderBy(p => -p.Age),
+                v => v.OrderBy(p => -p.Age).Where(p => p.Age > 30), v => v.Where(p => p.Age > 30).OrderBy(p => -p.Age) };
+            foreach (var shape in shapes)
+                foreach (var bound in new[] { false, true })
+                {
+                    var some = People();
+                    var shaped = shape(some.AsLive(ViewOrder.Preserved));
+                    var list = bound ? ((IListSource)shaped).GetList() : shaped;
+                    var kept = some.Except(shaped.Take(2)).ToList();
+                    list.RemoveAt(0);
+                    list.RemoveAt(0);
+                    Assert.Equal(kept, some);
+                }
+
             // AsNonUpdatable keeps a view out of a join's writes: the same edit through it is refused.
             var cities = new IndexedCollection<City> { new City { Id = 1, Name = "Rome" }, new City { Id = 2, Name = "Oslo" } };
             var join = people.AsLive().AsUpdatable().AsNonUpdatable()
@@ -125,6 +140,39 @@ namespace ObservableLinq.Tests
             eve["Age"] = 50;
             ((ICancelAddNew)list).EndNew(list.IndexOf(eve));
             Assert.Equal(people.Where(p => p.Age > 30), view);
+
+            // On sorted views a new row that its sort key moves is read at its place, CancelNew
+            // removes it, and once committed it leaves the filter like any other row.
+            var live = people.AsLive(ViewOrder.Preserved);
+            foreach (var shape in new[] { Tuple.Create((View<Person>)live.OrderBy(p => p.Age), 0),
+                Tuple.Create(live.OrderBy(p => p.Age).Where(p => p.Age > 30), 30), Tuple.Create((View<Person>)live.Where(p => p.Age > 30).OrderBy(p => p.Age), 30) })
+            {
+                var sorted = shape.Item1;
+                var sortedList = (IBindingList)((IListSource)sorted).GetList();
+                var ida = (ViewRow)sortedList.AddNew();
+                ida["Name"] = "Ida";
+                ida["Age"] = 40;
+                Assert.Equal(people.Where(p => p.Age > shape.Item2).OrderBy(p => p.Age), sorted);
+                ((ICancelAddNew)sortedList).CancelNew(sortedList.IndexOf(ida));
+                Assert.DoesNotContain(people, p => p.Name == "Ida");
+
+                var jon = (ViewRow)sortedList.AddNew();
+                jon["Name"] = "Jon";
+                jon["Age"] = 60;
+                ((ICancelAddNew)sortedList).EndNew(sortedList.IndexOf(jon));
+                people.Single(p => p.Name == "Jon").Age = 28;
+                Assert.Equal(people.Where(p => p.Age > shape.Item2).OrderBy(p => p.Age), sorted);
+                people.Remove(people.Single(p => p.Name == "Jon"));
+            }
+            // It leaves the filter also where its sort key change does not move it.
+            foreach (var older in people.Where(p => p.Age > 30).ToList())
+                people.Remove(older);
+            var filtered = (IBindingList)((IListSource)live.OrderBy(p => p.Age).Where(p => p.Age > 30)).GetList();
+            var liz = (ViewRow)filtered.AddNew();
+            liz["Age"] = 60;
+            ((ICancelAddNew)filtered).EndNew(filtered.IndexOf(liz));
+            liz["Age"] = 28;
+            Assert.Empty(filtered);
         }
 
         [Fact]

@@ -56,12 +56,15 @@ namespace C1.LiveLinq.LiveViews
 				CurrentAddItem = e.Item;
 				Items.Add(e.Item);
 			}
+			// A pending add item that the sort moves comes back with an Add at its new place.
+			else if (e.ChangeType == SourceChangeType.Add && CurrentAddItem == (object)e.Item)
+				ProcessAdded(e.Item, e.Ordinal);
 			else
 			{
 				// Removing the pending add item from the source also ends the add, so CancelNew or
-				// CommitNew do not touch a removed row.
+				// CommitNew do not touch a removed row; the Remove of a move leaves the row pending.
 				if (e.ChangeType == SourceChangeType.Remove)
-					if (CurrentAddItem == (object)e.Item)
+					if (CurrentAddItem == (object)e.Item && e.Item.State == ViewRowState.Detached)
 						CurrentAddItem = null;
 				base.OnSourceChanged(sender, e);
 			}
@@ -157,7 +160,9 @@ namespace C1.LiveLinq.LiveViews
 			VerifyRefreshNotDeferred();
 
 			// Removal goes through the row's Delete; the view is updated through the resulting
-			// source change, not here.
+			// source change, not here. Changes not yet taken in are applied first, so the index
+			// finds the row the caller sees.
+			_rows.EnsureMaintained();
 			Items[index].Delete();
 		}
 

@@ -231,8 +231,8 @@ internal abstract class GroupViewBase2<TSource, TKey, TElement> : UnaryView<TSou
 
 	protected override void ProcessLog(SourceChanges<TSource> readChanges)
 	{
-		// 1. group changes by group key
-		var relevantGroups = from c in readChanges let k = GetRowKey(c.Row) group c by k;
+		// 1. group changes by group key; a removed row is not read, it keeps the key of its group
+		var relevantGroups = from c in readChanges let k = c.Row.IsDetached && RowGroupMap.ContainsKey(c.Row) ? RowGroupMap[c.Row].Key : GetRowKey(c.Row) group c by k;
 
 		foreach (var changesByKey in relevantGroups)
 		{

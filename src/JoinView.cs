@@ -524,7 +524,8 @@ internal sealed class JoinView<TSource, TInner, TKey, TResult> : JoinView2<TSour
             // 1. first we need to remove all matching items
             if (entry.Matches != null)
             {
-                foreach (var result in entry.Matches.Values)
+                // A partner whose removal is pending is not read; its Remove drops the result.
+                foreach (var result in entry.Matches.Where(m => !m.Key.IsDetached).Select(m => m.Value))
                 {
                     op.TryInsert(result, -1, change.ChangeType != RowChangeType.Replace);
                 }

@@ -33,6 +33,37 @@ namespace ObservableLinq.Tests
 			return rows.Select(r => r.Field<int>("Id")).OrderBy(i => i).ToArray();
 		}
 
+		private static DataTable Staff()
+		{
+			var table = new DataTable("Staff");
+			table.Columns.Add("Name", typeof(string));
+			table.Columns.Add("Dept", typeof(string));
+			table.Columns.Add("Pay", typeof(int));
+
+			for (int i = 0; i < 6; i++)
+			{
+				table.Rows.Add("E" + i, new[] { "Ops", "Sales", "Dev" }[i % 3], 1000 + 10 * i);
+			}
+			table.AcceptChanges();
+			return table;
+		}
+
+		private static string[] Sorted(IEnumerable<string> items)
+		{
+			return items.OrderBy(s => s).ToArray();
+		}
+
+		private static string[] Names(IEnumerable<DataRow> rows)
+		{
+			return Sorted(rows.Select(r => r.Field<string>("Name")));
+		}
+
+		private static IEnumerable<string> Pairs(DataTable table)
+		{
+			var live = table.AsLive();
+			return live.Join(live, a => a.Field<string>("Dept"), b => b.Field<string>("Dept"), (a, b) => a.Field<string>("Name") + "-" + b.Field<string>("Name"));
+		}
+
 		[Fact]
 		public void IndexedAndLiveTablesFollowTheDataTable()
 		{
@@ -76,6 +107,56 @@ namespace ObservableLinq.Tests
 			Assert.Equal(Enumerable.Range(1, 11), Ids(rows.Select(r => r.Row)));
 			pending.EndEdit();
 			Assert.Equal(Enumerable.Range(1, 11).Concat(new[] { 100 }), Ids(rows.Select(r => r.Row)));
+
+			// Views read no deleted or removed row: a GroupBy after a delete, a Where after a change
+			// and delete of a row, a Join after a change of a row whose partner goes.
+			foreach (var remove in new[] { false, true })
+			{
+				var staff = Staff();
+				Action<DataRow> drop = r => { if (remove) staff.Rows.Remove(r); else r.Delete(); };
+				var groups = staff.AsLive().GroupBy(r => r.Field<string>("Dept")).Select(g => g.Key + ":" + g.Count());
+				var sales = staff.AsLive().Where(r => r.Field<string>("Dept") == "Sales").Select(r => r.Field<string>("Name"));
+				sales.ToList();
+				groups.ToList();
+				drop(staff.Rows[5]);
+				Assert.Equal(new[] { "Dev:1", "Ops:2", "Sales:2" }, Sorted(groups));
+				staff.Rows[4]["Pay"] = 1200;
+				drop(staff.Rows[4]);
+				Assert.Equal(new[] { "E1" }, sales);
+			}
+			var removed = Staff();
+			var pairs = Pairs(removed);
+			pairs.ToList();
+			removed.Rows[2]["Pay"] = 1010;
+			removed.Rows.Remove(removed.Rows[5]);
+			Assert.Equal(new[] { "E0-E0", "E0-E3", "E1-E1", "E1-E4", "E2-E2", "E3-E0", "E3-E3", "E4-E1", "E4-E4" }, Sorted(pairs));
+
+			// RejectChanges rolls back a change of a row whose new partner it drops.
+			var rejected = Staff();
+			pairs = Pairs(rejected);
+			var firstPairs = Sorted(pairs);
+			rejected.Rows[3]["Pay"] = 1111;
+			pairs.ToList();
+			rejected.Rows.Add("N0", "Ops", 1020);
+			pairs.ToList();
+			rejected.RejectChanges();
+			Assert.Equal(firstPairs, Sorted(pairs));
+
+			// A cancelled edit leaves indexes and views on the values before the edit.
+			var edited = Staff();
+			var byDept = edited.AsIndexed().Indexes.Add(r => r.Field<string>("Dept"));
+			var ops = edited.AsLive().Where(r => r.Field<string>("Dept") == "Ops").Select(r => r.Field<string>("Name"));
+			var e5 = edited.Rows[5];
+			ops.ToList();
+			e5.BeginEdit();
+			e5["Pay"] = 1030;
+			e5["Dept"] = "Ops";
+			ops.ToList();
+			e5.CancelEdit();
+			Assert.Equal(new[] { "E2", "E5" }, Names(byDept.Find("Dev")));
+			Assert.Equal(new[] { "E0", "E3" }, Names(byDept.Find("Ops")));
+			Assert.Equal(new[] { "E2", "E5" }, Names(from r in edited.AsIndexed() where r.IndexedField<string>("Dept") == "Dev" select r));
+			Assert.Equal(new[] { "E0", "E3" }, Sorted(ops));
 		}
 
 		[Fact]

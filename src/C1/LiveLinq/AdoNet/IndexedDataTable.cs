@@ -39,7 +39,6 @@ namespace C1.LiveLinq.AdoNet
 		private readonly DataRowPropertyChangeListener<TRow> _rowStateNotifier = new DataRowPropertyChangeListener<TRow>();
 		private EventHandler<SourceChangeEventArgs<TRow>> _changed;
 		private TRow _deletedRow;
-		private TRow _rolledBackRow;
 		private TRow _lastPhantomDataRow;
 		private PropertyDescriptorCollection _clrProperties;
 		private PropertyDescriptorCollection _columnProperties;
@@ -95,8 +94,11 @@ namespace C1.LiveLinq.AdoNet
 
 			_rowStateNotifier.PropertyChanged += (s, e) =>
 			{
+				// Only a pending AddNew row is reported at once; a table row is reported by the
+				// view's ItemChanged when its edit ends, so a cancelled edit is never reported.
 				var row = (TRow)s;
-				OnChanged(row, SourceChangeType.Modify, IndexOf(row));
+				if (row.RowState == DataRowState.Detached)
+					OnChanged(row, SourceChangeType.Modify, IndexOf(row));
 			};
 
 			// A trailing detached row is a pending AddNew row. It is remembered so that its later
@@ -230,14 +232,10 @@ namespace C1.LiveLinq.AdoNet
 
 		private void OnRowChanging(object sender, DataRowChangeEventArgs e)
 		{
-			// RejectChanges removes an added row without RowDeleting, and restores an edited row
-			// without ColumnChanged. The row is kept for the view's event that follows.
-			if (e.Action != DataRowAction.Rollback)
-				return;
-			if (e.Row.RowState == DataRowState.Added)
+			// RejectChanges removes an added row without RowDeleting. The row is kept for the
+			// view's event that follows.
+			if (e.Action == DataRowAction.Rollback && e.Row.RowState == DataRowState.Added)
 				_deletedRow = (TRow)e.Row;
-			else if (e.Row.RowState == DataRowState.Modified)
-				_rolledBackRow = (TRow)e.Row;
 		}
 
 		private void OnTableChanged(object sender, ListChangedEventArgs e)
@@ -270,11 +268,8 @@ namespace C1.LiveLinq.AdoNet
 					break;
 				case ListChangedType.ItemChanged:
 				case ListChangedType.ItemMoved:
-					// A column edit is reported by the row listener; only a rolled-back row is reported here.
+					// An ended edit or a rolled-back row.
 					row = (TRow)AssociatedView[e.NewIndex].Row;
-					if (row != _rolledBackRow)
-						return;
-					_rolledBackRow = null;
 					changeType = SourceChangeType.Modify;
 					break;
 				case ListChangedType.ItemDeleted:

@@ -136,6 +136,8 @@ namespace C1.LiveLinq.LiveViews.Selection {
 
                 case RowChangeType.Modify:
                 case RowChangeType.Replace:
+                    // A row whose removal is pending is not read; its Remove follows.
+                    if (row.IsDetached) break;
                     // When the flag is set the row's membership is not re-evaluated: a contained
                     // row only gets its ordinal refreshed and the change is forwarded.
                     if (!change.Row.IsPinned)

@@ -198,12 +198,16 @@ internal class ChangeAccumulator
         {
             // A change inside a subtree already recorded as added or replaced is covered by that
             // insertion, save a removal inside a replaced node: the node's removal drops only the
-            // rows inside it when it is applied.
+            // rows inside it when it is applied. A node added back inside it drops its kept removal.
             foreach (var ancestor in change.Ancestors)
             {
                 PendingChange ancestorItem;
                 if (this.items.TryGetValue(ancestor, out ancestorItem) && ancestorItem.IsInsertion && (ancestorItem.State == PendingChangeState.Added || change.Kind != ExpressionPhase.Phase4))
                 {
+                    if (change.Kind == ExpressionPhase.Phase1 && this.items.TryGetValue(change.Subtree, out item) && IsAncestor(item.Original, ancestor))
+                    {
+                        this.items.Remove(change.Subtree);
+                    }
                     return;
                 }
             }

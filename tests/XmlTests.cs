@@ -152,6 +152,34 @@ namespace ObservableLinq.Tests
                 a.Remove(); d.Root.Add(a); a.Element("b").Remove();
                 if (batch) d.Root.EndUpdate();
                 Assert.Equal(d.Descendants(), descendants);
+
+                // A node moved inside a node moved before it, or added inside it and moved within it (issue 37).
+                var views = new (System.Func<View<XDocument>, View<XElement>>, System.Func<XDocument, System.Collections.Generic.IEnumerable<XElement>>)[]
+                {
+                    (l => l.Descendants(), x => x.Descendants()), (l => l.Descendants("c"), x => x.Descendants("c")),
+                    (l => l.Root().DescendantsAndSelf(), x => x.Root.DescendantsAndSelf()),
+                    (l => l.Root().Elements("a").Descendants(), x => x.Root.Elements("a").Descendants()),
+                };
+                var moves = new (string, int, System.Action<XElement, XElement>)[]
+                {
+                    ("<r><a id='1'>t1<b id='2'><c id='3'/>t0</b></a></r>", 4, (m, n) => { var c = n.Element("c"); n.Remove(); m.Add(n); c.Remove(); n.Add(c); }),
+                    ("<r><a id='1'>t1<b id='2'><c id='3'/>t0</b></a></r>", 3, (m, n) => { var c = n.Element("c"); var r = m.Parent; m.Remove(); r.Add(m); c.Remove(); n.Add(c); }),
+                    ("<a><b k='0'>t0t0</b></a>", 1, (m, n) => { n.Remove(); m.Add(n); n.Add(new XElement("x", new XElement("b"))); var x = n.Element("x"); x.Remove(); n.Add(x); }),
+                };
+                foreach (var (xml, count, move) in moves)
+                {
+                    foreach (var (live, plain) in views.Take(count))
+                    {
+                        d = XDocument.Parse(xml);
+                        var view = live(d.AsLive());
+                        Assert.Equal(plain(d).Count(), view.Count);
+                        if (batch) d.Root.BeginUpdate();
+                        a = d.Root.Element("a") ?? d.Root;
+                        move(a, a.Element("b"));
+                        if (batch) d.Root.EndUpdate();
+                        Assert.Equal(new System.Collections.Generic.HashSet<XElement>(plain(d)), new System.Collections.Generic.HashSet<XElement>(view));
+                    }
+                }
             }
         }
     }

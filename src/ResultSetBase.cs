@@ -75,7 +75,7 @@ internal class PrefixFilter<T> : KeyedQuery<T, string>
 
     protected override IEnumerator<T> EnumerateWith(KeyedQuery<T, string> caller)
     {
-        return caller.EnumerateFrom(this);
+        return caller is PrefixFilter<T> ? System.Linq.Enumerable.Union(caller, this).GetEnumerator() : caller.EnumerateFrom(this);
     }
 
     public override IndexQuery<T> GetIndexQuery()

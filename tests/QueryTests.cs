@@ -152,14 +152,16 @@ namespace ObservableLinq.Tests
             Assert.Single(smallA.FindKeys(new[] { 3, 3 }, Order.Ascending));
             Assert.Single(hinted.Indexes.Find(x => x.S).Subindexes);
 
-            // A condition between two bounds is kept, and a hint leaves the collection's own indexes in place.
+            // A condition between two bounds is kept, a hint leaves the collection's own indexes in place, and prefix tests joined by || unite.
             var ids = Enumerable.Range(1, 12).ToArray();
             var own = CreateRows(ids.Select(i => i % 8).ToArray(), ids.Select(i => i % 5).ToArray(), ids.Select(i => i % 3).ToArray(), ids.Select(i => new[] { "a", "b", "bb", "c" }[i % 4]).ToArray());
             own.Indexes.Add(x => x.A);
             own.Indexes.Add(x => x.S);
             foreach (var p in new Expression<Func<Row, bool>>[] { x => x.A > 1 && x.A % 2 == 0 && x.A <= 7, x => x.A > 1 && x.A == 4 && x.A <= 3,
                 x => x.B.Indexed() > 1 && x.B == 4 && x.B.Indexed() <= 7, x => x.A.Indexed() < 2 || x.C == 2, x => x.A.Indexed() == 2 || x.S.Indexed() == "b",
-                x => x.C >= 1 && x.A.Indexed() <= 3, x => x.S == "b" && x.B.Indexed() == 1 && (x.S.Indexed() == "bb" || x.B.Indexed() == 4) })
+                x => x.C >= 1 && x.A.Indexed() <= 3, x => x.S == "b" && x.B.Indexed() == 1 && (x.S.Indexed() == "bb" || x.B.Indexed() == 4),
+                x => x.S.StartsWith("ba") || x.S.StartsWith("c"), x => x.S.StartsWith("b") || x.S.StartsWith("b"), x => x.S.Indexed().StartsWith("ba") || x.S.Indexed().StartsWith("c"),
+                x => (x.S.StartsWith("b") || x.S.StartsWith("c")) && x.A > 2, x => x.S.StartsWith("ba") || x.S.Indexed().StartsWith("") })
             {
                 SameItems(own.ToList().Where(p.Compile()), own.Where(p), x => x.Id);
                 Assert.NotNull(own.Indexes.Find(x => x.A));

@@ -246,7 +246,8 @@ internal abstract class AggregationCoreBase<TSource, TKey, TState, TValue> : Agg
 			case RowChangeType.Modify:
 			case RowChangeType.Replace:
 				// A modified row is handled as removing its old mapped value and adding the new
-				// one.
+				// one. A row whose removal is pending is not read; its Remove follows.
+				if (change.Row.IsDetached) break;
 				return ReplaceItem(change.Row);
 
 			case RowChangeType.Remove:

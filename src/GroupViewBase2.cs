@@ -252,6 +252,9 @@ internal abstract class GroupViewBase2<TSource, TKey, TElement> : UnaryView<TSou
 						break;
 					case RowChangeType.Modify:
 					case RowChangeType.Replace:
+						// A row whose removal is pending is not read when the source cannot show a
+						// deleted row; its Remove follows.
+						if (change.Row.IsDetached && !Source.View.IsDeletedStateAvailable) break;
 						int elemOrdinal;
 						// The row's previous group comes from the map, so it can differ from
 						// elemGroup when the key changed.

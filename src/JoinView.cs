@@ -717,7 +717,8 @@ internal sealed class JoinView<TSource, TInner, TKey, TResult> : JoinView2<TSour
                 // A null key never matches anything; Validate enforces this as well.
                 if (innerKey != null && other.keyItems.TryGetValue(innerKey, out linkedList))
                 {
-                    keys = linkedList;
+                    // A partner whose removal is pending in the other side's log is not matched.
+                    keys = linkedList.Where(i => !i.IsDetached);
                 }
 
                 using (var enumerator = keys.GetEnumerator())

@@ -149,6 +149,9 @@ internal class ListView<TSource, TResult> : ProjectionView<TSource, TResult>
 	}
 
 	void UpdateRow(ViewRow<TSource> row, int ordinal, bool findNewValue) {
+		// A row whose removal is pending is not read when the source cannot show a deleted row;
+		// its Remove follows.
+		if(row.IsDetached && !Source.View.IsDeletedStateAvailable) return;
 		ordinal = FixOrdinalUpdateRow(row, ordinal);
 		
 		UpdateRow(_data[ordinal], ordinal, findNewValue);

@@ -110,8 +110,8 @@ internal class SetView2<TSource, TResult> : ProjectionView<TSource, TResult>
 			throw new InvalidOperationException(EMCommon.ObservableSource_ItemWasNotAdded.InvariantFormat(row));
 		
 		// A modification still pending on a removed row is applied first, so the row carries its
-		// final value in the Remove event.
-		if(modification != null) {
+		// final value in the Remove event; only when the source can still show a deleted row.
+		if(modification != null && Source.View.IsDeletedStateAvailable) {
 			UpdateRow(pair, -1, modification.isModify);
 		}
 		

@@ -157,6 +157,55 @@ namespace ObservableLinq.Tests
 			Assert.Equal(new[] { "E0", "E3" }, Names(byDept.Find("Ops")));
 			Assert.Equal(new[] { "E2", "E5" }, Names(from r in edited.AsIndexed() where r.IndexedField<string>("Dept") == "Dev" select r));
 			Assert.Equal(new[] { "E0", "E3" }, Sorted(ops));
+
+			// Views read no row whose removal is pending: a change then a delete (A) or a remove (B) of a
+			// row, a key change with a row removed in the same batch (C) or by RejectChanges (D).
+			Func<DataTable> four = () =>
+			{
+				var s = new DataTable("Staff");
+				s.Columns.Add("Name", typeof(string));
+				s.Columns.Add("Dept", typeof(string));
+				s.Columns.Add("Pay", typeof(int));
+				s.Rows.Add("Ann", "Ops", 10);
+				s.Rows.Add("Bob", "Dev", 20);
+				s.Rows.Add("Cid", "Ops", 30);
+				s.Rows.Add("Dee", "Dev", 40);
+				s.AcceptChanges();
+				return s;
+			};
+			var sequences = new Action<DataTable, Action>[]
+			{
+				(s, read) => { s.Rows[1]["Pay"] = 25; s.Rows[1].Delete(); },
+				(s, read) => { s.Rows[1]["Dept"] = "Ops"; s.Rows.Remove(s.Rows[1]); },
+				(s, read) => { s.Rows.Remove(s.Rows[2]); s.Rows[1]["Dept"] = "Ops"; },
+				(s, read) => { s.Rows[0]["Dept"] = "Dev"; read(); s.Rows.Add("Eve", "Ops", 50); read(); s.RejectChanges(); },
+			};
+			System.Linq.Expressions.Expression<Func<DataRow, string>> text = r => r.Field<string>("Name") + r.Field<int>("Pay") + r.Field<string>("Dept");
+			Func<IEnumerable<string>, Func<string>> list = v => () => string.Join(",", Sorted(v));
+			Func<C1.LiveLinq.LiveViews.View<DataRow>, Func<string>> join = l => list(l.Join(l, a => a.Field<string>("Dept"), b => b.Field<string>("Dept"), (a, b) => a.Field<string>("Name") + "-" + b.Field<string>("Name")));
+			Func<C1.LiveLinq.LiveViews.View<DataRow>, Func<string>> union = l => list(l.Where(r => r.Field<int>("Pay") > 15).Union(l.Where(r => r.Field<string>("Dept") == "Ops")).Select(r => r.Field<string>("Name")));
+			var cases = new (string Sequences, Func<C1.LiveLinq.LiveViews.View<DataRow>, Func<string>> View, string Right)[]
+			{
+				("AB", l => list(l.Select(text)), "Ann10Ops,Cid30Ops,Dee40Dev"),
+				("AB", l => { var v = l.OrderBy(r => r.Field<int>("Pay")).Select(text); return () => string.Join(",", v); }, "Ann10Ops,Cid30Ops,Dee40Dev"),
+				("AB", l => { var v = l.LiveSum(r => r.Field<int>("Pay")); return () => v.Value.ToString(); }, "80"),
+				("AB", l => { var v = l.LiveMin(r => r.Field<int>("Pay")); return () => v.Value.ToString(); }, "10"),
+				("AB", l => list(l.GroupBy(r => r.Field<string>("Dept"), r => r.Field<int>("Pay")).Select(g => g.Key + ":" + g.Sum())), "Dev:40,Ops:40"),
+				("AB", l => list(l.Select(r => r.Field<string>("Dept")).Distinct()), "Dev,Ops"),
+				("C", join, "Ann-Ann,Ann-Bob,Bob-Ann,Bob-Bob,Dee-Dee"),
+				("D", join, "Ann-Ann,Ann-Cid,Bob-Bob,Bob-Dee,Cid-Ann,Cid-Cid,Dee-Bob,Dee-Dee"),
+				("C", union, "Ann,Bob,Dee"),
+				("D", union, "Ann,Bob,Cid,Dee"),
+			};
+			foreach (var c in cases)
+				foreach (var q in c.Sequences)
+				{
+					var s = four();
+					var read = c.View(s.AsLive());
+					read();
+					sequences[q - 'A'](s, () => read());
+					Assert.Equal(c.Right, read());
+				}
 		}
 
 		[Fact]

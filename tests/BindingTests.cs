@@ -195,6 +195,29 @@ namespace ObservableLinq.Tests
                 coll[2].Age = 28;
                 Assert.Equal(coll.Where(p => p.Age >= 30).OrderBy(p => p.Age).Select(p => p.Name), Names(view));
             }
+
+            // Several sort-key changes taken in at one read, with or without a kept order: every item takes its sorted place
+            // (an add with a leaving item only with a kept order; the case above covers it without).
+            var changes = new Action<IndexedCollection<Person>>[]
+            {
+                c => { c[3].Age = 40; c[0].Age = 45; },
+                c => { c[2].Age = 31; c[4].Age = 20; },
+                c => { c[1].Age = 37; c[2].Age = 24; },
+                c => { c[1].Age = 37; c[2].Age = 32; },
+                c => { c.Add(new Person { Name = "Fay", Age = 36 }); c[2].Age = 24; },
+            };
+            foreach (var order in new[] { ViewOrder.NotPreserved, ViewOrder.Preserved })
+                foreach (var change in changes.Take(order == ViewOrder.Preserved ? 5 : 4))
+                {
+                    var coll = new IndexedCollection<Person>();
+                    foreach (var a in new[] { 34, 25, 41, 30, 38 })
+                        coll.Add(new Person { Name = "p" + a, Age = a });
+                    ICollectionView view = coll.AsLive(order).Where(p => p.Age >= 30);
+                    view.SortDescriptions.Add(new SortDescription("Age", ListSortDirection.Ascending));
+                    Names(view);
+                    change(coll);
+                    Assert.Equal(coll.Where(p => p.Age >= 30).OrderBy(p => p.Age).Select(p => p.Name), Names(view));
+                }
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Linq.Expressions;
 using System.Collections.ObjectModel;
 using C1.LiveLinq.Utils.DataBinding;
@@ -12,6 +13,7 @@ namespace C1.LiveLinq.LiveViews
 	{
 		private ViewRowCollection<T> _rows;
 		private bool _isAddingNew;
+		private List<ViewRow> _changedInRead;
 
 		internal override Type ItemType
 		{
@@ -67,6 +69,36 @@ namespace C1.LiveLinq.LiveViews
 					if (CurrentAddItem == (object)e.Item && e.Item.State == ViewRowState.Detached)
 						CurrentAddItem = null;
 				base.OnSourceChanged(sender, e);
+				// Under a sort, the changes of one read are placed one after another, while items whose
+				// changes come later already have their new keys at their old places; so the read's
+				// changed items are placed again once it has taken in all its changes.
+				if (SortComparer != null && ShouldProcessSourceChanges)
+				{
+					(_changedInRead = _changedInRead ?? new List<ViewRow>()).Add(e.Item);
+					if (_changedInRead.Count == 1)
+						C1.LiveLinq.Threading.Trampoline.Current.Post(PlaceChangedAgain);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Runs as posted work after the read. When the read took in more than one change, its changed
+		/// items still in the view (not the item under edit or the pending add item, which stay where
+		/// they are) are taken out first and then put in again by the sort, among items in order.
+		/// </summary>
+		private void PlaceChangedAgain()
+		{
+			var changed = _changedInRead;
+			_changedInRead = null;
+			if (changed.Count < 2)
+				return;
+			var rows = changed.Distinct().Where(r => Items.Contains(r) && (object)r != CurrentEditItem && (object)r != CurrentAddItem).ToList();
+			using (BindingHelper.PreserveCurrentItem(this))
+			{
+				foreach (var row in rows)
+					Items.Remove(row);
+				foreach (var row in rows)
+					ProcessAdded(row, -1);
 			}
 		}
 

@@ -405,7 +405,7 @@ namespace C1.LiveLinq.Utils.DataBinding
     #endregion
 
     #region SortDescriptions (ICollectionView)
-    private IComparer<T> SortComparer
+    internal IComparer<T> SortComparer
     {
       get => this.comparer;
       set => this.comparer = value;

@@ -162,10 +162,8 @@ namespace ObservableLinq.Tests
 			// row, a key change with a row removed in the same batch (C) or by RejectChanges (D).
 			Func<DataTable> four = () =>
 			{
-				var s = new DataTable("Staff");
-				s.Columns.Add("Name", typeof(string));
-				s.Columns.Add("Dept", typeof(string));
-				s.Columns.Add("Pay", typeof(int));
+				var s = Staff();
+				s.Clear();
 				s.Rows.Add("Ann", "Ops", 10);
 				s.Rows.Add("Bob", "Dev", 20);
 				s.Rows.Add("Cid", "Ops", 30);

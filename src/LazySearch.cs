@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using C1;
 using C1.LiveLinq;
 using C1.LiveLinq.Indexing;
 using C1.LiveLinq.Indexing.Search;
@@ -108,6 +109,22 @@ internal sealed class LazySearch<TSource, TKey> : IndexScanner<TSource, TKey>
             // The owning scanner is always a LazySearch, since only LazySearch.Find creates this
             // query.
             return (parent as LazySearch<TSource, TKey>)._getScanner();
+        }
+
+        public override IIndexScanner<TSource, TKey2> Subindex<TKey2>(Subindex<TSource, TKey2> definition)
+        {
+            Argument.NotNull(definition, "definition");
+            if (!ReferenceEquals(definition.Parent, this.Definition2))
+            {
+                throw new ArgumentException(EMIndexing.ForeignSubindex);
+            }
+
+            // The subindex is taken over the query of the scanner current at each access.
+            return new LazySearch<TSource, TKey2>(delegate()
+            {
+                var scanner = GetScanner();
+                return scanner == null ? null : queryFactory(scanner).Subindex(definition);
+            }, definition, this);
         }
 
         public override GroupingQuery<TKey, TSource> GroupByKey()

@@ -175,6 +175,11 @@ namespace ObservableLinq.Tests
             var plainC = byC.ToList().Where(x => x.C < 5);
             Assert.Equal(plainC.OrderBy(x => x.A).Select(x => x.A), byC.Where(x => x.C < 5).OrderBy(x => x.A).Select(x => x.A));
             SameItems(plainC.GroupBy(x => x.A, (k, g) => k + ":" + g.Count()), byC.Where(x => x.C < 5).GroupBy(x => x.A, (k, g) => k + ":" + g.Count()), x => x);
+            // ...and so does a subindex two levels down.
+            var sixty = Enumerable.Range(0, 60).ToArray();
+            var deep = CreateRows(sixty.Select(i => i % 8).ToArray(), sixty.Select(i => i % 3).ToArray(), null, sixty.Select(i => new[] { "a", "ab", "b", "ba", "bb", "bbc", "c" }[i % 7]).ToArray());
+            deep.Indexes.Add(x => x.A).Subindexes.Add(x => x.S).Subindexes.Add(x => x.B);
+            SameItems(deep.ToList().Where(x => x.A >= 5 && x.S.StartsWith("b") && x.B == 1).GroupBy(x => x.A, (k, g) => k + ":" + g.Sum(x => x.Id)), deep.Where(x => x.A >= 5 && x.S.StartsWith("b") && x.B == 1).GroupBy(x => x.A, (k, g) => k + ":" + g.Sum(x => x.Id)), x => x);
 
             // Joins built under one culture sort by the current one after it changes.
             var named = CreateRows(new[] { 1, 2, 3 }, s: new[] { "zeta", "alpha", "\u00e4rla" });

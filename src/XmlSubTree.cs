@@ -132,6 +132,10 @@ internal class NodeNameChange : NodeChange
 internal class ChangeAccumulator
 {
     private readonly Dictionary<XObject, PendingChange> items = new Dictionary<XObject, PendingChange>();
+    /// <summary>
+    /// Set where the fold meets changes it cannot order right; Accumulate then hands on a Reset.
+    /// </summary>
+    private bool reset;
 
     private enum PendingChangeState
     {
@@ -197,17 +201,20 @@ internal class ChangeAccumulator
         if (this.items.Count > 0)
         {
             // A change inside a subtree already recorded as added or replaced is covered by that
-            // insertion, save a removal inside a replaced node: the node's removal drops only the
-            // rows inside it when it is applied. A node added back inside it drops its kept removal.
+            // insertion. A node added back inside it drops its kept removal. A removal inside a
+            // replaced node, or a node added inside it whose removal from elsewhere is kept, cannot
+            // be ordered against the insertion, so the views rebuild.
             foreach (var ancestor in change.Ancestors)
             {
                 PendingChange ancestorItem;
-                if (this.items.TryGetValue(ancestor, out ancestorItem) && ancestorItem.IsInsertion && (ancestorItem.State == PendingChangeState.Added || change.Kind != ExpressionPhase.Phase4))
+                if (this.items.TryGetValue(ancestor, out ancestorItem) && ancestorItem.IsInsertion)
                 {
-                    if (change.Kind == ExpressionPhase.Phase1 && this.items.TryGetValue(change.Subtree, out item) && IsAncestor(item.Original, ancestor))
+                    if (change.Kind == ExpressionPhase.Phase1 && this.items.TryGetValue(change.Subtree, out item))
                     {
+                        this.reset |= !IsAncestor(item.Original, ancestor);
                         this.items.Remove(change.Subtree);
                     }
+                    this.reset |= ancestorItem.State == PendingChangeState.Replaced && change.Kind == ExpressionPhase.Phase4;
                     return;
                 }
             }
@@ -366,6 +373,9 @@ internal class ChangeAccumulator
                     }
                     else if (latestIsAncestor)
                     {
+                        // The kept removal would take the node out again after a re-insertion of
+                        // the subtree, so the views rebuild.
+                        this.reset = true;
                         innerItem.Latest = null;
                         innerItem.State = PendingChangeState.Removed;
                     }
@@ -403,6 +413,12 @@ internal class ChangeAccumulator
                 yield break;
             }
             accumulator.Add(change);
+        }
+        // So does a fold that met changes it cannot order right.
+        if (accumulator.reset)
+        {
+            yield return NodeChange.Reset;
+            yield break;
         }
 
         var results = accumulator.items.Values.ToArray();

@@ -159,18 +159,35 @@ namespace ObservableLinq.Tests
                     (l => l.Descendants(), x => x.Descendants()), (l => l.Descendants("c"), x => x.Descendants("c")),
                     (l => l.Root().DescendantsAndSelf(), x => x.Root.DescendantsAndSelf()),
                     (l => l.Root().Elements("a").Descendants(), x => x.Root.Elements("a").Descendants()),
+                    (l => l.Descendants("a").Descendants("x"), x => x.Descendants("a").Descendants("x")), (l => l.Root().Elements().Elements(), x => x.Root.Elements().Elements()),
                 };
+                // Issue 42: moves between parents; e holds the elements by name and id as they stood before the edits.
+                System.Collections.Generic.Dictionary<string, XElement> e = null;
+                var (d1, d2, d5) = ("<r><a id='1'><b id='2'><c id='3'/></b></a><c id='4'/></r>", "<r><a id='1'><x id='1'><x id='2'/></x></a><a id='2'/><b id='3'/></r>",
+                    "<b><b id='1'><x id='2'/></b><x id='3'><x id='4'><x id='5'/><x id='6'/></x></x></b>");
                 var moves = new (string, int, System.Action<XElement, XElement>)[]
                 {
                     ("<r><a id='1'>t1<b id='2'><c id='3'/>t0</b></a></r>", 4, (m, n) => { var c = n.Element("c"); n.Remove(); m.Add(n); c.Remove(); n.Add(c); }),
                     ("<r><a id='1'>t1<b id='2'><c id='3'/>t0</b></a></r>", 3, (m, n) => { var c = n.Element("c"); var r = m.Parent; m.Remove(); r.Add(m); c.Remove(); n.Add(c); }),
                     ("<a><b k='0'>t0t0</b></a>", 1, (m, n) => { n.Remove(); m.Add(n); n.Add(new XElement("x", new XElement("b"))); var x = n.Element("x"); x.Remove(); n.Add(x); }),
+                    (d1, 6, (m, n) => { n.Remove(); m.Add(n); e["c4"].Remove(); n.Add(e["c4"]); }),
+                    (d1, 6, (m, n) => { m.Remove(); e["r"].Add(m); e["c4"].Remove(); n.Add(e["c4"]); }),
+                    (d1, 6, (m, n) => { var x = new XElement("n"); m.ReplaceWith(x); e["c4"].Remove(); x.Add(e["c4"]); }),
+                    (d1, 6, (m, n) => { e["c4"].Remove(); n.Remove(); m.Add(n); n.Add(e["c4"]); }),
+                    ("<r><a id='1'><b id='2'/></a></r>", 6, (m, n) => { n.Remove(); e["r"].Add(n); m.Remove(); n.Add(m); }),
+                    (d2, 6, (m, n) => { e["x1"].Remove(); e["a2"].Add(e["x1"]); e["x2"].Remove(); }),
+                    (d2, 6, (m, n) => { e["x1"].Remove(); e["b3"].Add(e["x1"]); e["x2"].Remove(); }),
+                    ("<r><b id='1'><b id='2'><b id='3'/></b></b></r>", 6, (m, n) => { e["b2"].Remove(); e["r"].AddFirst(e["b2"]); e["b3"].Remove(); e["r"].Add(e["b3"]); e["b2"].Remove(); e["r"].Add(e["b2"]); }),
+                    ("<r><p id='1'><b id='2'/><x id='3'><y id='4'/></x></p></r>", 6, (m, n) => { e["y4"].SetAttributeValue("k", 1); e["b2"].Remove(); e["x3"].Add(e["b2"]); e["x3"].Remove(); e["p1"].Add(e["x3"]); }),
+                    (d5, 6, (m, n) => { e["x3"].Remove(); e["b1"].Add(e["x3"]); e["x4"].Remove(); }), (d5, 6, (m, n) => { e["x3"].Remove(); e["b1"].Add(e["x3"]); e["x5"].Remove(); }),
+                    (d5, 6, (m, n) => { e["x3"].Remove(); e["x2"].Add(e["x3"]); e["x4"].Remove(); }), (d5, 6, (m, n) => { e["x3"].Remove(); e["x2"].Add(e["x3"]); e["x5"].Remove(); }),
                 };
                 foreach (var (xml, count, move) in moves)
                 {
                     foreach (var (live, plain) in views.Take(count))
                     {
                         d = XDocument.Parse(xml);
+                        e = d.Descendants().ToDictionary(x => x.Name.LocalName + (string)x.Attribute("id"));
                         var view = live(d.AsLive());
                         Assert.Equal(plain(d).Count(), view.Count);
                         if (batch) d.Root.BeginUpdate();

@@ -413,12 +413,12 @@ internal class ChangeAccumulator
                 yield break;
             }
             accumulator.Add(change);
-        }
-        // So does a fold that met changes it cannot order right.
-        if (accumulator.reset)
-        {
-            yield return NodeChange.Reset;
-            yield break;
+            // So does a fold that met changes it cannot order right; the rest is not folded.
+            if (accumulator.reset)
+            {
+                yield return NodeChange.Reset;
+                yield break;
+            }
         }
 
         var results = accumulator.items.Values.ToArray();

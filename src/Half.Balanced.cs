@@ -1327,7 +1327,7 @@ internal abstract class RedBlackTree2<T> : NodeTraversal<T>.IRootHolder
                 return Empty;
             }
             // Bounds in the wrong order give an empty range; equal bounds name one key, present
-            // only if both ends are inclusive and the key is in the tree.
+            // only if both ends are inclusive, the key is in the tree and the predicate keeps it.
             int cmp = Tree.Comparer.Compare(LowerBound, UpperBound);
             if (cmp > 0)
             {
@@ -1342,7 +1342,7 @@ internal abstract class RedBlackTree2<T> : NodeTraversal<T>.IRootHolder
                 return Empty;
             }
             RBNodeBase<T> node = Tree.FindNode(LowerBound);
-            if (node == null)
+            if (node == null || (Predicate != null && !Predicate(node.Key)))
             {
                 return Empty;
             }

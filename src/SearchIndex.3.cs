@@ -238,9 +238,9 @@ partial class SearchIndex<T> {
 			public OrderSpec<f> Order { get { return null; } }
 
 			public RangeJoinSource(SearchIndex<T>.IndexBase<TKey> a, System.Collections.Generic.IEnumerable<h> b, System.Func<h, TKey> c, JoinSpecification<T, h, f> d) {
-				// Range joins support only ascending order; any other ordering is rejected when
-				// the object is built.
-				if (d.Ordering != C1.LiveLinq.Order.Ascending)
+				// Range joins yield their pairs in the outer sequence's order and cannot order them;
+				// a request for any order is rejected when the object is built.
+				if (d.Ordering != C1.LiveLinq.Order.Unordered)
 					throw new System.NotSupportedException(C1.LiveLinq.Indexing.EMIndexing.RangeJoin_OrderingNotSupported);
 
 				owner = a;

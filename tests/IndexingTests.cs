@@ -114,6 +114,10 @@ namespace ObservableLinq.Tests
             Assert.False(byCity.ContainsKey("Rome"));
             Assert.Equal("Eve,Ann,Cid", Names(byAge.FindGreater(25, false, null, Order.Ascending)));
             Assert.Equal("Ann,Eve,Bob", Names(byAge.FindBetween(25, true, 30, true, null, Order.Descending)));
+            // A key predicate also filters the one key that equal bounds name.
+            foreach (var order in new[] { Order.Ascending, Order.Descending, Order.Unordered })
+                Assert.Empty(byAge.FindBetween(30, true, 30, true, k => k != 30, order));
+            Assert.Empty(people.Where(p => p.Age >= 30 && p.Age <= 30 && p.Age != 30));
             Assert.Equal("Bob", Names(byAge.FindLess(28, false, null, Order.Ascending)));
             Assert.Equal("Cid", byAge.FindSingle(41).Name);
             Assert.Equal("Eve,Cid", Names(byAge.FindKeys(new[] { 41, 28, 99 }, Order.Ascending)));
@@ -128,6 +132,18 @@ namespace ObservableLinq.Tests
                 byCity.Join(byName, (p, t) => p.Name + " " + t.Country, JoinOperator.Equal).OrderBy(x => x));
             Assert.Equal(new[] { "Berlin 1", "Oslo 0", "Paris 3" },
                 byName.GroupJoin(byCity, (t, ps) => t.Name + " " + ps.Count()).OrderBy(x => x));
+
+            // Range joins pair each item with the outer keys its key is below, or at or above.
+            var others = new IndexedCollection<Person> { new Person { Name = "Gus", Age = 28 }, new Person { Name = "Hal", Age = 35 } };
+            var otherAges = others.Indexes.Add(p => p.Age);
+            Assert.Equal(new[] { "Ann 35", "Bob 28", "Bob 35", "Eve 35" },
+                byAge.Join(new[] { 28, 35 }, k => k, (p, k) => p.Name + " " + k, JoinOperator.Less).OrderBy(x => x));
+            Assert.Equal(new[] { "Ann Hal", "Bob Gus", "Bob Hal", "Eve Hal" },
+                byAge.Join(otherAges, (p, o) => p.Name + " " + o.Name, JoinOperator.Less).OrderBy(x => x));
+            Assert.Equal(new[] { "Ann 28", "Cid 28", "Cid 35", "Eve 28" },
+                byAge.Join(new[] { 28, 35 }, k => k, (p, k) => p.Name + " " + k, JoinOperator.GreaterOrEqual).OrderBy(x => x));
+            Assert.Equal(new[] { "Ann Gus", "Cid Gus", "Cid Hal", "Eve Gus" },
+                byAge.Join(otherAges, (p, o) => p.Name + " " + o.Name, JoinOperator.GreaterOrEqual).OrderBy(x => x));
 
             var ageInCity = byCity.Subindexes.Add(p => p.Age);
             Assert.Equal("Cid,Ann,Bob", Names(byCity.Find("Paris").Subindex(ageInCity).All(Order.Descending)));

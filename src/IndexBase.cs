@@ -175,7 +175,8 @@ internal partial class SearchIndex<T>
 		public void CreateSubindex<TElement>(RedBlackSubindex<TElement> subindex)
 		{
 			// A subindex whose parent is this definition is attached to every node directly. A
-			// deeper subindex is passed down to the node's subindex at the link's level.
+			// deeper subindex is passed down to the node's tree of the subindex of this definition
+			// that it stands under.
 			if (Object.ReferenceEquals(subindex.Parent, definition2))
 			{
 				foreach (IndexNode node in Nodes())
@@ -183,10 +184,12 @@ internal partial class SearchIndex<T>
 			}
 			else
 			{
-				ISubindexLink link = (ISubindexLink)subindex.Parent;
+				var link = (Subindex<T>)subindex.Parent;
+				while (!Object.ReferenceEquals(link.Parent, definition2))
+					link = (Subindex<T>)link.Parent;
 
 				foreach (IndexNode node in Nodes())
-					node.SubindexNodes[link.Level].CreateSubindex(subindex);
+					node.SubindexNodes[link.Depth].CreateSubindex(subindex);
 			}
 		}
 
@@ -199,10 +202,12 @@ internal partial class SearchIndex<T>
 			}
 			else
 			{
-				ISubindexLink link = (ISubindexLink)subindex.Parent;
+				var link = (Subindex<T>)subindex.Parent;
+				while (!Object.ReferenceEquals(link.Parent, definition2))
+					link = (Subindex<T>)link.Parent;
 
 				foreach (IndexNode node in Nodes())
-					node.SubindexNodes[link.Level].RemoveSubindex(subindex);
+					node.SubindexNodes[link.Depth].RemoveSubindex(subindex);
 			}
 		}
 

@@ -147,6 +147,9 @@ namespace ObservableLinq.Tests
 
             var ageInCity = byCity.Subindexes.Add(p => p.Age);
             Assert.Equal("Cid,Ann,Bob", Names(byCity.Find("Paris").Subindex(ageInCity).All(Order.Descending)));
+            // A query's Indexes.Add gives the scanner of a subindex it already has, also one that is not its last.
+            byCity.Subindexes.Add(p => p.Name);
+            Assert.Equal("Cid,Ann,Bob", Names(byCity.Find("Paris").Indexes.Add(p => p.Age).All(Order.Descending)));
             Assert.Equal(new[] { "Berlin", "Paris" }, byCity.All(Order.Ascending).GroupByKey().Select(g => g.Key));
 
             Assert.True(people.Indexes.Remove(p => p.City));

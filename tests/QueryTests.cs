@@ -180,6 +180,29 @@ namespace ObservableLinq.Tests
             var deep = CreateRows(sixty.Select(i => i % 8).ToArray(), sixty.Select(i => i % 3).ToArray(), null, sixty.Select(i => new[] { "a", "ab", "b", "ba", "bb", "bbc", "c" }[i % 7]).ToArray());
             deep.Indexes.Add(x => x.A).Subindexes.Add(x => x.S).Subindexes.Add(x => x.B);
             SameItems(deep.ToList().Where(x => x.A >= 5 && x.S.StartsWith("b") && x.B == 1).GroupBy(x => x.A, (k, g) => k + ":" + g.Sum(x => x.Id)), deep.Where(x => x.A >= 5 && x.S.StartsWith("b") && x.B == 1).GroupBy(x => x.A, (k, g) => k + ":" + g.Sum(x => x.Id)), x => x);
+            // ...and three levels down, with the third level added by hand, by a query's hint, or added and removed, beside other subindexes.
+            var n = Enumerable.Range(0, 54).ToArray();
+            foreach (var step in new[] { 1, 3, 4 })
+            {
+                var tree = CreateRows(n.Select(i => i / 18).ToArray(), n.Select(i => i / 2 % 3).ToArray(), n.Select(i => 7 * i % 3).ToArray(), n.Select(i => "abc".Substring(i / 6 % 3, 1)).ToArray());
+                var a = tree.Indexes.Add(x => x.A);
+                a.Subindexes.Add(x => x.C);
+                var s = a.Subindexes.Add(x => x.S);
+                var y = step == 4 ? s.Subindexes.Add(x => x.Id) : null;
+                var b = s.Subindexes.Add(x => x.B);
+                var cc = step != 3 ? b.Subindexes.Add(x => x.C) : null;
+                if (step == 4)
+                {
+                    s.Subindexes.Remove(y);
+                    b.Subindexes.Remove(cc);
+                    Assert.Empty(b.Subindexes);
+                }
+                Expression<Func<Row, bool>> p = x => x.A == 1 && x.S == "c" && x.B == 1 && x.C.Indexed() <= 1;
+                SameItems(tree.ToList().Where(p.Compile()), tree.Where(p), x => x.Id);
+                tree.Add(new Row { Id = 54, A = 1, B = 1, S = "c" });
+                tree.RemoveAt(33);
+                SameItems(tree.ToList().Where(p.Compile()), tree.Where(p), x => x.Id);
+            }
 
             // Joins built under one culture sort by the current one after it changes.
             var named = CreateRows(new[] { 1, 2, 3 }, s: new[] { "zeta", "alpha", "\u00e4rla" });

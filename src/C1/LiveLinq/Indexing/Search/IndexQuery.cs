@@ -209,14 +209,11 @@ namespace C1.LiveLinq.Indexing.Search
 
 			internal override IIndexScanner<T, TKey> GetOrAddScanner<TKey>(Function<T, TKey> keySelector, bool isUnique, bool onlyOnce, IndexingAlgorithm algorithm, System.Globalization.CultureInfo locale, out bool insert)
 			{
-				// Assumes the new or matching subindex is the last one in the cache. If the
-				// selector matched an existing subindex that is not last, the scanner returned
-				// here belongs to another subindex, or the cast yields null.
-				query.Definition2.Subindexes.CreateSubindex(
+				var subindex = query.Definition2.Subindexes.CreateSubindex(
 					keySelector, isUnique, onlyOnce,
 					algorithm, locale, out insert);
 
-				return this.orderCache[this.orderCache.Count - 1] as IIndexScanner<T, TKey>;
+				return this.orderCache[subindex.Depth] as IIndexScanner<T, TKey>;
 			}
 
 			internal override IIndexScanner<T> FindScanner(System.Linq.Expressions.LambdaExpression keySelector)

@@ -434,14 +434,15 @@ internal class IndexedSelection<T> : SourcedQuery<T, T>, IFilterOperator, IUnary
         FilterSource<T> success = Compare(cache, binex, order, (left, right) => left.TryMerge(right, ToggleState.Disabled));
         if (success == null) {
             // The second attempt passes order -1, so it is unordered. It only unions two index
-            // queries over the same index definition; anything else returns null.
+            // queries over the same index definition under the same parent; anything else returns
+            // null.
             success = Compare(cache, binex, -1, (left, right) => {
                 var x = left as IndexQueryBase<T>;
                 var y = right as IndexQueryBase<T>;
                 if (x == null || y == null) {
                     return null;
                 }
-                if (!ReferenceEquals(x.IndexSource.definition, y.IndexSource.definition)) {
+                if (!ReferenceEquals(x.IndexSource.definition, y.IndexSource.definition) || !ReferenceEquals(x.IndexSource.items, y.IndexSource.items)) {
                     return null;
                 }
                 return CreateCompiledWhere(x, y);

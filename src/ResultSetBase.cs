@@ -133,8 +133,10 @@ internal sealed class OrFilter<T, TKey> : FilterSource<T>
             {
                 // Both predicate bodies are combined under the first predicate's parameter, so the
                 // second body must refer to that same parameter object for the combined lambda to
-                // be valid.
-                BinaryExpression body = Expression.OrElse(_first.Predicate.Body, _second.Predicate.Body);
+                // be valid. Each side holds its key test folded by && as well, put on its key.
+                BinaryExpression body = Expression.OrElse(
+                    _first.Predicate.Body.SafeAndAlso(_first.KeyFilter == null ? null : _first.KeyFilter.Expression.ExtractBody(_first.KeyBody)),
+                    _second.Predicate.Body.SafeAndAlso(_second.KeyFilter == null ? null : _second.KeyFilter.Expression.ExtractBody(_second.KeyBody)));
                 _predicate = new Function<T, bool>(body, _first.Predicate.Parameter);
             }
             return _predicate;

@@ -168,6 +168,28 @@ namespace ObservableLinq.Tests
                 Assert.NotNull(own.Indexes.Find(x => x.S));
             }
 
+            // A || on one index keeps the key test an && folded into one side, and does not join two sides on a subindex under different keys of its index.
+            var twelve = Enumerable.Range(0, 12).ToArray();
+            var folded = CreateRows(twelve, twelve.Select(i => i % 3).ToArray(), null, twelve.Select(i => new[] { "a", "ab", "b", "ba" }[i % 4]).ToArray());
+            folded.Indexes.Add(x => x.B);
+            folded.Indexes.Add(x => x.S);
+            var sixteen = Enumerable.Range(0, 16).ToArray();
+            var underC = CreateRows(sixteen, sixteen.Select(i => i % 8).ToArray(), sixteen.Select(i => 3 * i % 8).ToArray());
+            underC.Indexes.Add(x => x.C).Subindexes.Add(x => x.B);
+            var byB = CreateRows(sixteen, sixteen.Select(i => i % 8).ToArray());
+            byB.Indexes.Add(x => x.B);
+            cases.Clear();
+            add(folded, x => x.B == 2 || (x.B == 1 && x.B <= 0));
+            add(folded, x => (x.B == 1 && x.B <= -1) || x.B == -1);
+            add(folded, x => x.B == 0 || ((x.B == 1 || x.B == 2) && x.B >= 2));
+            add(folded, x => (x.S == "a" && x.S != "a") || x.S == "b");
+            add(underC, x => (x.C == 5 && x.B == 7) || (x.C == 1 && x.B == 3));
+            add(underC, x => (x.C == 5 && (x.B == 7 || x.B == 5)) || (x.C == 1 && (x.B == 3 || x.B == 4)));
+            add(underC, x => (x.C > 4 && x.B >= 0) || (x.C < 2 && x.B >= 0));
+            add(byB, x => x.B >= 1 && ((x.B >= 4 && x.B != 5) || x.B == 2));
+            foreach (var t in cases)
+                SameItems(t.Item1.ToList().Where(t.Item2.Compile()), t.Item1.Where(t.Item2), x => x.Id);
+
             // A subindex under the filtered index serves each key of the filter on its own.
             var byC = CreateRows(new[] { 2, 1, 2 }, null, new[] { 0, 1, 1 });
             byC.Indexes.Add(x => x.A);

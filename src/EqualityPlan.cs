@@ -129,14 +129,13 @@ sealed class EqualityPlan<T, TKey> : KeyedQuery<T, TKey>
 
 	public override IndexQueryBase<T> TryMerge( FilterSource<T> parentFactory, ToggleState transformation )
 	{
-		// Equality plans merge only when merging is disabled, and only with a plan on the same
-		// index definition under the same parent; a key set has one key test for all its keys, so
-		// neither plan may hold a folded key test.
+		// Equality plans merge only when merging is disabled, and only with a plan whose keys can
+		// join theirs.
 		if( transformation != ToggleState.Disabled )
 			return base.TryMerge( parentFactory, transformation );
 
 		var keyedRhs = parentFactory as KeyedQuery<T, TKey>;
-		if( keyedRhs != null && ReferenceEquals( keyedRhs.IndexSource.definition, this.IndexSource.definition ) && ReferenceEquals( keyedRhs.IndexSource.items, this.IndexSource.items ) && keyedRhs.KeyFilter == null && this.KeyFilter == null )
+		if( keyedRhs != null && this.CanJoinKeys( keyedRhs ) )
 		{
 			var findEqualRhs = keyedRhs as EqualityPlan<T, TKey>;
 			if( findEqualRhs != null )

@@ -184,12 +184,9 @@ internal partial class SearchIndex<T>
 			}
 			else
 			{
-				var link = (Subindex<T>)subindex.Parent;
-				while (!Object.ReferenceEquals(link.Parent, definition2))
-					link = (Subindex<T>)link.Parent;
-
+				int level = LinkLevel(subindex);
 				foreach (IndexNode node in Nodes())
-					node.SubindexNodes[link.Depth].CreateSubindex(subindex);
+					node.SubindexNodes[level].CreateSubindex(subindex);
 			}
 		}
 
@@ -202,13 +199,20 @@ internal partial class SearchIndex<T>
 			}
 			else
 			{
-				var link = (Subindex<T>)subindex.Parent;
-				while (!Object.ReferenceEquals(link.Parent, definition2))
-					link = (Subindex<T>)link.Parent;
-
+				int level = LinkLevel(subindex);
 				foreach (IndexNode node in Nodes())
-					node.SubindexNodes[link.Depth].RemoveSubindex(subindex);
+					node.SubindexNodes[level].RemoveSubindex(subindex);
 			}
+		}
+
+		// The place in each node's list of the subindex of this definition that a deeper subindex
+		// stands under.
+		private int LinkLevel(Subindex<T> subindex)
+		{
+			var link = (Subindex<T>)subindex.Parent;
+			while (!Object.ReferenceEquals(link.Parent, definition2))
+				link = (Subindex<T>)link.Parent;
+			return link.Depth;
 		}
 
 		private static void DetachSubindex(IndexNode node, Subindex<T> subindex)

@@ -226,10 +226,10 @@ sealed class KeySetPlan<T, TKey> : KeyedQuery<T, TKey>
 			return findEqualRhs.TryMerge( this, transformation );
 
 		var findKeysRhs = parentFactory as KeySetPlan<T, TKey>;
-		if( findKeysRhs != null && ReferenceEquals( findKeysRhs.IndexSource.definition, this.IndexSource.definition ) && ReferenceEquals( findKeysRhs.IndexSource.items, this.IndexSource.items ) && findKeysRhs.KeyFilter == null && this.KeyFilter == null )
+		if( findKeysRhs != null && this.CanJoinKeys( findKeysRhs ) )
 		{
-			// The other set's keys, on the same index under the same parent and with no folded key
-			// test on either set, are appended to this plan, which is then returned in its place.
+			// The other set's keys, where they can join, are appended to this plan, which is then
+			// returned in its place.
 			this.AddKeys( findKeysRhs );
 			return this;
 		}

@@ -90,6 +90,15 @@ abstract class KeyedQuery<T, TKey> : IndexQueryBase<T>
 	}
 
 
+	/// <summary>
+	/// Whether the keys of the other plan can join this plan's in one key set: both search the same
+	/// index under the same parent, and neither holds a folded key test, as a set has one for all its keys.
+	/// </summary>
+	protected bool CanJoinKeys( KeyedQuery<T, TKey> other )
+	{
+		return ReferenceEquals( other.IndexSource.definition, this.IndexSource.definition ) && ReferenceEquals( other.IndexSource.items, this.IndexSource.items ) && other.KeyFilter == null && this.KeyFilter == null;
+	}
+
 	protected IEnumerable<TKey> FilterKeys( IEnumerable<TKey> keys )
 	{
 		return KeyFilter == null ? keys : System.Linq.Enumerable.Where( keys, KeyFilter.AsDelegate() );

@@ -133,14 +133,18 @@ internal sealed class OrFilter<T, TKey> : FilterSource<T>
             {
                 // Both predicate bodies are combined under the first predicate's parameter, so the
                 // second body must refer to that same parameter object for the combined lambda to
-                // be valid. Each side holds its key test folded by && as well, put on its key.
-                BinaryExpression body = Expression.OrElse(
-                    _first.Predicate.Body.SafeAndAlso(_first.KeyFilter == null ? null : _first.KeyFilter.Expression.ExtractBody(_first.KeyBody)),
-                    _second.Predicate.Body.SafeAndAlso(_second.KeyFilter == null ? null : _second.KeyFilter.Expression.ExtractBody(_second.KeyBody)));
+                // be valid.
+                BinaryExpression body = Expression.OrElse(SideBody(_first), SideBody(_second));
                 _predicate = new Function<T, bool>(body, _first.Predicate.Parameter);
             }
             return _predicate;
         }
+    }
+
+    // A side stands for its predicate and its key test folded by &&, put on its key.
+    private static Expression SideBody(KeyedQuery<T, TKey> side)
+    {
+        return side.Predicate.Body.SafeAndAlso(side.KeyFilter == null ? null : side.KeyFilter.Expression.ExtractBody(side.KeyBody));
     }
 
     public override IEnumerator<T> GetEnumerator()

@@ -91,7 +91,7 @@ internal abstract class AggregationViewBase<TSource, TAggregated> : UnaryView<TS
 		if (args.IsUpdateTarget)
 			throw new InvalidOperationException(EMLiveViews.AggregationView_CantBeUpdateTarget);
 
-		return Clone(args);
+		return Clone(args.Source);
 	}
 	#endregion
 	#region ViewImpl Members

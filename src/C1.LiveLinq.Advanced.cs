@@ -1044,6 +1044,7 @@ internal struct Token
       AddMnOp("(", ChangeKind.Kind17, MergeMode.Step5);
       AddMnOp(")", ChangeKind.Kind18, MergeMode.Step5);
       AddMnOp(",", ChangeKind.Kind20, MergeMode.Step5);
+      AddMnOp(".", ChangeKind.Kind16, MergeMode.Step5);
       AddMnOp("*", ChangeKind.Kind13, MergeMode.Step4);
       AddMnOp("/", ChangeKind.Kind14, MergeMode.Step4);
       AddMnOp("%", ChangeKind.Kind15, MergeMode.Step4);

@@ -47,9 +47,9 @@ namespace C1
         public static void IsNull(params object[] values)
         {
             // A null array is skipped rather than failing. Each element is checked on its own
-            // through the generic overload, since a single object argument does not convert to
-            // object[].
-            if (values != null) foreach (var value in values) IsNull(value);
+            // through the generic overload, named explicitly so the call does not bind back to
+            // this params overload.
+            if (values != null) foreach (var value in values) IsNull<object>(value);
         }
 
         [Conditional("DEBUG")]

@@ -31,7 +31,7 @@ namespace C1
         [DebuggerStepThrough]
         public static void IsNull(params object[] values)
         {
-            if (values != null) foreach (var value in values) IsNull(value);
+            if (values != null) foreach (var value in values) IsNull<object>(value);
         }
 
         [DebuggerStepThrough]

@@ -101,11 +101,11 @@ namespace C1.LiveLinq
                         {
                             this.CurrentPosition += (e.NewStartingIndex - e.OldStartingIndex);
                         }
-                        else if (oldEndingIndex < this.CurrentPosition && newStartingIndex > this.CurrentPosition)
+                        else if (oldEndingIndex < this.CurrentPosition && newStartingIndex + (e.OldItems ?? e.NewItems).Count > this.CurrentPosition)
                         {
                             this.CurrentPosition -= (e.OldItems ?? e.NewItems).Count;
                         }
-                        else if (oldEndingIndex > this.CurrentPosition && newStartingIndex < this.CurrentPosition)
+                        else if (oldEndingIndex > this.CurrentPosition && newStartingIndex <= this.CurrentPosition)
                         {
                             this.CurrentPosition += (e.OldItems ?? e.NewItems).Count;
                         }

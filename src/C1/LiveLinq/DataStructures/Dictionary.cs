@@ -46,16 +46,18 @@ namespace C1.LiveLinq.DataStructures
 		}
 
 		/// <summary>
-		/// Goes through SafeGetInnerDictionary as the setter does, rather than through TryGetValue.
+		/// Goes through TryGetValue, so it does not create an inner dictionary.
 		/// </summary>
 		public bool ContainsKey(TKey1 key1, TKey2 key2)
 		{
-			return SafeGetInnerDictionary(key1).ContainsKey(key2);
+			Dictionary<TKey2, TValue> innerDict;
+			return TryGetValue(key1, out innerDict) && innerDict.ContainsKey(key2);
 		}
 
 		public bool Remove(TKey1 key1, TKey2 key2)
 		{
-			return SafeGetInnerDictionary(key1).Remove(key2);
+			Dictionary<TKey2, TValue> innerDict;
+			return TryGetValue(key1, out innerDict) && innerDict.Remove(key2);
 		}
 
 		/// <summary>

@@ -486,12 +486,11 @@ namespace C1.LiveLinq.Indexing
 		}
 
 		/// <summary>
-		/// This goes straight to the list and does not call the parent's RemoveSubindex, unlike
-		/// Remove. Its only effect on the parent is the ChangeCount bump.
+		/// This goes through the parent's RemoveSubindex, like Remove, and then bumps ChangeCount.
 		/// </summary>
 		private void RemoveAt(int index)
 		{
-			subindexes.RemoveAt(index);
+			_parent.RemoveSubindex(subindexes[index]);
 			// Bumped after each removal so holders of an older count can tell that the set of
 			// subindexes has changed.
 			_parent.ChangeCount++;

@@ -175,7 +175,7 @@ namespace C1.LiveLinq.LiveViews
 
 		object ICustomTypeDescriptor.GetPropertyOwner(PropertyDescriptor pd)
 		{
-			return this;
+			return _item;
 		}
 
 		public event PropertyChangedEventHandler PropertyChanged

@@ -270,7 +270,8 @@ namespace C1.LiveLinq.LiveViews
                 {
                     IDisposable realDeferObject = _realDeferObject;
                     _realDeferObject = null;
-                    realDeferObject.Dispose();
+                    if (realDeferObject != null)
+                        realDeferObject.Dispose();
                 }
             });
         }
@@ -295,6 +296,21 @@ namespace C1.LiveLinq.LiveViews
 
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                _dependenciesTransferred.Dispose();
+                _dependenciesTransferred = Disposable.Empty;
+                if (_real != null)
+                {
+                    _real.ChangeEvents.Remove(_realViewChangeHandler);
+                    _real.DeferredMaintenanceChanged -= _realDeferredMaintenanceChanged;
+                }
+                if (_realDeferObject != null)
+                {
+                    _realDeferObject.Dispose();
+                    _realDeferObject = null;
+                }
+            }
             base.Dispose(disposing);
         }
 

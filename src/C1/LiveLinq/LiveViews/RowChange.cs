@@ -157,9 +157,9 @@ namespace C1.LiveLinq.LiveViews
 
 			NotifyCollectionChangedEventArgs args;
 
-			// Read before the switch, so Row must be non-null even for Reset; the shared Reset
-			// instance has a null Row and would throw here.
-			var value = Row.ValueInternal;
+			// Read before the switch; the shared Reset instance has a null Row, so no value is
+			// read there.
+			var value = Row != null ? Row.ValueInternal : null;
 
 			switch (Type)
 			{

@@ -52,8 +52,8 @@ namespace C1.LiveLinq.LiveViews.Selection {
         }
         else
         {
-          // The remove change is built from the current item.
-          var removeChange = change.WithType(RowChangeType.Remove, change.Row.Item);
+          // The remove change is built from the item as it was before the edit.
+          var removeChange = change.WithType(RowChangeType.Remove, change.Type == RowChangeType.Replace ? change.AdditonalInfo : change.Row.Item);
 
           if (_rows.Remove(row))
             OnChanged(removeChange);

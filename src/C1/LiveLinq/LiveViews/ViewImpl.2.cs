@@ -197,7 +197,7 @@ namespace C1.LiveLinq.LiveViews
                             // requested path of length 3 carry the last 2 segments over.
                             if (itemProperty.Length > binding.TargetProperty.Length)
                             {
-                                PropertyPath rest = itemProperty.RemoveFirst(itemProperty.Length - binding.TargetProperty.Length);
+                                PropertyPath rest = itemProperty.RemoveFirst(binding.TargetProperty.Length);
                                 sourcePath = sourcePath.AddLast(rest);
                             }
                             // An empty source path means the target returns the source item

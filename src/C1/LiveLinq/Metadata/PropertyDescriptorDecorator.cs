@@ -280,7 +280,7 @@ namespace C1.LiveLinq.Metadata
         {
             // Uses only fields that Equals compares, so equal decorators hash alike; a null flag
             // adds nothing.
-            var hash = _baseProperty.GetHashCode() ^ GetType().GetHashCode();
+            var hash = _baseProperty.GetHashCode() ^ (GetType() == typeof(PropertyDescriptorDecorator) ? 0 : GetType().GetHashCode());
             if (_readonly != null) { hash ^= _readonly.GetHashCode(); }
             return hash;
         }

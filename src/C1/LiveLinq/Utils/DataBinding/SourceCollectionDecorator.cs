@@ -62,17 +62,21 @@ namespace C1.LiveLinq.Utils.DataBinding
 		}
 
 		/// <summary>
-		/// Keeps IList access so index-based consumers still work; unlike EnumerableSource it does
-		/// not implement IOriginalListProvider.
+		/// Keeps IList access so index-based consumers still work; like EnumerableSource it
+		/// implements IOriginalListProvider.
 		/// </summary>
-		private class ListSource : LiveLinq.Collections.ListAdapter<object>, System.ComponentModel.ITypedList
+		private class ListSource : LiveLinq.Collections.ListAdapter<object>, System.ComponentModel.ITypedList, IOriginalListProvider
 		{
 			private System.ComponentModel.ITypedList typedList;
+			private IList originalList;
+
+			public object OriginalList => originalList;
 			
 			public ListSource(IList list, System.ComponentModel.ITypedList typedList)
 				: base(list)
 			{
 				this.typedList = typedList;
+				this.originalList = list;
 			}
 
 			public System.ComponentModel.PropertyDescriptorCollection GetItemProperties(System.ComponentModel.PropertyDescriptor[] listAccessors)
@@ -94,8 +98,8 @@ namespace C1.LiveLinq.Utils.DataBinding
 			get
 			{
 				var newSource = sourceCollectionSelector();
-				// A ListSource does not expose OriginalList, so a cached list wrapper fails this
-				// test and is rebuilt on every read; only enumerable wrappers are reused.
+				// Both wrappers expose OriginalList, so a cached wrapper is reused while the
+				// selector returns the same instance.
 				var source = decoratedCollection as IOriginalListProvider;
 				if (source == null || source.OriginalList != newSource)
 				{

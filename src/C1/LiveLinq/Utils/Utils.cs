@@ -111,9 +111,9 @@ namespace C1.LiveLinq.Threading {
         };
         timer.Start();
       } else if (syncContext is System.Windows.Forms.WindowsFormsSynchronizationContext) {
-        // The interval is truncated to whole milliseconds; for example 2.9 ms becomes 2.
+        // The interval is truncated to whole milliseconds, with a minimum of 1; for example 2.9 ms becomes 2.
         var timer = new System.Windows.Forms.Timer {
-          Interval = (int)interval.TotalMilliseconds
+          Interval = Math.Max(1, (int)interval.TotalMilliseconds)
         };
         stop = timer.Stop;
         timer.Tick += (s, e) => {
@@ -130,8 +130,9 @@ namespace C1.LiveLinq.Threading {
             timer.Dispose();
           if (!stopped)
             Post(action);
-        }, null, interval, interval);
+        }, null, Timeout.Infinite, Timeout.Infinite);
         stop = timer.Dispose;
+        timer.Change(interval, interval);
       }
       // This is appended last, so stopping also blocks ticks that were already queued or posted.
       stop += () => stopped = true;

@@ -115,11 +115,11 @@ internal sealed class CompositePropertyDescriptor : PropertyDescriptorBase, IPro
       }
       for (int i = 0; i < _props.Length - 1; ++i)
       {
-        // Stops at the first reference-type step, because writes below it change the shared object
-        // in place and the steps above it are never written.
+        // Skips reference-type steps, because writes below them change the shared object in place
+        // and they are never written back themselves.
         if (!_props[i].PropertyType.IsValueType)
         {
-          break;
+          continue;
         }
         if (_props[i].IsReadOnly)
         {

@@ -55,10 +55,10 @@ sealed class ConvertingPropertyDescriptor : PropertyDescriptorDecorator {
     }
 
     protected override void SetValueCore(object obj, object value) {
-        if (value != null) {
-            // Writes convert to propertyType, the exposed type, before handing the value to the
-            // base descriptor.
-            value = Convert.ChangeType(value, propertyType, CultureInfo.CurrentCulture);
+        if (value != null && !_baseProperty.PropertyType.IsInstanceOfType(value)) {
+            // Writes convert to the base property's type (a nullable's underlying type) before
+            // handing the value to the base descriptor.
+            value = Convert.ChangeType(value, Nullable.GetUnderlyingType(_baseProperty.PropertyType) ?? _baseProperty.PropertyType, CultureInfo.CurrentCulture);
         }
         base.SetValueCore(obj, value);
     }

@@ -263,7 +263,7 @@ sealed class DistinctUnionView<T0> : UnionViewBase<T0>
         // it may be followed by an Add.
         if (!change.Row.IsDetached)
         {
-          _removedRows.Add(change.Row, change.Row.Item);
+          _removedRows.Add(change.Row, change.AlternativeItem);
           return;
         }
         break;

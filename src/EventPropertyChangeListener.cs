@@ -31,7 +31,8 @@ internal class EventPropertyChangeListener<T> : PropertyChangeListener<T>
         if (events.Length == 0)
             return;
 
-        var pd = typeof(T).GetProperties().ToDictionary(p => p.Name);
+        var pd = typeof(T).GetProperties().GroupBy(p => p.Name)
+            .ToDictionary(g => g.Key, g => g.OrderBy(p => p.GetIndexParameters().Length).First());
         _eventCandidates = new Dictionary<PropertyInfo, EventBinding>();
 
         foreach (var ei in events)

@@ -37,7 +37,7 @@ abstract class FilterSource<T> : IOrderedSequence<T>, System.Collections.Generic
 
 		// A string key index built for a different locale would compare strings differently from
 		// the current culture, so its plan is rejected instead of returning different matches.
-		if( !result.IsEmpty && condition.Body.Type == typeof( string ) && result.definition.Locale != Culture )
+		if( !result.IsEmpty && condition.Body.Type == typeof( string ) && !object.Equals( result.definition.Locale, Culture ) )
 			throw new QueryOptimizationException( C1.StringExtensions.InvariantFormat( EMOptimization.FindIndex_InvalidLocale, result.definition ) );
 
 		return result;

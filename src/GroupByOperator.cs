@@ -56,7 +56,7 @@ internal class GroupByOperator<TSource, TKey, TElement> : SourcedQuery<IGrouping
   {
     if (ReferenceEquals(source, Input) && ReferenceEquals(keys, _keys))
       return this;
-    return new GroupByOperator<TSource, TKey, TElement>(source as SourceBase<TSource>, keys.Cast<KeyComponent>(), keyBuilder, ElementSelector);
+    return new GroupByOperator<TSource, TKey, TElement>(source as SourceBase<TSource>, keys.Cast<KeyComponent>().Select(k => k != null && k.Owner == this ? k.WithOrder(k.Order) : k), keyBuilder, ElementSelector);
   }
 
   public Function<TSource, TKey> KeySelectorFunction
@@ -591,7 +591,7 @@ internal class GroupByOperator<TSource, TKey, TElement> : SourcedQuery<IGrouping
         remaining.Add(_keyComponents[position], position);
       position = _orderedComponentsCount;
       // Unordered components may be matched in any order; each pass takes the first remaining one
-      // that has an index, and records the component's original position at the next depth.
+      // that has an index, and records the next depth at the component's original position.
       while (remaining.Count > 0)
       {
         query = null;
@@ -606,7 +606,7 @@ internal class GroupByOperator<TSource, TKey, TElement> : SourcedQuery<IGrouping
               // Removing from the dictionary inside the foreach is followed at once by break, so
               // the enumeration does not continue over the changed collection.
               remaining.Remove(pair.Key);
-              mapping[position++] = pair.Value;
+              mapping[pair.Value] = position++;
               break;
             }
           }

@@ -145,13 +145,15 @@ internal class GroupedView<T>
         // Counts are walked up from the leaf to the root; a group left with no children is
         // detached from its parent, and the root is never removed.
         leaf.Children.Remove(item);
-        for (GroupBase q = leaf; q != null; q = q.Parent)
+        for (GroupBase q = leaf; q != null; )
         {
+            BranchGroup parent = q.Parent;
             q.ItemCount--;
-            if (q.Children.Count == 0 && q.Parent != null)
+            if (q.Children.Count == 0 && parent != null)
             {
-                q.Parent.Children.Remove(q);
+                parent.Children.Remove(q);
             }
+            q = parent;
         }
         leafByItem.Remove(item);
     }

@@ -24,6 +24,8 @@ internal class LateBoundListenerAdapter<T0, T1> : PropertyChangeListener<T1>
     {
         // Equality and hashing follow the wrapped listener, so an adapter matches its inner
         // listener in lookups.
+        var other = obj as LateBoundListenerAdapter<T0, T1>;
+        if (other != null) obj = other._listenerImpl;
         return _listenerImpl.Equals(obj);
     }
 

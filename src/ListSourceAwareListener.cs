@@ -87,7 +87,19 @@ internal class ListSourceAwareListener<T0> : PropertyChangeListener<T0>
         }
 
         // Removing the entry here means each source should be stopped only once.
-        object item = ResolveSource(a, true);
+        object item = a;
+        var listSource = item as IListSource;
+
+        if (listSource != null && _listSources != null)
+        {
+            object list = _listSources.FirstOrDefault(p => p.Value == listSource).Key;
+
+            if (list != null)
+            {
+                _listSources.Remove(list);
+                item = list;
+            }
+        }
 
         GetOrCreateListener(item.GetType()).StopListening(item);
     }

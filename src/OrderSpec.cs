@@ -291,7 +291,10 @@ sealed class OrderSpec<T> : IEquatable<OrderSpec<T>>
             return 0;
         }
 
-        return Keys.GetHashCode();
+        int hash = 17;
+        foreach (var key in Keys)
+            hash = unchecked(hash * 31 + (key == null ? 0 : key.GetHashCode()));
+        return hash;
     }
 
     public static bool operator ==(OrderSpec<T> left, OrderSpec<T> right)

@@ -33,9 +33,10 @@ internal class ProjectedChangeLog<TIn, TOut> : ObservableListBase<TIn, SourceCha
 
 	public new void RaiseChange(SourceChangeEventArgs<TOut> args)
 		{
-		// Removes the entry at the change's ordinal without its own notification, so only the
+		// For a removal, removes the entry at the change's ordinal without its own notification, so only the
 		// notification passed in is raised.
-		RemoveAtWithNotify(args.Ordinal, false);
+		if (args.ChangeType == SourceChangeType.Remove)
+			RemoveAtWithNotify(args.Ordinal, false);
 		base.RaiseChange(args);
 		}
 

@@ -38,18 +38,24 @@ internal class RowSubscriptions<T0> where T0 : XObject
     {
         if (this.subscriptions == null)
             return;
-        // Only the bookkeeping entry is dropped here; the handler stays registered on the tracker.
-        this.subscriptions.Remove(row);
+        // The handler is removed from the tracker and the bookkeeping entry is dropped.
+        Subscription subscription;
+        if (this.subscriptions.TryGetValue(row, out subscription))
+        {
+            subscription.Node.Changes.Remove(subscription.Handler);
+            this.subscriptions.Remove(row);
+        }
     }
 
     public void UnsubscribeAll()
     {
         if (this.subscriptions != null)
         {
-            // Entries are not cleared afterwards, so calling this twice removes the same handlers
-            // again.
+            // Entries are cleared afterwards, so calling this twice does not remove the same
+            // handlers again.
             foreach (Subscription subscription in this.subscriptions.Values)
                 subscription.Node.Changes.Remove(subscription.Handler);
+            this.subscriptions.Clear();
         }
     }
 

@@ -215,7 +215,7 @@ internal sealed class SetExpansionView<T0, T1, T2> : ExpansionView<T0, T1, T2>
 	internal override void ValidateAnyway(bool maintain)
 	{
 		int actualCount = Sequence.ActualCount(this);
-		Ensure.AreEqual(innerCount, actualCount);
+		Ensure.AreEqual(innerCount + addedRows.Count, actualCount);
 		addedRows.EnumerateRows();
 		base.ValidateAnyway(maintain);
 	}

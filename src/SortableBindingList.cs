@@ -52,8 +52,9 @@ internal class SortableBindingList<T> : BindingList<T>
 		// mixed-type columns still sort.
 		IComparer<T> comparer = PropertyDescriptorExtensions.CreateComparerForProperty<T>(prop, dir == ListSortDirection.Ascending, PropertyDescriptorExtensions.SortErrorMode.CompareTypeNames);
 
-		// Sorts Items directly, so no ListChanged event is raised here.
+		// Sorts Items directly, then raises a reset so bound controls refresh.
 		Algorithms.QuickSort(Items, comparer);
+		OnListChanged(new ListChangedEventArgs(ListChangedType.Reset, -1));
 	}
 
 	protected override void RemoveSortCore()

@@ -60,9 +60,9 @@ class WeakKeyDictionary<TKey, TValue> : IEnumerable<KeyValuePair<TKey, TValue>>
 
 		public bool Equals(WeakKey x, WeakKey y)
 		{
-			// A dead key never equals anything, itself included, so once collected it can only be
+			// A dead key equals only its own instance, so once collected it can only be
 			// removed by PurgeDeadKeys, which works on the stored instance.
-			return x.IsAlive && y.IsAlive && _keyComparer.Equals(x.Key, y.Key);
+			return ReferenceEquals(x, y) || (x.IsAlive && y.IsAlive && _keyComparer.Equals(x.Key, y.Key));
 		}
 
 		public int GetHashCode(WeakKey obj)

@@ -212,12 +212,19 @@ namespace ObservableLinq.Tests
             more[3].CityId = 2;
             Assert.Equal(Sorted(l().Concat(r())), Sorted(concat));
             Assert.Equal(Sorted(l().Union(r())), Sorted(union));
+
+            // Dee, shown by both sides, is renamed where the union shows it: a union over it follows.
+            var outer = union.Where(n => n != "").Union(right);
+            more[2].Name = "Dee";
+            Assert.Equal(Sorted(union), Sorted(outer));
+            people[2].Name = "Fay";
+            Assert.Equal(Sorted(l().Union(r())), Sorted(outer));
         }
 
         [Fact]
         public void ItemLeavingAWhereSideLeavesTheUnion()
         {
-            foreach (var order in new[] { ViewOrder.NotPreserved, ViewOrder.Preserved })
+            foreach (var order in new[] { ViewOrder.NotPreserved, ViewOrder.Preserved, ViewOrder.PartiallyPreserved })
             {
                 var people = People();
                 var more = People();
@@ -227,6 +234,13 @@ namespace ObservableLinq.Tests
                 Assert.Contains(fay, union);
                 fay.CityId = 2;
                 Assert.Equal(people.Where(p => p.CityId == 1), union.OrderBy(p => people.IndexOf(p)));
+
+                // Renamed out of a Where over a Select, Fay leaves under the name she had.
+                var names = people.AsLive(order).Select(p => p.Name).Where(n => n == "Fay")
+                    .Concat(more.AsLive(order).Select(p => p.Name)).Union(new IndexedCollection<string>());
+                Assert.Contains("Fay", names);
+                fay.Name = "Gus";
+                Assert.Equal(Sorted(more.Select(p => p.Name)), Sorted(names));
             }
         }
     }

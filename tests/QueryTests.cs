@@ -226,6 +226,11 @@ namespace ObservableLinq.Tests
                 SameItems(tree.ToList().Where(p.Compile()), tree.Where(p), x => x.Id);
             }
 
+            // A composite key found through a chain of subindexes in another order than its parts gets each part from its own level.
+            var chain = CreateRows(n.Select(i => i % 2).ToArray(), n.Select(i => i % 3).ToArray(), n.Select(i => i % 4).ToArray());
+            chain.Indexes.Add(x => x.B).Subindexes.Add(x => x.C).Subindexes.Add(x => x.A);
+            SameItems(chain.ToList().GroupBy(x => new { x.A, x.B, x.C }, (k, g) => k + ":" + g.Count()), chain.GroupBy(x => new { x.A, x.B, x.C }, (k, g) => k + ":" + g.Count()), x => x);
+
             // Joins built under one culture sort by the current one after it changes.
             var named = CreateRows(new[] { 1, 2, 3 }, s: new[] { "zeta", "alpha", "\u00e4rla" });
             var list = named.ToList();

@@ -151,6 +151,10 @@ namespace ObservableLinq.Tests
             byCity.Subindexes.Add(p => p.Name);
             Assert.Equal("Cid,Ann,Bob", Names(byCity.Find("Paris").Indexes.Add(p => p.Age).All(Order.Descending)));
             Assert.Equal(new[] { "Berlin", "Paris" }, byCity.All(Order.Ascending).GroupByKey().Select(g => g.Key));
+            // A subindex added after Clear scans its own key, not a cleared one's tree.
+            byCity.Subindexes.Clear();
+            var nameInCity = byCity.Subindexes.Add(p => p.Name);
+            Assert.Equal("Ann,Bob,Cid", Names(byCity.Find("Paris").Subindex(nameInCity).All(Order.Ascending)));
 
             Assert.True(people.Indexes.Remove(p => p.City));
             Assert.Null(people.Indexes.Find(p => p.City));

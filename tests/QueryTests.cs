@@ -116,6 +116,11 @@ namespace ObservableLinq.Tests
             SameItems(plain.GroupBy(x => x.Value, x => x.Id).Select(g => g.Key + ":" + g.Sum()), items.GroupBy(x => x.Value, x => x.Id).ToList().Select(g => g.Key + ":" + g.Sum()), x => x);
             Assert.Equal(plain.OrderBy(x => x.Value).Select(x => x.Value), items.OrderBy(x => x.Value).Select(x => x.Value));
             Assert.Equal(plain.OrderByDescending(x => x.Name).Select(x => x.Name), items.OrderByDescending(x => x.Name).Select(x => x.Name));
+
+            // A string index whose culture equals the current one, as another instance, still serves the query.
+            var rows = CreateRows(new[] { 1, 2, 3, 4 });
+            rows.Indexes.Add(x => x.S, false, false, new System.Globalization.CultureInfo(System.Globalization.CultureInfo.CurrentCulture.Name));
+            SameItems(rows.ToList().Where(x => x.S == "b"), rows.Where(x => x.S == "b"), x => x.Id);
         }
 
         [Fact]

@@ -53,6 +53,16 @@ namespace ObservableLinq.Tests
             public string Country { get; set; }
         }
 
+        // No INotifyPropertyChanged: a NameChanged event tells of changes; two indexers share one name.
+        public class Tag
+        {
+            string name;
+            public string Name { get { return name; } set { name = value; NameChanged?.Invoke(this, EventArgs.Empty); } }
+            public event EventHandler NameChanged;
+            public char this[int i] { get { return name[i]; } }
+            public bool this[string s] { get { return name == s; } }
+        }
+
         private static IndexedCollection<Person> People(out Person ann, out Person bob, out Person dan)
         {
             ann = new Person { Name = "Ann", City = "Paris", Age = 30 };
@@ -92,6 +102,14 @@ namespace ObservableLinq.Tests
             people.EndUpdate();
             Assert.Equal(new[] { "Reset " }, log);
             Assert.Equal("Bob,Cid,Dan", Names(people));
+
+            var tags = new IndexedCollection<Tag>();
+            var tag = new Tag { Name = "a" };
+            tags.Add(tag);
+            var tagLog = new List<string>();
+            tags.Changed += (s, e) => tagLog.Add(e.ChangeType + " " + e.Item.Name);
+            tag.Name = "b";
+            Assert.Equal(new[] { "Modify b" }, tagLog);
         }
 
         [Fact]

@@ -226,9 +226,8 @@ internal sealed class CompositePropertyDescriptor : PropertyDescriptorBase, IPro
     {
       return true;
     }
-    // Defers to the base equality after the reference check; IsEquivalentTo is the comparison by
-    // sequence.
-    return base.Equals(obj as CompositePropertyDescriptor);
+    // Compares the steps, as GetHashCode does.
+    return IsEquivalentTo(obj as CompositePropertyDescriptor);
   }
 
   public override int GetHashCode()

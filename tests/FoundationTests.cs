@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Threading;
 using C1;
 using C1.LiveLinq;
@@ -23,6 +26,17 @@ namespace ObservableLinq.Tests
 		public struct Point
 		{
 			public int X { get; set; }
+		}
+
+		public class Box
+		{
+			public int Size { get; set; }
+			public Point Spot { get; }
+		}
+
+		static PropertyDescriptor Path<T, TValue>(Expression<Func<T, TValue>> path)
+		{
+			return PropertyPath.From(path).AsProperty();
 		}
 
 		// Error paths carry the texts of the embedded resources (readable under Mono too), formatted
@@ -75,6 +89,20 @@ namespace ObservableLinq.Tests
 			object point = new Point();
 			PropertyDescriptorExtensions.GetClrPropertiesAndFields(typeof(Point)).Single().SetValue(point, 3);
 			Assert.Equal(3, ((Point)point).X);
+
+			// A plain decorator equals the descriptor it wraps, so a set holding it finds that one.
+			Assert.Contains(members["Name"], new HashSet<PropertyDescriptor> { new PropertyDescriptorDecorator(members["Name"]) });
+
+			// Paths: a cast step converts a written value back to the property's type; a read-only
+			// struct step below a class step makes the path read-only; paths through the same-named
+			// properties of two types differ.
+			var box = new Box();
+			Path((Box b) => (long)b.Size).SetValue(box, 5L);
+			Assert.Equal(5, box.Size);
+			Assert.True(Path((Tuple<Box> t) => t.Item1.Spot.X).IsReadOnly);
+			var spot = TypeDescriptor.GetProperties(typeof(Box))["Spot"];
+			Func<Type, PropertyDescriptor> item1Spot = type => new PropertyPath(PropertyDescriptorExtensions.GetClrPropertiesAndFields(type).First(m => m.Name == "Item1"), spot).AsProperty();
+			Assert.NotEqual(item1Spot(typeof(Tuple<Box>)), item1Spot(typeof(Tuple<Box, int>)));
 		}
 	}
 }

@@ -80,6 +80,10 @@ namespace ObservableLinq.Tests
 
             Assert.Equal("nib", products[0].Name);
             Assert.Equal("nib", helper.Get("Name", "none"));
+            // The helper's descriptors read the item it names as their owner.
+            var described = (ICustomTypeDescriptor)helper;
+            var name = described.GetProperties()["Name"];
+            Assert.Equal("nib", name.GetValue(described.GetPropertyOwner(name)));
             Assert.Contains("Name", changed);
         }
 

@@ -110,6 +110,18 @@ namespace ObservableLinq.Tests
             tags.Changed += (s, e) => tagLog.Add(e.ChangeType + " " + e.Item.Name);
             tag.Name = "b";
             Assert.Equal(new[] { "Modify b" }, tagLog);
+
+            // A list source is watched through its list until it is stopped.
+            var listener = C1.LiveLinq.Listeners.PropertyChangeListener<object>.CreateDefault();
+            var table = new System.Data.DataTable();
+            table.Columns.Add("Name");
+            var senders = new List<object>();
+            listener.PropertyChanged += (s, e) => senders.Add(s);
+            listener.StartListening(table);
+            table.Rows.Add("Eve");
+            listener.StopListening(table);
+            table.Rows.Add("Fay");
+            Assert.Equal(new object[] { table }, senders);
         }
 
         [Fact]

@@ -2,9 +2,11 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
+using System.Xml.Linq;
 using C1.LiveLinq;
 using C1.LiveLinq.Collections;
 using C1.LiveLinq.LiveViews;
+using C1.LiveLinq.LiveViews.Xml;
 using C1.WPF.LiveLinq;
 using Xunit;
 
@@ -176,6 +178,21 @@ namespace ObservableLinq.Tests
             var fromCollection = collection.AsLive(ViewOrder.Preserved).Where(p => p.Age > 30);
             collection.RemoveAt(0);
             Assert.Equal(collection.Where(p => p.Age > 30), Items(fromCollection));
+
+            // A parent that left the collection no longer brings its new children into the view.
+            var a = new XElement("a");
+            var b = new XElement("b");
+            var parents = new ObservableCollection<XElement>();
+            var children = parents.AsLive().Elements();
+            Items(children);
+            parents.Add(a);
+            parents.Add(b);
+            Items(children);
+            parents.Remove(b);
+            Items(children);
+            b.Add(new XElement("k"));
+            a.Add(new XElement("k"));
+            Assert.Equal(a.Elements(), Items(children));
 
             // An item held twice: a change of it reaches both of its rows.
             var ann = new Person { Name = "Ann", Age = 3 };

@@ -154,6 +154,11 @@ namespace ObservableLinq.Tests
             Assert.Contains("broken", failed.Message);
 
             C1.Ensure.AreEqual(3, 3);
+
+            // The params IsNull checks each value: nulls pass, a non-null value fails.
+            C1.Ensure.IsNull(null, null);
+            C1.Assert.IsNull(null, null);
+            Assert.Equal("AssertionException", Assert.ThrowsAny<Exception>(() => C1.Ensure.IsNull(null, "x")).GetType().Name);
         }
     }
 }

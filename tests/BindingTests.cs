@@ -84,10 +84,14 @@ namespace ObservableLinq.Tests
 
                 var ran = 0;
                 new Synced().StartTimer(TimeSpan.FromMilliseconds(10), () => ran++, once: true);
+                // A due time under 1 ms still posts, once, on the WinForms timer.
+                var posted = 0;
+                new Synced().Post(() => posted++, TimeSpan.Zero);
                 var until = DateTime.Now.AddMilliseconds(300);
                 while (DateTime.Now < until)
                     Application.DoEvents();
                 Assert.Equal(1, ran);
+                Assert.Equal(1, posted);
             }
         }
 

@@ -859,7 +859,7 @@ internal class GroupByOperator<TSource, TKey, TElement> : SourcedQuery<IGrouping
 
         // A string index built for another culture would produce a different order, so it cannot
         // serve this key.
-        if (SourceKeySelector.Expression.Body.Type == typeof(string) && idx.Definition.Locale != CultureInfo.CurrentCulture)
+        if (SourceKeySelector.Expression.Body.Type == typeof(string) && !object.Equals(idx.Definition.Locale, CultureInfo.CurrentCulture))
         {
           throw new QueryOptimizationException(
             StringExtensions.InvariantFormat(EMOptimization.FindIndex_InvalidLocale, idx.Definition));

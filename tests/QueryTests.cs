@@ -121,6 +121,7 @@ namespace ObservableLinq.Tests
             var rows = CreateRows(new[] { 1, 2, 3, 4 });
             rows.Indexes.Add(x => x.S, false, false, new System.Globalization.CultureInfo(System.Globalization.CultureInfo.CurrentCulture.Name));
             SameItems(rows.ToList().Where(x => x.S == "b"), rows.Where(x => x.S == "b"), x => x.Id);
+            Assert.Equal(rows.ToList().GroupBy(x => x.S).Select(g => g.Key), rows.GroupBy(x => x.S).Select(g => g.Key).OrderBy(k => k));
         }
 
         [Fact]

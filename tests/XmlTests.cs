@@ -153,7 +153,7 @@ namespace ObservableLinq.Tests
                 if (batch) d.Root.EndUpdate();
                 Assert.Equal(d.Descendants(), descendants);
 
-                // A node moved inside a node moved before it, or added inside it and moved within it (issue 37).
+                // A node moved inside a node moved before it, or added inside it and moved within it.
                 var views = new (System.Func<View<XDocument>, View<XElement>>, System.Func<XDocument, System.Collections.Generic.IEnumerable<XElement>>)[]
                 {
                     (l => l.Descendants(), x => x.Descendants()), (l => l.Descendants("c"), x => x.Descendants("c")),
@@ -161,7 +161,7 @@ namespace ObservableLinq.Tests
                     (l => l.Root().Elements("a").Descendants(), x => x.Root.Elements("a").Descendants()),
                     (l => l.Descendants("a").Descendants("x"), x => x.Descendants("a").Descendants("x")), (l => l.Root().Elements().Elements(), x => x.Root.Elements().Elements()),
                 };
-                // Issue 42: moves between parents; e holds the elements by name and id as they stood before the edits.
+                // Moves between parents; e holds the elements by name and id as they stood before the edits.
                 System.Collections.Generic.Dictionary<string, XElement> e = null;
                 var (d1, d2, d5) = ("<r><a id='1'><b id='2'><c id='3'/></b></a><c id='4'/></r>", "<r><a id='1'><x id='1'><x id='2'/></x></a><a id='2'/><b id='3'/></r>",
                     "<b><b id='1'><x id='2'/></b><x id='3'><x id='4'><x id='5'/><x id='6'/></x></x></b>");

@@ -61,7 +61,7 @@ internal class RowChangeSinkBase<TItem, T1> : ObservableListBase<TItem, RowChang
     context.Pop();
   }
 
-  internal override RowChange<T1> CreateChange222(TItem item, SourceChangeType changeType, int index)
+  internal override RowChange<T1> CreateChange(TItem item, SourceChangeType changeType, int index)
   {
     return new RowChange<T1>(f(item), ChangeTypeConversions.ToRowChangeType(changeType), index, context.FirstOrDefault());
   }

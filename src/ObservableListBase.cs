@@ -106,7 +106,7 @@ internal abstract class ObservableListBase<Key, Change> : IList<Key>, ISuspendab
   /// <summary>
   /// Builds the change object for an item, change type and index; derived classes decide its shape.
   /// </summary>
-  internal abstract Change CreateChange222(Key u, SourceChangeType changeType, int index);
+  internal abstract Change CreateChange(Key u, SourceChangeType changeType, int index);
 
   bool ISuspendable.IsSuspended {
     get {
@@ -128,7 +128,7 @@ internal abstract class ObservableListBase<Key, Change> : IList<Key>, ISuspendab
   }
 
   protected void NotifyChange(Key u, SourceChangeType changeType, int index) {
-    RaiseChange(CreateChange222(u, changeType, index));
+    RaiseChange(CreateChange(u, changeType, index));
   }
 
   /// <summary>
@@ -273,7 +273,7 @@ internal abstract class ObservableListBase<Key, Change> : IList<Key>, ISuspendab
       die = new Change[collectionCount];
       var itemIndex = 0;
       foreach (var item in collection) {
-        die[itemIndex] = CreateChange222(item, SourceChangeType.Add, index + itemIndex);
+        die[itemIndex] = CreateChange(item, SourceChangeType.Add, index + itemIndex);
         itemIndex++;
       }
     }
@@ -413,7 +413,7 @@ internal abstract class ObservableListBase<Key, Change> : IList<Key>, ISuspendab
       lastAccessedIndex = -1;
 
     if (change)
-      die.Add(CreateChange222(items[next], SourceChangeType.Remove, next));
+      die.Add(CreateChange(items[next], SourceChangeType.Remove, next));
 
     int copyTo = next++;
 
@@ -421,7 +421,7 @@ internal abstract class ObservableListBase<Key, Change> : IList<Key>, ISuspendab
       while (next < count && match(next)) {
         // Remove changes record each item's index before compaction.
         if (change)
-          die.Add(CreateChange222(items[next], SourceChangeType.Remove, next));
+          die.Add(CreateChange(items[next], SourceChangeType.Remove, next));
 
         Trace.WriteLineIf(T, "{0}", items[next]);
 
@@ -557,7 +557,7 @@ internal abstract class ObservableListBase<Key, Change> : IList<Key>, ISuspendab
       die = new Change[count];
       for (int i = 0; i < count; i++) {
         var item = items[index + i];
-        die[i] = CreateChange222(item, SourceChangeType.Remove, index + i);
+        die[i] = CreateChange(item, SourceChangeType.Remove, index + i);
       }
     }
     // Remove from the LiveList now
@@ -823,7 +823,7 @@ internal abstract class ObservableListBase<Key, Change> : IList<Key>, ISuspendab
     var modify = new List<Change>();
     for (int i = 0; i < count; i++) {
       if (f(items[i])) {
-        modify.Add(CreateChange222(items[i], SourceChangeType.Modify, i));
+        modify.Add(CreateChange(items[i], SourceChangeType.Modify, i));
       }
     }
 
@@ -837,7 +837,7 @@ internal abstract class ObservableListBase<Key, Change> : IList<Key>, ISuspendab
     for (int i = 0; i < count; i++) {
       // A change is created for every item, but only those matching f are raised, in ascending
       // index order.
-      var orig = CreateChange222(items[i], changeType, i);
+      var orig = CreateChange(items[i], changeType, i);
       if (f(items[i])) {
         RaiseChange(orig);
       }

@@ -11,7 +11,7 @@ internal class ProjectedChangeLog<TIn, TOut> : ObservableListBase<TIn, SourceCha
 	{
 	private readonly Func<TIn, TOut> _convert;
 
-	internal override SourceChangeEventArgs<TOut> CreateChange222(TIn item, SourceChangeType type, int itemIndex)
+	internal override SourceChangeEventArgs<TOut> CreateChange(TIn item, SourceChangeType type, int itemIndex)
 		{
 		// A reset carries no item, so the shared Reset instance is returned and the converter is
 		// never called for it.

@@ -43,7 +43,7 @@ internal class SumCountAggregateView<TSource, TKey, TValue> : AggregationCoreBas
 		return new SumCountAggregateView<TSource, TKey, TValue>(argument, addFunction, subtractFunction, resultFunction, valueSelector);
 	}
 
-	protected override SumCount<TKey> AccumulateValue22222222(SumCount<TKey> state, TKey key, ref bool allNull)
+	protected override SumCount<TKey> AccumulateValue(SumCount<TKey> state, TKey key, ref bool allNull)
 	{
 		// The first counted value replaces the sum and restarts the count at 1; null keys leave
 		// the sum unchanged but are still counted.
@@ -111,7 +111,7 @@ internal class NullableSumCountAggregateView<TSource, TKey, TValue> : SumCountAg
 		state.Count = 0;
 	}
 
-	protected override SumCount<TKey?> AccumulateValue22222222(SumCount<TKey?> state, TKey? key, ref bool allNull)
+	protected override SumCount<TKey?> AccumulateValue(SumCount<TKey?> state, TKey? key, ref bool allNull)
 	{
 		if (key.HasValue)
 			allNull = false;
@@ -258,7 +258,7 @@ internal class NullableReduceView<TKey> : LatestValueView<TKey?>
 			state = new TKey?();
 	}
 
-	protected override TKey? AccumulateValue22222222(TKey? state, TKey? key, ref bool allNull)
+	protected override TKey? AccumulateValue(TKey? state, TKey? key, ref bool allNull)
 	{
 		// Nulls are skipped; the first non-null value starts the result, which starts null after
 		// an all-null run.
@@ -317,7 +317,7 @@ internal class NullableSelectReduceView<TSource, TKey> : ReduceView<TSource, TKe
 			state = new TKey?();
 	}
 
-	protected override TKey? AccumulateValue22222222(TKey? state, TKey? key, ref bool allNull)
+	protected override TKey? AccumulateValue(TKey? state, TKey? key, ref bool allNull)
 	{
 		if (!key.HasValue)
 			return state;
@@ -354,7 +354,7 @@ internal class ExtremumView<TSource, TKey> : ReduceView<TSource, TKey>
 			state = default(TKey);
 	}
 
-	protected override TKey AccumulateValue22222222(TKey state, TKey key, ref bool allNull)
+	protected override TKey AccumulateValue(TKey state, TKey key, ref bool allNull)
 	{
 		if (key == null)
 			return state;

@@ -165,7 +165,7 @@ internal abstract class AggregationCoreBase<TSource, TKey, TState, TValue> : Agg
 		if (item == null && !AcceptsNullItems)
 			return state;
 		var key = valueSelector.Invoke(item);
-		return AccumulateValue22222222(state, key, ref allNull);
+		return AccumulateValue(state, key, ref allNull);
 	}
 
 	protected virtual TState RemoveItem(TState state, TSource item)
@@ -184,7 +184,7 @@ internal abstract class AggregationCoreBase<TSource, TKey, TState, TValue> : Agg
 		return CanRemoveValue2(state, key);
 	}
 
-	protected virtual TState AccumulateValue22222222(TState state, TKey key, ref bool allNull)
+	protected virtual TState AccumulateValue(TState state, TKey key, ref bool allNull)
 	{
 		if (key == null && !AcceptsNullItems)
 			return state;
@@ -434,7 +434,7 @@ internal class NonEmptyAggregateView<TSource, TState, TValue> : AggregationCoreB
 	/// The first non-null value becomes the state as is, so no seed is needed; later values go
 	/// through the add function.
 	/// </summary>
-	protected override TState AccumulateValue22222222(TState state, TState key, ref bool allNull)
+	protected override TState AccumulateValue(TState state, TState key, ref bool allNull)
 	{
 		if (key == null)
 			return state;
@@ -443,7 +443,7 @@ internal class NonEmptyAggregateView<TSource, TState, TValue> : AggregationCoreB
 			allNull = false;
 			return key;
 		}
-		return base.AccumulateValue22222222(state, key, ref allNull);
+		return base.AccumulateValue(state, key, ref allNull);
 	}
 
 	protected override bool ThrowsWhenEmpty { get { return false; } }

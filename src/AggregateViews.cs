@@ -99,7 +99,7 @@ internal class NullableSumCountAggregateView<TSource, TKey, TValue> : SumCountAg
 	/// If every value was null the sum is null, which makes ComputeResult return null instead of an
 	/// average of nothing.
 	/// </summary>
-	protected override void FinishAccumulator2(ref SumCount<TKey?> state, bool allNull)
+	protected override void FinishAccumulator(ref SumCount<TKey?> state, bool allNull)
 	{
 		if (allNull)
 			state.Sum = new TKey?();
@@ -252,7 +252,7 @@ internal class NullableReduceView<TKey> : LatestValueView<TKey?>
 		return new NullableReduceView<TKey>(argument, _aggregation);
 	}
 
-	protected override void FinishAccumulator2(ref TKey? state, bool allNull)
+	protected override void FinishAccumulator(ref TKey? state, bool allNull)
 	{
 		if (allNull)
 			state = new TKey?();
@@ -311,7 +311,7 @@ internal class NullableSelectReduceView<TSource, TKey> : ReduceView<TSource, TKe
 		return new NullableSelectReduceView<TSource, TKey>(argument, _aggregation, valueSelector);
 	}
 
-	protected override void FinishAccumulator2(ref TKey? state, bool allNull)
+	protected override void FinishAccumulator(ref TKey? state, bool allNull)
 	{
 		if (allNull)
 			state = new TKey?();
@@ -348,7 +348,7 @@ internal class ExtremumView<TSource, TKey> : ReduceView<TSource, TKey>
 		return new ExtremumView<TSource, TKey>(argument, valueSelector, _upper);
 	}
 
-	protected override void FinishAccumulator2(ref TKey state, bool allNull)
+	protected override void FinishAccumulator(ref TKey state, bool allNull)
 	{
 		if (allNull)
 			state = default(TKey);

@@ -139,7 +139,7 @@ internal abstract class AggregationCoreBase<TSource, TKey, TState, TValue> : Agg
 		}
 		// Runs after every row has been accumulated so the view can replace a partial state, for
 		// example resetting the sum to null when no non-null value was seen.
-		FinishAccumulator2(ref _state, _orginalValue);
+		FinishAccumulator(ref _state, _orginalValue);
 
 		if (_orginalValue != orginalValueCopy)
 			_changeOrginalValue = true;
@@ -156,7 +156,7 @@ internal abstract class AggregationCoreBase<TSource, TKey, TState, TValue> : Agg
 		state = AccumulateItem(state, item, ref allNull);
 	}
 
-	protected virtual void FinishAccumulator2(ref TState state, bool allNull)
+	protected virtual void FinishAccumulator(ref TState state, bool allNull)
 	{
 	}
 

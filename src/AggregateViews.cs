@@ -69,7 +69,7 @@ internal class SumCountAggregateView<TSource, TKey, TValue> : AggregationCoreBas
 	/// <summary>
 	/// Sum and count can always be undone by subtraction, so removals never force a rebuild.
 	/// </summary>
-	protected override bool CanRemoveValue2(SumCount<TKey> state, TKey key)
+	protected override bool CanRemoveValue(SumCount<TKey> state, TKey key)
 	{
 		return true;
 	}
@@ -372,7 +372,7 @@ internal class ExtremumView<TSource, TKey> : ReduceView<TSource, TKey>
 		return state;
 	}
 
-	protected override bool CanRemoveValue2(TKey state, TKey key)
+	protected override bool CanRemoveValue(TKey state, TKey key)
 	{
 		if (key == null)
 			return true;

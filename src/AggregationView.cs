@@ -181,7 +181,7 @@ internal abstract class AggregationCoreBase<TSource, TKey, TState, TValue> : Agg
 		if (item == null && !AcceptsNullItems)
 			return true;
 		var key = valueSelector.Invoke(item);
-		return CanRemoveValue2(state, key);
+		return CanRemoveValue(state, key);
 	}
 
 	protected virtual TState AccumulateValue(TState state, TKey key, ref bool allNull)
@@ -199,7 +199,7 @@ internal abstract class AggregationCoreBase<TSource, TKey, TState, TValue> : Agg
 		return _remove.Invoke(state, key);
 	}
 
-	protected virtual bool CanRemoveValue2(TState state, TKey key)
+	protected virtual bool CanRemoveValue(TState state, TKey key)
 	{
 		if (key == null && !AcceptsNullItems)
 			return true;
@@ -343,7 +343,7 @@ internal abstract class AggregationCoreBase<TSource, TKey, TState, TValue> : Agg
 		// Removal is incremental only when the check allows it; otherwise the caller rebuilds.
 		// Example: for a maximum of 3, 7 and 7, removing a 7 cannot tell whether 7 is still the
 		// maximum.
-		if (CanRemoveValue2(_state, oldValue))
+		if (CanRemoveValue(_state, oldValue))
 			_state = RemoveValue(_state, oldValue);
 		else
 			return true;

@@ -17,7 +17,7 @@ internal class FunctionIndexKey<T0, TKey> : IIndexKeyProvider<T0>
     Function = function;
   }
 
-  public object GetKey22(T0 item)
+  public object GetKey(T0 item)
   {
     return Function.Invoke(item);
   }
@@ -26,7 +26,7 @@ internal class FunctionIndexKey<T0, TKey> : IIndexKeyProvider<T0>
   /// Compares the stored key with the function's current result; a key of another type throws on
   /// the cast.
   /// </summary>
-  public bool MatchesKey22(T0 item, object key)
+  public bool MatchesKey(T0 item, object key)
   {
     return EqualityComparer<TKey>.Default.Equals((TKey)key, Function.Invoke(item));
   }

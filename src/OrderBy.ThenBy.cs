@@ -140,7 +140,7 @@ internal sealed class SortedView<T> : UnaryView<T, T>, IOrderByOperator, IUnaryO
                 }
                 // check keys
                 for (int j = 0; j < keySelectors.Length; ++j)
-                    if (!keySelectors[j].MatchesKey22(a.Row.Item, a.Keys[j])) Ensure.Fail("Invalid keys");
+                    if (!keySelectors[j].MatchesKey(a.Row.Item, a.Keys[j])) Ensure.Fail("Invalid keys");
 
                 if (compareKeys.Compare(prev, a) > 0)
                     Ensure.Fail("Invalid order");
@@ -165,7 +165,7 @@ internal sealed class SortedView<T> : UnaryView<T, T>, IOrderByOperator, IUnaryO
     void SetKeys(T a, object[] r)
     {
         for (int i = 0; i < keySelectors.Length; ++i)
-            r[i] = keySelectors[i].GetKey22(a);
+            r[i] = keySelectors[i].GetKey(a);
     }
 
     protected override void ProcessLog(SourceChanges<T> a)

@@ -29,8 +29,8 @@ namespace C1.LiveLinq
     {
         IComparer<object> OrderComparer { get; }
         bool IsDescending { get; }
-        object GetKey22(T item);
-        bool MatchesKey22(T item, object key);
+        object GetKey(T item);
+        bool MatchesKey(T item, object key);
         IOrderedEnumerable<T> OrderBy(IEnumerable<T> items);
         IOrderedEnumerable<T> ThenBy(IOrderedEnumerable<T> items);
     }

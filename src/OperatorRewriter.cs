@@ -8,7 +8,7 @@ class OperatorRewriter<T0> : OperatorVisitor<T0, IOperator>
     /// Rewriters keep unhandled operators unchanged, so reference equality shows that nothing was
     /// rewritten.
     /// </summary>
-    protected override IOperator VisitDefault222(IOperator a, T0 b)
+    protected override IOperator VisitDefault(IOperator a, T0 b)
     {
         return a;
     }

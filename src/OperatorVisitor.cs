@@ -10,7 +10,7 @@ class OperatorVisitor<T0, T1>
     /// <summary>
     /// Any operator kind not overridden throws unless a subclass replaces this default.
     /// </summary>
-    protected virtual T1 VisitDefault222(IOperator a, T0 b)
+    protected virtual T1 VisitDefault(IOperator a, T0 b)
     {
         throw new NotSupportedException();
     }
@@ -57,67 +57,67 @@ class OperatorVisitor<T0, T1>
 
     protected virtual T1 VisitUnion(IBinaryOperator a, T0 b)
     {
-        return VisitDefault222(a, b);
+        return VisitDefault(a, b);
     }
 
     protected virtual T1 VisitConcat(IBinaryOperator a, T0 b)
     {
-        return VisitDefault222(a, b);
+        return VisitDefault(a, b);
     }
 
     protected virtual T1 VisitAggregation(IUnaryOperator a, T0 b)
     {
-        return VisitDefault222(a, b);
+        return VisitDefault(a, b);
     }
 
     protected virtual T1 VisitGrouping(IKeyedOrderOperator a, T0 b)
     {
-        return VisitDefault222(a, b);
+        return VisitDefault(a, b);
     }
 
     protected virtual T1 VisitOrdering(IOrderByOperator a, T0 b)
     {
-        return VisitDefault222(a, b);
+        return VisitDefault(a, b);
     }
 
     protected virtual T1 VisitExpansion(IKeyedOperator a, T0 b)
     {
-        return VisitDefault222(a, b);
+        return VisitDefault(a, b);
     }
 
     protected virtual T1 VisitGroupJoin(IOrderableOperator a, T0 b)
     {
-        return VisitDefault222(a, b);
+        return VisitDefault(a, b);
     }
 
     protected virtual T1 VisitSelection(IFilterOperator a, T0 b)
     {
-        return VisitDefault222(a, b);
+        return VisitDefault(a, b);
     }
 
     protected virtual T1 VisitRelation(IOperator a, T0 b)
     {
-        return VisitDefault222(a, b);
+        return VisitDefault(a, b);
     }
 
     protected virtual T1 VisitCartesianProduct(IExpressionSource a, T0 b)
     {
-        return VisitDefault222(a, b);
+        return VisitDefault(a, b);
     }
 
     protected virtual T1 VisitJoin(IOrderableOperator a, T0 b)
     {
-        return VisitDefault222(a, b);
+        return VisitDefault(a, b);
     }
 
     protected virtual T1 VisitProjection(IProjectionOperator a, T0 b)
     {
-        return VisitDefault222(a, b);
+        return VisitDefault(a, b);
     }
 
     protected virtual T1 VisitOther(IOperator a, T0 b)
     {
-        return VisitDefault222(a, b);
+        return VisitDefault(a, b);
     }
 
     public OperatorVisitor()

@@ -120,7 +120,7 @@ class RedundantOrderRemover : OperatorRewriter<bool>
         if (!ReferenceEquals(a_n, a.Source))
             return a.Clone(a_n);
 
-        return this.VisitDefault222(a, b);
+        return this.VisitDefault(a, b);
     }
 
     /// <summary>
@@ -317,7 +317,7 @@ class RedundantOrderRemover : OperatorRewriter<bool>
         /// When no merge applies the upper operator is returned unchanged, which callers detect by
         /// reference.
         /// </summary>
-        protected override IOperator VisitDefault222(IOperator a, IOperator b)
+        protected override IOperator VisitDefault(IOperator a, IOperator b)
         {
             return b;
         }

@@ -10,7 +10,7 @@ using C1.LiveLinq.Expressions;
 /// </summary>
 class XmlOperatorWriter : OperatorVisitor<int, XElement> 
 {
-    protected override XElement VisitDefault222(IOperator a, int b)
+    protected override XElement VisitDefault(IOperator a, int b)
     {
         return new XElement(a.OpType.ToString());
     }

@@ -41,8 +41,8 @@ internal class ListView<TSource, TResult> : ProjectionView<TSource, TResult>
 	}
 	
 	protected override void Initialize() {
-		// Starts suspended and is sized from the current source count.
-		_data = new RowChangeSink<NestedViewRow<TSource, TResult>, TResult>(OnChanged, Source.View.Count) { IsSuspended2 = true };
+		// Backward lookups skip the cached index, and the sink is sized from the current source count.
+		_data = new RowChangeSink<NestedViewRow<TSource, TResult>, TResult>(OnChanged, Source.View.Count) { LastIndexOfSkipsCachedIndex = true };
 		
 		if(Order == ViewOrder.Preserved) {
 			// A preserved order needs source ordinals; a source without them is rejected at

@@ -93,7 +93,7 @@ internal abstract class ObservableListBase<Key, Change> : IList<Key>, ISuspendab
   //Index of the last accessed item, used to speed up lookups
   internal int lastAccessedIndex = -1;
 
-  public bool IsSuspended2;
+  public bool LastIndexOfSkipsCachedIndex;
 
   public bool notifyEnabled = true;
 
@@ -798,7 +798,7 @@ internal abstract class ObservableListBase<Key, Change> : IList<Key>, ISuspendab
       comparer = EqualityComparer<Key>.Default;
 
     //Use the cached index first if it is within the range of the search
-    if (!IsSuspended2
+    if (!LastIndexOfSkipsCachedIndex
         && (lastAccessedIndex > index - count) && (lastAccessedIndex <= index) && comparer.Equals(t, items[lastAccessedIndex]))
       return lastAccessedIndex;
 

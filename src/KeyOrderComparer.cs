@@ -26,9 +26,9 @@ internal sealed class KeyOrderComparer<T0, T1> : FunctionIndexKey<T0, T1>, IOrde
 	}
 	
 	/// <summary>
-	/// Returns the ascending flag as it stands.
+	/// True when the key sorts in ascending order.
 	/// </summary>
-	public bool IsDescending { get { return _ascending; } }
+	public bool IsAscending { get { return _ascending; } }
 
 	public Order Order { get { return _ascending ? Order.Ascending : Order.Descending; } }
 	

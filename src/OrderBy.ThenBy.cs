@@ -35,7 +35,7 @@ internal sealed class SortedView<T> : UnaryView<T, T>, IOrderByOperator, IUnaryO
             IComparer<object> r = ks.OrderComparer;
 
             // Take into account sorting order
-            if (!ks.IsDescending) r = r.Reverse();
+            if (!ks.IsAscending) r = r.Reverse();
             return r;
         }).ToArray());
 

@@ -28,7 +28,7 @@ namespace C1.LiveLinq
     internal interface IOrderedKeyComponent<T> : IKeyComponent<T>
     {
         IComparer<object> OrderComparer { get; }
-        bool IsDescending { get; }
+        bool IsAscending { get; }
         object GetKey(T item);
         bool MatchesKey(T item, object key);
         IOrderedEnumerable<T> OrderBy(IEnumerable<T> items);

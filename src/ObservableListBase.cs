@@ -108,7 +108,7 @@ internal abstract class ObservableListBase<Key, Change> : IList<Key>, ISuspendab
   /// </summary>
   internal abstract Change CreateChange(Key u, SourceChangeType changeType, int index);
 
-  bool ISuspendable.IsSuspended {
+  bool ISuspendable.NotificationsEnabled {
     get {
       // The getter returns notifyEnabled, and setting it writes notifyEnabled.
       return notifyEnabled;

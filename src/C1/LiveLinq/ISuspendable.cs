@@ -5,6 +5,6 @@ namespace C1.LiveLinq
     /// </summary>
     internal interface ISuspendable
     {
-        bool IsSuspended { get; set; }
+        bool NotificationsEnabled { get; set; }
     }
 }

@@ -100,10 +100,10 @@ namespace C1.LiveLinq.LiveViews.Selection {
 
         protected override void RebuildCore()
         {
-            // A suspendable store is resumed while it is refilled and suspended again afterwards,
+            // A suspendable store refills with notifications off and turns them back on afterwards,
             // even if the predicate throws.
             var setState = Rows as ISuspendable;
-            if (setState != null) setState.IsSuspended = false;
+            if (setState != null) setState.NotificationsEnabled = false;
 
             try
             {
@@ -115,7 +115,7 @@ namespace C1.LiveLinq.LiveViews.Selection {
             }
             finally
             {
-                if (setState != null) setState.IsSuspended = true;
+                if (setState != null) setState.NotificationsEnabled = true;
             }
         }
 

@@ -334,18 +334,18 @@ internal class NullableSelectReduceView<TSource, TKey> : ReduceView<TSource, TKe
 
 internal class ExtremumView<TSource, TKey> : ReduceView<TSource, TKey>
 {
-	private readonly bool _upper;
+	private readonly bool _minimum;
 	private readonly Comparer<TKey> _comparer = Comparer<TKey>.Default;
 
-	internal ExtremumView(ViewArgument<TSource> argument, Function<TSource, TKey> key, bool upper)
+	internal ExtremumView(ViewArgument<TSource> argument, Function<TSource, TKey> key, bool minimum)
 		: base(argument, null, key)
 	{
-		_upper = upper;
+		_minimum = minimum;
 	}
 
 	protected override UnaryView<TSource, TKey> Clone(ViewArgument<TSource> argument)
 	{
-		return new ExtremumView<TSource, TKey>(argument, valueSelector, _upper);
+		return new ExtremumView<TSource, TKey>(argument, valueSelector, _minimum);
 	}
 
 	protected override void FinishAccumulator(ref TKey state, bool allNull)
@@ -365,9 +365,9 @@ internal class ExtremumView<TSource, TKey> : ReduceView<TSource, TKey>
 			return key;
 
 		var compare = _comparer.Compare(key, state);
-		// The result is replaced when the new key is smaller and _upper is set, or larger and
-		// _upper is clear. Example: with _upper true, state 5 and key 3 gives 3.
-		if ((compare < 0 && _upper) || (compare > 0 && !_upper))
+		// The result is replaced when the new key is smaller and _minimum is set, or larger and
+		// _minimum is clear. Example: with _minimum true, state 5 and key 3 gives 3.
+		if ((compare < 0 && _minimum) || (compare > 0 && !_minimum))
 			return key;
 		return state;
 	}

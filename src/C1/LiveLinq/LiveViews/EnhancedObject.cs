@@ -33,7 +33,7 @@ namespace C1.LiveLinq.LiveViews
 			get { return _item.GetType().BaseType; }
 		}
 		private ViewRow _row;
-		private PropertyChangedEventHandler _propertyChandedHandler;
+		private PropertyChangedEventHandler _propertyChangedHandler;
 
 		public ViewRow Row
 		{
@@ -47,12 +47,12 @@ namespace C1.LiveLinq.LiveViews
 				// Listener registrations move from the old row to the new one, so each row counts
 				// only the current subscribers.
 				if (_row != null)
-					_row.OwnerView.DecreaseListenerCount(_propertyChandedHandler);
+					_row.OwnerView.DecreaseListenerCount(_propertyChangedHandler);
 
 				_row = value;
 
 				if (_row != null)
-					_row.OwnerView.IncreaseListenerCount(_propertyChandedHandler);
+					_row.OwnerView.IncreaseListenerCount(_propertyChangedHandler);
 			}
 		}
 
@@ -184,14 +184,14 @@ namespace C1.LiveLinq.LiveViews
 			{
 				// Subscribers are counted on the current row right away; the Row setter moves them
 				// when the row changes.
-				_propertyChandedHandler += value;
+				_propertyChangedHandler += value;
 				var row = _item.GetRow();
 				if (row != null)
 					row.OwnerView.IncreaseListenerCount(value);
 			}
 			remove
 			{
-				_propertyChandedHandler -= value;
+				_propertyChangedHandler -= value;
 				var row = _item.GetRow();
 				if (row != null)
 					row.OwnerView.DecreaseListenerCount(value);
@@ -200,7 +200,7 @@ namespace C1.LiveLinq.LiveViews
 
 		public void OnPropertyChanged(string propertyName)
 		{
-			PropertyChangedEventHandler handler = _propertyChandedHandler;
+			PropertyChangedEventHandler handler = _propertyChangedHandler;
 			if (handler != null)
 				handler(_item, new PropertyChangedEventArgs(propertyName));
 		}

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Reflection;
 
 /// <summary>
-/// Unary operator node: Kind10 is unary plus, Kind11 negation, and Kind1 is Not, which is logical
+/// Unary operator node: Plus is unary plus, Minus is negation, and Not is logical
 /// on a bool and bitwise on an integer.
 /// </summary>
 internal class UnaryExpression2 : CompiledPredicate
@@ -21,11 +21,11 @@ internal class UnaryExpression2 : CompiledPredicate
 
     switch (OperatorToken.Type)
     {
-      case ChangeKind.Kind10:
+      case TokenType.Plus:
         return Convert.ToDouble(result);
-      case ChangeKind.Kind11:
+      case TokenType.Minus:
         return -Convert.ToDouble(result);
-      case ChangeKind.Kind1:
+      case TokenType.Not:
         // Not on a non-bool operand flips all bits, so ~0 is -1 and ~-1 is 0; this matches the -1
         // for true convention used by ToNumber.
         return result is bool ? (object)!((bool)result) : ~(global::System.Convert.ToInt32(result));
@@ -57,7 +57,7 @@ internal class BinaryExpression2 : CompiledPredicate
     object result2 = Right.Evaluate();
 
     // operands may be arithmetic, in which case they must be converted to comparable values
-    if (OperatorToken.Type != ChangeKind.Kind12 && OperatorToken.Type != ChangeKind.Kind27)
+    if (OperatorToken.Type != TokenType.Concat && OperatorToken.Type != TokenType.Like)
     {
       var c1 = ExpressionParser.ToNumber(result1);
       var c2 = ExpressionParser.ToNumber(result2);
@@ -71,24 +71,24 @@ internal class BinaryExpression2 : CompiledPredicate
     // apply operator
     switch (OperatorToken.Type)
     {
-      case ChangeKind.Kind2:
+      case TokenType.And:
         // 'And' logic: result1 And result2
         return (int)((double)result1) < 0 && (int)((double)result2) < 0;
-      case ChangeKind.Kind3:
+      case TokenType.Or:
         // 'Or' logic: result1 Or result2
         return (int)((double)result1) < 0 || (int)((double)result2) < 0;
-      case ChangeKind.Kind27:
+      case TokenType.Like:
         // perform 'like' comparison: [operand1] Like operand2
         return ExpressionParser.MatchesLike(result1, result2, ignoreCase);
-      case ChangeKind.Kind4:
-      case ChangeKind.Kind5:
-      case ChangeKind.Kind6:
-      case ChangeKind.Kind7:
-      case ChangeKind.Kind8:
-      case ChangeKind.Kind9:
+      case TokenType.GreaterThan:
+      case TokenType.LessThan:
+      case TokenType.GreaterOrEqual:
+      case TokenType.LessOrEqual:
+      case TokenType.Equal:
+      case TokenType.NotEqual:
         // apply various comparisons: result1 op result2
         return ExpressionParser.EvaluateComparison(OperatorToken.Type, result1, result2, ignoreCase);
-      case ChangeKind.Kind10:
+      case TokenType.Plus:
         // sum: result1 + result2
         // support string concat (assume operator + means concat if operands are strings)
         if (result1 is string || result2 is string)
@@ -101,21 +101,21 @@ internal class BinaryExpression2 : CompiledPredicate
         {
           return ToDouble(result1) + ToDouble(result2);
         }
-      case ChangeKind.Kind11:
+      case TokenType.Minus:
         // difference: result1 - result2
         return ToDouble(result1) - ToDouble(result2);
-      case ChangeKind.Kind12:
+      case TokenType.Concat:
         // concatenate strings
         if (result1 == null) { result1 = string.Empty; }
         if (result2 == null) { result2 = string.Empty; }
         return Convert(result1) + Convert(result2);
-      case ChangeKind.Kind13:
+      case TokenType.Multiply:
         // product: result1 * result2
         return ToDouble(result1) * ToDouble(result2);
-      case ChangeKind.Kind14:
+      case TokenType.Divide:
         // quotient: result1 / result2
         return ToDouble(result1) / ToDouble(result2);
-      case ChangeKind.Kind15:
+      case TokenType.Modulo:
         // modulus: result1 % result2
         return (double)(int)(ToDouble(result1) % ToDouble(result2));
       default:
@@ -223,22 +223,22 @@ internal class CallExpression : CompiledPredicate
   {
     switch (OperatorToken.Type)
     {
-      case ChangeKind.Kind32:
+      case TokenType.Trim:
         return GetString(0).Trim();
-      case ChangeKind.Kind29:
+      case TokenType.Len:
         return GetString(0).Length;
-      case ChangeKind.Kind30:
+      case TokenType.IsNull:
         // IsNull checks only for null; a DBNull argument is returned as it is.
         return GetArgument(0) == null ? GetArgument(1) : GetArgument(0);
-      case ChangeKind.Kind28:
+      case TokenType.Convert:
         // The second argument is a type name resolved with Type.GetType, so types outside the core
         // library need an assembly-qualified name.
         return global::System.Convert.ChangeType(GetArgument(0), global::System.Type.GetType(GetString(1)), CultureInfo.InvariantCulture);
-      case ChangeKind.Kind31:
+      case TokenType.Iif:
         // Any nonzero condition, including -1 for true, picks the second argument; zero picks the
         // third.
         return (GetInt(0) == 0) ? GetArgumentValue(2, false) : GetArgumentValue(1, false);
-      case ChangeKind.Kind33:
+      case TokenType.Substring:
         var str = GetString(0);
         // The start index is one-based, so Substring('abcdef', 2, 3) gives "bcd"; a start past the
         // end gives null.
@@ -313,7 +313,7 @@ internal class InExpression : CallExpression
   {
     var value = operand.Evaluate();
     var valuec = ExpressionParser.ToNumber(value);
-    if (OperatorToken.Type == ChangeKind.Kind26)
+    if (OperatorToken.Type == TokenType.In)
     {
       for (int i = 0; i < ArgumentCount; i++)
       {
@@ -379,7 +379,7 @@ internal class ExpressionParser
     CompiledPredicate retValue = ParseExpression();
 
     // Text left over after a complete expression is a syntax error.
-    if (currentToken.Type != ChangeKind.Kind19)
+    if (currentToken.Type != TokenType.EndOfText)
     {
       CheckSyntax();
     }
@@ -410,7 +410,7 @@ internal class ExpressionParser
     {
       Token token = currentToken;
       GetNextToken();
-      CompiledPredicate right = token.Type == ChangeKind.Kind3 ? ParseCondExpression() : ParseCompareExpression();
+      CompiledPredicate right = token.Type == TokenType.Or ? ParseCondExpression() : ParseCompareExpression();
       left = new BinaryExpression2(token, left, right);
     }
 
@@ -421,10 +421,10 @@ internal class ExpressionParser
   {
     CompiledPredicate left = ParseExprExpression();
 
-    while (currentToken.Kind == MergeMode.Step2 || currentToken.Type == ChangeKind.Kind26 || currentToken.Type == ChangeKind.Kind27)
+    while (currentToken.Kind == MergeMode.Step2 || currentToken.Type == TokenType.In || currentToken.Type == TokenType.Like)
     {
       Token token = currentToken;
-      if (token.Type == ChangeKind.Kind26)
+      if (token.Type == TokenType.In)
       {
         IList<object> values = ParseArgumentList();
         left = new InExpression(this, token, values, left);
@@ -467,13 +467,13 @@ internal class ExpressionParser
   }
   private CompiledPredicate ParseUnaryOpExpression()
   {
-    if (currentToken.Type == ChangeKind.Kind10 || currentToken.Type == ChangeKind.Kind11 || currentToken.Type == ChangeKind.Kind1)
+    if (currentToken.Type == TokenType.Plus || currentToken.Type == TokenType.Minus || currentToken.Type == TokenType.Not)
     {
       Token token = currentToken;
       GetNextToken();
       // Unary minus and plus bind only to one operand, so -2*3 parses as (-2)*3; Not applies to the
       // comparison that follows it.
-      return new UnaryExpression2(token, token.Type == ChangeKind.Kind1 ? ParseCompareExpression() : ParseArithOperand());
+      return new UnaryExpression2(token, token.Type == TokenType.Not ? ParseCompareExpression() : ParseArithOperand());
     }
     return ParseArithOperand();
   }
@@ -524,11 +524,11 @@ internal class ExpressionParser
         break;
       case MergeMode.Step5:
         // A stray closing parenthesis or comma where an operand belongs is rejected here.
-        if (currentToken.Type == ChangeKind.Kind18) ThrowParseError("Unbalanced parenthesis.");
-        if (currentToken.Type != ChangeKind.Kind17) ThrowParseError("Expression expected.");
+        if (currentToken.Type == TokenType.CloseParen) ThrowParseError("Unbalanced parenthesis.");
+        if (currentToken.Type != TokenType.OpenParen) ThrowParseError("Expression expected.");
         GetNextToken();
         e = ParseCondExpression();
-        if (currentToken.Type != ChangeKind.Kind18)
+        if (currentToken.Type != TokenType.CloseParen)
         {
           ThrowParseError("Unbalanced parenthesis.");
         }
@@ -570,7 +570,7 @@ internal class ExpressionParser
     {
       // End of text becomes an end token, which callers use to stop their loops.
       currentToken.Kind = MergeMode.Step5;
-      currentToken.Type = ChangeKind.Kind19;
+      currentToken.Type = TokenType.EndOfText;
       currentToken.Value = null;
       return;
     }
@@ -628,7 +628,7 @@ internal class ExpressionParser
       string text = lex.Substring(lexIdx, i);
       lexIdx += i;
       currentToken.Kind = MergeMode.Step6;
-      currentToken.Type = ChangeKind.Kind21;
+      currentToken.Type = TokenType.NumberLiteral;
       currentToken.Value = global::System.Double.Parse(text, global::System.Globalization.NumberStyles.Any, global::System.Globalization.CultureInfo.InvariantCulture);
     }
     // QUOTED STRING: if it's a quote, look for matching quote
@@ -660,7 +660,7 @@ internal class ExpressionParser
 
       // store token
       currentToken.Kind = MergeMode.Step6;
-      currentToken.Type = ChangeKind.Kind22;
+      currentToken.Type = TokenType.StringLiteral;
       currentToken.Value = text.Replace("''", "\'"); // support doubled quotes as embedded quotes
     }
     // DATE
@@ -686,7 +686,7 @@ internal class ExpressionParser
 
       // store token
       this.currentToken.Kind = MergeMode.Step6;
-      this.currentToken.Type = ChangeKind.Kind23;
+      this.currentToken.Type = TokenType.DateLiteral;
       // Dates between # are parsed in invariant culture, so #01/02/2020# is the second of January.
       this.currentToken.Value = DateTime.Parse(text, CultureInfo.InvariantCulture);
     }
@@ -707,7 +707,7 @@ internal class ExpressionParser
 
       // not a function, must be an object reference
       this.currentToken.Kind = MergeMode.Step8;
-      this.currentToken.Type = ChangeKind.Kind34;
+      this.currentToken.Type = TokenType.Identifier;
       // A name is resolved as soon as it is read; a null result is a syntax error.
       this.currentToken.Value = ResolveIdentifier(rawName);
 
@@ -757,12 +757,12 @@ internal class ExpressionParser
   }
   private IList<object> ParseParametersNames()
   {
-    // Looks ahead one token and restores the position if it is not the Kind16 token that starts a
+    // Looks ahead one token and restores the position if it is not the Dot token that starts a
     // name chain.
     var oldIdx = lexIdx;
     var oldToken = currentToken;
     GetNextToken();
-    if (currentToken.Type != ChangeKind.Kind16)
+    if (currentToken.Type != TokenType.Dot)
     {
       lexIdx = oldIdx;
       currentToken = oldToken;
@@ -770,7 +770,7 @@ internal class ExpressionParser
     }
 
     IList<object> names = new List<object>();
-    while (currentToken.Type == ChangeKind.Kind16)
+    while (currentToken.Type == TokenType.Dot)
     {
       string name = GetIdentifier();
       if (name == null)
@@ -797,7 +797,7 @@ internal class ExpressionParser
     var oldIdx = lexIdx;
     var oldToken = currentToken;
     GetNextToken();
-    if (currentToken.Type != ChangeKind.Kind17)
+    if (currentToken.Type != TokenType.OpenParen)
     {
       lexIdx = oldIdx;
       currentToken = oldToken;
@@ -810,7 +810,7 @@ internal class ExpressionParser
     GetNextToken();
 
     // no args: return parameterless token
-    if (currentToken.Type == ChangeKind.Kind18)
+    if (currentToken.Type == TokenType.CloseParen)
     {
       return null;
     }
@@ -821,12 +821,12 @@ internal class ExpressionParser
     var operand = ParseExpression();
     arguments.Add(operand);
     // Each ParseExpression reads past the comma and then parses one argument.
-    while (currentToken.Type == ChangeKind.Kind20)
+    while (currentToken.Type == TokenType.Comma)
     {
       operand = ParseExpression();
       arguments.Add(operand);
     }
-    if (currentToken.Type != ChangeKind.Kind18)
+    if (currentToken.Type != TokenType.CloseParen)
     {
       CheckSyntax();
     }
@@ -863,24 +863,24 @@ internal class ExpressionParser
 
     return index == 0 && toCompare.Length == operand.Length;
   }
-  internal static bool EvaluateComparison(ChangeKind type, object value1, object value2, bool ignoreCase)
+  internal static bool EvaluateComparison(TokenType type, object value1, object value2, bool ignoreCase)
   {
     var comparer = CompareValues(value1, value2, ignoreCase);
     switch (type)
     {
-      case ChangeKind.Kind4:
+      case TokenType.GreaterThan:
         return comparer > 0;
-      case ChangeKind.Kind5:
+      case TokenType.LessThan:
         return comparer < 0;
-      case ChangeKind.Kind6:
+      case TokenType.GreaterOrEqual:
         return comparer >= 0;
-      case ChangeKind.Kind7:
+      case TokenType.LessOrEqual:
         return comparer <= 0;
-      case ChangeKind.Kind8:
+      case TokenType.Equal:
         return comparer == 0;
-      case ChangeKind.Kind26:
+      case TokenType.In:
         return comparer == 0;
-      case ChangeKind.Kind9:
+      case TokenType.NotEqual:
         return comparer != 0;
     }
     return false;
@@ -984,7 +984,7 @@ internal struct Token
 {
   private static Dictionary<string, Token> jsOperations;
   private static Dictionary<string, Token> jsIdTokens;
-  internal ChangeKind Type;  // token type
+  internal TokenType Type;   // token type
   internal MergeMode Kind;   // token category
   internal object Value;     // token value: string, double or Expression object
   internal int MinArgs;      // minimum parameter array length
@@ -998,7 +998,7 @@ internal struct Token
   /// <param name="kind">The kind.</param>
   /// <param name="minArgs">The minimum parameters.</param>
   /// <param name="maxArgs">The maximum parameters.</param>
-  private Token(object value, ChangeKind type, MergeMode kind, int minArgs, int maxArgs)
+  private Token(object value, TokenType type, MergeMode kind, int minArgs, int maxArgs)
   {
     Type = type;
     Kind = kind;
@@ -1006,7 +1006,7 @@ internal struct Token
     MinArgs = minArgs;
     MaxArgs = maxArgs;
   }
-  private Token(object value, ChangeKind type): this(value, type, MergeMode.Step6, 0, 0)
+  private Token(object value, TokenType type): this(value, type, MergeMode.Step6, 0, 0)
   {
   }
   /// <summary>
@@ -1015,7 +1015,7 @@ internal struct Token
   /// <param name="value">The value.</param>
   /// <param name="type">The type.</param>
   /// <param name="kind">The kind.</param>
-  private Token(object value, ChangeKind type, MergeMode kind): this(value, type, kind, 0, 0)
+  private Token(object value, TokenType type, MergeMode kind): this(value, type, kind, 0, 0)
   {
   }
   /// <summary>
@@ -1025,7 +1025,7 @@ internal struct Token
   /// <param name="type">The type.</param>
   /// <param name="kind">The kind.</param>
   /// <param name="parms">The parms.</param>
-  private Token(object value, ChangeKind type, MergeMode kind, int parms): this(value, type, kind, parms, parms)
+  private Token(object value, TokenType type, MergeMode kind, int parms): this(value, type, kind, parms, parms)
   {
   }
   #region operators
@@ -1039,25 +1039,25 @@ internal struct Token
       // Operator lookup ignores case; every operator key is a symbol.
       jsOperations = new Dictionary<string, Token>(StringComparer.InvariantCultureIgnoreCase);
 
-      AddMnOp("+", ChangeKind.Kind10, MergeMode.Step3);
-      AddMnOp("-", ChangeKind.Kind11, MergeMode.Step3);
-      AddMnOp("(", ChangeKind.Kind17, MergeMode.Step5);
-      AddMnOp(")", ChangeKind.Kind18, MergeMode.Step5);
-      AddMnOp(",", ChangeKind.Kind20, MergeMode.Step5);
-      AddMnOp(".", ChangeKind.Kind16, MergeMode.Step5);
-      AddMnOp("*", ChangeKind.Kind13, MergeMode.Step4);
-      AddMnOp("/", ChangeKind.Kind14, MergeMode.Step4);
-      AddMnOp("%", ChangeKind.Kind15, MergeMode.Step4);
-      AddMnOp("=", ChangeKind.Kind8, MergeMode.Step2);
-      AddMnOp(">", ChangeKind.Kind4, MergeMode.Step2);
-      AddMnOp("<", ChangeKind.Kind5, MergeMode.Step2);
-      AddMnOp("<>", ChangeKind.Kind9, MergeMode.Step2);
-      AddMnOp(">=", ChangeKind.Kind6, MergeMode.Step2);
-      AddMnOp("<=", ChangeKind.Kind7, MergeMode.Step2);
+      AddMnOp("+", TokenType.Plus, MergeMode.Step3);
+      AddMnOp("-", TokenType.Minus, MergeMode.Step3);
+      AddMnOp("(", TokenType.OpenParen, MergeMode.Step5);
+      AddMnOp(")", TokenType.CloseParen, MergeMode.Step5);
+      AddMnOp(",", TokenType.Comma, MergeMode.Step5);
+      AddMnOp(".", TokenType.Dot, MergeMode.Step5);
+      AddMnOp("*", TokenType.Multiply, MergeMode.Step4);
+      AddMnOp("/", TokenType.Divide, MergeMode.Step4);
+      AddMnOp("%", TokenType.Modulo, MergeMode.Step4);
+      AddMnOp("=", TokenType.Equal, MergeMode.Step2);
+      AddMnOp(">", TokenType.GreaterThan, MergeMode.Step2);
+      AddMnOp("<", TokenType.LessThan, MergeMode.Step2);
+      AddMnOp("<>", TokenType.NotEqual, MergeMode.Step2);
+      AddMnOp(">=", TokenType.GreaterOrEqual, MergeMode.Step2);
+      AddMnOp("<=", TokenType.LessOrEqual, MergeMode.Step2);
     }
     return jsOperations;
   }
-  private static void AddMnOp(string val, ChangeKind type, MergeMode kind)
+  private static void AddMnOp(string val, TokenType type, MergeMode kind)
   {
     jsOperations.Add(val, new Token(val, type, kind));
   }
@@ -1069,23 +1069,23 @@ internal struct Token
     {
       jsIdTokens = new Dictionary<string, Token>(StringComparer.OrdinalIgnoreCase);
 
-      AddIfId("And", ChangeKind.Kind2, MergeMode.Step1);
-      AddIfId("Or", ChangeKind.Kind3, MergeMode.Step1);
-      AddIfId("Not", ChangeKind.Kind1, MergeMode.Step1);
-      AddIfId("In", ChangeKind.Kind26, MergeMode.Step1);
-      AddIfId("Like", ChangeKind.Kind27, MergeMode.Step1);
+      AddIfId("And", TokenType.And, MergeMode.Step1);
+      AddIfId("Or", TokenType.Or, MergeMode.Step1);
+      AddIfId("Not", TokenType.Not, MergeMode.Step1);
+      AddIfId("In", TokenType.In, MergeMode.Step1);
+      AddIfId("Like", TokenType.Like, MergeMode.Step1);
 
       // Constants take the default operand kind, Step6, so they parse as literal values.
-      AddConstId("True", new Token(true, ChangeKind.Kind24));
-      AddConstId("False", new Token(false, ChangeKind.Kind24));
-      AddConstId("Null", new Token(null, ChangeKind.Kind25));
+      AddConstId("True", new Token(true, TokenType.BooleanLiteral));
+      AddConstId("False", new Token(false, TokenType.BooleanLiteral));
+      AddConstId("Null", new Token(null, TokenType.NullLiteral));
 
-      AddFunc("Convert", ChangeKind.Kind28, MergeMode.Step7, 2);
-      AddFunc("Len", ChangeKind.Kind29, MergeMode.Step7, 1);
-      AddFullFunc("IsNull", ChangeKind.Kind30, MergeMode.Step7, 1, 2);
-      AddFunc("Iif", ChangeKind.Kind31, MergeMode.Step7, 3);
-      AddFunc("Trim", ChangeKind.Kind32, MergeMode.Step7, 1);
-      AddFunc("Substring", ChangeKind.Kind33, MergeMode.Step7, 3);
+      AddFunc("Convert", TokenType.Convert, MergeMode.Step7, 2);
+      AddFunc("Len", TokenType.Len, MergeMode.Step7, 1);
+      AddFullFunc("IsNull", TokenType.IsNull, MergeMode.Step7, 1, 2);
+      AddFunc("Iif", TokenType.Iif, MergeMode.Step7, 3);
+      AddFunc("Trim", TokenType.Trim, MergeMode.Step7, 1);
+      AddFunc("Substring", TokenType.Substring, MergeMode.Step7, 3);
     }
     return jsIdTokens;
   }
@@ -1094,15 +1094,15 @@ internal struct Token
   {
     jsIdTokens.Add(id, token);
   }
-  private static void AddIfId(string text, ChangeKind type, MergeMode kind)
+  private static void AddIfId(string text, TokenType type, MergeMode kind)
   {
     jsIdTokens.Add(text, new Token(text, type, kind));
   }
-  private static void AddFunc(string text, ChangeKind type, MergeMode kind, int parms)
+  private static void AddFunc(string text, TokenType type, MergeMode kind, int parms)
   {
     jsIdTokens.Add(text, new Token(text, type, kind, parms));
   }
-  private static void AddFullFunc(string text, ChangeKind type, MergeMode kind, int minParms, int maxParms)
+  private static void AddFullFunc(string text, TokenType type, MergeMode kind, int minParms, int maxParms)
   {
     jsIdTokens.Add(text, new Token(text, type, kind, minParms, maxParms));
   }

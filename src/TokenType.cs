@@ -1,0 +1,41 @@
+/// <summary>
+/// Type of a token of the filter expression parser.
+/// </summary>
+internal enum TokenType
+{
+	Not,
+	And,
+	Or,
+	GreaterThan,
+	LessThan,
+	GreaterOrEqual,
+	LessOrEqual,
+	Equal,
+	NotEqual,
+	Plus,
+	Minus,
+	/// <summary>String concatenation; BinaryExpression2 evaluates it, but no operator text is read as it.</summary>
+	Concat,
+	Multiply,
+	Divide,
+	Modulo,
+	Dot,
+	OpenParen,
+	CloseParen,
+	EndOfText,
+	Comma,
+	NumberLiteral,
+	StringLiteral,
+	DateLiteral,
+	BooleanLiteral,
+	NullLiteral,
+	In,
+	Like,
+	Convert,
+	Len,
+	IsNull,
+	Iif,
+	Trim,
+	Substring,
+	Identifier,
+}

@@ -44,8 +44,8 @@ internal class CompiledPredicate
 
 	public virtual object Evaluate ()
 	{
-		// Only a reduced Step6 node carries a constant value.
-		if (Node.Kind != MergeMode.Step6)
+		// Only a reduced Literal node carries a constant value.
+		if (Node.Kind != TokenCategory.Literal)
 			throw new ArgumentException ("Bad expression.");
 		return Node.Value;
 	}

@@ -406,7 +406,7 @@ internal class ExpressionParser
 
     // And binds tighter than Or: the right side of an Or is a whole And chain, so "a Or b And c"
     // groups as "a Or (b And c)".
-    while (currentToken.Kind == MergeMode.Step1)
+    while (currentToken.Kind == TokenCategory.Logical)
     {
       Token token = currentToken;
       GetNextToken();
@@ -421,7 +421,7 @@ internal class ExpressionParser
   {
     CompiledPredicate left = ParseExprExpression();
 
-    while (currentToken.Kind == MergeMode.Step2 || currentToken.Type == TokenType.In || currentToken.Type == TokenType.Like)
+    while (currentToken.Kind == TokenCategory.Comparison || currentToken.Type == TokenType.In || currentToken.Type == TokenType.Like)
     {
       Token token = currentToken;
       if (token.Type == TokenType.In)
@@ -441,7 +441,7 @@ internal class ExpressionParser
   private CompiledPredicate ParseExprExpression() //parses + and - operation
   {
     CompiledPredicate left = ParseArithExpression();
-    while (currentToken.Kind == MergeMode.Step3)
+    while (currentToken.Kind == TokenCategory.Additive)
     {
       Token token = currentToken;
       GetNextToken();
@@ -455,7 +455,7 @@ internal class ExpressionParser
   {
     CompiledPredicate left = ParseUnaryOpExpression();
 
-    while (currentToken.Kind == MergeMode.Step4)
+    while (currentToken.Kind == TokenCategory.Multiplicative)
     {
       Token token = currentToken;
       GetNextToken();
@@ -486,10 +486,10 @@ internal class ExpressionParser
 
     switch (currentToken.Kind)
     {
-      case MergeMode.Step6:
+      case TokenCategory.Literal:
         e = new CompiledPredicate(currentToken);
         break;
-      case MergeMode.Step7:
+      case TokenCategory.Function:
         t = currentToken;
         args = ParseArgumentList();
         int ac = args == null ? 0 : args.Count;
@@ -506,7 +506,7 @@ internal class ExpressionParser
         }
         e = new CallExpression(t, args); // var. length function
         break;
-      case MergeMode.Step8:
+      case TokenCategory.Identifier:
         t = currentToken;
         args = ParseParametersNames();
         // An identifier can take a dotted chain of names or an argument list; the argument list is
@@ -522,7 +522,7 @@ internal class ExpressionParser
         }
         e = new IdentifierExpression(this, t, args);
         break;
-      case MergeMode.Step5:
+      case TokenCategory.Punctuation:
         // A stray closing parenthesis or comma where an operand belongs is rejected here.
         if (currentToken.Type == TokenType.CloseParen) ThrowParseError("Unbalanced parenthesis.");
         if (currentToken.Type != TokenType.OpenParen) ThrowParseError("Expression expected.");
@@ -569,7 +569,7 @@ internal class ExpressionParser
     if (lexIdx >= lexLen)
     {
       // End of text becomes an end token, which callers use to stop their loops.
-      currentToken.Kind = MergeMode.Step5;
+      currentToken.Kind = TokenCategory.Punctuation;
       currentToken.Type = TokenType.EndOfText;
       currentToken.Value = null;
       return;
@@ -627,7 +627,7 @@ internal class ExpressionParser
       }
       string text = lex.Substring(lexIdx, i);
       lexIdx += i;
-      currentToken.Kind = MergeMode.Step6;
+      currentToken.Kind = TokenCategory.Literal;
       currentToken.Type = TokenType.NumberLiteral;
       currentToken.Value = global::System.Double.Parse(text, global::System.Globalization.NumberStyles.Any, global::System.Globalization.CultureInfo.InvariantCulture);
     }
@@ -659,7 +659,7 @@ internal class ExpressionParser
       lexIdx = lexIdx + i + 1;
 
       // store token
-      currentToken.Kind = MergeMode.Step6;
+      currentToken.Kind = TokenCategory.Literal;
       currentToken.Type = TokenType.StringLiteral;
       currentToken.Value = text.Replace("''", "\'"); // support doubled quotes as embedded quotes
     }
@@ -685,7 +685,7 @@ internal class ExpressionParser
       lexIdx = lexIdx + i + 1;
 
       // store token
-      this.currentToken.Kind = MergeMode.Step6;
+      this.currentToken.Kind = TokenCategory.Literal;
       this.currentToken.Type = TokenType.DateLiteral;
       // Dates between # are parsed in invariant culture, so #01/02/2020# is the second of January.
       this.currentToken.Value = DateTime.Parse(text, CultureInfo.InvariantCulture);
@@ -706,7 +706,7 @@ internal class ExpressionParser
       }
 
       // not a function, must be an object reference
-      this.currentToken.Kind = MergeMode.Step8;
+      this.currentToken.Kind = TokenCategory.Identifier;
       this.currentToken.Type = TokenType.Identifier;
       // A name is resolved as soon as it is read; a null result is a syntax error.
       this.currentToken.Value = ResolveIdentifier(rawName);
@@ -985,7 +985,7 @@ internal struct Token
   private static Dictionary<string, Token> jsOperations;
   private static Dictionary<string, Token> jsIdTokens;
   internal TokenType Type;   // token type
-  internal MergeMode Kind;   // token category
+  internal TokenCategory Kind; // token category
   internal object Value;     // token value: string, double or Expression object
   internal int MinArgs;      // minimum parameter array length
   internal int MaxArgs;      // maximum parameter array length
@@ -998,7 +998,7 @@ internal struct Token
   /// <param name="kind">The kind.</param>
   /// <param name="minArgs">The minimum parameters.</param>
   /// <param name="maxArgs">The maximum parameters.</param>
-  private Token(object value, TokenType type, MergeMode kind, int minArgs, int maxArgs)
+  private Token(object value, TokenType type, TokenCategory kind, int minArgs, int maxArgs)
   {
     Type = type;
     Kind = kind;
@@ -1006,7 +1006,7 @@ internal struct Token
     MinArgs = minArgs;
     MaxArgs = maxArgs;
   }
-  private Token(object value, TokenType type): this(value, type, MergeMode.Step6, 0, 0)
+  private Token(object value, TokenType type): this(value, type, TokenCategory.Literal, 0, 0)
   {
   }
   /// <summary>
@@ -1015,7 +1015,7 @@ internal struct Token
   /// <param name="value">The value.</param>
   /// <param name="type">The type.</param>
   /// <param name="kind">The kind.</param>
-  private Token(object value, TokenType type, MergeMode kind): this(value, type, kind, 0, 0)
+  private Token(object value, TokenType type, TokenCategory kind): this(value, type, kind, 0, 0)
   {
   }
   /// <summary>
@@ -1025,7 +1025,7 @@ internal struct Token
   /// <param name="type">The type.</param>
   /// <param name="kind">The kind.</param>
   /// <param name="parms">The parms.</param>
-  private Token(object value, TokenType type, MergeMode kind, int parms): this(value, type, kind, parms, parms)
+  private Token(object value, TokenType type, TokenCategory kind, int parms): this(value, type, kind, parms, parms)
   {
   }
   #region operators
@@ -1039,25 +1039,25 @@ internal struct Token
       // Operator lookup ignores case; every operator key is a symbol.
       jsOperations = new Dictionary<string, Token>(StringComparer.InvariantCultureIgnoreCase);
 
-      AddMnOp("+", TokenType.Plus, MergeMode.Step3);
-      AddMnOp("-", TokenType.Minus, MergeMode.Step3);
-      AddMnOp("(", TokenType.OpenParen, MergeMode.Step5);
-      AddMnOp(")", TokenType.CloseParen, MergeMode.Step5);
-      AddMnOp(",", TokenType.Comma, MergeMode.Step5);
-      AddMnOp(".", TokenType.Dot, MergeMode.Step5);
-      AddMnOp("*", TokenType.Multiply, MergeMode.Step4);
-      AddMnOp("/", TokenType.Divide, MergeMode.Step4);
-      AddMnOp("%", TokenType.Modulo, MergeMode.Step4);
-      AddMnOp("=", TokenType.Equal, MergeMode.Step2);
-      AddMnOp(">", TokenType.GreaterThan, MergeMode.Step2);
-      AddMnOp("<", TokenType.LessThan, MergeMode.Step2);
-      AddMnOp("<>", TokenType.NotEqual, MergeMode.Step2);
-      AddMnOp(">=", TokenType.GreaterOrEqual, MergeMode.Step2);
-      AddMnOp("<=", TokenType.LessOrEqual, MergeMode.Step2);
+      AddMnOp("+", TokenType.Plus, TokenCategory.Additive);
+      AddMnOp("-", TokenType.Minus, TokenCategory.Additive);
+      AddMnOp("(", TokenType.OpenParen, TokenCategory.Punctuation);
+      AddMnOp(")", TokenType.CloseParen, TokenCategory.Punctuation);
+      AddMnOp(",", TokenType.Comma, TokenCategory.Punctuation);
+      AddMnOp(".", TokenType.Dot, TokenCategory.Punctuation);
+      AddMnOp("*", TokenType.Multiply, TokenCategory.Multiplicative);
+      AddMnOp("/", TokenType.Divide, TokenCategory.Multiplicative);
+      AddMnOp("%", TokenType.Modulo, TokenCategory.Multiplicative);
+      AddMnOp("=", TokenType.Equal, TokenCategory.Comparison);
+      AddMnOp(">", TokenType.GreaterThan, TokenCategory.Comparison);
+      AddMnOp("<", TokenType.LessThan, TokenCategory.Comparison);
+      AddMnOp("<>", TokenType.NotEqual, TokenCategory.Comparison);
+      AddMnOp(">=", TokenType.GreaterOrEqual, TokenCategory.Comparison);
+      AddMnOp("<=", TokenType.LessOrEqual, TokenCategory.Comparison);
     }
     return jsOperations;
   }
-  private static void AddMnOp(string val, TokenType type, MergeMode kind)
+  private static void AddMnOp(string val, TokenType type, TokenCategory kind)
   {
     jsOperations.Add(val, new Token(val, type, kind));
   }
@@ -1069,23 +1069,23 @@ internal struct Token
     {
       jsIdTokens = new Dictionary<string, Token>(StringComparer.OrdinalIgnoreCase);
 
-      AddIfId("And", TokenType.And, MergeMode.Step1);
-      AddIfId("Or", TokenType.Or, MergeMode.Step1);
-      AddIfId("Not", TokenType.Not, MergeMode.Step1);
-      AddIfId("In", TokenType.In, MergeMode.Step1);
-      AddIfId("Like", TokenType.Like, MergeMode.Step1);
+      AddIfId("And", TokenType.And, TokenCategory.Logical);
+      AddIfId("Or", TokenType.Or, TokenCategory.Logical);
+      AddIfId("Not", TokenType.Not, TokenCategory.Logical);
+      AddIfId("In", TokenType.In, TokenCategory.Logical);
+      AddIfId("Like", TokenType.Like, TokenCategory.Logical);
 
-      // Constants take the default operand kind, Step6, so they parse as literal values.
+      // Constants take the default operand category, Literal, so they parse as literal values.
       AddConstId("True", new Token(true, TokenType.BooleanLiteral));
       AddConstId("False", new Token(false, TokenType.BooleanLiteral));
       AddConstId("Null", new Token(null, TokenType.NullLiteral));
 
-      AddFunc("Convert", TokenType.Convert, MergeMode.Step7, 2);
-      AddFunc("Len", TokenType.Len, MergeMode.Step7, 1);
-      AddFullFunc("IsNull", TokenType.IsNull, MergeMode.Step7, 1, 2);
-      AddFunc("Iif", TokenType.Iif, MergeMode.Step7, 3);
-      AddFunc("Trim", TokenType.Trim, MergeMode.Step7, 1);
-      AddFunc("Substring", TokenType.Substring, MergeMode.Step7, 3);
+      AddFunc("Convert", TokenType.Convert, TokenCategory.Function, 2);
+      AddFunc("Len", TokenType.Len, TokenCategory.Function, 1);
+      AddFullFunc("IsNull", TokenType.IsNull, TokenCategory.Function, 1, 2);
+      AddFunc("Iif", TokenType.Iif, TokenCategory.Function, 3);
+      AddFunc("Trim", TokenType.Trim, TokenCategory.Function, 1);
+      AddFunc("Substring", TokenType.Substring, TokenCategory.Function, 3);
     }
     return jsIdTokens;
   }
@@ -1094,15 +1094,15 @@ internal struct Token
   {
     jsIdTokens.Add(id, token);
   }
-  private static void AddIfId(string text, TokenType type, MergeMode kind)
+  private static void AddIfId(string text, TokenType type, TokenCategory kind)
   {
     jsIdTokens.Add(text, new Token(text, type, kind));
   }
-  private static void AddFunc(string text, TokenType type, MergeMode kind, int parms)
+  private static void AddFunc(string text, TokenType type, TokenCategory kind, int parms)
   {
     jsIdTokens.Add(text, new Token(text, type, kind, parms));
   }
-  private static void AddFullFunc(string text, TokenType type, MergeMode kind, int minParms, int maxParms)
+  private static void AddFullFunc(string text, TokenType type, TokenCategory kind, int minParms, int maxParms)
   {
     jsIdTokens.Add(text, new Token(text, type, kind, minParms, maxParms));
   }

@@ -1039,25 +1039,25 @@ internal struct Token
       // Operator lookup ignores case; every operator key is a symbol.
       jsOperations = new Dictionary<string, Token>(StringComparer.InvariantCultureIgnoreCase);
 
-      AddMnOp("+", TokenType.Plus, TokenCategory.Additive);
-      AddMnOp("-", TokenType.Minus, TokenCategory.Additive);
-      AddMnOp("(", TokenType.OpenParen, TokenCategory.Punctuation);
-      AddMnOp(")", TokenType.CloseParen, TokenCategory.Punctuation);
-      AddMnOp(",", TokenType.Comma, TokenCategory.Punctuation);
-      AddMnOp(".", TokenType.Dot, TokenCategory.Punctuation);
-      AddMnOp("*", TokenType.Multiply, TokenCategory.Multiplicative);
-      AddMnOp("/", TokenType.Divide, TokenCategory.Multiplicative);
-      AddMnOp("%", TokenType.Modulo, TokenCategory.Multiplicative);
-      AddMnOp("=", TokenType.Equal, TokenCategory.Comparison);
-      AddMnOp(">", TokenType.GreaterThan, TokenCategory.Comparison);
-      AddMnOp("<", TokenType.LessThan, TokenCategory.Comparison);
-      AddMnOp("<>", TokenType.NotEqual, TokenCategory.Comparison);
-      AddMnOp(">=", TokenType.GreaterOrEqual, TokenCategory.Comparison);
-      AddMnOp("<=", TokenType.LessOrEqual, TokenCategory.Comparison);
+      AddOperator("+", TokenType.Plus, TokenCategory.Additive);
+      AddOperator("-", TokenType.Minus, TokenCategory.Additive);
+      AddOperator("(", TokenType.OpenParen, TokenCategory.Punctuation);
+      AddOperator(")", TokenType.CloseParen, TokenCategory.Punctuation);
+      AddOperator(",", TokenType.Comma, TokenCategory.Punctuation);
+      AddOperator(".", TokenType.Dot, TokenCategory.Punctuation);
+      AddOperator("*", TokenType.Multiply, TokenCategory.Multiplicative);
+      AddOperator("/", TokenType.Divide, TokenCategory.Multiplicative);
+      AddOperator("%", TokenType.Modulo, TokenCategory.Multiplicative);
+      AddOperator("=", TokenType.Equal, TokenCategory.Comparison);
+      AddOperator(">", TokenType.GreaterThan, TokenCategory.Comparison);
+      AddOperator("<", TokenType.LessThan, TokenCategory.Comparison);
+      AddOperator("<>", TokenType.NotEqual, TokenCategory.Comparison);
+      AddOperator(">=", TokenType.GreaterOrEqual, TokenCategory.Comparison);
+      AddOperator("<=", TokenType.LessOrEqual, TokenCategory.Comparison);
     }
     return jsOperations;
   }
-  private static void AddMnOp(string val, TokenType type, TokenCategory kind)
+  private static void AddOperator(string val, TokenType type, TokenCategory kind)
   {
     jsOperations.Add(val, new Token(val, type, kind));
   }

@@ -1069,11 +1069,11 @@ internal struct Token
     {
       jsIdTokens = new Dictionary<string, Token>(StringComparer.OrdinalIgnoreCase);
 
-      AddIfId("And", TokenType.And, TokenCategory.Logical);
-      AddIfId("Or", TokenType.Or, TokenCategory.Logical);
-      AddIfId("Not", TokenType.Not, TokenCategory.Logical);
-      AddIfId("In", TokenType.In, TokenCategory.Logical);
-      AddIfId("Like", TokenType.Like, TokenCategory.Logical);
+      AddKeywordOperator("And", TokenType.And, TokenCategory.Logical);
+      AddKeywordOperator("Or", TokenType.Or, TokenCategory.Logical);
+      AddKeywordOperator("Not", TokenType.Not, TokenCategory.Logical);
+      AddKeywordOperator("In", TokenType.In, TokenCategory.Logical);
+      AddKeywordOperator("Like", TokenType.Like, TokenCategory.Logical);
 
       // Constants take the default operand category, Literal, so they parse as literal values.
       AddConstId("True", new Token(true, TokenType.BooleanLiteral));
@@ -1094,7 +1094,7 @@ internal struct Token
   {
     jsIdTokens.Add(id, token);
   }
-  private static void AddIfId(string text, TokenType type, TokenCategory kind)
+  private static void AddKeywordOperator(string text, TokenType type, TokenCategory kind)
   {
     jsIdTokens.Add(text, new Token(text, type, kind));
   }

@@ -413,7 +413,7 @@ internal abstract class GroupJoinView<TOuter, TInner, TKey, TResult> :
             new IdentityGroupView<TInner, TKey, TInner>(this, key);
         result.EnsureInitialized(false);
         foreach (var i in inners)
-            result.ApplyRemove(i, false);
+            result.ApplyAdd(i, false);
         return result;
     }
 
@@ -466,9 +466,9 @@ internal abstract class GroupJoinView<TOuter, TInner, TKey, TResult> :
         ForEachRowWithKey(key, (row, index) =>
         {
             Trace.WriteLineIf(traceEnabled, "Added to group {0}", row.Value); 
-            // ApplyRemove is what adds the new inner row to this group here; the same call builds
-            // groups in CreateGroup, so the group treats it as an insertion.
-            row.group.ApplyRemove(newRow, true);
+            // ApplyAdd adds the new inner row to this group, the same call that builds groups in
+            // CreateGroup.
+            row.group.ApplyAdd(newRow, true);
             NotifyRowChanged(row, index);
             Trace.WriteLineIf(traceEnabled, "Inner count: " + row.group.Count);
             Trace.WriteLineIf(traceEnabled, "row result: {0}", row.Item);
@@ -536,7 +536,7 @@ internal abstract class GroupJoinView<TOuter, TInner, TKey, TResult> :
         // update the other rows, too.
         ForEachRowWithKey(newKey, (row, index) =>
         {
-            row.group.ApplyRemove(changedRow, true);
+            row.group.ApplyAdd(changedRow, true);
             NotifyRowChanged(row, index);
         });
     }

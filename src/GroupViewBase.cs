@@ -283,7 +283,7 @@ internal abstract class GroupViewBase<TSource, TGroupKey, TItem, TRow> : ViewImp
 	/// Adds a row to this group. A group already marked loaded cannot take rows and throws, naming
 	/// the key.
 	/// </summary>
-	public void ApplyRemove(ViewRow<TSource> detailRow, bool raiseEvents)
+	public void ApplyAdd(ViewRow<TSource> detailRow, bool raiseEvents)
 	{
 		if (IsLoaded)
 			throw new InvalidOperationException(StringExtensions.InvariantFormat(EMLiveViews.GroupingView_GroupIsRemoving, Key));

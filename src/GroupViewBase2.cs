@@ -333,7 +333,7 @@ internal abstract class GroupViewBase2<TSource, TKey, TElement> : UnaryView<TSou
 		IGroupRowView<TSource, TKey, TElement> groupView;
 		var wrapper = CreateGroup(key, out groupView);
 		foreach (ViewRow<TSource> elem in sources)
-			groupView.ApplyRemove(elem, true);
+			groupView.ApplyAdd(elem, true);
 		return wrapper;
 
 	}
@@ -383,7 +383,7 @@ internal abstract class GroupViewBase2<TSource, TKey, TElement> : UnaryView<TSou
 		{
 			throw new InvalidOperationException(EMLiveViews.LiveViews_DuplicatesNotSupported.InvariantFormat(element));
 		}
-		row.Impl.ApplyRemove(element, true);
+		row.Impl.ApplyAdd(element, true);
 
 		OnChanged(row, RowChangeType.Modify, ordinal);
 	}

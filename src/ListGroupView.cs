@@ -70,7 +70,7 @@ internal sealed class ListGroupView<TSource, TGroupKey, TItem> : GroupViewBase2<
 			GroupRow<TSource, TGroupKey, TItem> group = GetRow(key, true, false);
 			// Events are raised only when not suspended; suspended groups get one Refresh
 			// afterwards instead.
-			group.Impl.ApplyRemove(sourceRow, SuspendCount == 0);
+			group.Impl.ApplyAdd(sourceRow, SuspendCount == 0);
 			RowGroupMap.Add(sourceRow, group);
 		}
 

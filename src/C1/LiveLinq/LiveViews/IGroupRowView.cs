@@ -17,7 +17,7 @@ namespace C1.LiveLinq.LiveViews
 		ViewRow<TSource> FindRow(ViewRow<TItem> row);
 		bool ContainsRow(ViewRow<TSource> row);
 		/// <summary>Adds the source row to the group.</summary>
-		void ApplyRemove(ViewRow<TSource> row, bool raiseEvents);
+		void ApplyAdd(ViewRow<TSource> row, bool raiseEvents);
 		/// <summary>Takes the source row out of the group; false when it is not there.</summary>
 		bool ApplyModify(ViewRow<TSource> row, TSource newItem);
 		void ApplyInsert(ViewRow<TSource> row, bool silent, TSource originalItem);

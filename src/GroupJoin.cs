@@ -511,11 +511,10 @@ internal abstract class GroupJoinView<TOuter, TInner, TKey, TResult> :
             visitOldRows((row, index) =>
             {
                 // ApplyInsert refreshes the changed row inside the group of the old key. When the
-                // key changed, ApplyModify then takes the row out of that group, since here it is
-                // the call used to drop an inner row from a group.
+                // key changed, ApplyRemove then takes the row out of that group.
                 row.group.ApplyInsert(changedRow, itemReplaced, oldItem);
                 if (keyIsChanged)
-                    row.group.ApplyModify(changedRow, oldItem);
+                    row.group.ApplyRemove(changedRow, oldItem);
                 NotifyRowChanged(row, index);
             });
         }
@@ -571,7 +570,7 @@ internal abstract class GroupJoinView<TOuter, TInner, TKey, TResult> :
         {
             // Every group for the key must hold the removed row; if it does not, the view is out
             // of sync and the operation fails.
-            if (!row.group.ApplyModify(outOfUniverse, innerItem))
+            if (!row.group.ApplyRemove(outOfUniverse, innerItem))
                 throw ExceptionHelper.CreateItemNotAddedException(outOfUniverse);
             NotifyRowChanged(row, index);
         });

@@ -295,7 +295,7 @@ internal abstract class GroupViewBase<TSource, TGroupKey, TItem, TRow> : ViewImp
 	/// Returns false when the source row is not in this group; otherwise the base version drops the
 	/// row at that position.
 	/// </summary>
-	public bool ApplyModify(ViewRow<TSource> detailRow, TSource newItem)
+	public bool ApplyRemove(ViewRow<TSource> detailRow, TSource newItem)
 	{
 		int ordinal = IndexOf(detailRow);
 

@@ -411,7 +411,7 @@ internal abstract class GroupViewBase2<TSource, TKey, TElement> : UnaryView<TSou
 		ResolveOrdinal(group, ref groupOrdinal);
 
 		// The map entry is removed and a notice raised only when the group actually held the row.
-		bool result = groupElem.ApplyModify(row, validationSource);
+		bool result = groupElem.ApplyRemove(row, validationSource);
 		if (result)
 		{
 			RowGroupMap.Remove(row);

@@ -19,7 +19,7 @@ namespace C1.LiveLinq.LiveViews
 		/// <summary>Adds the source row to the group.</summary>
 		void ApplyAdd(ViewRow<TSource> row, bool raiseEvents);
 		/// <summary>Takes the source row out of the group; false when it is not there.</summary>
-		bool ApplyModify(ViewRow<TSource> row, TSource newItem);
+		bool ApplyRemove(ViewRow<TSource> row, TSource newItem);
 		void ApplyInsert(ViewRow<TSource> row, bool silent, TSource originalItem);
 		void Reset();
 		void Refresh();

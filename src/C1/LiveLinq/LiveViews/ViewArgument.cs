@@ -114,7 +114,7 @@ namespace C1.LiveLinq.LiveViews
       // requested path.
       var pathWithValue = path.AddFirst(TypeInfo.GetProperties<ViewRow<T>>()["Value"]);
       var l = propertyChangeListeners[path] =
-        new ForwardingPropertyChangeListener<ViewRow>(new je(pathWithValue, 2, true));
+        new ForwardingPropertyChangeListener<ViewRow>(new PropertyPathListener(pathWithValue, 2, true));
       l.PropertyChanged += (s, e) =>
       {
         // Handling is posted to the trampoline instead of run inline. The view is maintained first

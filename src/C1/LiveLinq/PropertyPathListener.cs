@@ -11,14 +11,14 @@ namespace C1.LiveLinq
     /// it is replaced, and a change is reported (with the row as sender) when it happens at the
     /// given depth or deeper.
     /// </summary>
-    internal sealed class je : PropertyChangeListener<ViewRow>
+    internal sealed class PropertyPathListener : PropertyChangeListener<ViewRow>
     {
         private readonly PropertyPath _path;
         private readonly int _firstReportedDepth;
         private readonly bool _allPropertiesOfEnd;
         private readonly Dictionary<ViewRow, Chain> _chains = new Dictionary<ViewRow, Chain>();
 
-        internal je(PropertyPath path, int firstReportedDepth, bool allPropertiesOfEnd)
+        internal PropertyPathListener(PropertyPath path, int firstReportedDepth, bool allPropertiesOfEnd)
         {
             _path = path;
             _firstReportedDepth = firstReportedDepth;
@@ -59,12 +59,12 @@ namespace C1.LiveLinq
         /// <summary>The objects on the path of one row, object i being reached by the first i steps.</summary>
         private sealed class Chain
         {
-            private readonly je _owner;
+            private readonly PropertyPathListener _owner;
             private readonly ViewRow _row;
             private readonly object[] _objects;
             private readonly PropertyChangedEventHandler[] _handlers;
 
-            internal Chain(je owner, ViewRow row)
+            internal Chain(PropertyPathListener owner, ViewRow row)
             {
                 _owner = owner;
                 _row = row;

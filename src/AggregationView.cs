@@ -281,9 +281,9 @@ internal abstract class AggregationCoreBase<TSource, TKey, TState, TValue> : Agg
 	{
 		var key = valueSelector.Invoke(item.Item);
 		// When the key is the item itself and a reference type, the stored key is passed through
-		// g.a before mapping.
+		// ShallowCopy.Of before mapping.
 		if (typeof(TKey) == typeof(TSource) && !typeof(TSource).IsValueType)
-			key = g.a<TKey>(key);
+			key = ShallowCopy.Of<TKey>(key);
 		// Dictionary.Add throws ArgumentException on a duplicate row; AddRow turns that into a
 		// duplicates-not-supported error.
 		rowValues.Add(item, key);

@@ -233,7 +233,7 @@ internal class GroupByOperator<TSource, TKey, TElement> : SourcedQuery<IGrouping
   {
     Argument.NotNull(other, "other");
     _keyComponents = new ReadOnlyCollection<KeyComponent>(
-      other._keyComponents.Select(k => global::g.a<KeyComponent>(k)).ToArray());
+      other._keyComponents.Select(k => global::ShallowCopy.Of<KeyComponent>(k)).ToArray());
     foreach (var component in _keyComponents)
       component.Owner = this;
     _sourceKey = other._sourceKey;

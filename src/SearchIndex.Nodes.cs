@@ -354,7 +354,7 @@ internal partial class SearchIndex<T>
                     // runs at enumeration time rather than when Subindex is called.
                     return IndexScanExtensions.CreateLazyScanner<T, TKey2>(() =>
                         {
-                            if (((Subindex<T>)definition).a)
+                            if (((Subindex<T>)definition).IsDead)
                                 throw new InvalidOperationException(
                                     EMIndexing.RBIndex_SubindexIsDead.InvariantFormat(definition.Selector));
 

@@ -29,7 +29,7 @@ namespace C1.LiveLinq.Indexing
         /// <summary>
         /// True when this subindex is dead: it no longer stands in its parent's subindexes.
         /// </summary>
-        internal bool a
+        internal bool IsDead
         {
             get { return this.HasNoParent || !this.Parent.Subindexes.subindexes.Contains(this); }
         }

@@ -100,9 +100,9 @@ internal partial class SearchIndex<T>
 
 			TKey key = EvaluateKey(item);
 
-			// On a non-unique index an unchanged key leaves the item where it is and returns null.
-			// A unique index always removes and reinserts the item.
-			if (!definition2.IsUnique && Comparer.Compare(lastKey, key) == 0)
+			// On an index without subindexes an unchanged key leaves the item where it is and returns
+			// null. An index that defines subindexes always removes and reinserts the item.
+			if (!definition2.DefinesSubindexes && Comparer.Compare(lastKey, key) == 0)
 				return null;
 
 			if (!RemoveFromTree(item, lastKey))

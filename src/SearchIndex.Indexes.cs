@@ -351,7 +351,7 @@ internal partial class SearchIndex<T>
 			return this.Tree.GroupJoin<T2, TResult>(outer, outerKeySelector, join);
 		}
 		
-		bool SearchIndex<T>.IKeyedIndex<TKey>.IsUnique
+		bool SearchIndex<T>.IKeyedIndex<TKey>.DefinesSubindexes
 		{
 			get
 			{
@@ -458,7 +458,7 @@ internal partial class SearchIndex<T>
 			}
 		}
 		
-		bool SearchIndex<T>.IKeyedIndex<TKey>.IsUnique
+		bool SearchIndex<T>.IKeyedIndex<TKey>.DefinesSubindexes
 		{
 			get
 			{
@@ -671,7 +671,7 @@ internal partial class SearchIndex<T>
 			get;
 		}
 		
-		bool IsUnique
+		bool DefinesSubindexes
 		{
 			get;
 		}

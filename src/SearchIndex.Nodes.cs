@@ -186,9 +186,9 @@ internal partial class SearchIndex<T>
                 // node as its context.
                 nodeGroup = new NodeGroup(this, index);
                 var definition = index.definition2;
-                // Subindex trees are built eagerly only for unique indexes; otherwise
+                // Subindex trees are built eagerly only when the index defines subindexes; otherwise
                 // SubindexNodes stays null until AttachSubindex adds one.
-                if (definition.IsUnique)
+                if (definition.DefinesSubindexes)
                 {
                     SubindexNodes = new List<IIndexMarker>(definition.Subindexes.Count);
                     foreach (ISubindexLink link in definition.Subindexes)

@@ -510,9 +510,9 @@ internal abstract class GroupJoinView<TOuter, TInner, TKey, TResult> :
         {
             visitOldRows((row, index) =>
             {
-                // ApplyInsert refreshes the changed row inside the group of the old key. When the
+                // ApplyModify refreshes the changed row inside the group of the old key. When the
                 // key changed, ApplyRemove then takes the row out of that group.
-                row.group.ApplyInsert(changedRow, itemReplaced, oldItem);
+                row.group.ApplyModify(changedRow, itemReplaced, oldItem);
                 if (keyIsChanged)
                     row.group.ApplyRemove(changedRow, oldItem);
                 NotifyRowChanged(row, index);

@@ -58,7 +58,7 @@ internal sealed class GroupRowsView<TSource, TGroupKey, TItem> : GroupViewBase<T
 	/// The row must already be in the group. The transformation's Owner is set only for the
 	/// duration of the update and is cleared even if the update throws.
 	/// </summary>
-	public override void ApplyInsert(ViewRow<TSource> row, bool silent, TSource originalItem)
+	public override void ApplyModify(ViewRow<TSource> row, bool silent, TSource originalItem)
 	{
 		int ordinal = IndexOf(row);
 		if (ordinal == -1)

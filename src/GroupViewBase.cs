@@ -30,7 +30,7 @@ internal abstract class GroupViewBase<TSource, TGroupKey, TItem, TRow> : ViewImp
 
 	public abstract int IndexOf(ViewRow<TSource> row);
 
-	public abstract void ApplyInsert(ViewRow<TSource> row, bool silent, TSource originalItem);
+	public abstract void ApplyModify(ViewRow<TSource> row, bool silent, TSource originalItem);
 
 	protected abstract TItem CreateNewRow();
 

@@ -261,7 +261,7 @@ internal abstract class GroupViewBase2<TSource, TKey, TElement> : UnaryView<TSou
 						var elemNewGroup = FindGroupRow(change.Row, out elemOrdinal);
 
 						var alternativeItem = change.Type == RowChangeType.Replace ? change.AlternativeItem : default(TSource);
-						elemNewGroup.Impl.ApplyInsert(change.Row, change.Type == RowChangeType.Replace, alternativeItem);
+						elemNewGroup.Impl.ApplyModify(change.Row, change.Type == RowChangeType.Replace, alternativeItem);
 
 						// Same group, or a deleted row or group: only a Modify notice is raised
 						// and membership stays as it is.

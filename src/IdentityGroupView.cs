@@ -31,7 +31,7 @@ internal class IdentityGroupView<TSource, TKey, TElement> : GroupViewBase<TSourc
 		return rows.IndexOf((object)row as ViewRow<TElement>);
 	}
 
-	public override void ApplyInsert(ViewRow<TSource> row, bool isReplace, TSource replacedItem)
+	public override void ApplyModify(ViewRow<TSource> row, bool isReplace, TSource replacedItem)
 	{
 		var elementRow = (object)row as ViewRow<TElement>;
 		TElement alternativeItem = isReplace ? (TElement)(object)replacedItem : default(TElement);

@@ -20,7 +20,7 @@ namespace C1.LiveLinq.LiveViews
 		void ApplyAdd(ViewRow<TSource> row, bool raiseEvents);
 		/// <summary>Takes the source row out of the group; false when it is not there.</summary>
 		bool ApplyRemove(ViewRow<TSource> row, TSource newItem);
-		void ApplyInsert(ViewRow<TSource> row, bool silent, TSource originalItem);
+		void ApplyModify(ViewRow<TSource> row, bool silent, TSource originalItem);
 		void Reset();
 		void Refresh();
 	}

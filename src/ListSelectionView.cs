@@ -153,7 +153,7 @@ internal sealed class ListSelectionView<T> : SelectionView<T>
     {
       if (realOrdinal == -1) realOrdinal = GetRealOrdinal(currentRow, changeOrdinal);
 
-      _rows.DispatchWithContext(realOrdinal, change.Type == RowChangeType.Replace ? change.AlternativeItem : change.Row.Item);
+      _rows.DispatchWithContext(realOrdinal, change.ItemBeforeEdit);
     }
 
     else if (targetViewNeedsItem)

@@ -59,7 +59,7 @@ internal sealed class OrderedSelectionView<T> : SelectionView<T>
     }
     else if (!isNotInTargetView && !targetViewNeedsItem)
     {
-      _rows.DispatchWithContext(rowOrdinal, change.Type == RowChangeType.Replace ? change.AlternativeItem : change.Row.Item);
+      _rows.DispatchWithContext(rowOrdinal, change.ItemBeforeEdit);
     }
     else if (targetViewNeedsItem)
     {

@@ -32,6 +32,12 @@ namespace C1.LiveLinq.LiveViews
 		public T AlternativeItem { get { return (T)AdditonalInfo; } }
 
 		/// <summary>
+		/// For a Modify or Replace, the item the row held before the edit: the replaced item for a
+		/// Replace, the row's own item for a Modify.
+		/// </summary>
+		internal T ItemBeforeEdit { get { return Type == RowChangeType.Replace ? AlternativeItem : Row.Item; } }
+
+		/// <summary>
 		/// An ordinal of -1 means the position is not known.
 		/// </summary>
 		public RowChange(ViewRow<T> row, RowChangeType type, int ordinal = -1, object additionalInfo = null)

@@ -53,7 +53,7 @@ namespace C1.LiveLinq.LiveViews.Selection {
         else
         {
           // The remove change is built from the item as it was before the edit.
-          var removeChange = change.WithType(RowChangeType.Remove, change.Type == RowChangeType.Replace ? change.AdditonalInfo : change.Row.Item);
+          var removeChange = change.WithType(RowChangeType.Remove, change.ItemBeforeEdit);
 
           if (_rows.Remove(row))
             OnChanged(removeChange);

@@ -37,22 +37,8 @@ namespace C1.LiveLinq.LiveViews
 
                 ViewImpl<T> oldViewToMaintain = _real;
 
-                // Dropping the listener subscription first keeps the old view from counting this
-                // proxy's listeners once it is replaced.
-                _dependenciesTransferred.Dispose();
-
-                if (_real != null)
-                {
-                    _real.ChangeEvents.Remove(_realViewChangeHandler);
-                    _real.DeferredMaintenanceChanged -= _realDeferredMaintenanceChanged;
-                }
-                // Releases the old view's maintenance defer. A new defer is taken below if the
-                // proxy is still deferred.
-                if (_realDeferObject != null)
-                {
-                    _realDeferObject.Dispose();
-                    _realDeferObject = null;
-                }
+                // A new defer is taken below if the proxy is still deferred.
+                DetachFromReal();
                 // Captured before the swap, because DeferredMaintenance reads Real.
                 bool deferredMaintenance = this.DeferredMaintenance;
                 _real = value;
@@ -88,6 +74,27 @@ namespace C1.LiveLinq.LiveViews
                     OnChanged((ViewRow<T>)null, RowChangeType.Reset);
                 }
 
+            }
+        }
+
+        /// <summary>
+        /// Unhooks this proxy from the real view. Dropping the listener subscription first keeps
+        /// the view from counting this proxy's listeners once it is replaced; the view's maintenance
+        /// defer is released.
+        /// </summary>
+        private void DetachFromReal()
+        {
+            _dependenciesTransferred.Dispose();
+
+            if (_real != null)
+            {
+                _real.ChangeEvents.Remove(_realViewChangeHandler);
+                _real.DeferredMaintenanceChanged -= _realDeferredMaintenanceChanged;
+            }
+            if (_realDeferObject != null)
+            {
+                _realDeferObject.Dispose();
+                _realDeferObject = null;
             }
         }
 
@@ -298,18 +305,8 @@ namespace C1.LiveLinq.LiveViews
         {
             if (disposing)
             {
-                _dependenciesTransferred.Dispose();
+                DetachFromReal();
                 _dependenciesTransferred = Disposable.Empty;
-                if (_real != null)
-                {
-                    _real.ChangeEvents.Remove(_realViewChangeHandler);
-                    _real.DeferredMaintenanceChanged -= _realDeferredMaintenanceChanged;
-                }
-                if (_realDeferObject != null)
-                {
-                    _realDeferObject.Dispose();
-                    _realDeferObject = null;
-                }
             }
             base.Dispose(disposing);
         }

@@ -27,23 +27,19 @@ internal class ListSourceAwareListener<T0> : PropertyChangeListener<T0>
 
             // Events from a list are reported against the IListSource that produced it, not
             // against the list.
-            listener.PropertyChanged += (s, e) => OnPropertyChanged(ResolveSource(s, false), e);
+            listener.PropertyChanged += (s, e) => OnPropertyChanged(ResolveSource(s), e);
         }
 
         return listener;
     }
 
-    private object ResolveSource(object item, bool remove = false)
+    private object ResolveSource(object item)
     {
         object source = item;
         IListSource listSource;
 
         if (_listSources != null && _listSources.TryGetValue(source, out listSource))
         {
-            if (remove)
-            {
-                _listSources.Remove(source);
-            }
             source = listSource;
         }
 

@@ -531,6 +531,15 @@ internal abstract class ExpansionView<T0, T1, T2> : UnaryView<T0, T2>, IKeyedOpe
         return changed;
     }
 
+    /// <summary>
+    /// Also reports the inner views' pending changes, so that a deferred view over this one
+    /// maintains it when only an inner collection changed.
+    /// </summary>
+    public override bool SourceLogsHasChanges
+    {
+        get { return base.SourceLogsHasChanges || (RowEntries != null && RowEntries.Values.Any(entry => entry.View.SourceLogsHasChanges)); }
+    }
+
     internal sealed override bool MaintainFromLogs()
     {
         bool rebuildMode = maintenanceDepth == 0;

@@ -157,12 +157,15 @@ namespace ObservableLinq.Tests
         {
             var people = People();
             var view = people.AsLive().SelectMany(p => p.Pets, (p, pet) => p.Name + ":" + pet);
+            var chained = view.Where(s => s.Length > 0);
             System.Func<List<string>> expected = () => Sorted(people.SelectMany(p => p.Pets, (p, pet) => p.Name + ":" + pet));
             Assert.Equal(expected(), Sorted(view));
+            Assert.Equal(expected(), Sorted(chained));
 
-            // Changes inside the child lists alone reach the view.
+            // Changes inside the child lists alone reach the view and a view over it.
             people[0].Pets.Add("owl");
             people[1].Pets.Remove("dog");
+            Assert.Equal(expected(), Sorted(chained));
             Assert.Equal(expected(), Sorted(view));
 
             people[1].Name = "Bo";

@@ -246,7 +246,7 @@ namespace C1.LiveLinq.LiveViews
         public abstract bool EnsureInitialized(bool build);
         public abstract void PurgeEmptyGroups();
 
-        public bool SourceLogsHasChanges
+        public virtual bool SourceLogsHasChanges
         {
             get { return AnyOfArguments(arg => arg.LogHasChanges); }
         }

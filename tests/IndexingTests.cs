@@ -152,6 +152,12 @@ namespace ObservableLinq.Tests
             Assert.Equal("Cid", byAge.FindSingle(41).Name);
             Assert.Equal("Eve,Cid", Names(byAge.FindKeys(new[] { 41, 28, 99 }, Order.Ascending)));
             Assert.Equal("Ann,Bob,Cid", Names(byCity.FindStartingWith("Pa", null, Order.Ascending).OrderBy(p => p.Name)));
+            // Untyped keys that only cast to a nullable or interface key type still find their items.
+            C1.LiveLinq.Indexing.Index<Person> byNullableAge = people.Indexes.Add(p => (int?)p.Age);
+            Assert.Equal("Cid", Names(byNullableAge.Find((object)41)));
+            Assert.Equal("Eve,Cid", Names(byNullableAge.FindKeys(new[] { 41, 28 }, Order.Ascending)));
+            C1.LiveLinq.Indexing.Index<Person> byComparableCity = people.Indexes.Add(p => (IComparable)p.City);
+            Assert.True(byComparableCity.ContainsKey("Berlin"));
 
             var towns = new IndexedCollection<Town>();
             towns.Add(new Town { Name = "Paris", Country = "FR" });

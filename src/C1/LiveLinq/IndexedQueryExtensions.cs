@@ -59,8 +59,12 @@ namespace C1.LiveLinq
         {
             try
             {
+                // A value that already is a T (of a derived type, an implementing type or the
+                // nullable's underlying type) is cast as is.
+                if (obj is T)
+                    return (T)obj;
                 // Convert.ChangeType only converts between IConvertible types or returns obj when
-                // it already is a T; anything else throws InvalidCastException.
+                // it is exactly of type T; anything else throws InvalidCastException.
                 return (T)System.Convert.ChangeType(obj, typeof(T));
             }
             catch (Exception e)

@@ -123,6 +123,13 @@ namespace ObservableLinq.Tests
             Assert.Equal(string.Join(",", data), data.ConcatString(","));
             Assert.True(data.SetEquals(sorted));
 
+            // Shifting right moves the count items from index one place up, as shifting left moves them one down.
+            var shifted = new[] { 1, 2, 3, 4, 5 };
+            C1.CollectionExtensions.ShiftRight(shifted, 1, 2);
+            Assert.Equal(new[] { 1, 2, 2, 3, 5 }, shifted);
+            C1.CollectionExtensions.ShiftLeft(shifted, 2, 2);
+            Assert.Equal(new[] { 1, 2, 3, 3, 5 }, shifted);
+
             var joined = data.MergeJoin(new[] { 9, 3, 4 }, x => x, y => y, Comparer<int>.Default, true, (x, y) => x * 10 + y);
             Assert.Equal(data.Join(new[] { 9, 3, 4 }, x => x, y => y, (x, y) => x * 10 + y).OrderBy(x => x), joined);
         }

@@ -22,7 +22,7 @@ namespace C1
     #region Array
     public static void ShiftRight<T>(this T[] array, int index, int count)
     {
-      for (int i = index + count; i > index; i--)
+      for (int i = index + count - 1; i >= index; i--)
         array[i + 1] = array[i];
     }
 

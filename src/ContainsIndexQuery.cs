@@ -69,7 +69,7 @@ internal sealed class ContainsIndexQuery<T0, T1> : KeyedQuery<T0, T1>
     /// </summary>
     public override IEnumerator<T0> Dispatch(ContainsIndexQuery<T0, T1> other)
     {
-        HashSet<T1> keys = new HashSet<T1>();
+        HashSet<T1> keys = new HashSet<T1>(), otherKeys = new HashSet<T1>();
         int ownCount, duplicates, otherCount;
 
         foreach (T1 key in this.Source.GetValue())
@@ -82,7 +82,8 @@ internal sealed class ContainsIndexQuery<T0, T1> : KeyedQuery<T0, T1>
         foreach (T1 key in other.Source.GetValue())
         {
             otherCount++;
-            if (!keys.Add(key))
+            // A key repeated in the other list is counted as shared once.
+            if (otherKeys.Add(key) && !keys.Add(key))
                 duplicates++;
         }
 

@@ -105,15 +105,16 @@ sealed class KeySetPlan<T, TKey> : KeyedQuery<T, TKey>
 	}
 	public override System.Collections.Generic.IEnumerator<T> Dispatch( KeySetPlan<T, TKey> strategy )
 	{
-		// Fills a set with this plan's keys; a failed Add for the other plan's key counts it as
-		// shared.
+		// Fills a set with this plan's keys; a failed Add for the other plan's key, at its first
+		// appearance there, counts it as shared.
 		var idx = new System.Collections.Generic.HashSet<TKey>();
 		foreach( var key in this.Entries )
 			idx.Add( key.GetValue() );
 
 		var count = 0;
+		var others = new System.Collections.Generic.HashSet<TKey>();
 		foreach( var key in strategy.Entries )
-			if( !idx.Add( key.GetValue() ) )
+			if( others.Add( key.GetValue() ) && !idx.Add( key.GetValue() ) )
 				count++;
 
 		// No shared key means disjoint results, so concatenation cannot duplicate.
@@ -139,11 +140,13 @@ sealed class KeySetPlan<T, TKey> : KeyedQuery<T, TKey>
 			idx.Add( key.GetValue() );
 
 		int count = 0, atLeast = 0;
-		// atLeast counts the source values, repeats included, since the source need not be a set.
+		// atLeast counts the source values, repeats included, since the source need not be a set;
+		// a repeated value counts as shared once.
+		var others = new System.Collections.Generic.HashSet<TKey>();
 		foreach( var key in strategy.Source.GetValue() )
 		{
 			atLeast++;
-			if( !idx.Add( key ) )
+			if( others.Add( key ) && !idx.Add( key ) )
 				count++;
 		}
 

@@ -149,6 +149,11 @@ namespace ObservableLinq.Tests
             add(small, x => three.Contains(x.A) && x.A < 2);
             add(small, x => (x.A == 3 || x.A == 4) && x.A < 4);
             add(small, x => new[] { 3, 3 }.Contains(x.A));
+            // A key list that repeats one key does not hide the keys of the other side of an ||.
+            var rep = new List<int> { 30, 30, 30, 30 };
+            add(byA, x => (x.A == 20 || x.A == 25) || rep.Contains(x.A));
+            add(byA, x => rep.Contains(x.A) || (x.A == 20 || x.A == 25));
+            add(byA, x => rep.Contains(x.A) || new[] { 20, 25 }.Contains(x.A));
             add(byAB, x => x.B > 3 && x.A <= 2);
             add(byAB, x => x.A >= 0 && arr.Contains(x.B));
             add(hinted, x => x.S.Indexed() == "c" && x.B.Indexed() > 2 && (x.C == 3 || x.C == 1));

@@ -539,10 +539,9 @@ namespace C1.LiveLinq
       private const string XmlExtensionsFullName = "C1.LiveLinq.Xml.XmlExtensions";
       private const string IndexedAttributeName = "IndexedAttribute";
       /// <summary>
-      /// Both constants hold the same text, so the attribute branch below always matches first and
-      /// the value branch is never reached.
+      /// Name of the indexed element extension method, which gives an element step.
       /// </summary>
-      private const string IndexedAttributeValueName = "IndexedAttribute";
+      private const string IndexedAttributeValueName = "IndexedElement";
 
       /// <summary>
       /// Peels accessors off from the outermost one inward, so AddFirst leaves the steps in source

@@ -143,7 +143,9 @@ internal abstract class AggregationCoreBase<TSource, TKey, TState, TValue> : Agg
 
 		if (_orginalValue != orginalValueCopy)
 			_changeOrginalValue = true;
-		UpdateResult(false);
+		// A rebuild of a built view, as for a reset of the source, reports a changed value: the
+		// Reset raised after it leaves the single row in place, so listeners would see nothing.
+		UpdateResult(State == ViewState.Built);
 	}
 
 	protected virtual bool ThrowsWhenEmpty { get { return true; } }
@@ -217,15 +219,11 @@ internal abstract class AggregationCoreBase<TSource, TKey, TState, TValue> : Agg
 		{
 			// A true result means the change could not be applied incrementally; the whole result
 			// is recomputed from the source, which also covers any later changes in the batch, so
-			// the loop stops there.
+			// the loop stops there. RebuildCore reports the change itself.
 			if (ChangeItem(change))
 			{
-				// RebuildCore stores the new value without a notice; putting the old one back
-				// lets UpdateAndNotify below compare and report the change.
-				var oldValue = _valueHolder.Item;
 				RebuildCore();
-				_valueHolder.Item = oldValue;
-				break;
+				return;
 			}
 		}
 		UpdateAndNotify();

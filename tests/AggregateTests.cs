@@ -56,6 +56,12 @@ namespace ObservableLinq.Tests
             check();
             Assert.Contains("Value", notices);
             Assert.Same(sum, view.LiveSum());
+
+            // Clearing resets the source; the new sum is reported.
+            notices.Clear();
+            numbers.Clear();
+            Assert.Equal(0, sum.Value);
+            Assert.Equal(new[] { "Value" }, notices);
         }
 
         [Fact]
@@ -147,6 +153,18 @@ namespace ObservableLinq.Tests
             Assert.Equal(0, view.LiveCount().Value);
             Assert.ThrowsAny<Exception>(() => view.LiveMax().Value);
             Assert.Null(new IndexedCollection<int?>().AsLive().LiveMax().Value);
+
+            // A batch ends in a reset; filling the empty source is reported, though the value
+            // equals the empty one.
+            var numbers = new IndexedCollection<int>();
+            var max = numbers.AsLive().LiveMax();
+            var notices = 0;
+            ((INotifyPropertyChanged)max).PropertyChanged += (s, e) => notices++;
+            numbers.BeginUpdate();
+            numbers.Add(0);
+            numbers.EndUpdate();
+            Assert.Equal(0, max.Value);
+            Assert.Equal(1, notices);
         }
     }
 }

@@ -153,8 +153,8 @@ internal class ChangeAccumulator
         public NodeChange Latest;
         public PendingChangeState State;
         /// <summary>
-        /// The removal this removal depends on; sorting puts dependents after the entries they
-        /// depend on.
+        /// The removal of the node that contains this removed node; sorting puts this removal
+        /// before that one.
         /// </summary>
         public PendingChange Dependent;
 
@@ -168,8 +168,8 @@ internal class ChangeAccumulator
 
         public int CompareTo(PendingChange other)
         {
-            // Entries without a dependency come first; otherwise they are ordered by their
-            // dependencies, recursively.
+            // Entries with a dependency come first, ordered by their dependencies, recursively;
+            // entries without one come last.
             if (this.Dependent == null)
             {
                 return other.Dependent == null ? 0 : 1;
@@ -422,7 +422,8 @@ internal class ChangeAccumulator
         }
 
         var results = accumulator.items.Values.ToArray();
-        // Sorting by Dependent makes nested removals come after the removals they depend on.
+        // Sorting by Dependent makes nested removals come before the removals of the nodes that
+        // contain them.
         Array.Sort(results);
         foreach (var item in results)
         {

@@ -108,6 +108,14 @@ namespace ObservableLinq.Tests
                     Assert.Equal(kept, some);
                 }
 
+            // Removing a row after the source gained an item the view has not taken in removes that row.
+            var more = People();
+            var older = more.AsLive(ViewOrder.Preserved).Where(p => p.Age > 30);
+            var bob = older.Rows[0];
+            more.Insert(0, new Person { Name = "Kai", Age = 80 });
+            older.Rows.Remove(bob);
+            Assert.Equal(new[] { "Kai", "Ann", "Cid", "Dan" }, more.Select(p => p.Name));
+
             // AsNonUpdatable keeps a view out of a join's writes: the same edit through it is refused.
             var cities = new IndexedCollection<City> { new City { Id = 1, Name = "Rome" }, new City { Id = 2, Name = "Oslo" } };
             var join = people.AsLive().AsUpdatable().AsNonUpdatable()

@@ -867,6 +867,7 @@ namespace C1.LiveLinq.LiveViews {
 		}
 
 		public bool Remove(ViewRow row) {
+			EnsureMaintained();
 			return _rows.Remove(row);
 		}
 

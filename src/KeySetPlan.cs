@@ -114,8 +114,11 @@ sealed class KeySetPlan<T, TKey> : KeyedQuery<T, TKey>
 		var count = 0;
 		var others = new System.Collections.Generic.HashSet<TKey>();
 		foreach( var key in strategy.Entries )
-			if( others.Add( key.GetValue() ) && !idx.Add( key.GetValue() ) )
+		{
+			var keyValue = key.GetValue();
+			if( others.Add( keyValue ) && !idx.Add( keyValue ) )
 				count++;
+		}
 
 		// No shared key means disjoint results, so concatenation cannot duplicate.
 		if( count == 0 )
